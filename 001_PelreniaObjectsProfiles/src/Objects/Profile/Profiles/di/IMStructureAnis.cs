@@ -1,0 +1,7 @@
+namespace Pelrenia.Objects.Profiles
+{
+	public interface IMStructureAnis
+	{
+		public bool IsAnis { get; }
+	}
+}

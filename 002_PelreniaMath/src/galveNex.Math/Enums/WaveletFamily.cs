@@ -1,0 +1,5 @@
+namespace Pelrenia.Math;
+
+public enum WaveletFamily { Haar, Daubechies, Symlet, Coiflet }
+
+public enum ThresholdMode { Soft, Hard }

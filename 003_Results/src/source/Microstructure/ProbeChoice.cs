@@ -1,0 +1,5 @@
+namespace Pelrenia.Results.Microstructure;
+
+public sealed record MicrostructureChoice(
+    string Key, string Label, string Description, string? UnavailableReason, string? YAxisLabel,
+    MicrostructureNumberArgument[] Arguments);

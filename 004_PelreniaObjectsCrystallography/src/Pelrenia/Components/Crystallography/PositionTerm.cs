@@ -1,0 +1,4 @@
+namespace Pelrenia.Objects.Crystallography
+{
+    public readonly record struct PositionTerm(int Line, int Position, double Re, double Im);
+}

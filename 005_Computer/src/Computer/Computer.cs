@@ -1,0 +1,12 @@
+using Pelrenia.Math.Nodes;
+
+namespace Pelrenia.Computer
+{
+    public class Computer
+    {
+        void GetExperimentalData()
+        {
+
+        }
+    }
+}

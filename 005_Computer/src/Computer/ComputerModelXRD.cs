@@ -1,0 +1,10 @@
+namespace Pelrenia.Computer
+{
+    internal class ComputerModelXRD : IComputerModel
+    {
+        public void Process()
+        {
+
+        }
+    }
+}

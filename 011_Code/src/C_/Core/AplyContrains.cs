@@ -1,0 +1,27 @@
+namespace Pelrenia.Math.Nodes
+{
+    /// <summary>
+    /// Marks whether an ADP dependency uses the common random factor U or a correlated U_ij basis.
+    /// </summary>
+    public enum AdpMarkerKind
+    {
+        Random,
+        Correlated
+    }
+    /// <summary>
+    /// Identifies the generated cell geometry function evaluated by a CellFunctionNode.
+    /// </summary>
+    public enum CellFunctionKind
+    {
+        Distance,
+        Angle,
+        BondValence,
+        Valence,
+        MeanDistance,
+        Distortion,
+        Coordination,
+        GlobalInstability,
+        Volume,
+        Density
+    }
+}

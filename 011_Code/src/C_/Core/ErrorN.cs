@@ -1,0 +1,4 @@
+namespace Pelrenia.Math.Nodes
+{
+    public enum NodeErrorChannel : byte { Global, NodeAssociated }
+}

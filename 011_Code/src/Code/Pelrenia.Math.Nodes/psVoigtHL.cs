@@ -1,0 +1,40 @@
+using System;
+
+using BaseLibrary.Math;
+using BaseLibrary.Numbers;
+using Pelrenia.ProcessCodeBasic;
+
+namespace Pelrenia.Math.Nodes
+{
+	public class psVoigtHL : psVoigt
+	{
+		public psVoigtHL(string parFunc, in int parline, INodeRuntime pools) : base(parFunc, in parline, pools)
+		{
+
+		}
+
+		public sealed override double GetValue(CarrierToCalcule carrierCalc, CarrierReflection carrierRef, CarrierAlias carrierAlias)
+		{
+			if (!double.IsNaN(Value))
+				return Value;
+
+			else if (Nodes.Count == 2 && Nodes != null)
+			{
+				double parFwhmL = Nodes[0].GetValue(null, carrierRef, carrierAlias);
+
+				eta = Nodes[1].GetValue(null, carrierRef, carrierAlias);
+
+				if (parFwhmL < 0 || eta < 0)
+					RaiseGlobal(Line, 2220, GetType().Name, "The 2 parameters of psvoigth function must be positive");
+
+				fwhm = PseudoVoigtMethods.psVoigtHL(parFwhmL, eta);
+
+				verifyCondictions();
+
+				if (!HasErrorTree)
+				   return fwhm;
+			}
+			return double.NaN;
+        }
+	}
+}

@@ -1,0 +1,9 @@
+namespace Pelrenia.Objects.Atoms
+{
+    public class AtomBusiness
+    {
+        public AtomBusiness()
+        {
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using BaseLibrary.Math.NodesStats;
+using Pelrenia;
+using Pelrenia.Errors;
+using Pelrenia.Objects;
+using Pelrenia.Enumerators;
+using System.Linq;
+using BaseLibrary.Math;
+using Pelrenia.Math.Nodes;
+
+namespace Pelrenia.Objects.Diffraction
+{
+    public class ShiftPolynomialTan : ObjectBase
+    {
+        #region Attributes
+        private static PropertyType[][] _paramtersType;
+        private static string[][] _parameterIdentifier;
+        protected double[] dNodes;
+        #endregion
+        #region Overrides
+        protected override PropertyType[][] ParametersType => _paramtersType;
+        protected override string[][] ParametersIdentifier => _parameterIdentifier;
+        #endregion
+        #region Constructors
+
+        public ShiftPolynomialTan(ObjectFields fields) : base(fields)
+        {
+
+        }
+        #endregion
+        #region Methods
+        public Node[] GetCoefficents()
+        {
+            return Parameters?.Select(x => x.ValueDecimal).ToArray();
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,53 @@
+using BaseLibrary.Math;
+using BaseLibrary.Math.NodesStats;
+using Pelrenia;
+using Pelrenia.Errors;
+using Pelrenia.Math;
+using Pelrenia.Math.Nodes;
+using Pelrenia.Objects;
+using Pelrenia.Enumerators;
+
+namespace Pelrenia.Objects.Diffraction
+{
+    public class SurfaceRoughness : ObjectBase
+    {
+        #region Attributes
+        private readonly static PropertyType[][] _paramtersType;
+        private static string[][] _parameterIdentifier;
+        private readonly static (int Index, object Value, bool IsPercentage)[][] _parameterMin;
+        private readonly static (int Index, object Value, bool IsPercentage)[][] _parameterMax;
+
+        // Model selector defaults to Suortti; Pitschke is the alternative.
+        private readonly static PropertyType[] _propertyTypes;
+        private static string[] _propertyNames;
+        private readonly static (int Index, object Value)[] _propertyDefault;
+        private static EnumeratorProperty[] enumCorrectionType;
+        private readonly static (int Index, object Value)[] _propertyPossibilities;
+        #endregion
+
+        #region Overrides
+        protected override PropertyType[][] ParametersType => _paramtersType;
+        protected override string[][] ParametersIdentifier => _parameterIdentifier;
+        protected override (int Index, object Value, bool IsPercentage)[][] ParameterMin => _parameterMin;
+        protected override (int Index, object Value, bool IsPercentage)[][] ParameterMax => _parameterMax;
+        protected override PropertyType[] PropertiesType => _propertyTypes;
+        protected override string[] PropertyNames => _propertyNames;
+        protected override (int Index, object Value)[] PropertyDefault => _propertyDefault;
+        protected override (int Index, object Value)[] PropertyPossibilities => _propertyPossibilities;
+        #endregion
+
+        #region Properties
+        public Node P => Parameters[0].ValueDecimal;
+        public Node Q => Parameters[1].ValueDecimal;
+        public EnumeratorProperty Model => Properties[0].IsNull
+            ? EnumeratorProperty.Suortti
+            : Properties[0].ValueEnumerator;
+        #endregion
+
+        #region Constructors
+        public SurfaceRoughness(ObjectFields fields) : base(fields)
+        {
+        }
+        #endregion
+    }
+}
