@@ -25,16 +25,6 @@ public readonly record struct DefectVector(double X, double Y, double Z) {
 	public double DistanceTo(DefectVector v) => (this - v).Length;
 }
 
-/// <summary>The defect species.</summary>
-public enum DefectKind {
-	Vacancy,
-	Atom,
-	Void,
-	DislocationEdge,
-	DislocationScrew,
-	DislocationMixed
-}
-
 /// <summary>
 /// One requested defect.  Construction starts from the defaults noted on each property, and a request names the
 /// species and overrides whatever it needs.  An immutable record - build with an object initializer or <c>with</c>.

@@ -2,25 +2,26 @@ using BaseLibrary.DependencyInjection;
 using BaseLibrary.Numbers;
 using Pelrenia.Math;
 using Pelrenia.Math.Nodes;
+using Pelrenia.Objects.AllCarriers;
 using Pelrenia.Results;
 
-namespace Pelrenia.Objects.AllCarriers
+namespace Pelrenia.Objects
 {
-    public class GetterResultsObjects
+    public static class GetterResultsObjectsMethods
     {
 
-        private readonly IPelreniaTextServices pelreniaTextServices;
+        private static readonly IPelreniaTextServices pelreniaTextServices;
     
         /// <summary>
         /// Initializes a new instance of the GetterResultsObject class.
         /// </summary>
-        public GetterResultsObjects(IPelreniaTextServices? pelreniaTextServices = null)
+        static GetterResultsObjectsMethods()
         {
-            this.pelreniaTextServices = pelreniaTextServices ?? Locator.ConstantContainer.Resolve <IPelreniaTextServices>() ??  new PelreniaTextServices();
+            pelreniaTextServices = Locator.ConstantContainer.Resolve <IPelreniaTextServices>() ??  new PelreniaTextServices();
         }
 
 
-        public virtual void GetResults(ObjectBase objbase, ResultsObjectsGeneral resultProfObj, CarrierToCalcule carrierCalc, CarrierPhase carrierPha, CarrierReflection carrierRef)
+        public static void GetResults(ObjectBase objbase, ResultsObjectsGeneral resultProfObj, CarrierToCalcule carrierCalc, CarrierPhase carrierPha = null, CarrierReflection carrierRef = null)
         {
             objbase.CalculeAllESDNode(carrierCalc, carrierRef);
             resultProfObj.ObjectClass = objbase.ObjectClass;
@@ -29,7 +30,7 @@ namespace Pelrenia.Objects.AllCarriers
             GetProperties(objbase, resultProfObj, carrierCalc, carrierPha, carrierRef);
         }
 
-        public NumberESD GetNumberESD(Node? node, string format, CarrierToCalcule carrierCalc, CarrierPhase carrierPha, CarrierReflection carrierRef)
+        public static NumberESD GetNumberESD(Node? node, string format, CarrierToCalcule carrierCalc, CarrierPhase carrierPha = null, CarrierReflection carrierRef = null)
         {
             if (node == null)
             {
@@ -43,7 +44,7 @@ namespace Pelrenia.Objects.AllCarriers
                                  format, node.GetNodeString());
         }
 
-        public NumberESD[] GetArrayNumberESD(ArrayDecimal array, CarrierToCalcule carrierCalc, CarrierPhase carrierPha, CarrierReflection carrierRef)
+        public static NumberESD[] GetArrayNumberESD(ArrayDecimal array, CarrierToCalcule carrierCalc, CarrierPhase carrierPha = null, CarrierReflection carrierRef = null)
         {
             var arrays = new NumberESD[array.Count];
 
@@ -71,7 +72,7 @@ namespace Pelrenia.Objects.AllCarriers
         }
 
 
-        public void GetParameters(ObjectBase objbase, ResultsObjectsGeneral resultProfObj, CarrierToCalcule carrierCalc, CarrierPhase carrierPha, CarrierReflection carrierRef)
+        public static void GetParameters(ObjectBase objbase, ResultsObjectsGeneral resultProfObj, CarrierToCalcule carrierCalc, CarrierPhase carrierPha, CarrierReflection carrierRef)
         {
             int indexNodePram = 0;
             int indexArrNodePram = 0;
@@ -232,7 +233,7 @@ namespace Pelrenia.Objects.AllCarriers
             }
         }
 
-        public void GetProperties(ObjectBase objbase, ResultsObjectsGeneral resultProfObj, CarrierToCalcule carrierCalc, CarrierPhase carrierPha, CarrierReflection carrierRef)
+        public static void GetProperties(ObjectBase objbase, ResultsObjectsGeneral resultProfObj, CarrierToCalcule carrierCalc, CarrierPhase carrierPha, CarrierReflection carrierRef)
         {
             int indexNodePropr = 0;
             int indexArrNodePropr = 0;
@@ -390,7 +391,7 @@ namespace Pelrenia.Objects.AllCarriers
         }
 
 
-        public void GetPropertyList<T>(IEnumerable<T> propertyList, ICollection<ResultsObjectsGeneral> resultList, CarrierToCalcule carrierCalc, CarrierPhase carrierPha, CarrierReflection carrierRef) where T: ObjectBase
+        public static void GetPropertyList<T>(IEnumerable<T> propertyList, ICollection<ResultsObjectsGeneral> resultList, CarrierToCalcule carrierCalc, CarrierPhase carrierPha, CarrierReflection carrierRef) where T: ObjectBase
         {
             if(resultList == null)
             {

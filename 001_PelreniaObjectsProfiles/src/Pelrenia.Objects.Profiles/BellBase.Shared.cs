@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using BaseLibrary;
-using BaseLibrary.File;
 using BaseLibrary.Math;
 using BaseLibrary.Numbers;
 using static System.Math;
 using Pelrenia.Enumerators;
 using Pelrenia.Math.Matrix;
 using Pelrenia.Math.Nodes;
-using Pelrenia.Math.Results;
 using Pelrenia.Objects.AllCarriers;
 
 namespace Pelrenia.Objects.Profiles;

@@ -1,6 +1,5 @@
 using System;
 using BaseLibrary.Math;
-using BaseLibrary.Math.Matrix;
 using Pelrenia.Objects.AllCarriers;
 using System.Numerics;
 using ComplexM = System.Numerics.Complex;

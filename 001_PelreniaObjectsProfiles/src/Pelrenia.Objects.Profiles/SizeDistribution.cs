@@ -128,7 +128,7 @@ namespace Pelrenia.Objects.Profiles
             {
                 return;
             }
-            VerifyInfo();
+            VerifyInfo(null);
             if (pools.IsCancel)
             {
                 return;
@@ -141,7 +141,7 @@ namespace Pelrenia.Objects.Profiles
                     case EnumeratorProperty.LogNormal:
                         if (MeanStandardDeviation == true)
                         {
-                            calcMu = Functions.LogDistributionMuSigma(dParameters[0], dParameters[1]);
+                            calcMu = BaseLibrary.Math.Functions.LogDistributionMuSigma(dParameters[0], dParameters[1]);
                             mu = calcMu.Item1;
                             sigma = calcMu.Item2;
                         }
@@ -178,7 +178,7 @@ namespace Pelrenia.Objects.Profiles
                         {
                             double dm = pools.EvaluateNode(Parameters[0].ValueDecimal, carrierCalc, carrierRef);
                             double ds = pools.EvaluateNode(Parameters[1].ValueDecimal, carrierCalc, carrierRef);
-                            calcMu = Functions.LogDistributionMuSigma(dm, ds);
+                            calcMu = BaseLibrary.Math.Functions.LogDistributionMuSigma(dm, ds);
                             mu = calcMu.Item1;
                             sigma = calcMu.Item2;
                         }
@@ -273,7 +273,7 @@ namespace Pelrenia.Objects.Profiles
                 }
                 else if (!pools.IsCancel)
                 {
-                    pools.AddErrorNode(TerminalLevel, Line, EMessages.IncorrectValue, ObjectClass, $"SizeDistribution: Shape \"{Shape}\" is not valid.");
+                    pools.ErrorsWrite(Line, 2230, ObjectClass, $"SizeDistribution: Shape \"{Shape}\" is not valid.");
                 }
             }
             VerifyInfo(info);
@@ -367,7 +367,7 @@ namespace Pelrenia.Objects.Profiles
                 case EnumeratorProperty.LogNormal:
                     return MeanStandardDeviation == true
                         ? pools.EvaluateNode(Parameters[0].ValueDecimal)
-                        : Functions.LogDistributionMean(pools.EvaluateNode(Parameters[0].ValueDecimal), pools.EvaluateNode(Parameters[1].ValueDecimal));
+                        : BaseLibrary.Math.Functions.LogDistributionMean(pools.EvaluateNode(Parameters[0].ValueDecimal), pools.EvaluateNode(Parameters[1].ValueDecimal));
                 case EnumeratorProperty.Gamma:
                     return mu;
                 default:
@@ -375,7 +375,7 @@ namespace Pelrenia.Objects.Profiles
             }
         }
 
-        public (double size, double uncertainty) GetSize(ProfileInfo info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
+        public (double, double) GetSize(ProfileInfo info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
         {
             double mean = DistributionMean();
             if (double.IsNaN(mean))
@@ -387,7 +387,7 @@ namespace Pelrenia.Objects.Profiles
             return (DistributionMean(), uncertainty);
         }
 
-        public (double size, double uncertainty) GetApparentSize(ProfileInfo info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
+        public (double, double) GetApparentSize(ProfileInfo info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
         {
             return (double.NaN, double.NaN);
         }

@@ -53,28 +53,32 @@ namespace Pelrenia.Objects.Profiles
         private static readonly int[] arrayLength = new[] { 3, 3, 0, 0, 0, 0 };
         private static readonly PropertyType[] _propertiesType = new[] { PropertyType.Private };
         private static readonly string[] _propertyNames = new[] { "_types" };
-        private static readonly (int left, object defaultValue)[] _propertyDefault = new[] { (left: 0, defaultValue: (object)TypeOfDistribution.Gaussian) };
+        private static readonly (int left, object defaultValue)[] _propertyDefault = new[] { (left: 0, defaultValue: (object)EnumeratorProperty.Gaussian) };
         private static readonly EnumeratorProperty[] shapeEnum = new[] { EnumeratorProperty.Inaplicable, EnumeratorProperty.Default, EnumeratorProperty.Sphere, EnumeratorProperty.Ellipsoidal, EnumeratorProperty.Ellipsoid, EnumeratorProperty.Cylinder, EnumeratorProperty.Cuboid };
         private static readonly EnumeratorProperty[] distributionEnum = new[] { EnumeratorProperty.Inaplicable, EnumeratorProperty.Default, EnumeratorProperty.Gauss, EnumeratorProperty.Gaussian, EnumeratorProperty.Lorentz, EnumeratorProperty.Lorentzian, EnumeratorProperty.Pearson };
         private static readonly (int left, object oper)[] _propertyPossibilities = new[] { (0, (object)shapeEnum), (0, (object)distributionEnum) };
         #endregion
+
+        private static PropertyType[][] GetParametersType(params PropertyType[][] sets) => sets;
+        private static string[][] GetParameterIdentifier(params string[][] sets) => sets;
+        private static (int, object, bool)[][] GetParameterMin(params (int, object, bool)[][] sets) => sets;
 
         #region protected override arrays
         protected override PropertyType[][] ParametersType { get { return _parametersType; } }
 
         protected override string[][] ParametersIdentifier { get { return _parameterIdentifier; } }
 
-        protected override (int left, object min, bool minIncluded)[][] ParameterMin { get { return _parameterMin; } }
+        protected override (int, object, bool)[][] ParameterMin { get { return _parameterMin; } }
 
-        protected override (int left, object oper)[][] ParameterPossibilities { get { return _parameterPossibilities; } }
+        protected override (int, object)[][] ParameterPossibilities { get { return _parameterPossibilities; } }
 
         protected override PropertyType[] PropertiesType { get { return _propertiesType; } }
 
         protected override string[] PropertyNames { get { return _propertyNames; } }
 
-        protected override (int left, object defaultValue)[] PropertyDefault { get { return _propertyDefault; } }
+        protected override (int, object)[] PropertyDefault { get { return _propertyDefault; } }
 
-        protected override (int left, object oper)[] PropertyPossibilities { get { return _propertyPossibilities; } }
+        protected override (int, object)[] PropertyPossibilities { get { return _propertyPossibilities; } }
         #endregion
 
         #region Properties with info
@@ -428,7 +432,7 @@ namespace Pelrenia.Objects.Profiles
             double referenceD = referenceSize;
             double referenceSd = sizeSd;
             var density = SizeDistributionDensity.FromMeanSd(DistributionType, referenceD, referenceSd);
-            if (density is null || !density.Value.IsValid)
+            if (density is null || !density.IsValid)
             {
                 return Array.Empty<ResultsChartData>();
             }
@@ -443,8 +447,8 @@ namespace Pelrenia.Objects.Profiles
             string sizeText = mainLabel is null
                 ? "crystallite diameter D"
                 : "crystallite size D along the main direction " + mainLabel;
-            var info = BuildSizeDistributionInfo(density.Value, axisLabel, sizeText, G, lattice, axisChoice, laue);
-            var chart = density.Value.CreateWeightedChart(
+            var info = BuildSizeDistributionInfo(density, axisLabel, sizeText, G, lattice, axisChoice, laue);
+            var chart = density.CreateWeightedChart(
                 SizeWeighting.Volume, "VoigtianSizeDistribution g(D)", axisLabel, "D", "Maximum D",
                 (weighting, d) => string.Create(CultureInfo.InvariantCulture,
                     $"{nameof(VoigtianSizeDistribution)}. {SizeDistributionDensity.WeightingLabel(weighting)} {type} distribution of the {sizeText}: mean {d.Mean:G4} Å, sd {(weighting == SizeWeighting.Volume ? referenceSd : d.Sd):G4} Å, mode {d.Mode:G4} Å. Shape {shape}."),
@@ -493,7 +497,7 @@ namespace Pelrenia.Objects.Profiles
                             return SizeQuantityFactor.Unavailable("The direction has no Cartesian conversion in this lattice.");
                         }
                         return SizeQuantityFactor.Available(
-                            VoigtianSizeDistributionMath.ShapeRadius(shape, axLocal, bxLocal, czLocal, components.Value.u, components.Value.v, components.Value.w) / czLocal);
+                            VoigtianSizeDistributionMath.ShapeRadius(shape, axLocal, bxLocal, czLocal, components.Value.e1, components.Value.e2, components.Value.e3) / czLocal);
                     };
                 }
             }
@@ -562,7 +566,7 @@ namespace Pelrenia.Objects.Profiles
             var crystallite3DData = new Results3DData((theta, phi) =>
             {
                 var c = frame.Components(theta, phi);
-                return VoigtianSizeDistributionMath.ShapeRadius(shape, axLocal, bxLocal, czLocal, c.u, c.v, c.w);
+                return VoigtianSizeDistributionMath.ShapeRadius(shape, axLocal, bxLocal, czLocal, c.e1, c.e2, c.e3);
             })
             {
                 Label = "VoigtianSizeDistribution Real",

@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Diagnostics.Contracts;
 using System.Globalization;
 using System.Linq;
-using BaseLibrary.File;
 using BaseLibrary.Math;
 using System.Runtime.CompilerServices;
 using Pelrenia.Objects.ObjectsBase;

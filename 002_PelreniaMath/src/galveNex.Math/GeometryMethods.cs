@@ -1,8 +1,15 @@
 namespace Pelrenia.Math;
 using MathNet.Numerics.LinearAlgebra;
+using BaseLibrary.Math;
 
 public static class GeometryMethods
 {
+	// Vector products of BaseLibrary's GeometryMethods, which this class hides inside Pelrenia.Math.
+	public static double Dot(double[] a, double[] b) => BaseLibrary.Math.GeometryMethods.Dot(a, b);
+	public static double Dot(Point3D a, Point3D b) => BaseLibrary.Math.GeometryMethods.Dot(a, b);
+	public static double[] Cross(double[] a, double[] b) => BaseLibrary.Math.GeometryMethods.Cross(a, b);
+	public static Point3D Cross(Point3D a, Point3D b) => BaseLibrary.Math.GeometryMethods.Cross(a, b);
+
 	public static double PositiveAngle(double angle)
 	{
 

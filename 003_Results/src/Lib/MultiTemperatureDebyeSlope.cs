@@ -195,11 +195,11 @@ public sealed class MeasurementTemperatureApplier : IMeasurementTemperatureAppli
             var quantity = reference[i];
             if (!double.IsFinite(shifted[i]) || shifted[i] == 0.0) continue;
             quantity.Esd = double.IsFinite(quantity.Esd)
-                ? Math.Sqrt(quantity.Esd * quantity.Esd + shifted[i] * shifted[i])
-                : Math.Abs(shifted[i]);
+                ? System.Math.Sqrt(quantity.Esd * quantity.Esd + shifted[i] * shifted[i])
+                : System.Math.Abs(shifted[i]);
             if (double.IsFinite(quantity.EsdCorrected) && quantity.EsdCorrected > 0.0
                 && double.IsFinite(correctedShifted[i]))
-                quantity.EsdCorrected = Math.Sqrt(
+                quantity.EsdCorrected = System.Math.Sqrt(
                     quantity.EsdCorrected * quantity.EsdCorrected
                     + correctedShifted[i] * correctedShifted[i]);
         }

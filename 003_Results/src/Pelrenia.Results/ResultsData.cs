@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using BaseLibrary.Math;
-using BaseLibrary.Math.Matrix;
 using BaseLibrary.Numbers;
 using BaseLibrary.Text;
 using Pelrenia.Basic;

@@ -1,10 +1,6 @@
-namespace Pelrenia.Results
+namespace Pelrenia.Results.ResultsEnumerators
 {
-    /// <summary>
-    /// Container of enumerators for the classes of the results
-    /// </summary>
-    public class ResultsEnumerators
-    {
+    // Container of enumerators for the classes of the results
         #region Datas in 3D of the phases
 
         /// <summary>
@@ -20,13 +16,12 @@ namespace Pelrenia.Results
             Displacement,
             Microstructure,
             Profile,
-            Other
+            Other,
+            // Names the profile and orientation objects use for the kinds above
+            Real = Size, CrystalShape = Size, DomainSize = Size, Shape = Size, SizeMaxFilled = Size,
+            Apparent = ApparentSize, DiffractogramShown = ApparentSize, RmsStrain = Strain, RmsDisplacement = Displacement,
+            SphericalFunction = POrientation, Theoretical = POrientation
         }
 
         #endregion
-
-        public ResultsEnumerators()
-        {
-        }
-    }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BaseLibrary.Math;
-using BaseLibrary.Math.Matrix;
 using BaseLibrary.Numbers;
 
 namespace Pelrenia.Results

@@ -97,7 +97,7 @@ public class ResultsChartData : IResults
                ChoiceArgument.Options.FirstOrDefault(o => o.Key == ChoiceArgument.DefaultKey);
     }
 
-    public IReadOnlyList<ResultsChartNumberArgument> GetNumberArguments(string choiceKey)
+    public IReadOnlyList<ResultsChartNumberArgument> GetNumberArguments(string choiceKey = null)
     {
         return ResolveChoice(choiceKey)?.NumberArguments ?? NumberArguments;
     }

@@ -138,7 +138,7 @@ public static class SizeDistributionOverlay
 		string nativeAxisLabel = drawable[0].Source.NativeAxisLabel;
 
 		// Distributions from different surface models are not on one native size, so a note says so.
-		if (options.Quantity == SizeQuantity.NativeSize && drawable.Select(b => b.Source.NativeAxisLabel).Distinct().Count() > 1)
+		if (options.Quantity == SizeQuantity.Native && drawable.Select(b => b.Source.NativeAxisLabel).Distinct().Count() > 1)
 			notes.Add("Native size: each curve is drawn in the size its own model refines, so the curves do not share one quantity.");
 
 		string xLabel = SizeQuantities.AxisLabel(options.Quantity, nativeAxisLabel, options.Direction);
@@ -165,8 +165,7 @@ public static class SizeDistributionOverlay
 		                    .ToArray();
 
 		// The plot has no axis arguments of its own.
-		MicrostructureDescriptor descriptor = item with {};
-		descriptor.Arguments = Array.Empty<MicrostructureNumberArgument>();
+		MicrostructureDescriptor descriptor = item with { Arguments = Array.Empty<MicrostructureNumberArgument>() };
 
 		return new MicrostructurePlotData(
 			descriptor,

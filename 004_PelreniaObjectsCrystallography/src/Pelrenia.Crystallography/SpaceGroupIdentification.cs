@@ -36,7 +36,7 @@ public sealed partial record SpaceGroupIdentification(
 	/// <summary>The identification for <paramref name="index"/>, derived from its operations.</summary>
 	public static SpaceGroupIdentification For(int index)
 	{
-		SpaceGroupInfo sg = Symbols.SpaceGroups[index];
+		SpaceGroupInfo sg = SGMethods.SpaceGroups[index];
 		SpaceGroupOperations operations = SpaceGroupOperations.FromSpaceGroup(sg);
 
 		//	The point group comes from the rotations themselves; the Laue class from the
@@ -254,10 +254,10 @@ public sealed partial record SpaceGroupIdentification(
 		if (SpaceGroupOperations.TryFindOriginShift(inverted, ops.Operations, out _))
 			return null;
 
-		for (int g = 0; g < Symbols.SpaceGroups.Length; g++)
+		for (int g = 0; g < SGMethods.SpaceGroups.Length; g++)
 		{
 			if (g == index) continue;
-			SpaceGroupOperations gOps = SpaceGroupOperations.FromSpaceGroup(Symbols.SpaceGroups[g]);
+			SpaceGroupOperations gOps = SpaceGroupOperations.FromSpaceGroup(SGMethods.SpaceGroups[g]);
 			if (gOps.GeneralMultiplicity != ops.GeneralMultiplicity) continue;
 
 			if (SpaceGroupOperations.TryFindOriginShift(inverted, gOps.Operations, out _))

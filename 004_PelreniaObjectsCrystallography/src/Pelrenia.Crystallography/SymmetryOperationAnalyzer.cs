@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using BaseLibrary.Math.Matrix;
 
 namespace Pelrenia.Crystallography
 {

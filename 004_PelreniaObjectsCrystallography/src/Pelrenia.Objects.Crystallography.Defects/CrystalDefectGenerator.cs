@@ -2,7 +2,6 @@ using System.Globalization;
 
 using BaseLibrary.Math;
 
-using Pelrenia.Math.Environment;
 using Pelrenia.Math;
 using Pelrenia.Results;
 

@@ -97,16 +97,8 @@ namespace Pelrenia.Objects.Crystallography
                     Nox = site.Nox,
                     Occupation = site.Occupation,
                     Mass = ElementMass(siteAtoms[atomLine], site.Site.AtomicNumber),
-                    Shell = frozen.Sites[i]?.Select(c => new ThermalContact
-                    {
-                        Atom = c.Atom,
-                        Ion = c.Ion,
-                        Element = c.Element,
-                        Nox = c.Nox,
-                        Count = c.Count,
-                        Distance = c.Distance,
-                        Bvs = c.Bvs
-                    }).ToArray()
+                    Shell = frozen.Sites[i]?.Select(c => new ThermalContact(c.NeighborSite, c.PositionIndex, c.A, c.B, c.C,
+                        c.HasParameters, c.R0, c.BParameter, c.Pair, c.Label, null)).ToArray() // null = no symmetry code
                 });
             }
             input.Decomposition = DeclaredDecomposition(input, siteAtoms, null, uSystematicNow, systematic);
@@ -520,9 +512,14 @@ namespace Pelrenia.Objects.Crystallography
             }
         }
 
-        private readonly record struct GroupMemberEntry(int AtomIndex, GroupMemberImage Image);
+        private record struct GroupMemberEntry(int AtomIndex, GroupMemberImage Image);
 
         /// <summary>The body's pose: rotation, shift and optional distortion.</summary>
         private readonly record struct RigidBodyPose(double[] Rotation, double[] Shift, double[]? Distortion);
+
+        // State carried by reference through the recursive walks above.
+        private struct BondNetworks { public List<int> lines; }
+        private struct ConstraintContext { public RigidBody body; public AtomBase origin; }
+        private struct OrientationVector { public Dictionary<int, string> names; }
     }
 }

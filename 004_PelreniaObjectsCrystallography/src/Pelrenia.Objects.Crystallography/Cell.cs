@@ -457,6 +457,51 @@ namespace Pelrenia.Objects.Crystallography
          }
       }
 
+      // Bond distances and angles from every atom to its neighbours, with their esds; the bond-valence sums
+      // and the global instability index, with the coordination polyhedra when an analyzer is given; then the
+      // thermal analysis of the bonds and the report of the thermal restraint.
+      private void GetBondResults(ResultsCell resultsCell, CarrierToCalcule carrierCalc, ICoordinationPolyhedraAnalyzer? polyhedra)
+      {
+         resultsCell.BondDistances.Clear();
+         resultsCell.BondAngles.Clear();
+         resultsCell.SiteValences.Clear();
+         resultsCell.GlobalInstabilityIndex = double.NaN;
+         List<AtomBase> siteAtoms = _atoms ?? new List<AtomBase>();
+         if (siteAtoms.Count == 0 || Lattice?.G is null)
+            return;
+
+         // One bond site per atom; a site with several elements is measured with its first one.
+         var sites = new List<BondSite>(siteAtoms.Count);
+         foreach (AtomBase atom in siteAtoms)
+         {
+            var (ion, z) = atom.IsSite && atom.Elements.Count > 0
+               ? (atom.Elements[0].IonType, atom.Elements[0].AtomicNumber) : (atom.ScateringFactor.Item1, atom.ScateringFactor.Item2);
+            double[][] positions = atom.AllPositions.Select(p => new[] { p[0, 0], p[1, 0], p[2, 0] }).ToArray();
+            sites.Add(new BondSite(atom.Label ?? string.Empty, ion, z, positions, !string.IsNullOrEmpty(atom.Label), new[] { atom.X, atom.Y, atom.Z }));
+         }
+         BondGeometryMethods.Compute(BondValence, sites, Lattice.G, resultsCell.BondDistances, resultsCell.BondAngles,
+            BondGeometryMethods.DefaultTolerance, ItaOperations);
+         FillBondEsd(resultsCell, sites, siteAtoms, carrierCalc);
+
+         // One valence site per result line: an atom, or one element of a site.
+         var valenceSites = new List<BondValenceSite>();
+         var valenceAtoms = new List<int>();
+         foreach (var (atom, a, e) in ResultLines())
+         {
+            BondSite site = e < 0 ? sites[a] : new BondSite(sites[a].Label, atom.Elements[e].IonType, atom.Elements[e].AtomicNumber,
+               sites[a].Positions, sites[a].HasLabel, sites[a].Declared);
+            string element = AtomicWeight.AtomicInfos.FirstOrDefault(i => i.AtomicNumber == site.AtomicNumber)?.Symbol ?? string.Empty;
+            valenceSites.Add(new BondValenceSite(site, element, e < 0 ? atom.NoxForBondValence : atom.Elements[e].ScateringFactor.Valence,
+               e < 0 ? atom.Occupation : atom.Occupation * atom.Elements[e].Fraction));
+            valenceAtoms.Add(a);
+         }
+         resultsCell.GlobalInstabilityIndex = BondValenceMethods.Compute(BondValence, valenceSites, Lattice.G, resultsCell.SiteValences,
+            BondValenceMethods.DefaultCutoff, polyhedra, JarvinenLatticeCode(Lattice.GetLatticeParameters()));
+
+         FillThermalAnalysis(resultsCell, sites, siteAtoms, valenceSites, valenceAtoms, carrierCalc);
+         FillThermalRestraint(resultsCell);
+      }
+
       // U_total : U_iso + U_systématique, ESD combinée en quadrature.
       // Anisotrope : on émet le tenseur 6 composantes Uanis et, si U_systématique existe,
       // le tenseur total UanisTotal = Uanis + U_sys isotrope.

@@ -221,7 +221,7 @@ public static class HermannMauguinParser
     // axis direction of each symbol position
     private static int[][] DirectionsFor(System system, List<string> tokens, string suffix) {
         int n = tokens.Count;
-        var dirs = new int[Math.Max(n, 3)][];
+        var dirs = new int[global::System.Math.Max(n, 3)][];
         for (int i = 0; i < dirs.Length; i++) dirs[i] = new[] { 0, 0, 1 };
 
         switch (system) {
@@ -411,7 +411,7 @@ public static class HermannMauguinParser
     private static bool FracEqual(double[] a, double[] b) {
         for (int i = 0; i < 3; i++) {
             double d = a[i] - b[i];
-            if (Math.Abs(d - Math.Round(d)) > 1e-6) return false;
+            if (global::System.Math.Abs(d - global::System.Math.Round(d)) > 1e-6) return false;
         }
         return true;
     }
@@ -469,13 +469,13 @@ public static class HermannMauguinParser
                     double e0 = Frac((r[0,0] - 1) * a + r[0,1] * b + r[0,2] * c);
                     double e1 = Frac(r[1,0] * a + (r[1,1] - 1) * b + r[1,2] * c);
                     double e2 = Frac(r[2,0] * a + r[2,1] * b + (r[2,2] - 1) * c);
-                    int key = (int)Math.Round(e0 * 24) * 625 + (int)Math.Round(e1 * 24) * 25 + (int)Math.Round(e2 * 24);
+                    int key = (int)global::System.Math.Round(e0 * 24) * 625 + (int)global::System.Math.Round(e1 * 24) * 25 + (int)global::System.Math.Round(e2 * 24);
                     if (seen.Add(key)) cands.Add(new double[] { e0, e1, e2 });
                 }
         return cands;
     }
 
-    private static double Frac(double v) { v -= Math.Floor(v); return v >= 0.999999999 ? 0 : v; }
+    private static double Frac(double v) { v -= global::System.Math.Floor(v); return v >= 0.999999999 ? 0 : v; }
 
     private static SymmetryOperation[] GenerateGroup(List<(int[,], double[])> gens, double[][] centering, int expected) {
         var ops = new List<SymmetryOperation>();

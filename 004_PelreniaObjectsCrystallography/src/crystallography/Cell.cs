@@ -43,8 +43,8 @@ namespace Pelrenia.Objects.Crystallography
                 $"Symmetry operations of {SpaceGroup.HermannMauguin} (setting {SpaceGroup.Index}, Hall \"{SpaceGroup.Hall}\"): " +
                 $"the {r.Ordered.Count} operations generated from the Hall symbol " +
                 $"do not match the {tableOnlyCount + r.TableOnly.Count} of the International Tables list. " +
-                $"Only from the Hall symbol (listed at the end, marked \"{HallOnlyMark.Trim()}\"): {nb(r.HallOnly)}. " +
-                $"Only in the International Tables list: {nb(r.TableOnly)}.";
+                $"Only from the Hall symbol (listed at the end, marked \"{HallOnlyMark.Trim()}\"): {FormatOperations(r.HallOnly)}. " +
+                $"Only in the International Tables list: {FormatOperations(r.TableOnly)}.";
             resultsCell.SymmetryOperationsWarning = warning;
             int level = TerminalLevel + 1;
             pools.TerminalWrite(ref level, ref warning);

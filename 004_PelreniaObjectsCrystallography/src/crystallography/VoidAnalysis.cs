@@ -165,7 +165,7 @@ public sealed class VoidAnalysisService : IVoidAnalysisService
         if (atom.AllPositions is { Length: > 0 } all)
             return all.Where(p => p is { Length: 3 }).ToArray();
         return atom.X is { } x && atom.Y is { } y && atom.Z is { } z
-            ? new[] { new[] { x, y, z } }
+            ? new[] { new double[] { x, y, z } }
             : [];
     }
 }

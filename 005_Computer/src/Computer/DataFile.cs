@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace Pelrenia.Computer
 {
-    internal class DataFile
+    internal class DataFile : IDataFile
     {
         IPools pools;
         DataTXTProcess processText = new DataTXTProcess();

@@ -1,6 +1,7 @@
 namespace Pelrenia
 {
     using Pelrenia.Math.Nodes;
+    using Pelrenia.Objects;
 
     /// <summary>
     /// Read Pelrenia syntax.
@@ -61,7 +62,7 @@ namespace Pelrenia
 
             if (string.IsNullOrWhiteSpace(sin))
             {
-                pools.ErrorsWrite(0, 310, "Interpreter");
+                pools.ErrorsWrite(0, 310, "Interpreter", "");
                 return;
             }
 

@@ -183,7 +183,7 @@ namespace Pelrenia
 
                 bool measuredTemperature = results.Experimentals?.Any(experimental =>
                     experimental != null
-                    && experimental.MeasurementTemperatureSource == MeasurementTemperatureSource.Measured) ?? false;
+                    && experimental.MeasurementTemperatureSource == MeasurementTemperatureSource.Inscription) ?? false;
 
                 if (measuredTemperature)
                 {

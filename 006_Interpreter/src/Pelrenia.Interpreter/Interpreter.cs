@@ -182,7 +182,7 @@ namespace Pelrenia
                     postCalculationExceptionError = false;
                     if (eMode != Objects.ExecutionMode.Results)
                     {
-                        pools.AddErrorNode(terminalLevel, 0, 0, GetType().Name,
+                        pools.ErrorsWrite(0, 0, GetType().Name,
                             String.Format(CultureInfo.InvariantCulture,
                                 "INTERRUPTED by user"));
                     }

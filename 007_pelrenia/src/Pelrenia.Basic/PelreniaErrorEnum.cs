@@ -1,3 +1,6 @@
+// The profile, crystallography and property objects name this catalogue ErrorCode
+global using ErrorCode = Pelrenia.Basic.PelreniaErrorCode;
+
 namespace Pelrenia.Basic;
 
 /// <summary>
@@ -148,4 +151,14 @@ public enum PelreniaErrorCode
     IntervalsSuperimposed = 4410,
     /// <summary> Wrong requirements </summary>
     SimulationCannotRefine = 4420,
+
+    // Names the objects use for the codes above
+    E2100_PropertyForbiddenDependencies = DataDependenceNotAllowed,
+    E2210_ExecutionReturnedNaN = DataValueNaN,
+    E2220_ValueOutsideRange = DataValueOutsideLimits,
+    E2310_ValueNotArrayLength = WrongArrayLength,
+    ValueHigher0 = DataValueOutsideLimits,
+    DislocationLanvono = DataValueOutsideLimits,
+    ProfileAmountParameter = WrongAmountParameters,
+    ProfileConditionDependencies = MissingSpecificData,
 }

@@ -6,7 +6,6 @@ using Pelrenia.Basic;
 using Pelrenia.Enumerators;
 using Pelrenia.Math.Nodes;
 using Pelrenia.Objects.Data;
-using Pelrenia.Objects.Data.Text;
 using Pelrenia.ProcessCodeBasic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
@@ -31,6 +30,8 @@ namespace Pelrenia.Objects
             PropertyType.Boolean,
             PropertyType.Boolean,
             PropertyType.Number,
+            PropertyType.Number,
+            PropertyType.Number,
         ];
         protected override string[] PropertyNames
         {
@@ -38,55 +39,58 @@ namespace Pelrenia.Objects
         }
         private static string[] _propertyNames = [
             "Cycles",
-            "JDualSided",
-            "Minimization",
-            "RecalculeRapid",
-            "JCalculeProfileAtPeak",
+            "DerivationBothSide",
+            "Stabilization",
+            "RapidyRecalcule",
+            "CalculeProfileInPeak",
             "DynamicLambda",
             "ManageHighCorrelation",
             "HighCorrelationLimit",
+            "StructureFactorThreshold",
+            "RestraintWeight",
         ];
-        protected override (int Position, object Value)[] PropertyDefault
+        protected override (int, object)[] PropertyDefault
         {
             get { return _propertyDefault; }
         }
         private static (int Position, object Value)[] _propertyDefault = [
-            (1, 20),
-            (2, true),
-            (3, EnumeratorProperty.LM),
+            (0, 20),
+            (1, true),
+            (2, EnumeratorProperty.Marquardt),
+            (3, true),
             (4, true),
             (5, true),
             (6, true),
-            (7, true),
-            (8, 0.99),
+            (7, 0.99),
+            (9, 1.0),
         ];
-        private static EnumeratorProperty[] enumStabList = [.. EnumeratorPropertyExtensions.ListAtAttribute(typeof(Task.TaskState)).ConvertAll(x => (EnumeratorProperty)Enum.Parse(typeof(EnumeratorProperty), ((EnumeratorPropertyAtribute)x.First()).Name))];
-        protected override (int Position, object Value)[] PropertyPossibilities
+        private static EnumeratorProperty[] enumStabList = [EnumeratorProperty.Marquardt, EnumeratorProperty.Damping, EnumeratorProperty.None, EnumeratorProperty.BFGS];
+        protected override (int, object)[] PropertyPossibilities
         {
             get { return _propertyPossibilities; }
         }
         private static (int Position, object Value)[] _propertyPossibilities = [
-            (3, enumStabList),
+            (2, enumStabList),
         ];
-        protected override (int Position, object Value, bool Include)[] PropertyMin
+        protected override (int, object, bool)[] PropertyMin
         {
             get { return _propertyMin; }
         }
         private static (int Position, object Value, bool Include)[] _propertyMin = [
-            (1, 0, true),
-            (8, 0.01, true),
+            (0, 0, true),
+            (7, 0.01, true),
         ];
-        protected override (int Position, object Value, bool Include)[] PropertyMax
+        protected override (int, object, bool)[] PropertyMax
         {
             get { return _propertyMax; }
         }
         private static (int Position, object Value, bool Include)[] _propertyMax = [
-            (1, 200, true),
-            (8, 0.99999999, true),
+            (0, 200, true),
+            (7, 0.99999999, true),
         ];
         private int cycles => ((PropertyInteger)Properties[0]).Value;
         private readonly int cyclesMax = 64;
-        private bool isMarquardt => (Properties[2] as PropertyEnumerator).Value == EnumeratorProperty.LM;
+        private bool isMarquardt => (Properties[2] as PropertyEnumerator).Value == EnumeratorProperty.Marquardt;
         private bool isDamping => (Properties[2] as PropertyEnumerator).Value == EnumeratorProperty.Damping;
         private bool isDualSideDerivate => (Properties[1] as PropertyBoolean).Value;
         private bool isRapidRecalcule => (Properties[3] as PropertyBoolean).Value;
@@ -136,6 +140,13 @@ namespace Pelrenia.Objects
         private bool isNormalizeA = false;
         private bool needRecalculeFully = false;
         private bool hasJChanged = false;
+
+        public Calculation(ObjectFields fields) : base(fields) { }
+        private readonly List<Restraint> declaredRestraints = new List<Restraint>();
+        private List<IRefinementCycleHook> cycleHooks = new List<IRefinementCycleHook>();
+        private List<int> lastVarFit = new List<int>();
+        private int[] segmentLengths = [];
+        public double Rp = double.NaN;
         
         public void Reset()
         {
@@ -144,12 +155,26 @@ namespace Pelrenia.Objects
                 if (!Properties[i].IsDefault) { Properties[i].Reset(); }
             }
         }
-        protected override bool ProcessChildren(ObjectFields field) { return false; }
-
-        public override void PreCalculeNode()
+        protected override int TotalChildrenList => 1;
+        protected override bool ProcessChildren(ObjectFields field)
         {
-            base.PreCalculeNode();
+            if (!field.ObjectClass.Equals("Restraint", StringComparison.OrdinalIgnoreCase)) { return false; }
+            CountChildrenList[0]++;
+            if (declaredRestraints.Count < CountChildrenList[0]) { declaredRestraints.Add(new Restraint(field)); }
+            else { declaredRestraints[CountChildrenList[0] - 1].Update(field); }
+            return true;
+        }
+        protected override void AssignChildrenList()
+        {
+            if (declaredRestraints.Count > CountChildrenList[0]) { declaredRestraints.RemoveRange(CountChildrenList[0], declaredRestraints.Count - CountChildrenList[0]); }
+            ChildrensList[0] = declaredRestraints.Cast<ObjectBase>().ToList();
+        }
+
+        public override void PreCalculateNode()
+        {
+            base.PreCalculateNode();
             pools.IsCalculationProfileInPeak = isCalculeProfileInPeak;
+            if (!Properties[8].IsNull) { pools.StructureFactorThreshold = Properties[8].ValueDecimal.GetValue(); }
             dHighCorrelationLimit = nHighCorrelationLimit.GetValue();
         }
         [Obsolete("Reason", true)]
@@ -160,7 +185,7 @@ namespace Pelrenia.Objects
         public override void CalculeYc(double[][] Yc, CarrierToCalcule carrierCalc, CarrierReflection carrierRef) { throw new NotSupportedException(); }
         public void PreCalcule() { base.PreCalcule(null, null); }
         
-        public bool Calcule(List<DataXYE> Experimentals, char mode)
+        public bool Calcule(List<ICalculeYc> Experimentals, char mode)
         {
             if (pools.IsCancel) { return true; }
             else if (pools.isCancelOptimiation) { pools.CancelOptimizationWrite(); }
@@ -190,6 +215,9 @@ namespace Pelrenia.Objects
             }
 
             List<int> varFit = ProcessVariablesToFit();
+            lastVarFit = varFit;
+            LastRun = new LastRunInfo(0, 0, double.NaN, false);
+            segmentLengths = Experimentals.SelectMany(e => e.X.Select(x => x.Length)).ToArray();
 
             //Primeiro calculo
             if (!CalculateY(Experimentals, varFit, [], true)) { return false; }
@@ -202,16 +230,17 @@ namespace Pelrenia.Objects
             {
                 for (int i = 0; i < Experimentals.Count; i++)
                 {
-                    Experimentals[i].PreCalculeNode();
+                    Experimentals[i].PreCalculateNode();
                     if (pools.IsCancel) { return false; }
-                    Experimentals[i].PreCalcule();
+                    Experimentals[i].PreCalculate();
                     if (pools.IsCancel) { return false; }
-                    Experimentals[i].CalculeYc();
+                    Experimentals[i].CalculateYc();
                     if (pools.IsCancel) { return false; }
                 }
             }
 
             CalculeFactors(y, yc, w);
+            if (cyclesMode > 0 && AInv is not null) { pools.ParameterCovarianceWrite(GetParameterCovariance()); }
 
             TerminalFactors(TerminalLevel);
             if (pools.IsCancel || double.IsNaN(Chi2)) { return false; }
@@ -235,7 +264,7 @@ namespace Pelrenia.Objects
             }
             return varFit;
         }
-        private bool Optimize(List<DataXYE> Experimentals, int cyclesMode, List<int> varFit)
+        private bool Optimize(List<ICalculeYc> Experimentals, int cyclesMode, List<int> varFit)
         {
             //Carregando valores iniciais
             bool IterationConttinue = true;
@@ -279,6 +308,7 @@ namespace Pelrenia.Objects
                 }
 
                 pools.TerminalWrite(TerminalLevel, String.Format("Cycle {0}", Cycle));
+                if (cycleHooks.Count(h => h.OnCycleStart()) > 0) { lastNeedRecalcule = Cycle; }
 
                 TimeSpan t = PelreniaStatic.SW.Elapsed;
 
@@ -445,10 +475,11 @@ namespace Pelrenia.Objects
             }
 
             pools.SetIsOptimize(false);
+            LastRun = new LastRunInfo(Cycle, bestCycle, bestChi2, double.IsNaN(Chi2));
             needRecalculeFully = lastNeedRecalcule == Cycle;
             return true;
         }
-        private (bool IsStop, bool IsCanceled, bool HasHighCorrelation, Queue<int> queueVarRemove) ProcessOptimization(List<DataXYE> Experimentals, List<int> varFit, bool isFullRecalcule, bool isFirstCycle, bool recalculeJ = true)
+        private (bool IsStop, bool IsCanceled, bool HasHighCorrelation, Queue<int> queueVarRemove) ProcessOptimization(List<ICalculeYc> Experimentals, List<int> varFit, bool isFullRecalcule, bool isFirstCycle, bool recalculeJ = true)
         {
             shiftMax = 0;
             rDeltaMax = 0;
@@ -495,7 +526,7 @@ namespace Pelrenia.Objects
         /// <param name="isFirstCycle"></param>
         /// <param name="recalculeJ">Caso seja false, quer dizer que J foi recalculado durante o processo de otimização por linhas em alguma etapa</param>
         /// <returns></returns>
-        private (bool IsStop, int[] varWithHighCorrelation, Queue<int> queueVarRemove) OptimizationCalculeDeltaVariables(List<DataXYE> Experimentals, List<int> varFit, bool isFullRecalcule, bool isFirstCycle, bool recalculeJ)
+        private (bool IsStop, int[] varWithHighCorrelation, Queue<int> queueVarRemove) OptimizationCalculeDeltaVariables(List<ICalculeYc> Experimentals, List<int> varFit, bool isFullRecalcule, bool isFirstCycle, bool recalculeJ)
         {
             Queue<int> queueVarRemove = new Queue<int>();
             #region calcule J
@@ -531,7 +562,7 @@ namespace Pelrenia.Objects
             }
             return (false, varWithHighCorrelation, queueVarRemove);
         }
-        private (bool IsStop, bool Canceled) OptimizationCalculeWithNewVariables(List<DataXYE> Experimentals, List<int> varFit, int[] varToJump, bool isFullRecalcule, int localTerminalLevel)
+        private (bool IsStop, bool Canceled) OptimizationCalculeWithNewVariables(List<ICalculeYc> Experimentals, List<int> varFit, int[] varToJump, bool isFullRecalcule, int localTerminalLevel)
         {
             #region Atualiza variáveis
             #region update delta variables
@@ -586,7 +617,7 @@ namespace Pelrenia.Objects
             #endregion
             return (false, Contine);
         }
-        private (bool Contine, bool needEnter) OptimizationVariablesOneByOne(List<DataXYE> Experimentals, List<int> varFit, int[] varIndexToOptimize)
+        private (bool Contine, bool needEnter) OptimizationVariablesOneByOne(List<ICalculeYc> Experimentals, List<int> varFit, int[] varIndexToOptimize)
         {
             if(varIndexToOptimize.Length == 0)
                 return (true, false);
@@ -700,7 +731,7 @@ namespace Pelrenia.Objects
             }
             return varHighCovariance.ToArray();
         }
-        private bool UpdateVariables(List<DataXYE> Experimentals, List<int> varFit, int[] varToJump)
+        private bool UpdateVariables(List<ICalculeYc> Experimentals, List<int> varFit, int[] varToJump)
         {
             TimeSpan t = PelreniaStatic.SW.Elapsed;
             for (int i = 0; i < varFit.Count; i++)
@@ -720,7 +751,7 @@ namespace Pelrenia.Objects
                 pools.TerminalWrite(TerminalLevel + 2, String.Format("Atualizando as variáveis após otimização [{0}ms]", (PelreniaStatic.SW.Elapsed - t).TotalMilliseconds.ToString("F0")));
             return true;
         }
-        private (bool Contine, bool needEnter, bool IsStop) VerifyVariablesWithProblems(List<DataXYE> Experimentals, List<int> varFit, int[] varToJump, bool isFullRecalcule, int localTerminalLevel)
+        private (bool Contine, bool needEnter, bool IsStop) VerifyVariablesWithProblems(List<ICalculeYc> Experimentals, List<int> varFit, int[] varToJump, bool isFullRecalcule, int localTerminalLevel)
         {
             TimeSpan t = PelreniaStatic.SW.Elapsed;
             bool Contine = false;
@@ -1018,7 +1049,7 @@ namespace Pelrenia.Objects
         /// Encontra as variáveis que aparentemente estão causando avisos ou erros no cálculo
         /// </summary>
         /// <returns>Retorna o indice na lista de "pools.Variables" da variável que está causando o problema</returns>
-        private IList<int> FindVariablesProblem(List<DataXYE> Experimentals)
+        private IList<int> FindVariablesProblem(List<ICalculeYc> Experimentals)
         {
             List<int> varErrorsKey = new List<int>();
 
@@ -1091,8 +1122,8 @@ namespace Pelrenia.Objects
             pools.OnlyCalculeNode = true;
             for (int i = 0; i < Experimentals.Count; i++)
             {
-                Experimentals[i].PreCalculeNode();
-                Experimentals[i].PreCalcule();
+                Experimentals[i].PreCalculateNode();
+                Experimentals[i].PreCalculate();
             }
             pools.OnlyCalculeNode = false;
             int errorsAfterCalculeVariables = pools.ErrorsCount();
@@ -1107,7 +1138,7 @@ namespace Pelrenia.Objects
                 Variable? v = pools.VariablesRead(pools.VariableKeys[i]);
                 if (v is not null && !v.IsInternalDependent && double.IsNaN(v.GetValue()) && !pools.VariablesProblemContain(v))
                 {
-                    pools.AddErrorNode(TerminalLevel + 1, v.Line, 3210, nameof(Variables), string.Empty, v);
+                    pools.AddErrorNode(TerminalLevel + 1, v.Line, 3210, "Variables", string.Empty, v);
                 }
             }
             IReadOnlyList<Variable> varsProblem = pools.VariablesProblemRead();
@@ -1124,7 +1155,7 @@ namespace Pelrenia.Objects
             return varErrorsKey;
         }
         #endregion
-        private bool CalculateY(List<DataXYE> Experimentals, List<int> varFit, int[] varToJump, bool isFullyRecalcule)
+        private bool CalculateY(List<ICalculeYc> Experimentals, List<int> varFit, int[] varToJump, bool isFullyRecalcule)
         {
             if (pools.IsCancel) { return false; }
             UpDateYToOptimize(Experimentals, varFit, varToJump, isFullyRecalcule);
@@ -1237,7 +1268,7 @@ namespace Pelrenia.Objects
                 }
             }
         }
-        private bool Stabilize(List<DataXYE> Experimentals, List<int> varFit, bool recalculeJ, bool isFullyRecalcule)
+        private bool Stabilize(List<ICalculeYc> Experimentals, List<int> varFit, bool recalculeJ, bool isFullyRecalcule)
         {
             if (!(isMarquardt || isDamping)) { return true; }
 
@@ -1320,7 +1351,7 @@ namespace Pelrenia.Objects
         /// <param name="isFirstCycle"></param>
         /// <returns></returns>
         [MethodImpl(MethodImplOptions.AggressiveOptimization)]
-        private bool CalculeJ(List<DataXYE> Experimentals, List<int> varFit, Queue<int> varGoofKey, bool isFullRecalcule, bool isFirstCycle)
+        private bool CalculeJ(List<ICalculeYc> Experimentals, List<int> varFit, Queue<int> varGoofKey, bool isFullRecalcule, bool isFirstCycle)
         {
             if (pools.IsCancel) { return false; }
 
@@ -1505,13 +1536,13 @@ namespace Pelrenia.Objects
             return true;
         }    
         [MethodImpl(MethodImplOptions.AggressiveOptimization)]
-        private bool CalculeJSpecificVariable(List<DataXYE> Experimentals, List<int> varFit, int n)
+        private bool CalculeJSpecificVariable(List<ICalculeYc> Experimentals, List<int> varFit, int n)
         {
             bool status = true;
             pools.SetIsDerivCalcule(true);
             for (int i = 0; i < Experimentals.Count; i++)
             {
-                bool newStatus = Experimentals[i].CalculeYDeriv(varFit[n], i, isDualSideDerivate);
+                bool newStatus = Experimentals[i].CalculeYDeriv(varFit[n], i, isDualSideDerivate, 0);
                 if (status && !newStatus) { status = false; }
                 if (pools.IsCancel) { return status; }
             }
@@ -1657,7 +1688,7 @@ namespace Pelrenia.Objects
             }
         }
         #endregion
-        private void VerifyFileChange(List<DataXYE> Experimentals)
+        private void VerifyFileChange(List<ICalculeYc> Experimentals)
         {
             if (pools.IsCancel) { return; }
             else if (Experimentals == null) { return; }
@@ -1698,7 +1729,7 @@ namespace Pelrenia.Objects
                 }
             }
         }
-        private void UpDateYcToExperimental(List<DataXYE> Experimentals)
+        private void UpDateYcToExperimental(List<ICalculeYc> Experimentals)
         {
             if (y is null || yc is null) { return; }
             int count = 0;
@@ -1715,7 +1746,7 @@ namespace Pelrenia.Objects
             }
         }
         [MethodImpl(MethodImplOptions.AggressiveOptimization)]
-        private void UpDateYToOptimize(List<DataXYE> Experimentals, List<int> varFit, int[] varToJump, bool isFullyRecalcule)
+        private void UpDateYToOptimize(List<ICalculeYc> Experimentals, List<int> varFit, int[] varToJump, bool isFullyRecalcule)
         {
             if(pools.isCancelOptimiation) { pools.CancelOptimizationWrite(); }
             List<int> wrongCalc = new List<int>();
@@ -1724,11 +1755,11 @@ namespace Pelrenia.Objects
                 int count = 0;
                 for (int i = 0; i < Experimentals.Count; i++)
                 {
-                    Experimentals[i].PreCalculeNode();
+                    Experimentals[i].PreCalculateNode();
                     if (pools.IsCancel) { return; }
-                    Experimentals[i].PreCalcule();
+                    Experimentals[i].PreCalculate();
                     if (pools.IsCancel) { return; }
-                    Experimentals[i].CalculeYc();
+                    Experimentals[i].CalculateYc();
                     if (pools.IsCancel) { return; }
 
                     if (pools.ErrorsCount() > 0)
@@ -1798,6 +1829,9 @@ namespace Pelrenia.Objects
             }
 
             r2 = 1 - (ssr / sumYmedia);
+            double sumAbs = 0, sumY = 0;
+            for (int i = 0; i < y.Length - RestraintCount; i++) { sumAbs += Math.Abs(y[i] - yc[i]); sumY += Math.Abs(y[i]); }
+            Rp = sumAbs / sumY;
             Rwp = Math.Sqrt(ssr / df);
 
             //Calculo do Rexp
@@ -1839,6 +1873,157 @@ namespace Pelrenia.Objects
                 dssrt = double.NaN;
             }
         }
+        #region Restraints and refinement results
+        /// <summary>
+        /// The Restraint lines of the Calculation paragraph.
+        /// </summary>
+        public IReadOnlyList<Restraint> DeclaredRestraints => declaredRestraints;
+        /// <summary>
+        /// The weight of the restraint terms in the cost function (RestraintWeight, 1 when not written).
+        /// </summary>
+        public double RestraintWeightValue => Properties[9].ValueDecimal.GetValue();
+        /// <summary>
+        /// The restraint block of the last run: its points are the last of the least squares.
+        /// </summary>
+        public IRestraintBlock Restraints { get; private set; }
+        public void SetRestraints(IRestraintBlock restraints) => Restraints = restraints;
+        /// <summary>
+        /// Objects recalculated at the start of each refinement cycle; one that changed makes the cycle a full recalculation.
+        /// </summary>
+        public void SetCycleHooks(List<IRefinementCycleHook> hooks) => cycleHooks = hooks ?? new List<IRefinementCycleHook>();
+        public LastRunInfo LastRun { get; private set; } = new LastRunInfo(0, 0, double.NaN, false);
+        public double Ssr => ssr;
+        public double RestraintWeight => Restraints?.Weight ?? double.NaN;
+        public int RestraintCount => Restraints?.Count ?? 0;
+        public double RestraintSsr => Restraints?.Evaluate().Sum(e => e.Contribution) ?? double.NaN;
+        /// <summary>
+        /// The chi² of the pattern points alone, without the restraint terms.
+        /// </summary>
+        public double Chi2Pattern
+        {
+            get
+            {
+                if (Restraints is null || y is null) { return Chi2; }
+                int np = y.Length - RestraintCount - pools.VariablesRead().Count(c => c.Value is not null && c.Value.IsFit);
+                return (ssr - RestraintSsr) / np;
+            }
+        }
+        public void ResetStatistics()
+        {
+            Chi2 = Chi2T = dChi2T = double.NaN;
+            ssr = ssrT = dssrt = double.NaN;
+            Rwp = Rexp = Rp = r2 = double.NaN;
+        }
+        /// <summary>
+        /// The covariance of the refined variables of the last refinement: (JᵀWJ)⁻¹·χ². Null without a refinement.
+        /// </summary>
+        public ParameterCovariance GetParameterCovariance()
+        {
+            if (AInv is null || AInv.RowCount != lastVarFit.Count || double.IsNaN(Chi2)) { return null; }
+            double[][] covariance = new double[lastVarFit.Count][];
+            for (int i = 0; i < covariance.Length; i++)
+            {
+                covariance[i] = new double[lastVarFit.Count];
+                for (int j = 0; j < covariance.Length; j++) { covariance[i][j] = AInv[i, j] * Chi2; }
+            }
+            return new ParameterCovariance(lastVarFit.ToArray(), lastVarFit.Select(_ => true).ToArray(), covariance, dHighCorrelationLimit);
+        }
+        /// <summary>
+        /// The Newey-West (HAC) covariance of the refined variables: A⁻¹ S A⁻¹ with A = JᵀWJ and S the Bartlett-weighted
+        /// sum of the products of the point scores g = w·r·J up to the bandwidth lag, inside each segment of points. The
+        /// bandwidth is Andrews' (1991) AR(1) plug-in on the weighted residuals. Null without a refinement.
+        /// </summary>
+        public RobustCovarianceResult GetRobustCovariance()
+        {
+            int n = y?.Length ?? 0;
+            int p = lastVarFit.Count;
+            if (AInv is null || J is null || J.Length != p || p == 0 || n < 3 || AInv.RowCount != p) { return null; }
+            double[] u = new double[n];
+            double[][] g = new double[n][];
+            for (int t = 0; t < n; t++)
+            {
+                double r = y[t] - yc[t];
+                u[t] = Math.Sqrt(w[t]) * r;
+                g[t] = new double[p];
+                for (int k = 0; k < p; k++) { g[t][k] = w[t] * r * J[k][t]; }
+            }
+            int[] start = new int[n];
+            for (int s = 0, t0 = 0; s < segmentLengths.Length; t0 += segmentLengths[s], s++)
+                for (int t = t0; t < t0 + segmentLengths[s] && t < n; t++) { start[t] = t0; }
+            double num = 0, den = 0;
+            for (int t = 1; t < n; t++)
+                if (start[t] == start[t - 1] && t > start[t]) { num += u[t] * u[t - 1]; den += u[t - 1] * u[t - 1]; }
+            double rho = den > 0 ? Math.Clamp(num / den, -0.97, 0.97) : 0;
+            double alpha = 4 * rho * rho / Math.Pow((1 - rho) * (1 + rho), 2);
+            int bandwidth = (int)Math.Min(n - 1, Math.Floor(1.1447 * Math.Pow(alpha * n, 1.0 / 3)));
+            Matrix<double> S = Matrix<double>.Build.Dense(p, p);
+            for (int lag = 0; lag <= bandwidth; lag++)
+            {
+                double kernel = 1 - lag / (bandwidth + 1.0);
+                for (int t = lag; t < n; t++)
+                {
+                    if (t - lag < start[t]) { continue; }
+                    for (int a = 0; a < p; a++)
+                        for (int b = 0; b < p; b++)
+                            S[a, b] += lag == 0 ? g[t][a] * g[t][b] : kernel * (g[t][a] * g[t - lag][b] + g[t - lag][a] * g[t][b]);
+                }
+            }
+            Matrix<double> covariance = AInv * S * AInv;
+            var esd = new Dictionary<int, double>();
+            double[][] matrix = new double[p][];
+            for (int a = 0; a < p; a++)
+            {
+                matrix[a] = new double[p];
+                for (int b = 0; b < p; b++) { matrix[a][b] = covariance[a, b]; }
+                esd[lastVarFit[a]] = Math.Sqrt(covariance[a, a]);
+            }
+            var parameters = new ParameterCovariance(lastVarFit.ToArray(), lastVarFit.Select(_ => true).ToArray(), matrix, dHighCorrelationLimit);
+            return new RobustCovarianceResult(esd, bandwidth, n, segmentLengths.Length, parameters);
+        }
+        /// <summary>
+        /// The sensitivity of the pattern to each refined variable: Σ w·(∂yc/∂p)² and its share of the total.
+        /// </summary>
+        public IReadOnlyList<ParameterImpact> GetParameterImpact()
+        {
+            if (J is null || J.Length != lastVarFit.Count) { return Array.Empty<ParameterImpact>(); }
+            double[] sensitivity = new double[J.Length];
+            for (int k = 0; k < J.Length; k++)
+                for (int t = 0; t < J[k].Length && t < w.Length; t++) { sensitivity[k] += w[t] * J[k][t] * J[k][t]; }
+            double total = sensitivity.Sum();
+            return lastVarFit.Select((key, k) =>
+            {
+                Variable v = pools.VariablesReadNotThreadSafe(key);
+                return new ParameterImpact(v.IdentifierToTerminal(), v.Line, sensitivity[k], sensitivity[k] / total);
+            }).ToList();
+        }
+        /// <summary>
+        /// The variables that had problems in the last run, with the message of each.
+        /// </summary>
+        public IReadOnlyList<ParameterProblem> GetParameterProblems()
+        {
+            return pools.VariablesProblemRead().Where(v => v is not null)
+                .Select(v => new ParameterProblem(v.IdentifierToTerminal(), v.Line, v.GetErrorOptimizing()?.ErrorToString()))
+                .ToList();
+        }
+        /// <summary>
+        /// The pairs of refined variables whose correlation is at least the HighCorrelationLimit.
+        /// </summary>
+        public IReadOnlyList<HighCorrelationParameter> GetHighCorrelationParameters()
+        {
+            var pairs = new List<HighCorrelationParameter>();
+            if (AInv is null || AInv.RowCount != lastVarFit.Count) { return pairs; }
+            for (int i = 0; i < AInv.RowCount; i++)
+                for (int j = i + 1; j < AInv.ColumnCount; j++)
+                {
+                    double r = AInv[i, j] / Math.Sqrt(AInv[i, i] * AInv[j, j]);
+                    if (Math.Abs(r) < dHighCorrelationLimit) { continue; }
+                    Variable a = pools.VariablesReadNotThreadSafe(lastVarFit[i]);
+                    Variable b = pools.VariablesReadNotThreadSafe(lastVarFit[j]);
+                    pairs.Add(new HighCorrelationParameter(a.IdentifierToTerminal(), a.Line, b.IdentifierToTerminal(), b.Line, r));
+                }
+            return pairs;
+        }
+        #endregion
         public void CalculeESD()
         {
             for (int i = 0; i < pools.VariableKeys.Length; i++)

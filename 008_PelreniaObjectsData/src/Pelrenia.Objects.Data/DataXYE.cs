@@ -29,6 +29,20 @@ namespace Pelrenia.Objects.Data {
 
         protected AllCarriers.CarrierExperimental carrierExp = new AllCarriers.CarrierExperimental();
 
+        private static readonly PropertyType[][] _parametersType = [[PropertyType.String, PropertyType.Infinity]];
+
+        /// <summary>
+        /// Experimental e Data: rótulo e arquivos de dados (textos); Simulation e DataSimulation não têm parâmetros.
+        /// </summary>
+        protected override PropertyType[][] ParametersType => this is Simulation || this is DataSimulation ? null : _parametersType;
+
+        static DataXYE() {
+            _propertiesType = [PropertyType.Enumerator];
+            _propertyNames = ["WeightPoint"];
+            WeightPointList = [EnumeratorProperty.Unit, EnumeratorProperty.InverseY, EnumeratorProperty.InverseE, EnumeratorProperty.Weight];
+            _propertyPossibilities = [(0, WeightPointList)];
+        }
+
         public DataXYE(ObjectFields fields) : base(fields) {
         }
 
@@ -41,7 +55,7 @@ namespace Pelrenia.Objects.Data {
         protected override string[] PropertyNames {
             get { return _propertyNames; }
         }
-        protected override (int index, object PropertyValue)[] PropertyPossibilities {
+        protected override (int, object)[] PropertyPossibilities {
             get { return _propertyPossibilities; }
         }
 
@@ -78,7 +92,7 @@ namespace Pelrenia.Objects.Data {
                     }
                     return EnumeratorProperty.YSigma;
                 } else
-                    return Properties[0].ValueEnumerator;
+                    return Properties[0].ValueEnumerator switch { EnumeratorProperty.Unit => EnumeratorProperty.None, EnumeratorProperty.Weight => EnumeratorProperty.Unit, var weight => weight };
             }
         }
 
@@ -945,6 +959,50 @@ namespace Pelrenia.Objects.Data {
             }
         }
 
+        /// <summary>
+        /// Escreve o padrão calculado de cada intervalo com nome de arquivo: uma linha "x y" por ponto, com a coluna
+        /// do erro (o sigma do ruído) quando o intervalo tem ruído.
+        /// </summary>
+        protected void CreateFileXYE() {
+            for(int i = 0; i < intervals?.Count && i < X?.Length; i++) {
+                if(!intervals[i].HasFileName)
+                    continue;
+                double sigma = intervals[i].Noise;
+                if(!isAbsoluteNoise)
+                    sigma *= (carrierExp.carrierCalc.YMax.Y - carrierExp.carrierCalc.YMin.Y) / 100;
+                var text = new System.Text.StringBuilder();
+                for(int j = 0; j < X[i].Length; j++) {
+                    text.Append(X[i][j].ToString(CultureInfo.InvariantCulture)).Append(' ').Append(yc[i][j].ToString(CultureInfo.InvariantCulture));
+                    if(!double.IsNaN(sigma))
+                        text.Append(' ').Append(sigma.ToString(CultureInfo.InvariantCulture));
+                    text.Append('\n');
+                }
+                string path = Path.Combine(pools.Folder, intervals[i].FileName);
+                try {
+                    File.WriteAllText(path, text.ToString());
+                    pools.TerminalWrite(TerminalLevel, string.Format(CultureInfo.InvariantCulture, "Simulation written in {0}", path));
+                }
+                catch(Exception e) when(e is IOException || e is UnauthorizedAccessException) {
+                    pools.ErrorsWrite(intervals[i].Line, 120, ObjectClass, string.Format(CultureInfo.InvariantCulture, "The file {0} could not be written: {1}", path, e.Message));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Resultados comuns de Data e Experimental: rótulo, arquivos de dados, número de pontos e funções de background.
+        /// </summary>
+        protected void GetResultsData(Pelrenia.Results.ResultsData results) {
+            results.Label = Label;
+            results.Files = Parameters?.Select(p => p.ValueString).Where(v => !string.IsNullOrWhiteSpace(Path.GetExtension(v ?? ""))).ToList();
+            results.Points = NPoints;
+            results.Functions = new List<Pelrenia.Results.ResultsObjectsGeneral>();
+            for(int i = 0; i < backgrounds?.Count; i++) {
+                var function = new Pelrenia.Results.ResultsObjectsGeneral();
+                GetterResultsObjectsMethods.GetResults(backgrounds[i], function, carrierExp.carrierCalc, null, null);
+                results.Functions.Add(function);
+            }
+        }
+
         public virtual void WriteXYInterval() {
             if(intervals == null || intervals.Count == 0) {
                 if(this is Simulation) {
@@ -1481,7 +1539,7 @@ namespace Pelrenia.Objects.Data {
         /// <param name="parLines"></param>
         /// <returns></returns>
         public static bool VerifyXYExp(ObjectFields obj, in List<int> parLines) {
-            if(obj.ContainIdentifier("xmin", "xmax", "ymin", "ymax")) {
+            if(obj.ContainIdentifier(["xmin", "xmax", "ymin", "ymax"])) {
                 obj.pools.ErrorsWrite(obj.Line, 2100, obj.ObjectClass, string.Format(CultureInfo.InvariantCulture, "Simulation can't have a XYExperimental variable ({0})", ""));
                 return true;
             }

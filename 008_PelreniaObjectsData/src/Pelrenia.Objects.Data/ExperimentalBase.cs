@@ -8,7 +8,6 @@ using BaseLibrary.DependencyInjection;
 using BaseLibrary.Math;
 using BaseLibrary.Text;
 using Pelrenia;
-using Pelrenia.Baselib;
 using Pelrenia.Basic;
 using Pelrenia.Crystallography;
 using Pelrenia.Enumerators;
@@ -35,58 +34,41 @@ namespace Pelrenia.Objects.Data
 
         protected override bool[] Dependences => _dependences;
 
-        private static Pelrenia.Enumerators.PropertyType[] _propertiesType = new PropertyType[] 
+        protected static Pelrenia.Enumerators.PropertyType[] _propertiesType = new PropertyType[] 
         {
-            PropertyType.integer, PropertyType.file, PropertyType.boolean, PropertyType.boolean, PropertyType.decimalOrNull, 
-            PropertyType.decimalOrNull, PropertyType.@decimal, PropertyType.decimalOrNull, PropertyType.decimalOrNull, PropertyType.@decimal, 
-            PropertyType.boolean, PropertyType.@decimal, PropertyType.@decimal, PropertyType.@decimal, PropertyType.integer, 
-            PropertyType.integer, PropertyType.@decimal, PropertyType.decimalOrNull, PropertyType.decimalOrNull, PropertyType.decimalOrNull,
-            PropertyType.@decimal
+            PropertyType.Enumerator, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal,
+            PropertyType.Decimal, PropertyType.Boolean, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal,
+            PropertyType.Boolean, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Integer,
+            PropertyType.Decimal, PropertyType.Decimal
         };
 
         protected override Pelrenia.Enumerators.PropertyType[] PropertiesType => _propertiesType;
 
-        private static string[] _propertyNames = new string[]
+        protected static string[] _propertyNames = new string[]
         {
-            "Version", "EmpiricalAbsorptionCorrectionFile",
-            "ShiftFunctionVariables", "Type", "ZeroError", "Displacement",
-            "Monochromator", "PK", "Cut-Off", "IncidentAngle",
-            "SpecimenThicknessMuToT", "ApplyAsfInPhases", "ProfileXMax", "ConvolutionXMax", "ConvolutionSMax",
-            "FFTResolution", "SpecimenThickness", "CapillaryMuRadius", "Alpha", "SpecimenThicknessMuAbs",
-            "MonochromatorTwoTheta"
+            "WeightPoint", "Zero", "Displacement", "MonochromatorTwoTheta", "Polarization",
+            "Cutoff", "VariableSlit", "IncidentAngle", "SpecimenThickness", "AbsorptionFunction",
+            "UseAnomalousScattering", "ProfileXMax", "ConvolutionXMax", "ConvolutionSMax", "FFTResolution",
+            "SpecimenThicknessMuAbs", "Monochromator"
         };
 
         protected override string[] PropertyNames => _propertyNames;
 
         private static ValueTuple<int, object, bool>[] _propertyMin = new ValueTuple<int, object, bool>[] 
         {
-            new(16, 1, true), new(4, 0, true), new(5, 0, true)
+            new(14, 1, true), new(4, 0, true), new(5, 0, true)
         };
 
         protected override ValueTuple<int, object, bool>[] PropertyMin => _propertyMin;
-                
-        private static ValueTuple<int, object, bool>[] _propertyMax = new ValueTuple<int, object, bool>[]
-        {
-            new(7, System.Math.PI / 2, true), new(7, System.Math.PI / 2, true)
-        };
-
-        protected override ValueTuple<int, object, bool>[] PropertyMax => _propertyMax;
 
         private static ValueTuple<int, object>[] _propertyPossibilities = new ValueTuple<int, object>[] 
         {
-            new(19, Pelrenia.Enumerators.FitKind.Counts.ToString())
+            new(0, WeightPointList)
         };
 
         protected override ValueTuple<int, object>[] PropertyPossibilities => _propertyPossibilities;
 
-        private static ValueTuple<int, bool[]>[] _propertySpecificDependences = new ValueTuple<int, bool[]>[] 
-        {
-            new(19, new bool[]{ true, true, false, false, false })
-        };
-
-        protected override ValueTuple<int, bool[]>[] PropertyDependences => _propertySpecificDependences;
-
-        private static ValueTuple<int, object>[] _propertyDefault = new ValueTuple<int, object>[] { new(19, Pelrenia.Enumerators.FitKind.Counts.ToString()) };
+        private static ValueTuple<int, object>[] _propertyDefault = new ValueTuple<int, object>[] { new(4, 0.0), new(14, ConvResoStandard) };
 
         protected override ValueTuple<int, object>[] PropertyDefault => _propertyDefault;
 
@@ -837,7 +819,7 @@ namespace Pelrenia.Objects.Data
 
             if (spillOver != null)
             {
-                spillOver.PreCalcule(carrierExp.carrierCalc);
+                spillOver.PreCalcule(carrierExp.carrierCalc, null);
                 if (pools.IsCancel)
                     return;
             }
@@ -878,7 +860,7 @@ namespace Pelrenia.Objects.Data
                 return;
 
             for (int i = 0; i < profiles?.Count; i++)
-                profiles[i].PreCalcule(carrierExp.carrierCalc);
+                profiles[i].PreCalcule(carrierExp.carrierCalc, null);
 
             ToComputerCurrent();
             verifyCondictions();
@@ -930,7 +912,7 @@ namespace Pelrenia.Objects.Data
 
             ShapeFoldMode mode = pools.ShapeFoldMode;
 
-            if (mode == ShapeFoldMode.Off)
+            if (mode == ShapeFoldMode.Never)
             {
                 // Off clears the whole per-pass fold state.
                 carrierExp.ShapeFoldThisPass = false;
@@ -956,7 +938,7 @@ namespace Pelrenia.Objects.Data
             long estimate = 0L;
             for (int i = 0; i < phaseCount; i++)
                 estimate += phases[i].ShapeEstimateBytes;
-            MachineMemorySnapshot machine = mode == ShapeFoldMode.AutoMemory && !state.Engaged && !instrumentRefinable
+            MachineMemorySnapshot machine = mode == ShapeFoldMode.Auto && !state.Engaged && !instrumentRefinable
                 ? pools.MachineMemoryReader.Read()
                 : MachineMemorySnapshot.Empty;
 
@@ -970,7 +952,7 @@ namespace Pelrenia.Objects.Data
             ShapeFoldDecision decision = ShapeFoldPolicy.Decide(inputs);
 
             if (decision.Engaged && decision.Reason is
-                ShapeFoldReason.EstimateAboveLimit or ShapeFoldReason.FootprintAboveAvailable)
+                ShapeFoldReason.FixedLimit or ShapeFoldReason.MachineMemory)
                 state.Engage(decision.Reason);
 
             carrierExp.ShapeFoldThisPass = decision.Engaged;
@@ -1002,7 +984,7 @@ namespace Pelrenia.Objects.Data
             if (phases == null || phases.Count == 0)
                 return;
 
-            StageLoop loop = pools.BeginStageLoop(CalculationStage.Phases);
+            StageLoop loop = pools.BeginStageLoop(CalculationStage.Phase);
 
             try
             {
@@ -1346,7 +1328,7 @@ namespace Pelrenia.Objects.Data
             // Background snapshot.
             ClearJagged(ybBase);
             for (int i = 0; i < backgrounds?.Count; i++)
-                backgrounds[i].CalculeYc(ybBase, carrierExp.carrierCalc);
+                backgrounds[i].CalculeYc(ybBase, carrierExp.carrierCalc, null);
 
             // Per-phase snapshots, with the composition snapshot of each phase.
             for (int i = 0; i < phases.Count; i++)
@@ -1444,7 +1426,7 @@ namespace Pelrenia.Objects.Data
                     ti = PelreniaStatic.SW.Elapsed;
 
                 for (int i = 0; i < backgrounds?.Count; i++)
-                    backgrounds[i].CalculeYc(yb, carrierExp.carrierCalc);
+                    backgrounds[i].CalculeYc(yb, carrierExp.carrierCalc, null);
                 if (!pools.IsOptimize && pools.TerminalDetail)
                     pools.TerminalWrite(TerminalLevel + 1, $"{GetType().Name}: Cálculando Background [{(PelreniaStatic.SW.Elapsed - ti).TotalMilliseconds.ToString("F0", CultureInfo.InvariantCulture)}ms]");
 
@@ -1484,7 +1466,7 @@ namespace Pelrenia.Objects.Data
                 if (!sparseActive || sparseAffectsBackground)
                 {
                     for (int i = 0; i < backgrounds?.Count; i++)
-                        backgrounds[i].CalculeYc(yDeriv, carrierExp.carrierCalc);
+                        backgrounds[i].CalculeYc(yDeriv, carrierExp.carrierCalc, null);
                 }
                 else
                 {
@@ -1583,7 +1565,7 @@ namespace Pelrenia.Objects.Data
             carrierExp.SetAbsortionCoefficientSample(relMu || carrierExp.nMuT != null && carrierExp.IsSpecimenThicknessEffective || needSampleMuTeoTransparency ? muTeoSample : 0.0);
             carrierExp.SetAbsortionCoefficientSampleEsd(0.0);
 
-            carrierExp.Calcule();
+            carrierExp.Calcule(null);
         }
 
         protected override void SetXSL()

@@ -318,6 +318,8 @@ public class ResultsPhaseText : IResultsText<ResultsPhase>
             {
                 AppendExpectedBondExpansion(resultText, results.Cell.SiteValences);
             }
+
+            AppendCoordinationPolyhedra(resultText, results.Cell.SiteValences);
         }
 
         ResultsThermalAnalysis thermal = results.Cell?.Thermal;
@@ -498,7 +500,7 @@ public class ResultsPhaseText : IResultsText<ResultsPhase>
         foreach (ResultsReflection m in shares)
         {
             ResultsSiteContribution[] s = m.SiteContributions;
-            int count = Math.Min(s.Length, atoms.Count);
+            int count = System.Math.Min(s.Length, atoms.Count);
             string h = m.H?.ToString(CultureInfo.InvariantCulture) ?? "-";
             string k = m.K?.ToString(CultureInfo.InvariantCulture) ?? "-";
             string l = m.L?.ToString(CultureInfo.InvariantCulture) ?? "-";
@@ -578,14 +580,14 @@ public class ResultsPhaseText : IResultsText<ResultsPhase>
 
         Array.Sort(index, (a, b) =>
             {
-                double ma = double.IsFinite(shares[a].Share) ? Math.Abs(shares[a].Share) : double.NegativeInfinity;
-                double mb = double.IsFinite(shares[b].Share) ? Math.Abs(shares[b].Share) : double.NegativeInfinity;
+                double ma = double.IsFinite(shares[a].Share) ? System.Math.Abs(shares[a].Share) : double.NegativeInfinity;
+                double mb = double.IsFinite(shares[b].Share) ? System.Math.Abs(shares[b].Share) : double.NegativeInfinity;
                 int order = mb.CompareTo(ma);
 
                 return order == 0 ? a.CompareTo(b) : order;
             });
 
-        return index[..Math.Min(top, count)];
+        return index[..System.Math.Min(top, count)];
     }
 
     private static string Finite(double value, string format)

@@ -80,7 +80,7 @@ public sealed class DeferredError {
     // The stage is the outer key.
     result = a.Stage.CompareTo( b.Stage );
     if ( result != 0 ) return result;
-    var len = Math.Min( a.Path.Length, b.Path.Length );
+    var len = System.Math.Min( a.Path.Length, b.Path.Length );
     for ( int i = 0 ; i < len ; i++ ) {
       result = a.Path[i].CompareTo( b.Path[i] );
       if ( result != 0 ) return result;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Pelrenia.ProcessCodeBasic;
-using static Pelrenia.ProcessCodeBasic.CodeErrorExceptions;
 
 namespace Pelrenia.Math.Nodes;
 

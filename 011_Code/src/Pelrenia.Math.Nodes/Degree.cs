@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using BaseLibrary.Math;
-using static Pelrenia.ProcessCodeBasic.CodeErrorExceptions;
 
 namespace Pelrenia.Math.Nodes
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using static Pelrenia.ProcessCodeBasic.CodeErrorExceptions;
 
 namespace Pelrenia.Math.Nodes
 {

@@ -97,7 +97,7 @@ public sealed class BondValenceTable : IBondValenceTable
     {
         var c = BondValenceParameters.Normalize(cation);
         var a = BondValenceParameters.Normalize(anion);
-        var threshold = Math.Log(0.04);
+        var threshold = System.Math.Log(0.04);
         var worst = double.NegativeInfinity;
         r0 = double.NaN;
         b = 0.37;

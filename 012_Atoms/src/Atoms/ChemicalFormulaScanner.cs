@@ -1,5 +1,4 @@
 using System.Globalization;
-using Pelrenia.Result;
 namespace Pelrenia.Objects.Atoms;
 
 /*

@@ -11,7 +11,6 @@ using Pelrenia.Math.Nodes;
 using Pelrenia.Objects.AllCarriers;
 using Pelrenia.Results;
 using static System.Math;
-using static BaseLibrary.General.ErrorManager;
 
 namespace Pelrenia.Objects.Diffraction;
 
@@ -70,20 +69,20 @@ public class POSphericalHarmonic : PreferredOrientationBase
 
     private static (int, object)[] _propertyDefault =
     [
-        (IndexProperty.Values, 1.0),
-        (IndexProperty.Values, null!)
+        (0, 1.0),
+        (1, null!)
     ];
 
     private static (int, object, bool)[] _propertyMin =
     [
-        (IndexProperty.Values, 0.0, true),
-        (IndexProperty.Values, null!, false)
+        (0, 0.0, true),
+        (1, null!, false)
     ];
 
     private static (int, object, bool)[] _propertyMax =
     [
-        (IndexProperty.Values, null!, false),
-        (IndexProperty.Values, null!, false)
+        (0, null!, false),
+        (1, null!, false)
     ];
 
     #endregion Define Properties
@@ -236,8 +235,8 @@ public class POSphericalHarmonic : PreferredOrientationBase
         )
         {
             Label = "Preferred Orientation",
-            Description = $"Spherical Harmonic PO \"{SGMethods.GetLaueString(laue)}\" order {sh.Order}",
-            TypeData = ResultsEnumerators.Data3DType.Theoretical,
+            Description = $"Spherical Harmonic PO \"{SGMethods.GetLaueString((Laue)laue)}\" order {sh.Order}",
+            TypeData = Results.ResultsEnumerators.Data3DType.Theoretical,
             Quantity = Results3DQuantity.PoleDensity
         };
 

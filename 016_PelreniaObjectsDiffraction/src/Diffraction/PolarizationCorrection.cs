@@ -5,8 +5,6 @@ using Pelrenia.Enumerators;
 using Pelrenia.Math;
 using Pelrenia.Math.Nodes;
 using Pelrenia.Objects.AllCarriers;
-using Pelrenia.Objects.Phase;
-using Pelrenia.Objects.ReciprocalSpace;
 
 namespace Pelrenia.Objects.Diffraction;
 

@@ -8,7 +8,6 @@ using Pelrenia.Math.Nodes;
 using Pelrenia.Objects.AllCarriers;
 using Pelrenia.Objects.Profiles;
 using Pelrenia.Results;
-using static BaseLibrary.General.ErrorManager;
 
 namespace Pelrenia.Objects.Diffraction;
 

@@ -1,7 +1,5 @@
 using BaseLibrary.Math;
-using BaseLibrary.Math.NodesStats;
 using Pelrenia;
-using Pelrenia.Errors;
 using Pelrenia.Objects.Errors;
 using Pelrenia.Math.Nodes;
 using Pelrenia.Objects;
@@ -74,12 +72,12 @@ namespace Pelrenia.Objects.Diffraction
         protected override bool[] Dependences => _dependences;
         protected override PropertyType[][] ParametersType => _parametersType;
         protected virtual string[][] ParametersIdentifier => _parameterIdentifier;
-        protected override (int Index, object Value, bool IsPercentage)[][] ParameterMin => _parameterMin;
-        protected override (int Index, object Value, bool IsPercentage)[][] ParameterMax => _parameterMax;
-        protected override (int Index, bool[] Value)[][] ParameterDependences => _parameterSpecificDependences;
+        protected override (int, object, bool)[][] ParameterMin => _parameterMin;
+        protected override (int, object, bool)[][] ParameterMax => _parameterMax;
+        protected override (int, bool[])[][] ParameterDependences => _parameterSpecificDependences;
         protected override PropertyType[] PropertiesType => _propertiesType;
         protected override string[] PropertyNames => _propertyNames;
-        protected override (int Index, object Value, bool isNaN)[] PropertyMin => _propertyMin;
+        protected override (int, object, bool)[] PropertyMin => _propertyMin;
 
         protected override int TotalChildrenList => 1;
         #endregion
@@ -92,6 +90,9 @@ namespace Pelrenia.Objects.Diffraction
         public bool IsUpdated { get; set; } = false;
         public int Multiplicity => Properties[0].ValueInteger;
         public List<ProfileBase> Profiles => _profiles;
+        #endregion
+        #region Constructors
+        public ReflectionXIUser(ObjectFields fields) : base(fields) { }
         #endregion
         #region ProcessFields
         protected override bool ProcessChildren(ObjectFields field)

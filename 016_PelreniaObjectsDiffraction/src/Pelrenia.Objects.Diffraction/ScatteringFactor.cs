@@ -1,12 +1,11 @@
 using BaseLibrary.Math;
-using BaseLibrary.Math.NodesStats;
 using Pelrenia;
-using Pelrenia.Errors;
 using Pelrenia.Objects;
 using Pelrenia.Objects.Atoms;
 using Pelrenia.Objects.Crystallography;
 using Pelrenia.Objects.Errors;
 using Pelrenia.Enumerators;
+using Pelrenia.Math.Nodes;
 using System;
 using System.Runtime.CompilerServices;
 

@@ -1,7 +1,5 @@
 using BaseLibrary.Math;
-using BaseLibrary.Math.NodesStats;
 using Pelrenia;
-using Pelrenia.Errors;
 using Pelrenia.Math.Nodes;
 using Pelrenia.Math;
 using Pelrenia.Objects;
@@ -40,8 +38,8 @@ namespace Pelrenia.Objects.Diffraction
         #region Overrides
         protected override PropertyType[][] ParametersType => _paramtersType;
         protected override string[][] ParametersIdentifier => _parameterIdentifier;
-        protected override (int Index, object Value, bool IsPercentage)[][] ParameterMin => _parameterMin;
-        protected override (int Index, object Value, bool IsPercentage)[][] ParameterMax => _parameterMax;
+        protected override (int, object, bool)[][] ParameterMin => _parameterMin;
+        protected override (int, object, bool)[][] ParameterMax => _parameterMax;
         #endregion
         #region Properties
         public Node AlphaDiv => Parameters[0].ValueDecimal;

@@ -1,6 +1,4 @@
-using BaseLibrary.Math.NodesStats;
 using Pelrenia;
-using Pelrenia.Errors;
 using Pelrenia.Objects;
 using Pelrenia.Enumerators;
 using System.Linq;

@@ -1,12 +1,10 @@
 using Pelrenia;
-using Pelrenia.Errors;
 using Pelrenia.Objects;
 using Pelrenia.Objects.Errors;
 using Pelrenia.Math.Nodes;
 using Pelrenia.Math;
 using Pelrenia.Enumerators;
 using System.Globalization;
-using BaseLibrary.Math.NodesStats;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
@@ -29,12 +27,12 @@ namespace Pelrenia.Objects.Diffraction
         #region Overrides
         protected override PropertyType[][] ParametersType => _paramtersType;
         protected override string[][] ParametersIdentifier => _parameterIdentifier;
-        protected override (int Index, object Value, bool IsPercentage)[][] ParameterMin => _parameterMin;
-        protected override (int Index, object Value, bool IsPercentage)[][] ParameterMax => _parameterMax;
+        protected override (int, object, bool)[][] ParameterMin => _parameterMin;
+        protected override (int, object, bool)[][] ParameterMax => _parameterMax;
         protected override PropertyType[] PropertiesType => _propertyTypes;
         protected override string[] PropertyNames => _propertyNames;
-        protected override (int Index, object Value)[] PropertyDefault => _propertyDefault;
-        protected override (int Index, object Value)[] PropertyPossibilities => _propertyPossibilities;
+        protected override (int, object)[] PropertyDefault => _propertyDefault;
+        protected override (int, object)[] PropertyPossibilities => _propertyPossibilities;
 
 
         #endregion

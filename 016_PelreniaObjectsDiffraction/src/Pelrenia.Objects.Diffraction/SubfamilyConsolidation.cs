@@ -53,7 +53,7 @@ public static class SubfamilyConsolidation
         //     finished unless the peak is the first sample.
         double fwhm = peak != 0d
             ? Pelrenia.Objects.Profiles.ProfileMethods.CalculeNumericFwhm(in composite, in sc, peak,
-                                                                          flagLeftFinish: peak != composite[0].Real) * constant
+                                                                          hasShiftFT: peak != composite[0].Real) * constant
             : double.NaN;
 
         // --- Integral breadth = area / height.

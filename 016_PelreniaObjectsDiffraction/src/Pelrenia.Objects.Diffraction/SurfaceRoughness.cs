@@ -1,7 +1,5 @@
 using BaseLibrary.Math;
-using BaseLibrary.Math.NodesStats;
 using Pelrenia;
-using Pelrenia.Errors;
 using Pelrenia.Math;
 using Pelrenia.Math.Nodes;
 using Pelrenia.Objects;
@@ -28,12 +26,12 @@ namespace Pelrenia.Objects.Diffraction
         #region Overrides
         protected override PropertyType[][] ParametersType => _paramtersType;
         protected override string[][] ParametersIdentifier => _parameterIdentifier;
-        protected override (int Index, object Value, bool IsPercentage)[][] ParameterMin => _parameterMin;
-        protected override (int Index, object Value, bool IsPercentage)[][] ParameterMax => _parameterMax;
+        protected override (int, object, bool)[][] ParameterMin => _parameterMin;
+        protected override (int, object, bool)[][] ParameterMax => _parameterMax;
         protected override PropertyType[] PropertiesType => _propertyTypes;
         protected override string[] PropertyNames => _propertyNames;
-        protected override (int Index, object Value)[] PropertyDefault => _propertyDefault;
-        protected override (int Index, object Value)[] PropertyPossibilities => _propertyPossibilities;
+        protected override (int, object)[] PropertyDefault => _propertyDefault;
+        protected override (int, object)[] PropertyPossibilities => _propertyPossibilities;
         #endregion
 
         #region Properties

@@ -1,26 +1,16 @@
 using System.Collections.Generic;
 using System.Linq;
 using BaseLibrary.Math;
-using BaseLibrary.Math.Matrix;
-using BaseLibrary.Numbers.Complex;
 using Pelrenia.Enumerators;
 using Pelrenia.Math;
 using Pelrenia.Math.Nodes;
-using static BaseLibrary.DependencyInjection.ExtensionsServicesBaseLibrary;
-using BaseLibrary.Unit;
 using System.Runtime.InteropServices;
-using Language = Pelrenia.Basic.Language;
 using System;
 using System.Data;
 using System.Collections.Concurrent;
 using System.Numerics;
 using BaseLibrary;
-using BaseLibrary.Erros;
-using BaseLibrary.File;
-using BaseLibrary.Helper;
-using BaseLibrary.Reader.Text;
 using Pelrenia;
-using Pelrenia.Math.Nodes.Exceptions;
 using System.Globalization;
 using Pelrenia.Results;
 using Pelrenia.Results.ResultsEnumerators;
@@ -49,10 +39,10 @@ namespace Pelrenia.Objects.Profiles
         protected override PropertyType[][] ParametersType => _parametersType;
         private static readonly PropertyType[][] _parametersType = new PropertyType[][] { new PropertyType[] { PropertyType.Decimal } };
 
-        protected override (int Encode, object Value, bool Adimensional)[][] ParameterMin => _parameterMin;
+        protected override (int, object, bool)[][] ParameterMin => _parameterMin;
         private static (int Encode, object Value, bool Adimensional)[][] _parameterMin = new (int, object, bool)[][] { new (int, object, bool)[] { new (0, 0d, false) } };
 
-        protected override (int Encode, object Value, bool Adimensional)[][] ParameterMax => _parameterMax;
+        protected override (int, object, bool)[][] ParameterMax => _parameterMax;
         private static (int Encode, object Value, bool Adimensional)[][] _parameterMax = null;
 
         protected override string[][] ParametersIdentifier => _parameterIdentifier;
@@ -63,17 +53,17 @@ namespace Pelrenia.Objects.Profiles
         protected override string[] PropertyNames => _propertyNames;
         private static string[] _propertyNames = new string[] { "Radiation", "Tau", "Width", "Direction", "Width3", "KSphere" };
 
-        protected override (int Encode, object Value)[] PropertyDefault => _propertyDefault;
-        private static (int Encode, object Value)[] _propertyDefault = new (int, object)[] { (0, "Cu_Ka1_2"), (0, Math.Node.v1), (0, Math.Node.v8), (2, new int[] { 1, 0, 0 }), (0, null), (0, 1.0) };
+        protected override (int, object)[] PropertyDefault => _propertyDefault;
+        private static (int Encode, object Value)[] _propertyDefault = new (int, object)[] { (0, "Cu_Ka1_2"), (0, 1d), (0, 8d), (2, new int[] { 1, 0, 0 }), (0, null), (0, 1.0) };
 
-        protected override (int Encode, object Value, bool Adimentional)[] PropertyMin => _propertyMin;
+        protected override (int, object, bool)[] PropertyMin => _propertyMin;
         private static (int Encode, object Value, bool Adimentional)[] _propertyMin = new (int, object, bool)[] { (0, double.MinValue, false), (0, 0.0, false), (0, 0.0, false), (0, null, false), (0, double.MinValue, false), (0, 1.0, false) };
 
         private static EnumeratorProperty[] shapeEnum = new EnumeratorProperty[] { EnumeratorProperty.Sample, EnumeratorProperty.Sphere, EnumeratorProperty.Cylinder, EnumeratorProperty.CircularLozengeCrystal, EnumeratorProperty.LozengeCrystal, EnumeratorProperty.HexahedronCrystal, EnumeratorProperty.Cuboid, EnumeratorProperty.Ellipsoidal, EnumeratorProperty.MarchDollase, EnumeratorProperty.JarvinenSH, EnumeratorProperty.SandwichBox, EnumeratorProperty.SandwichCylinder };
         private static int[] directionLength = new int[] { 3 };
 
-        protected override (int Encode, object Value)[] PropertyPossibilities => _propertyPossibilities;
-        private static (int Encode, object Value)[] _propertyPossibilities = new (int, object)[] { (0, shapeEnum), DirectionLength(0, directionLength) };
+        protected override (int, object)[] PropertyPossibilities => _propertyPossibilities;
+        private static (int Encode, object Value)[] _propertyPossibilities = new (int, object)[] { (0, shapeEnum), (2, directionLength) };
 
         public VoigtianSize(ObjectFields fields, ProfileLevel level) : base(fields, level)
         {
@@ -94,7 +84,7 @@ namespace Pelrenia.Objects.Profiles
                         shPar.Update(field);
                 }
                 else
-                    pools.ErrorsWrite(field.Line, 1160, field.ObjectClass);
+                    pools.ErrorsWrite(field.Line, 1160, field.ObjectClass, "");
                 return true;
             }
             return false;
@@ -246,7 +236,7 @@ namespace Pelrenia.Objects.Profiles
                     string errorMessage = null;
                     double[] p = shPar.GetdParameters(carrierCalc, carrierRef);
                     p[0] = dParameters[0];
-                    info.C[0] = sh.CalculeSH(carrierRef.HKL, p, phi0: 0d, carrierRef.d, carrierPha.G, carrierPha.GS, carrierPha.AxisChoice);
+                    info.C[0] = sh.CalculeSH(carrierRef.HKL, p, alpha: 0d, carrierRef.d, carrierPha.G, carrierPha.GS, carrierPha.AxisChoice);
                     if (!string.IsNullOrWhiteSpace(errorMessage))
                         pools.AddErrorNode(TerminalLevel, Line, 2220, ObjectClass,
                             errorMessage, shPar.GetNodeParameters());
@@ -330,7 +320,7 @@ namespace Pelrenia.Objects.Profiles
                 sinPhi * System.Math.Abs(cosTheta), sinPhi * sinTheta, System.Math.Abs(cosPhi));
             double V = VoigtianSizeDistributionMath.Volume(shape, a, a, b);
             double S = VoigtianSizeDistributionMath.SurfaceLength(shape, a, a, b, V, cosPhi, sinPhi, cosTheta, sinTheta);
-            double D = VoigtianSizeDistributionMath.VolumeWeightedLength(shape, a, a, b, cosPhi, sinPhi, cosTheta, sinTheta, n: 1, S);
+            double D = VoigtianSizeDistributionMath.VolumeWeightedLength(shape, a, a, b, cosPhi, sinPhi, cosTheta, sinTheta, tau: 1, S);
             return (h, D);
         }
 
@@ -425,7 +415,7 @@ namespace Pelrenia.Objects.Profiles
             return info0.C[k];
         }
 
-        public (double mean, double esd) GetSize(ProfileInfo info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
+        public (double, double) GetSize(ProfileInfo info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
         {
             if (info is null) return (double.NaN, double.NaN);
             switch (Shape)
@@ -443,7 +433,7 @@ namespace Pelrenia.Objects.Profiles
             return (mean, esd);
         }
 
-        public (double mean, double esd) GetApparentSize(ProfileInfo info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
+        public (double, double) GetApparentSize(ProfileInfo info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
         {
             if (info is null) return (double.NaN, double.NaN);
             double mean = info.C[0];
@@ -541,7 +531,7 @@ namespace Pelrenia.Objects.Profiles
                 case EnumeratorProperty.Ellipsoidal:
                 case EnumeratorProperty.MarchDollase:
                     var axis = sh.CalculeSphericalAngles(Direction, double.NaN, G, GS, lattice, axisChoice);
-                    double xh = axis.theta, yh = axis.phi;
+                    double xh = axis.cosTheta, yh = axis.phi;
                     double phiFam = System.Math.Round(System.Math.Acos(xh), 13);
                     double xDir = BaseLibrary.Math.MathMethods.XFromPointSpherical(1, phiFam, yh);
                     double yDir = BaseLibrary.Math.MathMethods.YFromPointSpherical(1, phiFam, yh);

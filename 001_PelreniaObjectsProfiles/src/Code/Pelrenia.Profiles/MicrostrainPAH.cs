@@ -25,8 +25,8 @@ public class MicrostrainPAH : DislocationBase, IStrainProfile, I3DImage
 {
     private static PropertyType[][] _parametersType =
     [
-        [new
-            PropertyType(Types.ProfileDoubleTypeSpecimen, Language.GetString("l15p7"))
+        [PropertyType.Decimal,
+            PropertyType.Decimal
         ]
     ];
 
@@ -55,7 +55,7 @@ public class MicrostrainPAH : DislocationBase, IStrainProfile, I3DImage
     /// <summary>
     /// Validation of parameters minimum values
     /// </summary>
-    protected override (int min, object value, bool include)[][] ParameterMin
+    protected override (int, object, bool)[][] ParameterMin
     {
         get { return _parameterMin; }
     }
@@ -233,12 +233,12 @@ public class MicrostrainPAH : DislocationBase, IStrainProfile, I3DImage
         }
     }
 
-    public (double strainRMS, double strain95Normal) GetStrainRMS(ProfileInfo info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
+    public (double, double) GetStrainRMS(ProfileInfo info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
     {
         return (double.NaN, double.NaN);
     }
 
-    public (double strain, double xMean) GetStrainMax(ProfileInfo info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
+    public (double, double) GetStrainMax(ProfileInfo info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
     {
         return (double.NaN, double.NaN);
     }

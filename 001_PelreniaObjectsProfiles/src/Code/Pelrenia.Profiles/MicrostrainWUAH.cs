@@ -51,7 +51,7 @@ public class MicrostrainWUAH : DislocationBase, IStrainProfile, I3DImage
     /// <summary>
     /// Validation of parameters minimum values
     /// </summary>
-    protected override (int min, object value, bool include)[][] ParameterMin
+    protected override (int, object, bool)[][] ParameterMin
     {
         get { return _parameterMin; }
     }
@@ -210,12 +210,12 @@ public class MicrostrainWUAH : DislocationBase, IStrainProfile, I3DImage
 
     #endregion
 
-    public (double strainRMS, double strain95Normal) GetStrainRMS(ProfileInfo info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
+    public (double, double) GetStrainRMS(ProfileInfo info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
     {
         return (double.NaN, double.NaN);
     }
 
-    public (double strain, double xMean) GetStrainMax(ProfileInfo info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
+    public (double, double) GetStrainMax(ProfileInfo info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
     {
         return (double.NaN, double.NaN);
     }

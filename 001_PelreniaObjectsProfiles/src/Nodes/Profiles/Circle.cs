@@ -3,10 +3,7 @@ using System.Runtime.CompilerServices;
 using BaseLibrary.Math;
 using Pelrenia.Math;
 using Pelrenia.Math.Nodes;
-using Pelrenia.Matrices;
-using Pelrenia.Fundaments;
 using Pelrenia.Enumerators;
-using Pelrenia.Errors;
 using Pelrenia.Objects.ObjectsBase;
 using Pelrenia.Objects.AllCarriers;
 
@@ -41,13 +38,13 @@ public class Circle : CircleBase
 
     // How to identify each parameter
     protected override string[][] ParametersIdentifier => _parameterIdentifier;
-    protected override (int position, object deny)[][] ParameterDeny => _parameterDeny;
+    protected override (int, object)[][] ParameterDeny => _parameterDeny;
 
     // What kind to properties supports this object
     protected override PropertyType[] PropertiesType => _propertyTypes;
     protected override string[] PropertyNames => _propertyNames;
     protected override (int, object)[] PropertyDefault => _propertyDefault;
-    protected override (int position, object value)[] PropertyPossibilities => _propertyPossibilities;
+    protected override (int, object)[] PropertyPossibilities => _propertyPossibilities;
 
     public Circle(ObjectFields fields, ProfileLevel level)
         : base(fields, level)

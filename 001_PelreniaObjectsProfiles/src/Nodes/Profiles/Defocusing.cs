@@ -2,10 +2,7 @@ using System.Runtime.CompilerServices;
 using BaseLibrary.Math;
 using Pelrenia.Math;
 using Pelrenia.Math.Nodes;
-using Pelrenia.Matrices;
-using Pelrenia.Fundaments;
 using Pelrenia.Enumerators;
-using Pelrenia.Errors;
 using Pelrenia.Objects.ObjectsBase;
 using Pelrenia.Objects.AllCarriers;
 
@@ -25,7 +22,7 @@ public class Defocusing : BoxBase
 
     // How to identify each parameter
     protected override string[][] ParametersIdentifier => _parameterIdentifier;
-    protected override (int position, object mim, bool canBeEqual)[][] ParameterMin => _parameterMin;
+    protected override (int, object, bool)[][] ParameterMin => _parameterMin;
 
     public Defocusing(ObjectFields fields, ProfileLevel level)
         : base(fields, level)

@@ -1,18 +1,12 @@
 using System;
 using System.Globalization;
 using System.Runtime.CompilerServices;
-using BaseLibrary.File;
 using BaseLibrary.Math;
 using Pelrenia.Math;
 using Pelrenia.Math.Nodes;
-using Pelrenia.Matrices;
-using Pelrenia.Fundaments;
 using Pelrenia.Enumerators;
-using Pelrenia.Errors;
-using Pelrenia.Interfaces;
 using Pelrenia.Objects.ObjectsBase;
 using Pelrenia.Objects.AllCarriers;
-using static Pelrenia.Significance;
 
 namespace Pelrenia.Objects.Profiles;
 
@@ -31,8 +25,8 @@ internal class EquatorialDivergence : InverseBase
 
     // How to identify each parameter
     protected override string[][] ParametersIdentifier => _parameterIdentifier;
-    protected override (int position, object mim, bool canBeEqual)[][] ParameterMin => _parameterMin;
-    protected override (int position, object max, bool canBeEqual)[][] ParameterMax => _parameterMax;
+    protected override (int, object, bool)[][] ParameterMin => _parameterMin;
+    protected override (int, object, bool)[][] ParameterMax => _parameterMax;
 
     public EquatorialDivergence(ObjectFields fields, ProfileLevel level)
         : base(fields, level)

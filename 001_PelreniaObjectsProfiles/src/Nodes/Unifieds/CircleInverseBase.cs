@@ -4,10 +4,7 @@ using System.Runtime.CompilerServices;
 using BaseLibrary.Math;
 using Pelrenia.Math;
 using Pelrenia.Math.Nodes;
-using Pelrenia.Matrices;
-using Pelrenia.Fundaments;
 using Pelrenia.Enumerators;
-using Pelrenia.Errors;
 using Pelrenia.Objects.ObjectsBase;
 using Pelrenia.Objects.AllCarriers;
 

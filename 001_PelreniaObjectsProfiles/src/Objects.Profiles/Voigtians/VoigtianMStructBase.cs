@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Pelrenia.Objects.AllCarriers;
-using Pelrenia.Attributes;
 using Pelrenia.Objects;
 
 namespace Pelrenia.Objects.Profiles
@@ -15,7 +14,7 @@ namespace Pelrenia.Objects.Profiles
     /// <summary>
     /// Base class for voigtian profiles with crystalline size and strain microstructure.
     /// </summary>
-    public partial class VoigtianMStructBase : psVoigtBase, IMStructureAnis {
+    public abstract partial class VoigtianMStructBase : psVoigtBase, IMStructureAnis {
         
         protected double dWidth;
         protected double dTau;
@@ -131,6 +130,18 @@ namespace Pelrenia.Objects.Profiles
             key[k++] = nTau is not null ? dTau : double.NaN;
             return true;
         }
+        /// <summary>
+        /// Calculates the real size or strain and the volume of the shape from the parameters.
+        /// </summary>
+        protected abstract void CalculeShape();
+        /// <summary>
+        /// Calculates the apparent (info.C[0]) and real (info.C[2]) size or strain of the reflection.
+        /// </summary>
+        protected abstract void CalculeMStructureShape(CarrierToCalcule carrierCalc, CarrierPhase carrierPha, CarrierReflection carrierRef, ProfileInfo info);
+        /// <summary>
+        /// Calculates the FWHM from the microstructure of the reflection.
+        /// </summary>
+        protected abstract void CalculeHFromMStructure(ProfileInfo info, double Lambda);
         /// <summary>
         /// Calculates the tau and width values.
         /// </summary>

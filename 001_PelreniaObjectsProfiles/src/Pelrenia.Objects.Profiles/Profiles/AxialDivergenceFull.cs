@@ -41,11 +41,11 @@ namespace Pelrenia.Objects.Profiles
         private static (int iMin, object oMin, bool include)[][] _parameterMin = {
             new (int, object, bool)[]
             {
-                (0, new decimalExt(0), false),
-                (0, new decimalExt(0), false),
-                (0, new decimalExt(0), false),
-                (0, new decimalExt(0), false),
-                (0, new decimalExt(0), false)
+                (0, 0d, false),
+                (0, 0d, false),
+                (0, 0d, false),
+                (0, 0d, false),
+                (0, 0d, false)
             }
         };
         private static PropertyType[] _propertyTypes = new PropertyType[]
@@ -55,14 +55,14 @@ namespace Pelrenia.Objects.Profiles
         private static string[] _propertyNames = { "cutoffAxALG" };
         private static (int iDefault, object oDefault)[] _propertyDefault = new (int, object)[]
         {
-            (0, new decimalExt(0.0001))
+            (0, 0.0001)
         };
         protected override PropertyType[][] ParametersType => _parametersType;
         protected override string[][] ParametersIdentifier => _parameterIdentifier;
-        protected override (int iMin, object oMin, bool include)[][] ParameterMin => _parameterMin;
+        protected override (int, object, bool)[][] ParameterMin => _parameterMin;
         protected override PropertyType[] PropertiesType => _propertyTypes;
         protected override string[] PropertyNames => _propertyNames;
-        protected override (int iDefault, object oDefault)[] PropertyDefault => _propertyDefault;
+        protected override (int, object)[] PropertyDefault => _propertyDefault;
 
         public override bool CanFFTSpace => false;
 
@@ -107,6 +107,15 @@ namespace Pelrenia.Objects.Profiles
                 eOuter = pools.EvaluateNode(Parameters[4].ValueDecimal, carrierExp.carrierCalc, carrierRef, null);
             }
 
+            CalculeAxShape(info, dAxX0, wS, wR, eInner, eOuter);
+        }
+
+        /// <summary>
+        /// Builds the shape of the lengths dAxX0, wS, wR and the Soller angles einner, eouter
+        /// (0: no Soller slit) into the profile info, unless its inputs are unchanged.
+        /// </summary>
+        protected void CalculeAxShape(ProfileInfo info, double dAxX0, double wS, double wR, double eInner, double eOuter)
+        {
             double thetaRad = MathMethods.Radians(info.xPeak);
             double eInnerRad = MathMethods.Radians(eInner), eOuterRad = MathMethods.Radians(eOuter);
             var pc = AxialDivergenceFullMath.AxialPeakConstants.Create(thetaRad, 1.0,

@@ -59,7 +59,7 @@ namespace Pelrenia.Objects.Profiles
         /// <summary>
         /// Parameters' min accessor.
         /// </summary>
-        protected override (int iMin, object oMin, bool include)[][] ParameterMin => _parameterMin;
+        protected override (int, object, bool)[][] ParameterMin => _parameterMin;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="Box"/> class.

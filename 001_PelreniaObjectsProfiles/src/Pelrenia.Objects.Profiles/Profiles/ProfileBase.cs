@@ -1,7 +1,6 @@
 using BaseLibrary;
 using BaseLibrary.DependencyInjection;
 using BaseLibrary.Math;
-using BaseLibrary.Math.Matrix;
 using BaseLibrary.Numbers;
 using Pelrenia.Enumerators;
 using Pelrenia.Math.Nodes;

@@ -123,7 +123,7 @@ namespace Pelrenia.Objects.Profiles
                 }
                 else
                 {
-                    pools.ErrorsWrite(field.Line, ErrorsType.ObjectRepeated, field.ObjectClass);
+                    pools.ErrorsWrite(field.Line, 1160, field.ObjectClass, "");
                 }
                 return true;
             }
@@ -137,11 +137,11 @@ namespace Pelrenia.Objects.Profiles
             if (Shape == EnumeratorProperty.StrainLanvono)
             {
                 if (lanvonoPar == null || lanvonoPar.CountParameters < 1)
-                    pools.ErrorsWrite(Line, ErrorsType.NotAssigned, ObjectClass, "LanvonoParameters object must be assigned for the Lanvono shape");
+                    pools.ErrorsWrite(Line, 1143, ObjectClass, "LanvonoParameters object must be assigned for the Lanvono shape");
             }
             else if (lanvonoPar != null)
             {
-                pools.ErrorsWrite(Line, ErrorsType.NotExpected, ObjectClass, "LanvonoParameters object can only be assigned for the Lanvono shape");
+                pools.ErrorsWrite(Line, 1144, ObjectClass, "LanvonoParameters object can only be assigned for the Lanvono shape");
             }
         }
 
@@ -196,7 +196,7 @@ namespace Pelrenia.Objects.Profiles
             int np = DislocationMethods.AmountParameterLanvono(carrierPha.Laue);
             if (np == 255 || lanvonoPar.CountParameters != np)
             {
-                pools.ErrorsWrite(Line, ErrorsType.BadAssignment, ObjectClass, $"\"{DiffractionMethods.GetLaueString(carrierPha.Laue)}\" Laue group requires {np} Lanvono anisotropy coefficients (es) in LanvonoParameters; got {lanvonoPar.CountParameters}");
+                pools.ErrorsWrite(Line, 1132, ObjectClass, $"\"{DiffractionMethods.GetLaueString(carrierPha.Laue)}\" Laue group requires {np} Lanvono anisotropy coefficients (es) in LanvonoParameters; got {lanvonoPar.CountParameters}");
                 return double.NaN;
             }
             double[] es = lanvonoPar.GetEs(carrierCalc, carrierRef);
@@ -213,7 +213,7 @@ namespace Pelrenia.Objects.Profiles
                 if (nWidth != null) nodes.Add(nWidth);
                 else if (nTau != null) nodes.Add(nTau);
 
-                pools.AddErrorNode(TerminalLevel, Line, Errors.ProfileWrongValue, ObjectClass,
+                pools.AddErrorNode(TerminalLevel, Line, 2220, ObjectClass,
                     string.Create(CultureInfo.InvariantCulture,
                     $"Microstructure parameter must be more than zero (exlcuding): Current {info.C[0]:G4} for {info.PeakToString()}"), nodes, false);
             }
@@ -253,7 +253,7 @@ namespace Pelrenia.Objects.Profiles
             return infoEsd.C![2];
         }
 
-        public (double value, double esd) GetStrainRMS(ProfileInfo? info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
+        public (double, double) GetStrainRMS(ProfileInfo? info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
         {
             //Verify peak shape
             if (info == null || (1.0 - info.eta) >= 1.0e-06)
@@ -266,7 +266,7 @@ namespace Pelrenia.Objects.Profiles
             return (value * factor, esd * factor);
         }
 
-        public (double value, double esd) GetStrainMax(ProfileInfo? info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
+        public (double, double) GetStrainMax(ProfileInfo? info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
         {
             if (info == null) { return (double.NaN, double.NaN); }
 
@@ -311,11 +311,10 @@ namespace Pelrenia.Objects.Profiles
 
             if (fpx != null)
             {
-                var pResult = new Results3DData(fpx);
+                var pResult = new Results3DData(fpx) { Quantity = Results3DQuantity.Strain };
                 pResult.Label = nameof(VoigtianStrain);
                 pResult.Description = $"{nameof(VoigtianStrain)}. Mean strain. Shape {Shape}";
-                pResult.TypeData = ResultsEnumerators.Data3DType.Profile;
-                pResult.Quantity = Results3DQuantity.Strain;
+                pResult.TypeData = Pelrenia.Results.ResultsEnumerators.Data3DType.Profile;
                 pResult.SetLatticeInfo(G, lattice, axisChoice, sh);
 
                 lResults.Add(pResult);
@@ -327,7 +326,7 @@ namespace Pelrenia.Objects.Profiles
         {
             if (Shape == EnumeratorProperty.ellips3d)
             {
-                return Functions.CylinderRadius(h, diameter, theta, phi, thetaDirection, phiDirection);
+                return BaseLibrary.Math.Functions.CylinderRadius(h, diameter, theta, phi, thetaDirection, phiDirection);
             }
             return double.NaN;
         }

@@ -1,5 +1,4 @@
 using BaseLibrary;
-using BaseLibrary.Collections.Generic;
 using BaseLibrary.Math;
 using Pelrenia.Enumerators;
 using Pelrenia.Math.Nodes;
@@ -1251,6 +1250,26 @@ namespace Pelrenia.Objects.Profiles
             }
 
             info.HKL = carrierRef.HKL;
+        }
+
+        /// <summary>
+        /// Pre-calculates the widths (H, HS) of the profiles of infos and infosFT; the results of the Voigtian
+        /// convolutions are calculated by calculeConvolutionsVoigtians.
+        /// </summary>
+        public static void preCalculeConv(CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef, CarrierProfile carrierProf, IPools pools)
+        {
+            foreach (List<ProfileInfo> list in new[] { carrierProf.infos, carrierProf.infosFT })
+            {
+                for (int i = 0; i < list?.Count; i++)
+                {
+                    if (pools.IsCancel)
+                        return;
+                    ProfileInfo info = list[i];
+                    if (info != carrierProf.infoPsVoigtResult && info != carrierProf.infoVoigtResult
+                        && info != carrierProf.infoSizeResult && info != carrierProf.infoStrainResult)
+                        info.Profile.PreCalculeConv(carrierExp, carrierPha, carrierRef, info);
+                }
+            }
         }
 
         public static void calculeConvolutionsVoigtians(CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef, CarrierProfile carrierProf, IPools pools)

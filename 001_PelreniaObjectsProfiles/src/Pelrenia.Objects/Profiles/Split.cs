@@ -11,7 +11,6 @@ using System.Numerics;
 using Basic = Pelrenia.Basic;
 using Pelrenia.Objects.AllCarriers;
 using Pelrenia.Math.Nodes;
-using BaseLibrary.Math.Matrix;
 using Node = Pelrenia.Math.Nodes.Node;
 
 

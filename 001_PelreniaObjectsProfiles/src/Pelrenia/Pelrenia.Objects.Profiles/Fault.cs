@@ -116,7 +116,7 @@ public class Fault : ProfileBase
 
     protected override bool NeedRecomputeShape(ProfileInfo info)
     {
-        Span<double> span = [info.DSpacing!.Value, 
+        Span<double> span = [info.DSpacing, 
             info.HSPartial != null && info.HSPartial.Length > 0 ? info.HSPartial[0] : double.NaN,
             info.HSPartial != null && info.HSPartial.Length > 1 ? info.HSPartial![1] : double.NaN,
             info.C != null && info.C.Length > 0 ? info.C![0] : double.NaN,

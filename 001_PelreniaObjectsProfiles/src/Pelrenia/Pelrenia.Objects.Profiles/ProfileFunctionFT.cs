@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using Pelrenia.Enumerators;
 using Pelrenia.Objects;
 using Pelrenia.Objects.AllCarriers;
-using Pelrenia.Objects.SinNodes;
 using System.Numerics;
 using Pelrenia.Objects.Profiles;
 using BaseLibrary.Numbers;

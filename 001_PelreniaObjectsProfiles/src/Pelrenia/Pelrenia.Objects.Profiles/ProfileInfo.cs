@@ -78,7 +78,7 @@ public class ProfileInfo
 
     private double[] _shapeSnap;
     internal System.ReadOnlySpan<double> ShapeSnapshot => _shapeSnap;
-    public bool ShapeInputsChanged(scoped System.ReadOnlySpan<double> inputs)
+    public bool ShapeInputsChanged(params System.ReadOnlySpan<double> inputs)
     {
         double[] snap = _shapeSnap;
         if (snap is null || snap.Length != inputs.Length)

@@ -11,7 +11,7 @@ public class Exponential : ExponentialBase
 {
     protected override  PropertyType[][] ParametersType => _parametersType;
     protected override string[][] ParametersIdentifier => _parameterIdentifier;
-    protected override (int index, object value)[][] ParameterDeny => _parameterDeny;
+    protected override (int, object)[][] ParameterDeny => _parameterDeny;
 
 
     

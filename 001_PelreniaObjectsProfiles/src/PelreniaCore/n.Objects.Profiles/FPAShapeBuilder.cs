@@ -36,11 +36,11 @@ public static class FPAShapeBuilder
         double step = (grid[n - 1] - x0) / (n - 1);
         if (step <= 0 || double.IsNaN(step)) return false;
 
-        double lo = Math.Max(supportLo, x0);                 // clip the support to the grid
-        double hi = Math.Min(supportHi, grid[n - 1]);
+        double lo = System.Math.Max(supportLo, x0);                 // clip the support to the grid
+        double hi = System.Math.Min(supportHi, grid[n - 1]);
         if (hi <= lo) return false;
 
-        int nFine = Math.Max(2, (n - 1) * Math.Max(1, oversample));
+        int nFine = System.Math.Max(2, (n - 1) * System.Math.Max(1, oversample));
         double dt = (hi - lo) / nFine;
         bool deposited = false;
         for (int i = 0; i < nFine; i++)
@@ -52,7 +52,7 @@ public static class FPAShapeBuilder
 
             // fractional position on the uniform grid, then split between the two nodes
             double pos = (t - x0) / step;
-            int lower = (int)Math.Floor(pos);
+            int lower = (int)System.Math.Floor(pos);
             if (lower < 0 || lower >= n) continue;
             double frac = pos - lower;                       // [0,1)
             double dMass = mass / step;                      // normalise so support area = ∫p dt

@@ -7,7 +7,7 @@ namespace Pelrenia.Objects.Profiles;
 public class InverseProfile : InverseBase
 {
     protected override PropertyType[][] ParametersType => _parametersType;
-    protected override (int index, object value)[][] ParameterDeny => _parameterDeny;
+    protected override (int, object)[][] ParameterDeny => _parameterDeny;
     protected override string[][] ParametersIdentifier => _parameterIdentifier;
     
     private static PropertyType[][] _parametersType =

@@ -37,8 +37,8 @@ public class LPSDContinuousScan : AxShapeFPABase
 
     protected override PropertyType[][] ParametersType => _parametersType;
     protected override string[][] ParametersIdentifier => _parameterIdentifier;
-    protected override (int index, object value, bool strictMin)[][] ParameterMin => _parameterMin;
-    protected override (int index, object value, bool strictMax)[][] ParameterMax => _parameterMax;
+    protected override (int, object, bool)[][] ParameterMin => _parameterMin;
+    protected override (int, object, bool)[][] ParameterMax => _parameterMax;
 
     private static PropertyType[] _propertyTypes =
     [
@@ -62,7 +62,7 @@ public class LPSDContinuousScan : AxShapeFPABase
 
     protected override PropertyType[] PropertiesType => _propertyTypes;
     protected override string[] PropertyNames => _propertyNames;
-    protected override (int index, object value)[] PropertyDefault => _propertyDefault;
+    protected override (int, object)[] PropertyDefault => _propertyDefault;
 
     public override bool CanFFTSpace => false;
     public override bool CanRealSpace => true;

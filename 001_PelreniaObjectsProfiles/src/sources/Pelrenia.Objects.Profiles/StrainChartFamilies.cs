@@ -178,8 +178,8 @@ public static class StrainChartFamilies
     {
         for (int i = 0; i < a.Length; i++)
         {
-            double scale = Math.Max(Math.Abs(a[i]), Math.Abs(b[i]));
-            if (Math.Abs(a[i] - b[i]) > RelativeTolerance * scale)
+            double scale = System.Math.Max(System.Math.Abs(a[i]), System.Math.Abs(b[i]));
+            if (System.Math.Abs(a[i] - b[i]) > RelativeTolerance * scale)
                 return false;
         }
         return true;

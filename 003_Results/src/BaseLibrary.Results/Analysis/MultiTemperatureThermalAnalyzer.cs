@@ -32,7 +32,7 @@ public sealed class MultiTemperatureThermalAnalyzer : IMultiTemperatureThermalAn
             {
                 if (phase?.Cell is not { } cell || string.IsNullOrEmpty(phase.Label))
                     continue;
-                if (!byPhase.TryGetValue(phase.Label, out List<(ResultsMultiTemperaturePoint, ResultsCell)>? entries))
+                if (!byPhase.TryGetValue(phase.Label, out List<(ResultsMultiTemperaturePoint Point, ResultsCell Cell)>? entries))
                     byPhase[phase.Label] = entries = [];
                 // Same cell applied twice.
                 if (entries.Any(p => ReferenceEquals(p.Cell, cell)))

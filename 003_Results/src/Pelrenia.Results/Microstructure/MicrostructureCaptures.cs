@@ -26,7 +26,7 @@ public sealed record MicrostructurePlotData(
     public string Unit { get; init; }
     public double AxisLimit { get; init; }
     public double AxisStep { get; init; }
-    public SizeDistributionRecord SizeDistribution { get; init; }
+    public SizeDistributionRecord SizeDistribution { get; set; }
     public bool HighlightFirstCurve { get; init; }
     public string[] Notes { get; init; } = System.Array.Empty<string>();
 }

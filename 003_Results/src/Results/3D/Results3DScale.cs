@@ -59,7 +59,7 @@ namespace Pelrenia.Results
         {
             if (!double.IsFinite(maxAbs) || maxAbs <= 0) maxAbs = 1;
 
-            var ticks = NiceTicks.Compute(-maxAbs, maxAbs, desiredCount: 5);
+            var ticks = NiceTicks.Compute(-maxAbs, maxAbs, maxCount: 5);
             return (ticks.End, ticks.Step);
         }
 

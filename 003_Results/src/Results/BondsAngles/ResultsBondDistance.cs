@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using BaseLibrary.Numbers;
-using static BaseLibrary.General.General;
 
 namespace Pelrenia.Results
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BaseLibrary.General;
 using BaseLibrary.Numbers;
-using static BaseLibrary.General.General;
 
 namespace Pelrenia.Results
 {

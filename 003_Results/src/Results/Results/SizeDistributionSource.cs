@@ -69,8 +69,8 @@ public sealed record SizeDistributionRecord(
 	public SizeDistributionChartInfo ToInfo()
 	{
 		if (!Enum.TryParse<Enumerators.EnumeratorProperty>(Type, true, out Enumerators.EnumeratorProperty type)
-			|| (type != Enumerators.EnumeratorProperty.SizeDistributionCurveBands
-				&& type != Enumerators.EnumeratorProperty.SizeDistributionCurve2Parameter))
+			|| (type != Enumerators.EnumeratorProperty.Lognormal
+				&& type != Enumerators.EnumeratorProperty.Gamma))
 		{
 			return null;
 		}

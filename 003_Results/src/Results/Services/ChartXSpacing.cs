@@ -7,6 +7,8 @@ namespace Pelrenia.Results
 		Linear,
 
 		/// <summary>Equal ratios between points.</summary>
-		Logarithmic
+		Logarithmic,
+
+		Exponential = Logarithmic
 	}
 }

@@ -7,7 +7,7 @@ namespace Pelrenia.Results;
 /// <summary>
 /// One site's contribution with its share and the esds of that share.
 /// </summary>
-public readonly record struct ResultsSiteContribution(
+public record struct ResultsSiteContribution(
     double C,
     double FSite,
     double PhaseDelta,

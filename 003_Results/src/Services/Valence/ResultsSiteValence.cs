@@ -21,7 +21,7 @@ public sealed class ResultsSiteValence
     /// <summary>
     /// The bond-valence sum minus the absolute oxidation state.
     /// </summary>
-    public double Deviation => BondValenceSum - Math.Abs(Nox);
+    public double Deviation => BondValenceSum - System.Math.Abs(Nox);
 
     /// <summary>Mean bond length in Å.</summary>
     public double MeanDistance { get; set; } = double.NaN;

@@ -18,7 +18,7 @@ public class Cubic : LatticeBase
 
     public override void CalculeLatticeParameters()
     {
-        A = pools.EvaluateNode(Parameters[0], carrierCalc: null, carrierReflection: null, carrierAlias: null);
+        A = pools.EvaluateNode(Parameters[0], carrierCalc: null, carrierRef: null, carrierAlias: null);
 
         if (pools.IsCancel) return;
 

@@ -86,7 +86,7 @@ namespace Pelrenia.Objects.Crystallography
 
             List<Node> roots = [];
             foreach ((RigidBody rigid, RigidBodyReference _, int _, int _) in layouts)
-                foreach (RigidBodyVector vector in new[] { rigid.Rotation, rigid.Shift, rigid.Distortion })
+                foreach (RigidBodyVector vector in new RigidBodyVector[] { rigid.Rotation, rigid.Shift, rigid.Distortion })
                     if (vector is not null)
                         roots.AddRange(vector.Nodes);
             roots.AddRange(Lattice.Parameters);
@@ -304,23 +304,9 @@ namespace Pelrenia.Objects.Crystallography
 
     Dictionary<int, string> VariableNamesByLine()
     {
-        var names = new Dictionary<int, string>();
-        CollectNames(this.ObjectFields.Children, names);
-        return names;
-        void CollectNames(List<PrintableBase> fields, Dictionary<int, string> result)
-        {
-            foreach (PrintableBase field in fields)
-            {
-                if (field is ObjectFieldMath { NodeTree.Count: > 0 } math)
-                {
-                    int top = math.NodeTree.RootNodeIndex;
-                    int line = math.NodeTree.Nodes[top < 0 ? ^1 : top].Line;
-                    result.TryAdd(line, math.Hash); // several ';' on one line: the first one drives
-                }
-                else if (field is ObjectFieldObject { Children.Count: > 0 } nested)
-                    CollectNames(nested.Children, result);
-            }
-        }
+        var names = new OrientationVector { names = new Dictionary<int, string>() };
+        CollectVariableNames(this.ObjectFields.Children, ref names);
+        return names.names;
     }
 
         private void FillThermalAnalysis(ResultsCell resultsCell, List<BondSite> sites, List<AtomBase> siteAtoms,

@@ -1,8 +1,5 @@
 using System.Globalization;
 using System.Numerics;
-using Pelrenia.Objects.Crystallography.Scenes;
-using Pelrenia.Objects.Crystallography.Scenes.Ionic;
-using Pelrenia.Objects.Crystallography.Scenes.Materials;
 using Pelrenia.Results;
 
 namespace Pelrenia.Objects.Crystallography.Defects;
@@ -46,7 +43,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
 
         var interstitial = KrogerVinkSpecies.Interstitial(mover.Element, mover.Charge);
         var reaction = new DefectReaction(host.Formula,
-            new[] { ReactionTerm.Of(Fraction.One, KrogerVinkSpecies.OnSite(mover.Element, mover.Element)) },
+            new[] { ReactionTerm.Of(Fraction.One, KrogerVinkSpecies.OnSite(mover.Element, mover.Element, 0)) },
             new[]
             {
                 ReactionTerm.Of(Fraction.One, interstitial),
@@ -200,7 +197,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
 
     /// <summary>The boundary cells between dislocations, closest to the asked angle.</summary>
     public static int BoundarySpacingCells(double angleDegrees) =>
-        Math.Max(2, (int)Math.Round(1 / (angleDegrees * Math.PI / 180)));
+        System.Math.Max(2, (int)System.Math.Round(1 / (angleDegrees * System.Math.PI / 180)));
 
     /// <summary>The angle the quantized boundary actually has, in degrees.</summary>
     public static double QuantizedBoundaryAngle(double angleDegrees) =>
@@ -260,8 +257,8 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
         {
             // The dislocations line up along y with m cells between them; the block holds the wall
             // with a margin of cells on each side.
-            int columns = (int)Math.Ceiling(2.5 * m + 2 - 1e-9);
-            int depth = (int)Math.Ceiling(n * m / 2d + 3 - 1e-9);
+            int columns = (int)System.Math.Ceiling(2.5 * m + 2 - 1e-9);
+            int depth = (int)System.Math.Ceiling(n * m / 2d + 3 - 1e-9);
             long count = 2L * (2 * columns) * (2 * depth);
             if (count > block.MaxAtoms)
             {
@@ -313,11 +310,11 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
             bool last = k == steps - 1;
             var lines = new DislocationLine[n];
             for (int i = 0; i < n; i++)
-                lines[i] = new DislocationLine(last ? 0 : starts[i] * (1 - w), ys[i], a);
+                lines[i] = new DislocationLine(last ? 0 : starts[i] * (1 - w), ys[i], a, 0);
             var atoms = LinesFrameAtoms(points, lines, true, nearest, block.Poisson, core,
                 out var mean, true);
             foreach (var line in lines)
-                MarkExtraHalfPlane(atoms, line.X - mean.X, line.Y);
+                MarkExtraHalfPlane(atoms, line.X - mean.X, line.Y, true);
             referenceBonds ??= ReferenceBonds(atoms, nearest);
 
             frames.Add(new DefectBlock
@@ -387,10 +384,10 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
                     new DefectVector(0, -hy, -hz), new DefectVector(0, hy, -hz),
                     new DefectVector(0, hy, hz), new DefectVector(0, -hy, hz),
                 }));
-            double half = theta * Math.PI / 180 / 2, radius = 0.6 * hy;
+            double half = theta * System.Math.PI / 180 / 2, radius = 0.6 * hy;
             var vertex = new DefectVector(0, hy, hz);
             DefectVector ArcPoint(double phi, double r) => new(
-                vertex.X - r * Math.Sin(phi), vertex.Y - r * Math.Cos(phi), vertex.Z);
+                vertex.X - r * System.Math.Sin(phi), vertex.Y - r * System.Math.Cos(phi), vertex.Z);
             annotations.Add(new DefectAnnotation(DefectAnnotationKind.Line, "boundary-angle",
                 new[] { vertex, ArcPoint(-half, radius) }));
             annotations.Add(new DefectAnnotation(DefectAnnotationKind.Line, "boundary-angle",
@@ -406,7 +403,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
         {
             var b = annotations[i];
             var shifted =
-                new DefectAnnotation(b.Kind, b.Layer, annotations[i].Points.Select(p => p - mean).ToList(),
+                new DefectAnnotation(b.Kind, b.Role, annotations[i].Points.Select(p => p - mean).ToList(),
                     b.Text);
             annotations[i] = shifted;
         }

@@ -28,7 +28,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
     private void InterstitialMigration(DefectAnimation animation, DefectLattice lattice, ResultsCell cell, DefectAnimationRequest request, CancellationToken cancellationToken) {
         if (!TryStages(animation, request, out var stages))
             return;
-        DefectAnimationBlock block = request.Block;
+        DefectRequest block = request.Block;
         IReadOnlyList<VoidAnalysis> detected = cell.Voids is { Count: > 0 } ? this.voids.Analyze(cell) : [];
         if (detected.Count == 0) {
             animation.Diagnostics.Add("Interstitials need a cell with voids (Va); choose a preset with voids.");
@@ -260,6 +260,106 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
         site[atom] = to;
         atomOf[to] = atom;
         atomOf[from] = -1;
+    }
+
+    /// <summary>
+    /// A vacancy carried through the crystal: in every jump an atom of the same
+    /// element one nearest-neighbour distance away, chosen by the seed or by the
+    /// direction, moves into it, and the vacancy takes the site it left.
+    /// </summary>
+    private static void VacancyMigration(DefectAnimation animation, DefectLattice lattice, DefectAnimationRequest request, CancellationToken cancellationToken) {
+        if (!TryStages(animation, request, out var stages))
+            return;
+        DefectRequest block = request.Block;
+        DefectVector origin = lattice.ToCartesian(lattice.Sites[0].Positions[0].ToArray());
+        DefectVector half = CellHalf(lattice, block.BlockCells);
+        var window = new DefectBlock();
+        if (!TryEnumerate(window, lattice, block, origin, CellFrame, half, out var points)) {
+            animation.Diagnostics.AddRange(window.Diagnostics);
+            return;
+        }
+        int frames = request.Frames;
+        if (request.MaxAtomFrames is long builtAtoms && ((long)points.Count - 1) * frames > builtAtoms) {
+            TooManyAtomFrames(animation, points.Count - 1, frames, builtAtoms);
+            return;
+        }
+
+        int vacancy = Closest(points, block.Site ?? DefectVector.Zero);
+        string element = points[vacancy].Element;
+        double jump = SameElementDistance(points, vacancy);
+        List<DefectVector> positions = [.. points.Select(p => p.Position)];
+        var route = new List<int> { vacancy };
+        var motion = new DefectRandom((ulong)request.Seed);
+        for (int stage = 0; stage < stages.Length && double.IsFinite(jump); stage++) {
+            int next = NextJump(positions, route[^1], i => points[i].Element == element, jump, half, request.JumpDirection, ref motion);
+            if (next < 0)
+                break;
+            route.Add(next);
+        }
+
+        int hops = route.Count - 1;
+        if (hops == 0) {
+            animation.Diagnostics.Add($"This {element} site has no neighbour of the same element.");
+            return;
+        }
+        if (hops < stages.Length) {
+            animation.Diagnostics.Add($"The vacancy reached the block edge after {hops} jumps.");
+            stages = stages[..hops];
+        }
+
+        // The lattice point of every atom, and the atom on every lattice point (-1 on the vacancy).
+        var site = new List<int>(points.Count);
+        var atomOf = new int[points.Count];
+        for (int i = 0; i < points.Count; i++) {
+            atomOf[i] = i == vacancy ? -1 : site.Count;
+            if (i != vacancy)
+                site.Add(i);
+        }
+
+        double nearest = NearestNeighbor(points);
+        string note = VacancyMigrationIllustrative(request.JumpDirection is { } d && d.Length > 0);
+        var frameAtoms = new List<DefectBlock>(stages[^1] + 1);
+        var steps = new List<string>(stages[^1] + 1);
+        int done = 0, bondsStage = -1;
+        List<(int, int)> fixedBonds = [];
+        for (int frame = 0; frame <= stages[^1]; frame++) {
+            cancellationToken.ThrowIfCancellationRequested();
+            var (jumped, progress) = frame == 0 ? (-1, 0d) : StageOf(stages, frame);
+            for (; done < jumped; done++)
+                MoveIntoVacancy(atomOf, site, route[done + 1], route[done]);
+            int jumper = jumped < 0 ? -1 : atomOf[route[jumped + 1]];
+            DefectVector empty = positions[route[jumped < 0 ? 0 : jumped + 1]];
+
+            var atoms = new List<DefectAtom>(site.Count);
+            for (int k = 0; k < site.Count; k++) {
+                LatticePoint point = points[site[k]];
+                atoms.Add(k == jumper
+                    ? new DefectAtom(point.Element, point.Position + progress * (positions[route[jumped]] - point.Position), point.Position, DefectAtomClass.Defect)
+                    : new DefectAtom(point.Element, point.Position, point.Position, DefectAtomClass.Host));
+            }
+
+            var annotations = new List<DefectAnnotation> { new(DefectAnnotationKind.VacantSite, "vacant-site", [empty]) };
+            if (jumped >= 0) {
+                annotations.Add(new DefectAnnotation(DefectAnnotationKind.Polyline, "migration-path",
+                    [.. route.Take(jumped + 2).Select(i => positions[i])]));
+                annotations.Add(new DefectAnnotation(DefectAnnotationKind.Label, "jumping-atom", [atoms[jumper].Position + new DefectVector(0, 0, nearest / 2)],
+                    $"jump {jumped + 1}"));
+            }
+            frameAtoms.Add(new DefectBlock {
+                Origin = origin, Frame = CellFrame, NearestNeighborDistance = nearest, Core = empty,
+                Atoms = atoms, Bonds = MigrationBonds(atoms, nearest, jumper, jumped, ref bondsStage, ref fixedBonds),
+                Annotations = annotations, Illustrative = note
+            });
+            steps.Add(jumped < 0
+                ? $"A vacancy: one {element} site of the crystal is empty."
+                : string.Format(CultureInfo.InvariantCulture,
+                    "Jump {0} of {1}: a neighbouring {2} atom moves into the vacancy, and the vacancy takes the site it left.",
+                    jumped + 1, stages.Length, element));
+        }
+        animation.Frames = frameAtoms;
+        animation.StepTexts = steps;
+        animation.StageEnds = stages;
+        animation.Illustrative = note;
     }
 
     private static string VacancyMigrationIllustrative(bool directed) =>

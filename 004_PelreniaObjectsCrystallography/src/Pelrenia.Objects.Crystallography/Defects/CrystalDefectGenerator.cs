@@ -75,7 +75,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
 					return animation;
 				}
 
-				if (request.Stage == DislocationStage.Equilibrium)
+				if (request.Stage == DissociationStage.FaultRibbon)
 				{
 					Dissociation(animation, lattice, request, cancellationToken);
 				}
@@ -299,11 +299,11 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
 		{
 			// The glide plane: the perfect crystal ends at the block and the band above it is the one the lines slipped.
 			new(DefectAnnotationKind.Polygon, "glide-plane",
-				domain?.PlanePolygon() ?? [new(-h, 0d, -h), new(h, 0d, -h), new(h, 0d, h), new(-h, 0d, h)]),
+				domain?.PlanePolygon(0d) ?? [new(-h, 0d, -h), new(h, 0d, -h), new(h, 0d, h), new(-h, 0d, h)]),
 		};
 		if (x > 0)
 		{
-			double reach = domain is null ? h : (domain.Half.Z + 0.5) * domain.Lattice.A;
+			double reach = domain is null ? h : domain.Half.Z + 0.5 * a;
 			foreach ((double sign, int spin) in new[] { (-x, 1), (x, -1) })
 			{
 				// The dislocation line and, for an edge, its Burgers vector; for a screw, its labels and the attraction.
@@ -348,8 +348,8 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
 
 	/// <summary>Whether a kind of defect can be combined with the other combinable ones in a block.</summary>
 	private static bool IsCombinable(DefectKind kind)
-		=> kind is DefectKind.Vacancy or DefectKind.Interstitial or DefectKind.DumbbellInterstitial or DefectKind.Substitutional
-			or DefectKind.EdgeDislocation or DefectKind.ScrewDislocation or DefectKind.DislocationDipole;
+		=> kind is DefectKind.Vacancy or DefectKind.Interstitial or DefectKind.DumbbellInterstitial or DefectKind.SubstitutionalLarger
+			or DefectKind.SubstitutionalSmaller or DefectKind.EdgeDislocation or DefectKind.ScrewDislocation;
 
 	/// <summary>Combines up to eight point defects and dislocations into one block, one defect at `Center` per request.</summary>
 	private void Combined(

@@ -78,7 +78,7 @@ internal sealed partial class DefectLattice
             MicrostructureCrystalFrame.JarvinenCode(cell, latticeName),
             HasCubicCellParameters(a, b, c, alpha, beta, gamma));
 
-        Matrix.iMatrix metric = CrystallographyMethods.Metric(a, b, c, alpha, beta, gamma);
+        Pelrenia.Math.Matrix.iMatrix metric = CrystallographyMethods.Metric(a, b, c, alpha, beta, gamma);
         double[,] basisMatrix = CrystallographyMethods.CartesianBasis(metric, Code);
 
         basis = new[]
@@ -178,7 +178,7 @@ internal sealed partial class DefectLattice
                 continue;
             }
 
-            double rank = atom.SiteFraction is double f && double.IsFinite(f) ? f : 1.0;
+            double rank = atom.SiteFraction.Value is double f && double.IsFinite(f) ? f : 1.0;
             if (!generators.TryGetValue(atom.SiteIndex, out var best))
             {
                 generators[atom.SiteIndex] = (atom, rank);
@@ -221,7 +221,7 @@ internal sealed partial class DefectLattice
         IEnumerable<double[]> raw = atom.AllPositions is { Length: > 0 } all
             ? all.Where(q => q is { Length: 3 })
             : atom.X is { } x && atom.Y is { } y && atom.Z is { } z
-                ? new[] { new[] { x, y, z } }
+                ? new[] { new double[] { x, y, z } }
                 : Array.Empty<double[]>();
 
         return Reduced(raw);
@@ -472,5 +472,15 @@ internal sealed partial class DefectLattice
             if (SameModuloLattice(p, fractional, tolerance))
                 return site.Element;
         return null;
+    }
+
+    /// <summary>The element of an atom type: its leading letters, as Fe of Fe3+; empty when it has none.</summary>
+    public static string ElementOf(string? type)
+    {
+        string t = type?.Trim() ?? string.Empty;
+        int n = 0;
+        while (n < t.Length && char.IsLetter(t[n]))
+            n++;
+        return n == 0 ? string.Empty : char.ToUpperInvariant(t[0]) + t[1..n].ToLowerInvariant();
     }
 }

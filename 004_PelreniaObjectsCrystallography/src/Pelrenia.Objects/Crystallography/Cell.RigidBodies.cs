@@ -486,13 +486,13 @@ namespace Pelrenia.Objects.Crystallography
         /// <summary>Warns about the orientation and strain directions the symmetry forbids — they are ignored the same.</summary>
         private void WarnForbiddenComponents(RigidBody body, AtomBase origin, RigidBodyConstraints constraints)
         {
-            void Check(RigidBodyVector vector, double[] constraint, string[] names)
+            void Check(RigidBodyVector vector, RigidBodyConstraint constraint, string[] names)
             {
                 if (vector is null)
                     return;
                 Node[] nodes = vector.Nodes.ToArray();
                 for (int i = 0; i < nodes.Length; i++) {
-                    if (nodes[i].IsConstant || constraint[i] != 0)
+                    if (nodes[i].IsConstant || constraint.Free[i])
                         continue;
                     pools.TerminalWrite(1,
                         $"WARNING: the {names[i]} of the RigidBody {body.Name} is ignored: the Origin {origin.Label} is on a symmetry element that forbids that direction");

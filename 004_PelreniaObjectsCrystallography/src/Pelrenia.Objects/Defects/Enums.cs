@@ -23,6 +23,8 @@ public enum DefectAnnotationKind
     Arrow,
     Label,
     VacantSite,
+    Polyline = Line,
+    Vector = Arrow,
 }
 
 public enum DefectAtomClass
@@ -42,6 +44,14 @@ public enum DefectAtomClass
     FccStacking,
     Compensator,
     ValenceChanged,
+    Perfect = Host,
+    Ordinary = Host,
+    NearDislocation = Core,
+    Interstitial = Defect,
+    Substitution = Defect,
+    StackingFault = HcpStacking,
+    Parent = Grain1,
+    Twinned = Grain2,
 }
 
 public enum IonicDefectKind
@@ -60,13 +70,4 @@ public enum ChargeCompensation
     AnionInterstitial,
     CationInterstitial,
     Electronic,
-}
-
-public enum KrogerVinkKind
-{
-    OnSite,
-    Vacancy,
-    Interstitial,
-    Electron,
-    Hole,
 }

@@ -3,7 +3,6 @@ using System.Globalization;
 using Pelrenia.Enumerators;
 using Pelrenia.Math.Nodes;
 using Pelrenia.Results;
-using Pelrenia.Results.EventArgs;
 
 namespace Pelrenia.Objects.Crystallography;
 
@@ -45,7 +44,7 @@ public sealed class BondValenceRestraint : ObjectBase
         {
             pools.ErrorsWrite(
                 Line,
-                ErrorCode.ValueHigher0,
+                (int)ErrorCode.ValueHigher0,
                 ObjectClass,
                 string.Format(CultureInfo.InvariantCulture, "BondValenceRestraint sigma must be more than 0: current {0}", sigma));
         }

@@ -1,7 +1,6 @@
 namespace Pelrenia.Objects.Crystallography.Defects;
 
 using System.Globalization;
-using BaseLibrary.Math.Matrix;
 using Pelrenia.Objects.Atoms;
 using Pelrenia.Results;
 using Math = System.Math;

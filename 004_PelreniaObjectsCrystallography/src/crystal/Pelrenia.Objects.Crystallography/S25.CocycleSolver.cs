@@ -127,8 +127,8 @@ internal static class CocycleSolver
         for (int i = 0; i < m; i++)
         {
             for (int j = 0; j < n; j++)
-                Ain[i, j] = Mod((long)Math.Round(constraints[i].coeffs[j] * 12), M);
-            cIn[i] = Mod((long)Math.Round(constraints[i].rhs * (double)M), M);
+                Ain[i, j] = Mod((long)System.Math.Round(constraints[i].coeffs[j] * 12), M);
+            cIn[i] = Mod((long)System.Math.Round(constraints[i].rhs * (double)M), M);
         }
         var x = SolveLinearModular(Ain, cIn, M, n);
         if (x == null) return null;
@@ -214,7 +214,7 @@ internal static class CocycleSolver
         x = y1; y = x1 - (a / b) * y1;
         return g;
     }
-    private static long Gcd(long a, long b) { a = Math.Abs(a); b = Math.Abs(b); while (b != 0) { long t = b; b = a % b; a = t; } return a == 0 ? 1 : a; }
+    private static long Gcd(long a, long b) { a = System.Math.Abs(a); b = System.Math.Abs(b); while (b != 0) { long t = b; b = a % b; a = t; } return a == 0 ? 1 : a; }
     private static long Mod(long v, long m) { long r = v % m; return r < 0 ? r + m : r; }
     private static void SwapRows(long[,] m, long[] b, int r1, int r2, int cols)
     {
@@ -289,5 +289,5 @@ internal static class CocycleSolver
         return c;
     }
     private static string Key(int[,] r) => $"{r[0,0]}{r[0,1]}{r[0,2]}{r[1,0]}{r[1,1]}{r[1,2]}{r[2,0]}{r[2,1]}{r[2,2]}";
-    private static double Frac(double v) { v -= Math.Floor(v); return v >= 1 - 1e-9 ? 0 : v; }
+    private static double Frac(double v) { v -= System.Math.Floor(v); return v >= 1 - 1e-9 ? 0 : v; }
 }

@@ -494,7 +494,7 @@ public sealed partial class CrystalDefectGenerator :
                     lattice.PositionsPerCell;
                 placed.Strength = item.RelaxNeighbours
                     ? DumbbellRelaxationVolume *
-                        volume / (4d * Math.PI)
+                        volume / (4d * System.Math.PI)
                     : 0d;
                 placed.NeighborRadius = 1.15 * nearest;
                 return;
@@ -550,8 +550,8 @@ public sealed partial class CrystalDefectGenerator :
                 Placed a = placed[i];
                 Placed b = placed[j];
                 bool blocked = a.IsLine && b.IsLine
-                    ? Math.Abs(a.Center.X - b.Center.X) < 1e-6 &&
-                      Math.Abs(a.Center.Y - b.Center.Y) < 1e-6
+                    ? System.Math.Abs(a.Center.X - b.Center.X) < 1e-6 &&
+                      System.Math.Abs(a.Center.Y - b.Center.Y) < 1e-6
                     : !a.IsLine && !b.IsLine &&
                       (a.IsSite && b.IsSite
                           ? a.Site == b.Site
@@ -643,7 +643,7 @@ public sealed partial class CrystalDefectGenerator :
         {
             double x = r.X - line.Center.X;
             double y = r.Y - line.Center.Y;
-            if (Math.Sqrt(x * x + y * y) < 2d * line.B)
+            if (System.Math.Sqrt(x * x + y * y) < 2d * line.B)
                 return DefectAtomClass.Core;
         }
 
@@ -672,12 +672,12 @@ public sealed partial class CrystalDefectGenerator :
             double dy = reference.Y - line.Center.Y;
             DefectVector parent = DefectFields.Edge(
                 dx, dy, line.B, poisson, line.CoreRadius);
-            double distance = Math.Abs(
+            double distance = System.Math.Abs(
                 reference.X + parent.X -
                 line.Center.X);
             (long Y, long Z) key =
-                ((long)Math.Round(reference.Y * 10000d),
-                    (long)Math.Round(reference.Z * 10000d));
+                ((long)System.Math.Round(reference.Y * 10000d),
+                    (long)System.Math.Round(reference.Z * 10000d));
             if (!closest.TryGetValue(key, out var best) ||
                 distance < best.X - 1e-12)
                 closest[key] = (i, distance);
@@ -736,8 +736,8 @@ public sealed partial class CrystalDefectGenerator :
         if (warning is not null)
             block.Diagnostics.Add(warning);
         if (lines.Any(l => ReferenceEquals(l, line) == false &&
-            Math.Abs(l.Center.X - core.X) < reach &&
-            Math.Abs(l.Center.Y - core.Y) < reach))
+            System.Math.Abs(l.Center.X - core.X) < reach &&
+            System.Math.Abs(l.Center.Y - core.Y) < reach))
             block.Diagnostics.Add(
                 "The Burgers circuit also encloses another " +
                 "dislocation, so its closure failure is the sum " +
@@ -930,8 +930,8 @@ public sealed partial class CrystalDefectGenerator :
         DefectCellCounts second)
     {
         return new DefectCellCounts(
-            Math.Max(first.A, second.A),
-            Math.Max(first.B, second.B),
-            Math.Max(first.C, second.C));
+            System.Math.Max(first.A, second.A),
+            System.Math.Max(first.B, second.B),
+            System.Math.Max(first.C, second.C));
     }
 }

@@ -68,11 +68,11 @@ namespace Pelrenia.Results.Text
             var text = GetPropertiesString(results, propUnits);
             if (!string.IsNullOrWhiteSpace(text))
             {
-                resultStringBuilder.AppendLine(pelreniaServices.ChangeIndentation(text));
+                resultStringBuilder.AppendLine(pelreniaServices.ChangeIndentation(text, 1));
             }
             for (var j = 0; j < results.Children?.Count; j++)
             {
-                resultStringBuilder.AppendLine(pelreniaServices.ChangeIndentation(GetResultText(results.Children[j])));
+                resultStringBuilder.AppendLine(pelreniaServices.ChangeIndentation(GetResultText(results.Children[j]), 1));
             }
             return resultStringBuilder.ToString().Trim(trimChar);
         }

@@ -28,16 +28,16 @@ public interface IPelreniaTextServices {
   List<VariableFields> ReadVariableExplicit( string sin );
   List<VariableFields> ReadVariableImplicit( string sin, IPools pools );
   string ReplaceParameterTokens( string text,
-    IReadOnlyList<(int offSet, int length, string replacement)> edits );
+    IReadOnlyList<(int Line, int Order, string Value)> edits );
   string RewriteUisoUanisDirectives( string originalText,
-    IReadOnlyList<(int lineStart, string? replacementHeader)> toUanisEdits,
-    IReadOnlyList<(int headerOffset, string? replacementHeader)> toUisoEdits,
+    IReadOnlyList<(int Line, string Value)> toUanisEdits,
+    IReadOnlyList<(int Line, string Value)> toUisoEdits,
     IReadOnlyList<int> linesToDelete );
   string RewriteUisoToUanis( string originalText,
-    IReadOnlyList<(int offSet, string replacement)> atomEdits,
+    IReadOnlyList<(int Line, string Value)> atomEdits,
     IReadOnlyList<int> directiveLines );
   string RewriteUanisToUiso( string originalText,
-    IReadOnlyList<(int offSet, string replacement)> atomEdits,
+    IReadOnlyList<(int Line, string Value)> atomEdits,
     IReadOnlyList<int> linesToDelete );
   void SetCancelTextOperation( Pelrenia.ProcessCodeBasic.CancelTextOperation cancel );
   string TransformVariableImplicit( string sin, List<int> Lines );

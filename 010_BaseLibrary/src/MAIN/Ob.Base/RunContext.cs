@@ -1,6 +1,5 @@
 using BaseLibrary;
 using BaseLibrary.Collections;
-using BaseLibrary.Math.Matrix;
 using Pelrenia.Basic;
 using System;
 using System.Collections.Generic;

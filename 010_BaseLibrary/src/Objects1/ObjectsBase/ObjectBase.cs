@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using BaseLibrary.Collections;
-using BaseLibrary.Math.MatrixT;
 using BaseLibrary.Text;
 using Pelrenia.Basic;
 using Pelrenia.Math;
@@ -973,6 +972,10 @@ public class ObjectBase
                 else
                 {
                     type = PropertyBase.DefinePropertyType(this.ObjectFields.Parameters[i].Item1, this.ObjectFields.Parameters[i].Item2);
+                    // A word that names a variable is a decimal value
+                    if (type == Enumerators.PropertyType.XML && this.ObjectFields.Parameters[i].Item1 == NodeType.Const
+                        && Variable.IsWordVariable(this.ObjectFields.Parameters[i].Item2, pools))
+                        type = Enumerators.PropertyType.Decimal;
                 }
 
 
@@ -1607,7 +1610,7 @@ public class ObjectBase
 
     public virtual void PreCalcule(
         CarrierToCalcule carrierCalc,
-        CarrierReflection carrierRef)
+        CarrierReflection carrierRef = null)
     {
 
         for (int i = 0; i < Parameters?.Count; i++)
@@ -1637,8 +1640,8 @@ public class ObjectBase
 
     protected virtual void VerifyPreCalcule(
        CarrierToCalcule carrierCalc,
-       CarrierReflection carrierRef,
-       CarrierAlias carrierAlias)
+       CarrierReflection carrierRef = null,
+       CarrierAlias carrierAlias = null)
     {
     }
     /// <summary>
@@ -1650,8 +1653,8 @@ public class ObjectBase
 
     public void CalculeAllESDNode(
         CarrierToCalcule carrierCalc,
-        CarrierReflection carrierRef,
-        CarrierAlias carrierAlias)
+        CarrierReflection carrierRef = null,
+        CarrierAlias carrierAlias = null)
     {
         for (int i = 0; i < this.Parameters?.Count; i++)
         {

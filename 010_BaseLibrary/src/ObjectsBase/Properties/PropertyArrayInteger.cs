@@ -6,8 +6,6 @@ using Pelrenia.Math.Nodes;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using Pelrenia.BasicOptions;
-using Pelrenia.Math.Core.Text;
 
 namespace Pelrenia.Objects
 {
@@ -838,7 +836,7 @@ namespace Pelrenia.Objects
         }
 
         /// <inheritdoc cref="IPropertyImplement.PreCalcule"/>
-        public virtual void PreCalcule( CarrierToCalcule carrierCalc, CarrierReflection carrierRef, CarrierAlias carrierAlias)
+        public virtual void PreCalcule( CarrierToCalcule carrierCalc, CarrierReflection carrierRef, CarrierAlias carrierAlias = null)
         {
         }
 
@@ -886,7 +884,10 @@ namespace Pelrenia.Objects
                     {
                         return Enumerators.PropertyType.ArrayField;
                     }
-                    break;
+                    return Enumerators.PropertyType.Decimal;
+                case ProcessTextServices.NodeType.VariableImplicit:
+                case ProcessTextServices.NodeType.VariableImplicitInOriginalForm:
+                    return Enumerators.PropertyType.Decimal;
                 case ProcessTextServices.NodeType.OpenCurvesBraket:
                     int index = 1;
                     (ProcessTextServices.NodeType t, string v1) = textServices.GetUni(ref value, ref index);

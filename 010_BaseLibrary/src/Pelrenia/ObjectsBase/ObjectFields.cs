@@ -1,4 +1,5 @@
 using Pelrenia.Results;
+using static Pelrenia.ProcessCodeBasic.ProcessTextServices;
 
 namespace Pelrenia.Objects
 {
@@ -50,6 +51,16 @@ namespace Pelrenia.Objects
         public readonly bool IsTrivia => ObjectClass == null;
         public readonly bool IsCommentLine => ObjectClass == null && Comment != null;
         public readonly bool IsBlankLine => ObjectClass == null && Comment == null;
+
+        /// <summary>Indexes in the pool of the variables declared on this line.</summary>
+        public readonly int[] ArrayVariableIndex
+        {
+            get
+            {
+                int line = Line;
+                return pools?.VariablesRead().Where(v => v.Value != null && v.Value.Line == line).Select(v => v.Key).ToArray();
+            }
+        }
 
         public readonly bool Equals(ObjectFields other)
         {

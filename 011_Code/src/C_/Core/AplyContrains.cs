@@ -6,7 +6,11 @@ namespace Pelrenia.Math.Nodes
     public enum AdpMarkerKind
     {
         Random,
-        Correlated
+        Correlated,
+        Static = Random,
+        UStatic = Random,
+        StaticCorrelated = Correlated,
+        UStaticCorrelated = Correlated
     }
     /// <summary>
     /// Identifies the generated cell geometry function evaluated by a CellFunctionNode.
@@ -22,6 +26,9 @@ namespace Pelrenia.Math.Nodes
         Coordination,
         GlobalInstability,
         Volume,
-        Density
+        Density,
+        InstabilityIndex = GlobalInstability,
+        ExpectedValence = Valence,
+        BondValenceCoordination = Coordination
     }
 }

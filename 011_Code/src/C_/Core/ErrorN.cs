@@ -1,4 +1,4 @@
 namespace Pelrenia.Math.Nodes
 {
-    public enum NodeErrorChannel : byte { Global, NodeAssociated }
+    public enum NodeErrorChannel : byte { Global, NodeAssociated, Line = Global }
 }

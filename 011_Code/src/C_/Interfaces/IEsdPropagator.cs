@@ -5,7 +5,7 @@ namespace Pelrenia.Math.Nodes
     /// </summary>
     public interface IEsdPropagator
     {
-        (double CalculatedVariance, double CorrectedVariance) Propagate(
+        (double Esd, double EsdCorrected) Propagate(
             ReadOnlySpan<EsdTerm> terms,
             ParameterCovariance covariance,
             ParameterCovariance correctedCovariance);

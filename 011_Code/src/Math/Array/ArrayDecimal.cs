@@ -105,6 +105,7 @@ namespace Pelrenia.Math
 
         // Types of predefined arrays
         VarialbeAliasType? ArrayInternal = null;
+        public bool IsArrayInternal => ArrayInternal != null;
 
         /// <summary>
         /// Process array
@@ -313,7 +314,7 @@ namespace Pelrenia.Math
         /// <summary>
         /// Get value of array
         /// </summary>
-        public double[] GetValue(CarrierToCalcule carrierCalc, CarrierReflection carrierRef, CarrierAlias carrierAlias)
+        public double[] GetValue(CarrierToCalcule carrierCalc, CarrierReflection carrierRef, CarrierAlias carrierAlias = null)
         {
             if (Nodes == null && this.ArrayInternal == null) return null;
             if (_array != null) return _array;

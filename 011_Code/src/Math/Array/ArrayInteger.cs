@@ -167,7 +167,7 @@ namespace Pelrenia.Math
         /// - Values are not recalculated dynamically !
         /// - Updates are performed with the Update() method at procedure start
         /// </summary>
-        public int[] GetValue(CarrierToCalcule carrierCalc, CarrierReflection carrierRef, CarrierAlias carrierAlias)
+        public int[] GetValue(CarrierToCalcule carrierCalc = null, CarrierReflection carrierRef = null, CarrierAlias carrierAlias = null)
         {
             if (_value == null)
                 _value = Integers.ToArray();

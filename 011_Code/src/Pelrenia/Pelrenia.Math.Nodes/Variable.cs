@@ -8,8 +8,6 @@ using BaseLibrary.Math;
 using BaseLibrary.Numbers;
 
 using static BaseLibrary.Numbers.NumbersMethods;
-using static BaseLibrary.Global;
-using static BaseLibrary.Debug;
 
 namespace Pelrenia.Math.Nodes
 {
@@ -660,7 +658,7 @@ namespace Pelrenia.Math.Nodes
                 _value = GetValue(null, null, null);
             }
         }
-        public override sealed double GetValue(CarrierToCalcule carrierCalc, CarrierReflection carrierRef, CarrierAlias carrierAlias)
+        public override sealed double GetValue(CarrierToCalcule carrierCalc = null, CarrierReflection carrierRef = null, CarrierAlias carrierAlias = null)
         {
             if (NodeUni == null)
             {

@@ -37,8 +37,8 @@ public sealed class AdpMarkerNode : Node
    /// An unbound marker raises an error and gives NaN; a bound one gives the value of its
    /// formula.
    /// </summary>
-   public override double GetValue(CarrierToCalcule carrierCalc , CarrierReflection carrierRef ,
-                                   CarrierAlias carrierAlias)
+   public override double GetValue(CarrierToCalcule carrierCalc , CarrierReflection carrierRef = null ,
+                                   CarrierAlias carrierAlias = null)
    {
       if (!IsBound)
       {

@@ -43,6 +43,32 @@ public static partial class EsdPropagation
           System.Math.Sqrt(Variance(terms , correctedCovariance , corrected: true)));
 
    /// <summary>
+   /// The variance of the value: the derivatives over the covariance of the active parameters,
+   /// plus the diagonal contribution of the terms with no active parameter (or of all terms
+   /// when there is no covariance).
+   /// </summary>
+   public static double Variance(ReadOnlySpan<EsdTerm> terms , ParameterCovariance covariance , bool corrected = false)
+   {
+      double variance = 0;
+      for (int i = 0 ; i < terms.Length ; i++)
+      {
+         int a = covariance is null ? -1 : ActiveIndex(covariance , terms[i].Key);
+         if (a < 0)
+         {
+            variance += DiagonalTerm(corrected ? terms[i].EsdCorrected : terms[i].Esd , terms[i].Derivative);
+            continue;
+         }
+         for (int j = 0 ; j < terms.Length ; j++)
+         {
+            int b = ActiveIndex(covariance , terms[j].Key);
+            if (b >= 0)
+               variance += terms[i].Derivative * terms[j].Derivative * covariance.Covariance[a][b];
+         }
+      }
+      return variance;
+   }
+
+   /// <summary>
    /// The index of a parameter in the covariance, or -1 when it is absent or not active.
    /// </summary>
    private static int ActiveIndex(ParameterCovariance covariance , int key)

@@ -148,10 +148,10 @@ public static class NodeMethods
                                            CarrierReflection carrierRef ,
                                            CarrierAlias carrierAlias , Node node)
    {
-      node.BeforeCalculeDerivative(carrierCalc , carrierRef , carrierAlias , plusDeriv: false);
+      node.BeforeCalculeDerivative(carrierCalc , carrierRef , carrierAlias , isDerivNegative: false);
       double value1 = func();
       vectorProbe?.KeepPlus();
-      node.BeforeCalculeDerivative(carrierCalc , carrierRef , carrierAlias , plusDeriv: true);
+      node.BeforeCalculeDerivative(carrierCalc , carrierRef , carrierAlias , isDerivNegative: true);
       double value2 = func();
       vectorProbe?.KeepMinus();
       node.AfterCalculeDerivative(carrierCalc , carrierRef , carrierAlias);

@@ -30,7 +30,7 @@ namespace Pelrenia.Objects.Atoms
 			[Enumerators.PropertyType.ByName | Enumerators.PropertyType.Number],
 		];
 
-		protected override (int Min, object Value, bool Mandatory)[][] ParameterMin => _parameterMin;
+		protected override (int, object, bool)[][] ParameterMin => _parameterMin;
 		private static (int Min, object Value, bool Mandatory)[][] _parameterMin = [
 				// Default
 				[
@@ -60,6 +60,7 @@ namespace Pelrenia.Objects.Atoms
 
 		private double _fraction = 0;
 		public double Fraction => _fraction;
+		public Math.Nodes.Node nFraction => Parameters[0].ValueDecimal;
 
 		private AtomInfo _atomInfo;
 
@@ -356,6 +357,9 @@ namespace Pelrenia.Objects.Atoms
 			f3b8,
 			f5b8,
 			f7b8,
+			// Word names of the operators above (WyckoffDerivation)
+			zero = f0, two = f2, half = f1b2, third = f1b3, twothird = f2b3, quart = f1b4, threequart = f3b4, sixth = f1b6,
+			fivesixth = f5b6, oneeighth = f1b8, threeeighth = f3b8, fiveeighth = f5b8, seveneighth = f7b8, product = mult,
 		}
 
         public char Letter { get; }

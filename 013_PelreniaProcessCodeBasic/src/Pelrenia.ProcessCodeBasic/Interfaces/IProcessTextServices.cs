@@ -12,7 +12,7 @@ public interface IProcessTextServices
 
     ProcessTextServices.NodeType GetBin3(in string sin, ref int offSet);
 
-    string GetIdentifier(in string sin, int offSet, bool isVariable);
+    string GetIdentifier(in string sin, int offSet = 0, bool isVariable = true);
 
     (string, string) GetNumberEsdParameter(string sin);
 
@@ -22,7 +22,7 @@ public interface IProcessTextServices
 
     string GetEsdFactor(in string sin, int offSet);
 
-    (string, string) SplitEsdFactor(string esdText);
+    (string esdText, string factorText) SplitEsdFactor(string esdText);
 
     bool HasCorrectedEsd(string sin);
 
@@ -30,39 +30,39 @@ public interface IProcessTextServices
 
     (ProcessTextServices.NodeType, string) GetUni(in string sin, ref int offSet);
 
-    void GoStartLine(in string sin, ref int offSet, bool isFarward);
+    void GoStartLine(in string sin, ref int offSet, bool isFarward = true);
 
-    void GoToNextNoBlankLine(in string sin, ref int offSet, bool isCommentBlank);
+    void GoToNextNoBlankLine(in string sin, ref int offSet, bool isCommentBlank = true);
 
-    int IndexArrayFloat(in string sin, int offSet, bool isFarward);
+    int IndexArrayFloat(in string sin, int offSet, bool isFarward = true);
 
     int IndexAttribution(in string sin, ref int offSet, bool isFarward, char finished);
 
-    int IndexBraces(in string sin, int offSet, bool isFarward);
+    int IndexBraces(in string sin, int offSet, bool isFarward = true);
 
-    int IndexBrackets(in string sin, int offSet, bool isFarward);
+    int IndexBrackets(in string sin, int offSet, bool isFarward = true);
 
-    int IndexFixedNumber(in string sin, int offSet, bool isFarward);
+    int IndexFixedNumber(in string sin, int offSet, bool isFarward = true);
 
-    int IndexFunction(in string sin, int offSet, bool isFarward);
+    int IndexFunction(in string sin, int offSet, bool isFarward = true);
 
     int IndexIdentifier(in string sin, int offSet, bool isFarward, bool isVariable);
 
-    int IndexInteger(in string sin, int offSet, bool isFarward);
+    int IndexInteger(in string sin, int offSet, bool isFarward = true);
 
-    int IndexMinOrMax(in string sin, int offSet, bool isForward);
+    int IndexMinOrMax(in string sin, int offSet, bool isForward = true);
 
-    int IndexNumber(in string sin, int offSet, bool isFarward);
+    int IndexNumber(in string sin, int offSet, bool isFarward = true);
 
-    int IndexParentheses(in string sin, int offSet, bool isFarward);
+    int IndexParentheses(in string sin, int offSet, bool isFarward = true);
 
-    int IndexString(string sin, int offSet, bool isFarward);
+    int IndexString(string sin, int offSet, bool isFarward = true);
 
-    int IndexVariableImplicit(string sin, int offSet, bool isFarwad);
+    int IndexVariableImplicit(string sin, int offSet, bool isFarwad = true);
 
-    int IndexVariableImplicitInOriginalForm(string sin, int offSet, bool isFarwad);
+    int IndexVariableImplicitInOriginalForm(string sin, int offSet, bool isFarwad = true);
 
-    bool IsEndLine(in string sin, int offSet, bool isFarward);
+    bool IsEndLine(in string sin, int offSet, bool isFarward = true);
 
     bool IsEndLineChar(char check);
 
@@ -70,7 +70,7 @@ public interface IProcessTextServices
 
     bool IsInComment(in string sin, int offSet);
 
-    bool IsLineBlanck(in string sin, int offSet, bool isCommentBlank);
+    bool IsLineBlanck(in string sin, int offSet, bool isCommentBlank = true);
 
     bool IsLineComment(in string sin, int offSet);
 
@@ -78,11 +78,11 @@ public interface IProcessTextServices
 
     void SetCancelTextOperation(CancelTextOperation cancel);
 
-    void SkipEndLine(in string sin, ref int offSet, bool isFarward);
+    void SkipEndLine(in string sin, ref int offSet, bool isFarward = true);
 
-    void SkipWhiteSpace(in string sin, ref int offSet, bool isFarward);
+    void SkipWhiteSpace(in string sin, ref int offSet, bool isFarward = true);
 
     string VerifyOpenCloseBrackets(string parameter);
 
-    bool WhiteSpace(in string sin, ref int offSet, bool isFarward);
+    bool WhiteSpace(in string sin, ref int offSet, bool isFarward = true);
 }

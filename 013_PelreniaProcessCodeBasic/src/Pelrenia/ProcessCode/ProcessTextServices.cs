@@ -24,7 +24,23 @@ namespace Pelrenia.ProcessCodeBasic
 			Parentheses = 12,
 			Array = 13,
 			ArrayIndex = 14,
-			String = 15
+			String = 15,
+			ObjReference = 16,
+			CDATA = 17,
+			OpenCurlyBraket = 18,
+			Operator = 19,
+			Unit = 20,
+			subOpExpr = 21,
+			CLOSEPARENTHESESNODE = 22,
+			// Names the parser, the parameter reader and the properties use for the kinds above
+			EMPTY = None, ADDNODE = Sum, SUBTRACTNODE = Subtraction, MULTIPLYNODE = Multiplication, DIVIDENODE = Division,
+			POWERNODE = Power, DECIMALNODE = Number, ParamFixedEcVariable = Number,
+			CONSTNODE = Variable, Const = Variable, IDENTIFIER = Variable, Identifier = Variable, ParamIdentifier = Variable,
+			VARIABLENODE = VariableImplicit, ParamImplicitVariable = VariableImplicit,
+			ParamImplicitVariableOriginal = VariableImplicitInOriginalForm, Fit = VariableImplicitInOriginalForm,
+			FUNCNODE = Function, PARENTHESESNODE = Parentheses, ParamParentheses = Parentheses, OpenParentese = Parentheses,
+			Expression = Parentheses, ARRAYNODE = ArrayIndex, ParamArrayFloat = ArrayIndex,
+			ParamBrackets = Array, OpenCurvesBraket = Array, VECTOR_NATURAL = Array, ParamString = String, XML = String
 		}
 		
 		public CancelTextOperation cancelTextOperation { get; private set; } = null;

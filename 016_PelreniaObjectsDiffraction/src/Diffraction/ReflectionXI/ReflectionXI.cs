@@ -2201,7 +2201,7 @@ namespace Pelrenia.Objects.Diffraction
 
             double displacement;
             NumberESD dispESD = new NumberESD();
-            if (inputs.Mode != PeakPosition.Mode.FlatCapillarySphere || inputs.HasCapillaryShift)
+            if (inputs.Mode != PeakPosition.DisplacementMode.None || inputs.HasCapillaryShift)
             {
                 displacement = PeakPosition.ComputeDisplacement(carrierRef.xPeak, in inputs);
                 Func<double> dispEsdSource = () =>

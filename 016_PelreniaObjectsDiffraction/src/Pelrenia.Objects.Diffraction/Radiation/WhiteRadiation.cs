@@ -1,8 +1,6 @@
-using Pelrenia.Calcule.Definition;
 using Pelrenia.Enumerators;
 using Pelrenia.Math.Nodes;
 using Pelrenia.Objects.AllCarriers;
-using static Pelrenia.Calcule.ProposalResult;
 
 namespace Pelrenia.Objects.Diffraction;
 

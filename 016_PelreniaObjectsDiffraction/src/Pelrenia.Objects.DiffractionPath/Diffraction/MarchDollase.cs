@@ -1,8 +1,5 @@
-using BaseLibrary.General;
 using BaseLibrary.Math;
-using Pelrenia.CrystallographyMath;
 using Pelrenia.Enumerators;
-using Pelrenia.Errors;
 using Pelrenia.Math;
 using Pelrenia.Math.Matrix;
 using Pelrenia.Math.Nodes;
@@ -31,9 +28,9 @@ namespace Pelrenia.Objects.Diffraction
 
         protected override string[][] ParametersIdentifier => _parameterIdentifier;
 
-        protected override (int index, object value, bool min)[][] ParameterMin => _parameterMin;
+        protected override (int, object, bool)[][] ParameterMin => _parameterMin;
 
-        protected override (int index, object value)[][] ParameterPossibilities => _parameterPossibilities;
+        protected override (int, object)[][] ParameterPossibilities => _parameterPossibilities;
 
         protected override (int, bool[])[][] ParameterDependences => _parameterSpecificDependences;
 
@@ -78,7 +75,7 @@ namespace Pelrenia.Objects.Diffraction
             double[]? cosPhis = GetCosPhis(this.Direction, carrierRef);
             if (cosPhis == null || cosPhis.Length == 0) return 1;
 
-            return this.dK * DiffractionMethods.MarchDollase(cosPhis, tau);
+            return this.dK * Average(cosPhis, tau);
         }
 
         protected override void VerifyPreCalcule(CarrierToCalcule carrierCalc, CarrierReflection carrierRef, CarrierAlias? carrierAlias = null)
@@ -138,8 +135,12 @@ namespace Pelrenia.Objects.Diffraction
             else
                 tau = this.dTau;
 
-            return this.dK * DiffractionMethods.MarchDollaseEquation(cosPhi, tau);
+            return this.dK * Equation(cosPhi, tau);
         }
+
+        protected virtual double Average(double[] cosPhis, double tau) => DiffractionMethods.MarchDollase(cosPhis, tau);
+
+        protected virtual double Equation(double cosPhi, double tau) => DiffractionMethods.MarchDollaseEquation(cosPhi, tau);
 
         protected static double[]? GetCosPhis(int[] HKL, CarrierReflection carrierRef)
         {
@@ -153,9 +154,9 @@ namespace Pelrenia.Objects.Diffraction
             {
                 for (int i = 0; i < directions.Count; i++)
                 {
-                    if (directions[i].hkl[0] == HKL[0] && directions[i].hkl[1] == HKL[1] && directions[i].hkl[2] == HKL[2])
+                    if (directions[i].HKL[0] == HKL[0] && directions[i].HKL[1] == HKL[1] && directions[i].HKL[2] == HKL[2])
                     {
-                        cosPhis = directions[i].cosPhis;
+                        cosPhis = directions[i].Angles;
                         break;
                     }
                 }

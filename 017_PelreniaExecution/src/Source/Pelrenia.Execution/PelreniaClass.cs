@@ -2,6 +2,7 @@ namespace Pelrenia.Execution
 {
     using System;
     using System.IO;
+    using BaseLibrary;
     using Pelrenia.Basic;
     using Pelrenia.Execution.Helpers;
     using Pelrenia.Objects;
@@ -145,7 +146,7 @@ namespace Pelrenia.Execution
 
             if (this.context.IsAdjustSyntax && !string.IsNullOrEmpty(this.context.SinText))
             {
-                this.textServices.AdjustFormatting(this.context.SinText, false);
+                this.context.SinText = this.textServices.AdjustFormatting(this.context.SinText, false);
             }
 
             this.DeleteStaleErrorsFile();

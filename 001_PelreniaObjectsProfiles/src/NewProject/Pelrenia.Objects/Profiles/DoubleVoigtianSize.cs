@@ -1,15 +1,12 @@
 using BaseLibrary.Math;
-using Pelrenia.CarrierToCalculePropertiesNames;
 using Pelrenia.Enumerators;
 using Pelrenia.Math;
 using Pelrenia.Math.Matrix;
 using Pelrenia.Math.Nodes;
 using Pelrenia.Objects.AllCarriers;
 using Pelrenia.Objects.ObjectsBase;
-using Pelrenia.Objects.Physics;
 using Pelrenia.Results;
 using Pelrenia.Results.ResultsEnumerators;
-using Pelrenia.Text.Enumerators;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -27,16 +24,16 @@ namespace Pelrenia.Objects.Profiles
         #region Parameters, properties and shapes
 
         private static readonly PropertyType[][] _parametersType =
-            [ParametersSizeShapes, ParametersSizeShapes, ParametersTau];
+            [[PropertyType.Decimal, PropertyType.Decimal]];
 
         private static readonly string[][] _parameterIdentifier =
-            [ParametersIdentifierSize, ParametersIdentifierSize, ParametersIdentifierTau];
+            [["volumesize", "surfacesize"]];
 
         private static readonly (int Index, object MinimumValue, bool ExcludedValue)[][] _parameterMin =
-            [[(0, DefaultVolumeSize, false)], [(0, DefaultVolumeSize, false)], [(0, DefaultTau, false)]];
+            [[(0, 0d, false), (1, 0d, false)]];
 
-        private static readonly PropertyType[] _propertiesType = [PropertyType.EnumeratorPropertiesTuple, .. _CommonPropertiesType];
-        private static readonly string[] _propertyNames = [CarrierToCalculePropertiesNames.PropertyNames.Shape, CarrierToCalculePropertiesNames.PropertyNames.Direction, CarrierToCalculePropertiesNames.PropertyNames.SecondDirection, CarrierToCalculePropertiesNames.PropertyNames.NTau, CarrierToCalculePropertiesNames.PropertyNames.Cagliotiif];
+        private static readonly PropertyType[] _propertiesType = [PropertyType.EnumeratorPropertiesTuple, PropertyType.ArrayInteger, PropertyType.Decimal, PropertyType.Decimal, PropertyType.ArrayInteger];
+        private static readonly string[] _propertyNames = ["Shape", "Direction", "Width", "Tau", "SecondDirection"];
 
         private static readonly (int Index, object MinimumValue, bool ExcludedValue)[] _propertyMin =
             [(0, 1, false), (0, 3, false), (0, 3, false), (0, 0, false), (0, 2, false)];
@@ -61,7 +58,7 @@ namespace Pelrenia.Objects.Profiles
             get { return _parameterIdentifier; }
         }
 
-        protected override (int Index, object MinimumValue, bool ExcludedValue)[][] ParameterMin
+        protected override (int, object, bool)[][] ParameterMin
         {
             get { return _parameterMin; }
         }
@@ -76,17 +73,17 @@ namespace Pelrenia.Objects.Profiles
             get { return _propertyNames; }
         }
 
-        protected override (int Index, object MinimumValue, bool ExcludedValue)[] PropertyMin
+        protected override (int, object, bool)[] PropertyMin
         {
             get { return _propertyMin; }
         }
 
-        protected override (int Index, object MinimumValue)[] PropertyDefault
+        protected override (int, object)[] PropertyDefault
         {
             get { return _propertyDefault; }
         }
 
-        protected override (int Index, object MinimumValue)[] PropertyPossibilities
+        protected override (int, object)[] PropertyPossibilities
         {
             get { return _propertyPossibilities; }
         }
@@ -357,10 +354,10 @@ namespace Pelrenia.Objects.Profiles
             return (value, esd);
         }
 
-        public (double Value, double ESD) GetSize(ProfileInfo info, CarrierExperimental carrierExp,
+        public (double, double) GetSize(ProfileInfo info, CarrierExperimental carrierExp,
                                                    CarrierPhase carrierPha, CarrierReflection? carrierRef) => Reported(2, info, carrierExp, carrierPha, carrierRef);
 
-        public (double Value, double ESD) GetApparentSize(ProfileInfo info, CarrierExperimental carrierExp,
+        public (double, double) GetApparentSize(ProfileInfo info, CarrierExperimental carrierExp,
                                                            CarrierPhase carrierPha, CarrierReflection? carrierRef) => Reported(1, info, carrierExp, carrierPha, carrierRef);
 
         public Results3DData[] GetResults3DData(CarrierToCalcule carrierCalc, iMatrix G, iMatrix GS, byte lattice, byte axisChoice, byte laue)
@@ -386,7 +383,7 @@ namespace Pelrenia.Objects.Profiles
                 double[] coeff = (double[])shPara0.Clone();
                 coeff[0] = 1d;
                 ISphericalHarmonic shJar = sh;
-                Results3DData apparent = new((theta, phi) => volumeSize * shJar.CalculeSHFromAngles(System.Math.Cos(theta), phi, coeff))
+                Results3DData apparent = new((theta, phi) => volumeSize * shJar.CalculeSHFromAngles(System.Math.Cos(theta), phi, coeff, 0d))
                 {
                     Label = "DoubleVoigtianSize Apparent",
                     Description = $"{nameof(DoubleVoigtianSize)}. Apparent volume-weighted size <D>_v by direction (spherical harmonics; no closed crystallite shape). Shape {Shape}",

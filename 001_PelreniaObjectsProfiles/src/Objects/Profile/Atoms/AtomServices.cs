@@ -348,7 +348,7 @@ namespace Pelrenia.Objects.Atoms
 				atomInfo.SetAbsOld(atomInfo.Abs);
 			}
 
-			if (Math.Abs(atomInfo.Abs - absorcao) > 1e-12)
+			if (System.Math.Abs(atomInfo.Abs - absorcao) > 1e-12)
 			{
 				atomInfo.SetAbs(
 					absorcao);

@@ -35,7 +35,7 @@ namespace Pelrenia.Objects.Profiles
 
         protected override PropertyType[][] ParametersType => _parametersType;
         protected override string[][] ParametersIdentifier => _parameterIdentifier;
-        protected override (int n, object Value, bool reverse)[][] ParameterMin => _parameterMin;
+        protected override (int, object, bool)[][] ParameterMin => _parameterMin;
         #endregion
 
         #region === Property metadata ===
@@ -51,7 +51,7 @@ namespace Pelrenia.Objects.Profiles
 
         protected override PropertyType[] PropertiesType => _propertyTypes;
         protected override string[] PropertyNames => _propertyNames;
-        protected override (int n, object Value)[] PropertyDefault => _propertyDefault;
+        protected override (int, object)[] PropertyDefault => _propertyDefault;
 
         public override bool CanFFTSpace => true;
         public override bool CanRealSpace => true;

@@ -108,9 +108,9 @@ namespace Pelrenia.Objects.Profiles
 
 		protected override string[][] ParametersIdentifier => _parameterIdentifier;
 
-		protected override (int indexOrName, object minimum, bool isExclusive)[][] ParameterMin => _parameterMin;
+		protected override (int, object, bool)[][] ParameterMin => _parameterMin;
 
-		protected override (int indexOrName, object maximum, bool isExclusive)[][] ParameterMax => _parameterMax;
+		protected override (int, object, bool)[][] ParameterMax => _parameterMax;
 
 		#endregion
 

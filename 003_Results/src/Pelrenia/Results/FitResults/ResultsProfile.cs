@@ -1,6 +1,5 @@
 using BaseLibrary.Math;
 using BaseLibrary.Numbers;
-using Basic.Math.Optimize;
 using System;
 using System.Collections.Generic;
 using System.Numerics;

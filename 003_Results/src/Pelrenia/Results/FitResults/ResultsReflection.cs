@@ -1,10 +1,7 @@
 using BaseLibrary.Numbers;
-using Basic.Math.Optimize;
 using Pelrenia.Basic;
-using Pelrenia.Crystals;
 using System.Collections.Generic;
 using System.Numerics;
-using static Pelrenia.CellCalculator;
 
 namespace Pelrenia.Results;
 public class ResultsReflection : IResults

@@ -308,7 +308,7 @@ public sealed class ResultsRobustEsdApplier : IResultsRobustEsdApplier
             {
                 own.CovarianceCorrected = robust.ThermalInput.Covariance;
                 ThermalAnalysisOptions options = new ThermalAnalysisOptions(target.Thermal.TemperatureK, target.Thermal.TemperatureSource, own.Decomposition);
-                ThermalAnalysisResult projection = thermalAnalyzer.Analyze(own, options, null);
+                ResultsThermalAnalysis projection = thermalAnalyzer.Analyze(own, options, null);
                 robustEsds = projection.AllQuantities().Select(q => q.EsdCorrected).ToList();
             }
             else
@@ -377,9 +377,7 @@ public sealed class ResultsRobustEsdApplier : IResultsRobustEsdApplier
 
             for (int index = 0; index < own.Length; index++)
             {
-                ResultsSiteContribution contribution = own[index];
-                contribution.ShareEsdCorrected = Corrected(own[index].ShareEsd, replicate[index].ShareEsd);
-                own[index] = contribution;
+                own[index] = own[index] with { ShareEsdCorrected = Corrected(own[index].ShareEsd, replicate[index].ShareEsd) };
             }
         }
 

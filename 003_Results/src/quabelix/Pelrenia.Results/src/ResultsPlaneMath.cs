@@ -4,11 +4,7 @@ using BaseLibrary.Math;
 using BaseLibrary.Numbers;
 using Pelrenia.Math;
 using Pelrenia.Math.Matrix;
-
-public interface IResultsPlaneGeometryResolver
-{
-    ResultsPlaneGeometry Resolve(double[] hkl, iMatrix metric, byte lattice);
-}
+using GeometryMethods = BaseLibrary.Math.GeometryMethods;
 
 /// <summary>Resolves a concise Miller request into Cartesian axes and canonical crystal-lattice axes using the supplied metric only.</summary>
 public sealed record ResultsPlaneGeometry(Point3D Normal, Point3D AxisX, Point3D AxisY, Point3D AxisXLattice, Point3D AxisYLattice);
@@ -69,7 +65,7 @@ public sealed class ResultsPlaneGeometryResolver : IResultsPlaneGeometryResolver
 
     /// <summary>Converts selected crystal-lattice coordinates into the same orthonormal physical frame used by the results plane.</summary>
     /// <returns>Returns null when either axis is unusable or lies along the plane normal.</returns>
-    public (Point3D X, Point3D Y)? BasisFromLattice(iMatrix metric, byte lattice, Point3D x, Point3D y)
+    public (Point3D axisX, Point3D axisY)? BasisFromLattice(iMatrix metric, byte lattice, Point3D x, Point3D y)
     {
         if (!Usable(x) || !Usable(y)) return null;
         x = new(CrystallographyMethods.PointFromLatticeToCartesian(x.PointToArray(), metric, lattice));
@@ -110,11 +106,6 @@ public sealed class ResultsPlaneGeometryResolver : IResultsPlaneGeometryResolver
         }
         return null;
     }
-}
-
-public interface IResultsPlaneProjector
-{
-    Projection2DLine[] Project(Point3D[][] data, ResultsPlaneGeometry geometry, int resolutionLevel, bool? positiveSide);
 }
 
 /// <summary>Projects a finite 3D level-set field onto an oriented 2D plane and initiates contour traversal.</summary>

@@ -10,22 +10,14 @@ using System.Threading.Tasks;
 using Pelrenia;
 using Pelrenia.Basic;
 using Pelrenia.Crystallography;
-using Pelrenia.Crystallography.GeometryOptions;
-using Pelrenia.Crystallography.Profiles;
 using Pelrenia.Crystallography.Symbols;
-using Pelrenia.Crystallography.Symbols.Electronic;
 using Pelrenia.Math;
 using Pelrenia.Math.Matrix;
 using Pelrenia.Math.Nodes;
 using Pelrenia.Objects.AllCarriers;
 using Pelrenia.Objects.Atoms;
-using Pelrenia.Objects.Controls;
-using Pelrenia.Objects.DataArea;
 using Pelrenia.Objects.ObjectsBase;
 using Pelrenia.Objects.Profiles;
-using Pelrenia.Objects.ProfilesNodes;
-using Pelrenia.Objects.RigidBodies;
-using Pelrenia.Objects.Textures;
 
 namespace Pelrenia.Objects.Crystallography
 {
@@ -49,7 +41,7 @@ namespace Pelrenia.Objects.Crystallography
       base.PreCalcule(carrierExp.carrierCalc);
       Lattice.CalculeLatticeParameters();
 
-      VerifyPreCalcule(carrierExp.carrierCalc);
+      VerifyPreCalcule(carrierExp.carrierCalc, null, null);
 
       if (pools.IsCancel || pools.isCancelOptimiation)
         return;
@@ -99,13 +91,13 @@ namespace Pelrenia.Objects.Crystallography
 
       for (int i = 0; i < _atoms?.Count; i++)
       {
-        _atoms[i].PreCalcule(carrierExp.carrierCalc);
+        _atoms[i].PreCalcule(carrierExp.carrierCalc, null);
 
         if (pools.IsCancel || pools.isCancelOptimiation) return;
 
         if (spaceGroupChanged || _atoms[i].PositionChanged)
         {
-          SGMethods.CalculeAtomsPositions(in AllAtomPositionGenerator, in _atoms[i]);
+          SGMethods.CalculeAtomsPositions(in AllAtomPositionGenerator, _atoms[i]);
 
           if (_atoms[i].PositionChanged)
             _atoms[i].PositionChanged = false;
@@ -129,7 +121,7 @@ namespace Pelrenia.Objects.Crystallography
       for (int i = 0; i < _voids?.Count; i++)
       {
         var v = _voids[i];
-        v.PreCalcule(carrierExp.carrierCalc);
+        v.PreCalcule(carrierExp.carrierCalc, null);
 
         if (pools.IsCancel || pools.isCancelOptimiation) return;
 
@@ -278,7 +270,7 @@ namespace Pelrenia.Objects.Crystallography
                 return;
               }
 
-              ru.PreCalcule(carrierExp.carrierCalc);
+              ru.PreCalcule(carrierExp.carrierCalc, null);
 
               if (ru.Index != int.MinValue && !_reflections.ContainsKey(ru.Index))
                 ru.Index = int.MinValue;

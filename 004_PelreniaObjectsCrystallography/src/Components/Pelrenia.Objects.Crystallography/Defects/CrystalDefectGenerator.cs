@@ -39,10 +39,10 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
         double a = lattice.A;
         var stacking = new CloseStacking(a);
         double spacing = stacking.Spacing;
-        double burgers = a / Math.Sqrt(2);
-        double partialLength = a / Math.Sqrt(6);
+        double burgers = a / System.Math.Sqrt(2);
+        double partialLength = a / System.Math.Sqrt(6);
         int first = -(partials / 2);
-        double reach = Math.Max(-first, first + partials - 1) * spacing;
+        double reach = System.Math.Max(-first, first + partials - 1) * spacing;
         var siteLocal = new DefectVector(0, -spacing / 2, 0);
         DefectVector site = lattice.ToCartesian(lattice.Sites[0].Positions[0].ToArray());
         DefectVector origin = DefectLattice.FromFrame(-siteLocal, site, CloseStacking.Frame);
@@ -64,8 +64,8 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
         }
         else
         {
-            halfX = Math.Max(block.BlockCells * a, reach + 2 * a);
-            halfZ = a * Math.Sqrt(6) / 4;
+            halfX = System.Math.Max(block.BlockCells * a, reach + 2 * a);
+            halfZ = a * System.Math.Sqrt(6) / 4;
         }
 
         var enumeration = new DefectBlock();
@@ -91,16 +91,16 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
         List<(string Element, DefectVector Position, int Layer)> sorted = points
             .Select(p => (p.Element, p.Position, Layer: stacking.LayerOf(p.Position.Y - siteLocal.Y)))
             .OrderBy(t => t.Layer)
-            .ThenBy(t => Math.Round(t.Position.Z, 6))
-            .ThenBy(t => Math.Round(t.Position.X, 6))
+            .ThenBy(t => System.Math.Round(t.Position.Z, 6))
+            .ThenBy(t => System.Math.Round(t.Position.X, 6))
             .ToList();
         int bottom = sorted[0].Layer;
 
         double poisson = block.Poisson;
         double coreRadius = block.CoreRadius is double radius && radius > 0 ? radius : burgers;
-        double screw = a / (2 * Math.Sqrt(6));
+        double screw = a / (2 * System.Math.Sqrt(6));
         var slip = new DefectVector(burgers / 2, 0, screw);
-        double nearest = a / Math.Sqrt(2);
+        double nearest = a / System.Math.Sqrt(2);
         bool twin = request.Stage == DissociationStage.Twin;
         string illustrative = SuccessivePartialsIllustrative(poisson, halfX, coreRadius);
 
@@ -128,7 +128,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
             {
                 DefectVector position = atom.Reference;
                 int layer = atom.Layer + bottom;
-                int slipped = Math.Clamp(layer - first, 0, stage);
+                int slipped = System.Math.Clamp(layer - first, 0, stage);
                 double y = position.Y - planeY;
                 DefectVector displacement = slipped * slip;
                 if (moving)
@@ -143,7 +143,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
                 bool belowSlipped = Slipped(layer - 1 - first, stage, position.X, coreX, fraction);
                 bool ownSlipped = Slipped(layer - first, stage, position.X, coreX, fraction);
                 double dx = position.X - coreX;
-                DefectAtomClass atomClass = inside && Math.Sqrt(dx * dx + y * y) < 2 * partialLength
+                DefectAtomClass atomClass = inside && System.Math.Sqrt(dx * dx + y * y) < 2 * partialLength
                     ? DefectAtomClass.Core
                     : belowSlipped != ownSlipped
                         ? DefectAtomClass.StackingFault
@@ -330,8 +330,8 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
         List<(string Element, DefectVector Position, int Layer)> sorted = points
             .Select(p => (p.Element, p.Position, Layer: stacking.LayerOf(p.Position.Y)))
             .OrderBy(t => t.Layer)
-            .ThenBy(t => Math.Round(t.Position.Z, 6))
-            .ThenBy(t => Math.Round(t.Position.X, 6))
+            .ThenBy(t => System.Math.Round(t.Position.Z, 6))
+            .ThenBy(t => System.Math.Round(t.Position.X, 6))
             .ToList();
         int bottom = sorted[0].Layer;
         int stages = sorted[sorted.Count - 1].Layer - twinPlane;
@@ -340,7 +340,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
         int[] stageEnds = StageSchedule(frames, stages);
         if (stageEnds.Length == 0)
         {
-            TooFewFramesForStages(animation, Math.Max(stages, 1));
+            TooFewFramesForStages(animation, System.Math.Max(stages, 1));
             return;
         }
         if (request.MaxAtomFrames is long maxAtomFrames && (long)sorted.Count * frames > maxAtomFrames)
@@ -350,7 +350,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
         }
 
         DefectVector layerSlide = stacking.Slide(0, 1);
-        double nearest = a / Math.Sqrt(2);
+        double nearest = a / System.Math.Sqrt(2);
         double planeY = twinPlane * spacing;
         string illustrative = ShearTwinningIllustrative();
 
@@ -371,7 +371,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
             foreach (DefectAtom atom in reference)
             {
                 int above = atom.Layer + bottom - twinPlane;
-                double shift = above <= 0 ? 0 : Math.Min(above, moved);
+                double shift = above <= 0 ? 0 : System.Math.Min(above, moved);
                 atoms.Add(atom with { Position = atom.Reference + shift * layerSlide, PlasticDisplacement = shift * layerSlide });
             }
 
@@ -448,7 +448,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
         foreach (StackingLayer layer in layers)
         {
             int above = layer.Index + bottom - plane;
-            DefectVector offset = (above <= 0 ? 0 : Math.Min(above, moved)) * layerSlide;
+            DefectVector offset = (above <= 0 ? 0 : System.Math.Min(above, moved)) * layerSlide;
             annotations.Add(new DefectAnnotation(DefectAnnotationKind.Label, "layer", [LayerLabel(domain, layer.Height, half, a) + offset], layer.Letter.ToString()));
         }
 

@@ -63,7 +63,7 @@ public partial class Cell : ObjectBase
         foreach (var atom in _atoms)
         { 
             if (atom.IsSite) foreach (var element in atom.Elements) retVal.Enqueue((element.IonType, element.AtomicNumber));
-            else retVal.Enqueue(atom.ScateringFactor);
+            else retVal.Enqueue((atom.ScateringFactor.Item1, atom.ScateringFactor.Item2));
         }
         return retVal;
     }
@@ -85,22 +85,6 @@ public partial class Cell : ObjectBase
             });
         }
         PreCalculeCore(carrierExp);
-    }
-
-    private sealed class CollectionMemento
-    {
-        public double[] LastLatticePar;
-        public double[] InitialLatticePar;
-        public double LastDMin, LastDMax;
-        public bool IsDegenerate;
-        public bool ReflectionsChanged;
-        public bool SpaceGroupChanged, ParametersChanged, ReflectionUserChanged;
-        public bool LastComputerASF, IsASF;
-        public int CountAtomToVerify, CountRealAtomToVerify;
-        public ReflectionHKL[] ReflectionKeys;
-        public ReflectionProcessed[] ReflectionValues;
-        public int[] UserReflectionIndexes;
-        public AtomBase.PositionMarkers[] AtomMarkers;
     }
 
     private CollectionMemento CaptureForCollection()

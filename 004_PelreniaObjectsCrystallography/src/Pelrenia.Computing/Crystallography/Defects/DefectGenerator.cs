@@ -460,6 +460,47 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
 		return true;
 	}
 
+	/// <summary>Takes a free site of the slot of a placement, at least <paramref name="separation"/> away
+	/// from the positions to avoid: the one nearest <paramref name="start"/>, or, when the placement is
+	/// not held to the start, one chosen by the seed. The index is -1 for a void.</summary>
+	private static bool Nearest(
+		IonicPlacement part,
+		DefectVector start,
+		bool relative,
+		System.Collections.Generic.IReadOnlyList<DefectVector> avoid,
+		double separation,
+		IonicSpecies cation,
+		IonicSpecies anion,
+		System.Collections.Generic.List<LatticePoint> points,
+		System.Collections.Generic.HashSet<int> takenPoints,
+		System.Collections.Generic.HashSet<int> takenVoids,
+		System.Collections.Generic.List<DefectVector> pointPositions,
+		System.Collections.Generic.List<DefectVector> voidPositions,
+		System.Random random,
+		out DefectVector at,
+		out int index)
+	{
+		var inVoid = part.Slot == IonicSlot.Void;
+		var element = part.Slot == IonicSlot.Cation ? cation.Element : anion.Element;
+		var positions = inVoid ? voidPositions : pointPositions;
+		var taken = inVoid ? takenVoids : takenPoints;
+		var free = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.Range(0, positions.Count), i =>
+			!taken.Contains(i) && (inVoid || points[i].Element == element)
+			&& !System.Linq.Enumerable.Any(avoid, a => a.DistanceTo(positions[i]) < separation - 1e-6)));
+		at = DefectVector.Zero;
+		index = -1;
+		if (free.Count == 0)
+		{
+			return false;
+		}
+
+		var chosen = relative ? free[random.Next(free.Count)] : System.Linq.Enumerable.MinBy(free, i => positions[i].DistanceTo(start));
+		taken.Add(chosen);
+		at = positions[chosen];
+		index = inVoid ? -1 : chosen;
+		return true;
+	}
+
 	private static bool Fail(DefectBlock block, IonicDefectRequest request)
 	{
 		if (!request.Associated && request.Separation is { } distance)

@@ -1,7 +1,6 @@
 using Pelrenia.Enumerators;
 using Pelrenia.Math.Nodes;
 using Pelrenia.Objects.Profiles;
-using Pelrenia.Objects.Overloads;
 
 namespace Pelrenia.Objects.Crystallography
 {
@@ -17,12 +16,12 @@ namespace Pelrenia.Objects.Crystallography
 
         protected override PropertyType[][] ParametersType => _parametersType!;
         protected virtual string[][] ParametersIdentifier => _parameterIdentifier;
-        protected override (int position, object minValue, bool isEqual)[][] ParameterMin => _parameterMin;
-        protected override (int position, object values)[][] ParameterPossibilities => _parameterPossibilities;
+        protected override (int, object, bool)[][] ParameterMin => _parameterMin;
+        protected override (int, object)[][] ParameterPossibilities => _parameterPossibilities;
 
         protected override PropertyType[] PropertiesType => _propertiesType!;
         protected override string[] PropertyNames => _propertyNames!;
-        protected override (int position, object minValue, bool isEqual)[] PropertyMin => _propertyMin;
+        protected override (int, object, bool)[] PropertyMin => _propertyMin;
         public int[] HKL => _hkl ?? Parameters![0].ValueArrayInteger!.GetValue()!;
         public Node nI => Parameters![1].ValueDecimal!;
         public int Multiplicity => Properties![0].ValueInteger!;
@@ -52,6 +51,8 @@ namespace Pelrenia.Objects.Crystallography
             /*Arg0*/[(0,hklLength)]];
         private static string[] _propertyNames = ["Multiplicity", "Shift"];
         private static (int position, object minValue, bool isEqual)[] _propertyMin = [(0,1,true)];
+
+        public ReflectionHKLUser(ObjectFields fields) : base(fields) { }
 
         protected override bool ProcessChildren(ObjectFields field)
         {

@@ -61,9 +61,9 @@ internal sealed class DislocationGeometry
     private static DislocationGeometry FaceCenteredEdge(double a)
     {
         var frame = Axes((1, -1, 0), (1, 1, 1));
-        double neighbor = a / Math.Sqrt(2.0);
+        double neighbor = a / System.Math.Sqrt(2.0);
         double coreX = neighbor / 4.0;
-        double coreY = a / (2.0 * Math.Sqrt(3.0));
+        double coreY = a / (2.0 * System.Math.Sqrt(3.0));
 
         return new()
         {
@@ -81,9 +81,9 @@ internal sealed class DislocationGeometry
     private static DislocationGeometry FaceCenteredScrew(double a)
     {
         var frame = Axes((1, 1, -2), (1, 1, 1));
-        double neighbor = a / Math.Sqrt(2.0);
-        double coreX = a / (4.0 * Math.Sqrt(6.0));
-        double coreY = a / (2.0 * Math.Sqrt(3.0));
+        double neighbor = a / System.Math.Sqrt(2.0);
+        double coreX = a / (4.0 * System.Math.Sqrt(6.0));
+        double coreY = a / (2.0 * System.Math.Sqrt(3.0));
 
         return new()
         {
@@ -101,9 +101,9 @@ internal sealed class DislocationGeometry
     private static DislocationGeometry BodyCenteredEdge(double a)
     {
         var frame = Axes((1, 1, 1), (1, -1, 0));
-        double neighbor = a * Math.Sqrt(3.0) / 2.0;
+        double neighbor = a * System.Math.Sqrt(3.0) / 2.0;
         double coreX = neighbor / 6.0;
-        double coreY = a / (2.0 * Math.Sqrt(2.0));
+        double coreY = a / (2.0 * System.Math.Sqrt(2.0));
 
         return new()
         {
@@ -121,9 +121,9 @@ internal sealed class DislocationGeometry
     private static DislocationGeometry BodyCenteredScrew(double a)
     {
         var frame = Axes((-1, -1, 2), (1, -1, 0));
-        double neighbor = a * Math.Sqrt(3.0) / 2.0;
-        double coreX = a / (2.0 * Math.Sqrt(6.0));
-        double coreY = a / (2.0 * Math.Sqrt(2.0));
+        double neighbor = a * System.Math.Sqrt(3.0) / 2.0;
+        double coreX = a / (2.0 * System.Math.Sqrt(6.0));
+        double coreY = a / (2.0 * System.Math.Sqrt(2.0));
 
         return new()
         {

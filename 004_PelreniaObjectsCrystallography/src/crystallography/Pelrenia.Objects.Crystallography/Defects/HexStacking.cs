@@ -24,7 +24,7 @@ internal sealed class HexStacking
 
     private static IReadOnlyList<DefectVector> BuildFrame()
     {
-        var e1 = new DefectVector(Math.Sqrt(3.0) / 2.0, -0.5, 0.0);
+        var e1 = new DefectVector(System.Math.Sqrt(3.0) / 2.0, -0.5, 0.0);
         var e2 = new DefectVector(0.0, 0.0, 1.0);
 
         return [e1, e2, e1.Cross(e2)];
@@ -52,7 +52,7 @@ internal sealed class HexStacking
         Slip = new(shiftX, 0, shiftZ);
         determinant = t1x * t2z - t2x * t1z;
 
-        NearestNeighbor = Math.Min(a, Math.Sqrt(a * a / 3.0 + c * c / 4.0));
+        NearestNeighbor = System.Math.Min(a, System.Math.Sqrt(a * a / 3.0 + c * c / 4.0));
     }
 
     private static (double X, double Z) InPlane(DefectVector cartesian)
@@ -61,10 +61,10 @@ internal sealed class HexStacking
     public static HexStacking? TryCreate(DefectLattice lattice)
     {
         if (lattice.Sites.Count != 1 || lattice.PositionsPerCell != 2
-            || Math.Abs(lattice.A - lattice.B) > 1e-6
-            || Math.Abs(lattice.Alpha - 90) > 1e-6
-            || Math.Abs(lattice.Beta - 90) > 1e-6
-            || Math.Abs(lattice.Gamma - 120) > 1e-6)
+            || System.Math.Abs(lattice.A - lattice.B) > 1e-6
+            || System.Math.Abs(lattice.Alpha - 90) > 1e-6
+            || System.Math.Abs(lattice.Beta - 90) > 1e-6
+            || System.Math.Abs(lattice.Gamma - 120) > 1e-6)
         {
             return null;
         }
@@ -89,7 +89,7 @@ internal sealed class HexStacking
     }
 
     /// <summary>The stacking layer containing height <paramref name="y"/>.</summary>
-    public int LayerOf(double y) => (int)Math.Round(y / Spacing);
+    public int LayerOf(double y) => (int)System.Math.Round(y / Spacing);
 
     /// <summary>
     /// The stacking letter of a site in the slip frame: A, B or C by the number
@@ -106,8 +106,8 @@ internal sealed class HexStacking
             double f1 = (px * t2z - t2x * pz) / determinant;
             double f2 = (t1x * pz - px * t1z) / determinant;
 
-            if (Math.Abs(f1 - Math.Round(f1)) < LetterTolerance
-                && Math.Abs(f2 - Math.Round(f2)) < LetterTolerance)
+            if (System.Math.Abs(f1 - System.Math.Round(f1)) < LetterTolerance
+                && System.Math.Abs(f2 - System.Math.Round(f2)) < LetterTolerance)
             {
                 return "ABC"[copy];
             }

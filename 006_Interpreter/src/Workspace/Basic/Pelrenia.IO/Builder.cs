@@ -222,7 +222,7 @@ internal class Builder
             HashSet<int> lines = cell.VariableLines();
             foreach ((Variable owner, CellFunctionNode node) in found)
                 if (!node.IsBound && !rejected.Contains(node) && lines.Contains(owner.Line))
-                    if (!cell.Geometry.TryBind(node, ref code, ref message))
+                    if (!cell.Geometry.TryBind(node, out code, out message))
                     {
                         rejected.Add(node);
                         pools.ErrorsWrite(node.Line, code, "Cell", message);

@@ -1,4 +1,4 @@
-using Enumerators;
+using Pelrenia.Enumerators;
 
 namespace Pelrenia.Basic;
 

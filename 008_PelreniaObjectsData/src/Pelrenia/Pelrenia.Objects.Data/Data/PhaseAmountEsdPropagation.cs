@@ -108,9 +108,9 @@ namespace Pelrenia.Objects.Data {
                 }
                 for(int d = 0; d < densityVars.Count; d++)
                     terms.Add(new EsdTerm(int.MinValue, densityColumns[d][o], densityVars[d], densityVars[d]));
-                sigma2[o] = System.Math.Sqrt(EsdPropagation.Variance(
+                sigma2[o] = EsdPropagation.Propagate(
                     System.Runtime.InteropServices.CollectionsMarshal.AsSpan(terms),
-                    cov));
+                    cov, cov).Esd;
             }
             return sigma2;
         }

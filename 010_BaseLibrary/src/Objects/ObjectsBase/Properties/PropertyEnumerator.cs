@@ -44,7 +44,7 @@ namespace Pelrenia.Objects
             if (isError)
                 return;
 
-            var e = Enumerators.GetEnumeratorProperty(ObjectFields.Parameters[0].Item2);
+            var e = Enumerators.EnumeratorPropertyExtensions.GetEnumeratorProperty(ObjectFields.Parameters[0].Item2);
             if (e != (Enumerators.EnumeratorProperty)0)
             {
                 _value = e;

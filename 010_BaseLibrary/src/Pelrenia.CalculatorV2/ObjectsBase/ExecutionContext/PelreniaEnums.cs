@@ -8,6 +8,7 @@ public enum CalculationStage : byte
     Phase = 3,
     Reflection = 4,
     CalculateYc = 5,
+    Precalculation = Cell,
 }
 
 public enum FunctionLimitRecollection

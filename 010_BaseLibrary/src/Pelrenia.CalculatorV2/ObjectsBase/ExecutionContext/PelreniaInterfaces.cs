@@ -26,7 +26,7 @@ public interface IPools : IExecutionContext, IDiagnosticsSink, INodeRuntime, INo
 
     // --- expression evaluation
 
-    double EvaluateNode(Node node, CarrierToCalcule carrierCalc, CarrierReflection carrierRef, CarrierAlias carrierAlias);
+    double EvaluateNode(Node node, CarrierToCalcule carrierCalc = null, CarrierReflection carrierRef = null, CarrierAlias carrierAlias = null);
 
     void PushNodeErrors(Node root);
 
@@ -88,7 +88,7 @@ public interface IDiagnosticsSink
 
     void FunctionLimitParametersClear();
 
-    IReadOnlyList<(Node node, byte action, string message)> FunctionLimitParametersRead();
+    IReadOnlyList<(Node Node, byte Action, string Message)> FunctionLimitParametersRead();
 
     void FunctionLimitParametersAdd(IEnumerable<Node> nodes, byte action, string message);
 
@@ -110,7 +110,7 @@ public interface IDiagnosticsSink
     void NodesProblemWithoutVariablesAdd(IEnumerable<Node> value, string message, byte action);
     void NodesProblemWithoutVariablesClear();
     int NodesProblemWithoutVariablesCount();
-    IReadOnlyList<(IEnumerable<Node> nodes, string message, byte action)> NodesProblemWithoutVariablesRead();
+    IReadOnlyList<(IEnumerable<Node> Nodes, string Message, byte Action)> NodesProblemWithoutVariablesRead();
 }
 
 public interface IExecutionContext
@@ -176,7 +176,7 @@ public interface IExecutionContext
     CancellationTokenSource CancelParallel { get; }
     void SetCancelParallel(CancellationTokenSource value);
     bool isCancelOptimiation { get; }
-    void CancelOptimizationWrite(bool value);
+    void CancelOptimizationWrite(bool value = false);
 
     Pelrenia.ProcessCodeBasic.CancelTextOperation CancelInTextOperation { get; }
 

@@ -282,8 +282,8 @@ public class Node: IComparable, IVariableDependent, INodeDecimal, INode
         if (!IsInternalDependent) _value = GetValue(null, null, null);
     }
     [MethodImpl(MethodImplOptions.AggressiveOptimization)]
-    public virtual double GetValue(CarrierToCalcule carrierCalc,
-        CarrierReflection carrierRef, CarrierAlias carrierAlias)
+    public virtual double GetValue(CarrierToCalcule carrierCalc = null,
+        CarrierReflection carrierRef = null, CarrierAlias carrierAlias = null)
     {
         if (!Double.IsNaN(_value))
         {
@@ -418,7 +418,7 @@ public class Node: IComparable, IVariableDependent, INodeDecimal, INode
     /// Calcule the variance to a node
     /// </summary>
     public virtual void CalculeESD(CarrierToCalcule carrierCalc,
-        CarrierReflection carrierRef, CarrierAlias carrierAlias)
+        CarrierReflection carrierRef = null, CarrierAlias carrierAlias = null)
     {
         if (this.NodeUni != null && NodeUni is Number)
         {
@@ -632,6 +632,10 @@ public class Node: IComparable, IVariableDependent, INodeDecimal, INode
     {
         get { return (IsExpDependent || IsXPeakDependent || IsDReflectionDependent || IsIPeakDependent || IsXDependent || IsFwhmDependent || IsHKLDependent); }
     }
+    /// <summary>
+    /// True when the value depends on no variable and on no internal value (a fixed number)
+    /// </summary>
+    public bool IsConstant => (VariablesDependent == null || VariablesDependent.Count == 0) && !IsInternalDependent;
     public virtual bool IsPeakDependent
     {
         get { return (IsXPeakDependent || IsDReflectionDependent || IsIPeakDependent || IsFwhmDependent || IsHKLDependent); }

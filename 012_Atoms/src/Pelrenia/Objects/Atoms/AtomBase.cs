@@ -198,6 +198,13 @@ namespace Pelrenia.Objects.Atoms
             return new double[] { pools.EvaluateNode(nX), pools.EvaluateNode(nY), pools.EvaluateNode(nZ) };
         }
 
+        // The x, y, z, occupation and Uiso nodes, in the order they are written.
+        public Node nX => Parameters[0].ValueDecimal;
+        public Node nY => Parameters[1].ValueDecimal;
+        public Node nZ => Parameters[2].ValueDecimal;
+        public Node nOccupation => Parameters[3].ValueDecimal;
+        public Node nUiso => HasUiso ? Parameters[4].ValueDecimal : null;
+
         public double U11 => Uanis?.U11 ?? double.NaN;
         public double U22 => Uanis?.U22 ?? double.NaN;
         public double U33 => Uanis?.U33 ?? double.NaN;
@@ -492,14 +499,14 @@ namespace Pelrenia.Objects.Atoms
             if (pools.IsCancel || pools.isCancelOptimiation)
                 return;
 
-            base.PreCalcule(carrierCalc);
+            base.PreCalcule(carrierCalc, carrierRef);
             if (pools.IsCancel || pools.isCancelOptimiation)
                 return;
 
             for (int i = 0; i < Children?.Length; i++)
             {
                 if (pools.IsCancel || pools.isCancelOptimiation) return;
-                Children[i]?.PreCalcule(carrierCalc);
+                Children[i]?.PreCalcule(carrierCalc, carrierRef);
             }
             if (pools.IsCancel || pools.isCancelOptimiation)
                 return;
@@ -617,7 +624,7 @@ namespace Pelrenia.Objects.Atoms
             for (int i = 0; i < _elements.Count; i++)
             {
                 var el = _elements[i];
-                el.PreCalcule(carrierCalc);
+                el.PreCalcule(carrierCalc, null);
                 if (pools.IsCancel || pools.isCancelOptimiation)
                     return;
                 double occ = _dOccupation * el.Fraction;
@@ -904,7 +911,7 @@ namespace Pelrenia.Objects.Atoms
             double combinedEsd = combinedLeaves.Count == 0
                 ? 0.0
                 : NodeMethods.CalculeESD(() => nocc.GetValue(carrierCalc) * nfrac.GetValue(carrierCalc),
-                                          carrierCalc, null, null, leafNodes: combinedLeaves.ToArray());
+                                          carrierCalc, null, null, nodeArray: combinedLeaves.ToArray());
             resultAtom.Occupation = new NumberESD(
                 nocc.GetValue(carrierCalc) * nfrac.GetValue(carrierCalc), combinedEsd, "G6");
             if (el.AtomInfo?.Fns != null && el.AtomInfo.Fns.X != null)

@@ -19,6 +19,9 @@ namespace Pelrenia.Objects.Atoms
 
         public static readonly (string, short, short, double[], double[], double) VoidScattering = ("VA", 0, 0, new double[5], new double[5], 0d);
 
+        public static bool IsNull(this object value) => value is null;
+        public static bool IsNotNull(this object value) => value is not null;
+
         public static double[] GetDizimaSpecialPositions() => dizimaSpecialPosition;
         public static double[] GetSpecialPositions() => specialPosition;
         public static string[] GetStringSpecialPositionPositive() => stringSpecialPositionPositive;

@@ -1,4 +1,3 @@
-using Pelrenia.Compare;
 using Pelrenia.Enumerators;
 using Pelrenia.FileTools;
 using BaseLibrary.Math;
@@ -106,7 +105,7 @@ namespace Pelrenia.Objects.Functions
                 var error = XYEFileInfo[c].Process();
                 if (!string.IsNullOrEmpty(error))
                 {
-                    pools.ErrorsWrite(0, (int)Error.File, "", error);
+                    pools.ErrorsWrite(0, 110, "", error);
                 }
             }
 
@@ -220,7 +219,7 @@ namespace Pelrenia.Objects.Functions
             }
             if (dataFileName == 0)
             {
-                pools.ErrorsWrite(Line, (int)Error.NF, ObjectClass, "No xye file name was passed as a parameter");
+                pools.ErrorsWrite(Line, 1143, ObjectClass, "No xye file name was passed as a parameter");
             }
 
             if (pools.IsCancel) return;
@@ -246,23 +245,23 @@ namespace Pelrenia.Objects.Functions
                     }
                     catch (DirectoryNotFoundException ex)
                     {
-                        pools.ErrorsWrite(Line, (int)Error.WL, ObjectClass, $"Directory not found: {ex.Message}");
+                        pools.ErrorsWrite(Line, 120, ObjectClass, $"Directory not found: {ex.Message}");
                         return;
                     }
                     catch (FileNotFoundException ex)
                     {
-                        pools.ErrorsWrite(Line, (int)Error.File, ObjectClass, $"File not found: {ex.Message}");
+                        pools.ErrorsWrite(Line, 110, ObjectClass, $"File not found: {ex.Message}");
                         return;
                     }
                     catch (NotSupportedException ex)
                     {
-                        pools.ErrorsWrite(Line, (int)Error.Format, ObjectClass, $"File format not supported or corrupted: {ex.Message}");
+                        pools.ErrorsWrite(Line, 130, ObjectClass, $"File format not supported or corrupted: {ex.Message}");
                         return;
                     }
                 }
                 else
                 {
-                    pools.ErrorsWrite(Line, (int)Error.VList, ObjectClass, $"Parameter (index {c}) don't have file name format, must have a extension (exemple \".xye\")");
+                    pools.ErrorsWrite(Line, 2410, ObjectClass, $"Parameter (index {c}) don't have file name format, must have a extension (exemple \".xye\")");
                 }
             }
             //Verify if it is necessary to remove any data file

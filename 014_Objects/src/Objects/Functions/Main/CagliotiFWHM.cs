@@ -1,4 +1,3 @@
-using Pelrenia.Compare;
 using Pelrenia.Enumerators;
 using BaseLibrary.Math;
 using System;

@@ -1,4 +1,3 @@
-using Pelrenia.Compare;
 using Pelrenia.Enumerators;
 
 namespace Pelrenia.Objects.Functions
@@ -42,7 +41,7 @@ namespace Pelrenia.Objects.Functions
                 coef[c] = dNodes[c];
                 if (double.IsNaN(coef[c]))
                 {
-                    pools.AddErrorNode(TerminalLevel, Line, (int)Error.FC, ObjectClass, "", Parameters[c].ValueDecimal);
+                    pools.AddErrorNode(TerminalLevel, Line, 2210, ObjectClass, "", Parameters[c].ValueDecimal);
                     return;
                 }
             }

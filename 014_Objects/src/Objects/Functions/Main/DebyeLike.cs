@@ -1,4 +1,3 @@
-using Pelrenia.Compare;
 using Pelrenia.Enumerators;
 using BaseLibrary.Math;
 using System;
@@ -48,7 +47,7 @@ namespace Pelrenia.Objects.Functions
         {
             if (carrierCalc != null && carrierCalc.Lambda == 0 && dNodes.Length <= 2)
             {
-                pools.ErrorsWrite(Line, (int)Error.Calc, ObjectClass, "It is necessary a radiation to calcule this function");
+                pools.ErrorsWrite(Line, 4110, ObjectClass, "It is necessary a radiation to calcule this function");
             }
         }
     }

@@ -1,4 +1,3 @@
-using Pelrenia.Compare;
 using Pelrenia.Enumerators;
 using Pelrenia.Math.Nodes;
 using BaseLibrary.Math;
@@ -40,7 +39,7 @@ namespace Pelrenia.Objects.Functions
             if (dNodes.Length == 4)
             {
                 if ((dNodes[2] > 0 && dNodes[3] < 0) || (dNodes[2] < 0 && dNodes[3] > 0))
-                    pools.AddErrorNode(TerminalLevel, Line, (int)Error.Dependence, ObjectClass, string.Create(CultureInfo.InvariantCulture, $"Parameters wl (={dNodes[2]:G3}) and wr (={dNodes[3]:G3}) must have same signs"), [Parameters[2].ValueDecimal, Parameters[3].ValueDecimal]);
+                    pools.AddErrorNode(TerminalLevel, Line, 2230, ObjectClass, string.Create(CultureInfo.InvariantCulture, $"Parameters wl (={dNodes[2]:G3}) and wr (={dNodes[3]:G3}) must have same signs"), [Parameters[2].ValueDecimal, Parameters[3].ValueDecimal]);
             }
         }
         public override void CalculeYc(in double parX, ref double parY)

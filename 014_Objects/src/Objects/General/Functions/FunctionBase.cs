@@ -1,5 +1,3 @@
-using BaseLibrary.Erros;
-using BaseLibrary.Files;
 using BaseLibrary.Numbers;
 using Pelrenia.Enumerators;
 using Pelrenia.Math;
@@ -15,7 +13,7 @@ namespace Pelrenia.Objects.Functions
 {
     public class FunctionBase : ObjectBase
     {
-        private static readonly PropertyType[][] _parametersType = [[], []];
+        private static readonly PropertyType[][] _parametersType = [[PropertyType.Decimal, PropertyType.Infinity]];
         protected override PropertyType[][] ParametersType => _parametersType;
         protected override int TerminalLevel => 3;
         protected double[] dNodes;
@@ -94,7 +92,7 @@ namespace Pelrenia.Objects.Functions
                         resultsFunc.Parameters.Add(new(double.NaN, double.NaN));
                         continue;
                     }
-                    node.CalculeESD(carrierExp.carrierCalc);
+                    node.CalculeESD(carrierExp.carrierCalc, null, null);
                     resultsFunc.Parameters.Add(
                         new(pools.EvaluateNode(node, carrierExp.carrierCalc), node.ESD, "G9", node.GetNodeString()));
                 }

@@ -1,7 +1,7 @@
-using BaseLibrary.Files;
 using Pelrenia.Enumerators;
 using Pelrenia.Math;
 using Pelrenia.Math.Nodes;
+using Pelrenia.Objects.AllCarriers;
 using Pelrenia.Results;
 using System;
 
@@ -36,7 +36,7 @@ namespace Pelrenia.Objects.Functions
             for (int i = 0; i < Parameters.Count; i++)
             {
                 if (Parameters[i] != null)
-                    points[i] = Parameters[i].ValueArrayFloat.GetValue(carrierCalc);
+                    points[i] = Parameters[i].ValueArrayFloat.GetValue(carrierCalc, null, null);
             }
             VerifyPreCalcule(carrierCalc);
         }
@@ -105,15 +105,15 @@ namespace Pelrenia.Objects.Functions
             if (Parameters == null) return;
 
             if (Parameters.Count < 2)
-                pools.AddErrorNode(TerminalLevel, Line, (int)Error.funcInterpolationHasNotTwoNumbers, ObjectClass,
-                $"Interpolation must have at least two parameters");
+                pools.AddErrorNode(TerminalLevel, Line, 1132, ObjectClass,
+                $"Interpolation must have at least two parameters", (Node)null);
 
             for (int i = 0; i < Parameters.Count; i++)
             {
                 if (Parameters[i].ValueArrayFloat.Count != 1 && Parameters[i].ValueArrayFloat.Count != 2)
                 {
-                    pools.AddErrorNode(TerminalLevel, Line, (int)Error.experimentalArrayNumerOfColumnNotValid, ObjectClass,
-                        $"ArrayDecimal parameters must have one or two decimal");
+                    pools.AddErrorNode(TerminalLevel, Line, 2310, ObjectClass,
+                        $"ArrayDecimal parameters must have one or two decimal", (Node)null);
                     break;
                 }
             }
@@ -133,12 +133,12 @@ namespace Pelrenia.Objects.Functions
                         var node = Parameters[i].ValueArrayFloat.GetNode(j);
                         if (node == null)
                         {
-                            double[] values = Parameters[i].ValueArrayFloat.GetValue(carrierExp.carrierCalc);
+                            double[] values = Parameters[i].ValueArrayFloat.GetValue(carrierExp.carrierCalc, null, null);
                             resultsFunc.ParametersArray[i][j] = new BaseLibrary.Numbers.NumberESD(values[j], double.NaN);
                             continue;
                         }
 
-                        node.CalculeESD(carrierExp.carrierCalc);
+                        node.CalculeESD(carrierExp.carrierCalc, null, null);
                         resultsFunc.ParametersArray[i][j] = new BaseLibrary.Numbers.NumberESD(pools.EvaluateNode(node, carrierExp.carrierCalc), node.ESD, "G10", node.GetNodeString());
                     }
                 }

@@ -1,4 +1,3 @@
-using BaseLibrary.Files;
 using Pelrenia.Enumerators;
 using System;
 

@@ -1,6 +1,3 @@
-using BaseLibrary.Erros;
-using BaseLibrary.Files;
-using Pelrenia.Erros;
 using Pelrenia.Enumerators;
 using Pelrenia.Math;
 using Pelrenia.Math.Nodes;

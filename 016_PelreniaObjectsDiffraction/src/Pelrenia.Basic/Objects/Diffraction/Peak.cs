@@ -1,10 +1,6 @@
 using BaseLibrary.Collections;
-using BaseLibrary.General;
 using BaseLibrary.Math;
-using Pelrenia.CrystallographyMath;
-using Pelrenia.Decomposition;
 using Pelrenia.Enumerators;
-using Pelrenia.Errors;
 using Pelrenia.Math;
 using Pelrenia.Math.Matrix;
 using Pelrenia.Math.Nodes;
@@ -12,10 +8,7 @@ using Pelrenia.Objects.AllCarriers;
 using Pelrenia.Objects.AllCarrierss;
 using Pelrenia.Objects.ObjectsBase;
 using Pelrenia.Objects.Profiles;
-using Pelrenia.Objects.Variables;
-using Pelrenia.ProcessCode;
 using Pelrenia.Results;
-using Pelrenia.Results.ProfilesIntensity;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
@@ -210,6 +203,35 @@ namespace Pelrenia.Objects.Diffraction
                 return;
             }
         }
+        /// <summary>
+        /// Soma o perfil do peak (area I) em ys: o perfil resultado do peak, ou o da reflexao (carrierProf), e levado da
+        /// grade XNC para os pontos de cada segmento que contem xPeak.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.AggressiveOptimization)]
+        public void CalculeYc(double[][] ys, CarrierExperimental carrierExp, CarrierPhase? carrierPha, CarrierReflection? carrierRef,
+            CarrierProfile? carrierProf)
+        {
+            ProfileInfo? info = (carrierProfPeak ?? carrierProf)?.infoResult;
+            double[][] X = carrierExp.carrierCalc.X;
+            if (info?.Y == null || carrierExp.XNC == null || info.Y.Length != carrierExp.XNC.Length || info.Y.Length < 2 || double.IsNaN(I) || X == null)
+                return;
+
+            double area = ProfileMethods.CalculeNumericArea(info.Y, carrierExp.XNC, carrierExp.XNC[1] - carrierExp.XNC[0]);
+            if (!(area > 0))
+                return;
+
+            info.xPeak = xPeak;
+            for (int s = 0; s < ys.Length && s < X.Length; s++)
+            {
+                if (X[s] == null || X[s].Length == 0 || xPeak < X[s][0] || xPeak > X[s][^1])
+                    continue;
+                int index = System.Array.BinarySearch(X[s], xPeak);
+                info.IndexXPeak = index >= 0 ? index : ~index;
+                info.indexXYE = s;
+                ProfileMethods.TransposeXNC2X(ys[s], X[s], carrierExp.XNC, info, I / area, carrierExp.dCutOff, carrierExp);
+            }
+        }
+
         private void ProcessCarrierProfilePeak()
         {
             if (carrierProfPeak == null)

@@ -65,6 +65,7 @@ namespace Pelrenia.Execution.Helpers
                         continue;
                     }
 
+                    this.writer.WriteLine("Invalid argument: " + arg);
                     context.IsError = true;
                     return new GOSResult(false, "Invalid argument: " + arg);
                 }

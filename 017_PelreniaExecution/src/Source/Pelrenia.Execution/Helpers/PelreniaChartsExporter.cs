@@ -31,7 +31,7 @@ namespace Pelrenia.Execution.Helpers
             {
                 this.writer.WriteLine("Get and write experimental and calculated datas in file(s):");
 
-                var (x, y, yc, yb, re) = interpreter.GetDatas();
+                var (x, y, yc, yb, re) = interpreter.GetChartData();
                 if (!HasUsableData(x))
                 {
                     return new GOSResult(true, "No chart data available");

@@ -1,5 +1,4 @@
 using BaseLibrary.Collections;
-using Pelrenia.Objects.Overloads;
 using Pelrenia.Crystallography.Symbols;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;

@@ -1,6 +1,5 @@
 using System.Globalization;
 using BaseLibrary.Math;
-using Pelrenia.Objects.Core;
 using Pelrenia.Results;
 
 namespace Pelrenia.Objects.Crystallography.Defects;
@@ -25,7 +24,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
 
         block.Origin = core;
         block.Frame = CloseStacking.Frame;
-        block.NearestNeighborDistance = a / Math.Sqrt(2d);
+        block.NearestNeighborDistance = a / System.Math.Sqrt(2d);
 
         // The layers at or below layer 0 keep their heights, the layers above them move up by one spacing, and a copy of layer -1 fills the plane that layer 1 left. Without requested cells, atoms pushed out of the top of the block are dropped.
         List<(string Element, DefectVector Position, int Height)> moved = [];
@@ -47,7 +46,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
             return;
         }
 
-        moved = [.. moved.OrderBy(t => t.Height).ThenBy(t => Math.Round(t.Position.Z, 6)).ThenBy(t => Math.Round(t.Position.X, 6))];
+        moved = [.. moved.OrderBy(t => t.Height).ThenBy(t => System.Math.Round(t.Position.Z, 6)).ThenBy(t => System.Math.Round(t.Position.X, 6))];
         int bottom = moved.Count > 0 ? moved[0].Height : 0;
         List<DefectAtom> atoms = [.. moved.Select(t => new DefectAtom(t.Element, t.Position, t.Position, DefectAtomClass.Host) { Layer = t.Height - bottom })];
 
@@ -122,7 +121,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
             return;
         }
 
-        moved = [.. moved.OrderBy(t => t.Height).ThenBy(t => Math.Round(t.Position.Z, 6)).ThenBy(t => Math.Round(t.Position.X, 6))];
+        moved = [.. moved.OrderBy(t => t.Height).ThenBy(t => System.Math.Round(t.Position.Z, 6)).ThenBy(t => System.Math.Round(t.Position.X, 6))];
         int bottom = moved.Count > 0 ? moved[0].Height : 0;
         List<DefectAtom> atoms = [.. moved.Select(t => new DefectAtom(t.Element, t.Position, t.Position, DefectAtomClass.Host) { Layer = t.Height - bottom })];
 
@@ -166,7 +165,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
 
         // The boundary plane and its frame: {110} for B2, {111} for L1_2; B2 translates by a/2<111>, L1_2 by a/2<1-10>.
         IReadOnlyList<DefectVector> frame = b2 ? [new DefectVector(0d, 0d, 1d), new DefectVector(1d, -1d, 0d).Normalized(), new DefectVector(1d, 1d, 0d).Normalized()] : CloseStacking.Frame;
-        double spacing = b2 ? a / Math.Sqrt(2d) : a / Math.Sqrt(3d);
+        double spacing = b2 ? a / System.Math.Sqrt(2d) : a / System.Math.Sqrt(3d);
 
         // The translation, in fractional coordinates, that swaps the species of the ordered cell.
         double[] shift = b2 ? [0.5, 0.5, 0.5] : [0.5, -0.5, 0d];
@@ -220,10 +219,10 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
         if (corner == null || other == null)
             return null;
         double[] c = corner.Positions[0];
-        if (other.Positions.Count == 1 && DefectLattice.SameModuloLattice(Reduced(other.Positions[0]), new[] { 0.5d, 0.5d, 0.5d }, 0.0001))
+        if (other.Positions.Count == 1 && DefectLattice.SameModuloLattice(other.Positions[0], new[] { 0.5d, 0.5d, 0.5d }, 0.0001))
             return "B2";
         double[][] faces = [new[] { 0.0, 0.5, 0.5 }, new[] { 0.5, 0.0, 0.5 }, new[] { 0.5, 0.5, 0.0 }];
-        if (other.Positions.Count == 3 && faces.All(f => DefectLattice.SameModuloLattice(Reduced(f), Reduced(c))))
+        if (other.Positions.Count == 3 && faces.All(f => other.Positions.Any(q => DefectLattice.SameModuloLattice([q[0] - c[0], q[1] - c[1], q[2] - c[2]], f, 0.0001))))
             return "L1_2";
         return null;
     }
@@ -287,7 +286,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
 
     /// <summary>The fraction of the Burgers vector that a rigid slip reaches at a dipole position: a linear ramp of the core coordinate across the block, clamped to zero on the left and one on the right.</summary>
     internal static double RigidSlipFraction(double xd, double h)
-        => Math.Clamp((xd + h) / (2d * h), 0d, 1d);
+        => System.Math.Clamp((xd + h) / (2d * h), 0d, 1d);
 
     /// <summary>The points displaced by a rigid slip: every point above the slip plane moves by the same <paramref name="slip" />. <paramref name="mean" /> is the mean displacement over the points, which is subtracted from every displaced position.</summary>
     private static List<DefectAtom> RigidSlipFrameAtoms(List<LatticePoint> points, double slip, out DefectVector mean)

@@ -10,6 +10,26 @@ using Pelrenia.Math.Nodes;
         {
         #region Bond valence math
 
+        /// <summary>
+        /// One bond-valence site per result line of the Cell, at the refined coordinates: the label,
+        /// ion and frozen positions of its atom, its element, oxidation state and occupation (times
+        /// the fraction for an element of a site).
+        /// </summary>
+        private List<BondValenceSite> ValenceSites(double[][] x)
+            {
+            frozenPositions ??= FreezePositions(x);
+            var sites = new List<BondValenceSite>();
+            foreach (var (atom, a, e) in cell.ResultLines())
+                {
+                var positions = Enumerable.Range(0, frozenPositions[a].Length).Select(p => PositionOf(a, p, x, [0, 0, 0])).ToArray();
+                var (ion, z, nox) = e < 0 ? (atom.ScateringFactor.Item1, atom.ScateringFactor.Item2, atom.NoxForBondValence)
+                    : (atom.Elements[e].IonType, atom.Elements[e].AtomicNumber, atom.Elements[e].ScateringFactor.Valence);
+                var element = Pelrenia.Objects.Atoms.AtomicWeight.AtomicInfos.FirstOrDefault(i => i.AtomicNumber == z)?.Symbol ?? string.Empty;
+                sites.Add(new BondValenceSite(new BondSite(atom.Label ?? string.Empty, ion, z, positions, !string.IsNullOrEmpty(atom.Label), x[a]),
+                    element, nox, e < 0 ? Occupation(a) : Occupation(a) * Fraction(atom.Elements[e])));
+                }
+            return sites;
+            }
         /// <summary>Evaluates a bond-valence function, with a diagnostic when its thermal correction is unknown.</summary>
         private double Valence(CellFunctionNode node, Binding binding, double[][] x, iMatrix g, out string? error, ref int code)
             {

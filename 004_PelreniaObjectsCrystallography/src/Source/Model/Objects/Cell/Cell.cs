@@ -3,7 +3,6 @@ using BaseLibrary.DependencyInjection;
 using Pelrenia.Crystallography;
 using Pelrenia.Crystallography.Symbols;
 using Pelrenia.Enumerators;
-using Pelrenia.IO;
 using Pelrenia.Math.Matrix;
 using Pelrenia.Math.Nodes;
 using Pelrenia.Objects.Atoms;
@@ -144,7 +143,7 @@ namespace Pelrenia.Objects.Crystallography
             if (BondValenceRestraintThermal is { } thermal)
             {
                 var allThermal = new List<(Node, Node, Node, string, int)>();
-                allThermal.AddRange(Geometry.BondValenceSites(thermal.Line, includeSymmetryEquivalents: true)
+                allThermal.AddRange(Geometry.BondValenceSites(thermal.Line, thermal: true)
                     .Select(s => ((Node)s.Item1, (Node)s.Item2, thermal.Sigma,
                         s.Item3, thermal.Line)));
                 return allThermal.AsReadOnly();
@@ -221,7 +220,7 @@ namespace Pelrenia.Objects.Crystallography
                     var clash = Children[0] is BondValenceRestraintThermal
                         ? BondValenceFormsTogetherText
                         : "BondValenceRestraint can be written only once in a Cell";
-                    pools.ErrorsWrite(field.Line, FileReadErrors.NameValuesItemError, field.ObjectClass, clash);
+                    pools.ErrorsWrite(field.Line, 1160, field.ObjectClass, clash);
                 }
                 return true;
             }
@@ -245,7 +244,7 @@ namespace Pelrenia.Objects.Crystallography
                     var clash = Children[0] is BondValenceRestraint
                         ? BondValenceFormsTogetherText
                         : "BondValenceRestraintThermal can be written only once in a Cell";
-                    pools.ErrorsWrite(field.Line, FileReadErrors.NameValuesItemError, field.ObjectClass, clash);
+                    pools.ErrorsWrite(field.Line, 1160, field.ObjectClass, clash);
                 }
                 return true;
             }
@@ -256,7 +255,7 @@ namespace Pelrenia.Objects.Crystallography
                 return true;
             }
 
-            if (field.AtomConstructor(ref _atoms, ref CountChildrenList[0], SpaceGroup.WyckoffInfos, wyckoffServices))
+            if (AtomMethods.AtomConstructor(field, ref _atoms, ref CountChildrenList[0], SpaceGroup.WyckoffInfos, wyckoffServices))
             {
                 return true;
             }
@@ -353,7 +352,7 @@ namespace Pelrenia.Objects.Crystallography
             {
                 if (string.Equals(_rigidBodies[j].Name, rigid.Name, System.StringComparison.OrdinalIgnoreCase))
                 {
-                    pools.ErrorsWrite(field.Line, FileReadErrors.NameValuesItemError,
+                    pools.ErrorsWrite(field.Line, 1160,
                         field.ObjectClass, $"The RigidBody {rigid.Name} is already written in this Cell");
                     return;
                 }

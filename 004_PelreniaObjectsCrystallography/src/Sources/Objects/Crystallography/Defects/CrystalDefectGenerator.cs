@@ -2,23 +2,6 @@ namespace Pelrenia.Objects.Crystallography.Defects;
 
 public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, ICrystalDefectGenerator, IIonicDefectGenerator
 {
-    private sealed partial record IonicPlacement
-    {
-        public int Count { get; init; }
-
-        public IonicSlot Slot { get; init; }
-
-        public DefectAtomClass? Class { get; init; }
-
-        public void Deconstruct(out KrogerVinkSpecies Species, out int Count, out IonicSlot Slot, out DefectAtomClass? Class)
-        {
-            Species = this.Species;
-            Count   = this.Count;
-            Slot    = this.Slot;
-            Class   = this.Class;
-        }
-    }
-
     private sealed record IonicUnit(
         DefectReaction Reaction,
         IReadOnlyList<IonicPlacement> Dopants,
@@ -36,7 +19,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
 
         public bool IsLine => Item.Kind is DefectKind.EdgeDislocation or DefectKind.ScrewDislocation;
 
-        public bool IsSite => Item.Kind is DefectKind.Vacancy or DefectKind.Interstitial or DefectKind.SubstitutionalImpurity
+        public bool IsSite => Item.Kind is DefectKind.Vacancy or DefectKind.Interstitial or DefectKind.SubstitutionalLarger or DefectKind.SubstitutionalSmaller
             or DefectKind.DumbbellInterstitial;
 
         public DefectVector Center { get; set; }

@@ -183,7 +183,7 @@ public sealed class AtomicStrain : IAtomicStrain
             return double.NaN;
 
         double projection = du.Dot(b) / magnitude;
-        return projection - magnitude * Math.Ceiling(projection / magnitude - 0.5);
+        return projection - magnitude * System.Math.Ceiling(projection / magnitude - 0.5);
     }
 
     private static AtomStrainMeasure FromDeformation(double[,] f, int matched, int rejected, StrainTemplate kind)
@@ -210,7 +210,7 @@ public sealed class AtomicStrain : IAtomicStrain
         if (!(sine > 0))
             return DefectVector.Zero;
 
-        double angle = Math.Atan2(sine, (r[0, 0] + r[1, 1] + r[2, 2] - 1) / 2);
+        double angle = System.Math.Atan2(sine, (r[0, 0] + r[1, 1] + r[2, 2] - 1) / 2);
         return angle / sine * axis;
     }
 
@@ -314,7 +314,7 @@ public sealed class AtomicStrain : IAtomicStrain
             {
                 double sum = 0;
                 for (int k = 0; k < 3; k++)
-                    sum += vectors[i, k] * vectors[j, k] * Math.Sqrt(principal[k]);
+                    sum += vectors[i, k] * vectors[j, k] * System.Math.Sqrt(principal[k]);
                 u[i, j] = sum;
             }
 
@@ -325,7 +325,7 @@ public sealed class AtomicStrain : IAtomicStrain
                 {
                     double sum = 0;
                     for (int k = 0; k < 3; k++)
-                        sum += vectors[i, k] * vectors[j, k] / Math.Sqrt(principal[k]);
+                        sum += vectors[i, k] * vectors[j, k] / System.Math.Sqrt(principal[k]);
                     uInverse[i, j] = sum;
                 }
         }
@@ -356,7 +356,7 @@ public sealed class AtomicStrain : IAtomicStrain
             }
         }
 
-        private (long, long, long) Key(DefectVector p) => ((long)Math.Floor(p.X / radius), (long)Math.Floor(p.Y / radius), (long)Math.Floor(p.Z / radius));
+        private (long, long, long) Key(DefectVector p) => ((long)System.Math.Floor(p.X / radius), (long)System.Math.Floor(p.Y / radius), (long)System.Math.Floor(p.Z / radius));
 
         /// <summary>Appends <paramref name="output" /> with the vectors from point <paramref name="i" /> to every other point within the cutoff.</summary>
         public void Neighbours(int i, List<DefectVector> output)

@@ -242,7 +242,7 @@ namespace Pelrenia
         }
 
         /// <summary>Recoleta de limites de função em curso, ou null fora da recoleta.</summary>
-        public FunctionLimitRecollection? FunctionLimitRecollection {
+        public FunctionLimitRecollection FunctionLimitRecollection {
             get => runContext.FunctionLimitRecollection;
             set => runContext.FunctionLimitRecollection = value;
         }
@@ -274,7 +274,7 @@ namespace Pelrenia
         /// <summary>
         /// Barreira isolada dos canais de otimização. Null = comportamento legado.
         /// </summary>
-        public OptimizationErrorBarrier? OptimizationErrorBarrier {
+        public OptimizationErrorBarrier OptimizationErrorBarrier {
             get => runContext.OptimizationErrorBarrier;
             set => runContext.OptimizationErrorBarrier = value;
         }
@@ -386,7 +386,7 @@ namespace Pelrenia
             // Na otimização com barreira de estágio, o erro é diferido.
             if (IsOptimize && StageBarrier.CanDefer(runContext) &&
                 StageBarrier.TryDefer(runContext, () => ErrorsWriteIfNoVariableProblem(line, code, objectType, message),
-                    optFailure: !OnlyCalculeNode, protectPasante: true))
+                    failsItem: !OnlyCalculeNode, late: true))
             {
                 return;
             }
@@ -509,7 +509,7 @@ namespace Pelrenia
                     bool optFailure = wouldCancel.Value && !OnlyCalculeNode;
                     if (StageBarrier.TryDefer(runContext,
                         () => AddErrorNodeCore(levelTerminal, line, code, objectType, objectMessage, nodes, isFromOtherList),
-                        optFailure, protectPasante: false))
+                        optFailure, late: false))
                     {
                         return optFailure;
                     }
@@ -632,7 +632,7 @@ namespace Pelrenia
                 bool optFailure = !OnlyCalculeNode;
                 if (StageBarrier.TryDefer(runContext,
                     () => AddErrorNodeCore(levelTerminal, line, code, objectType, objectMessage, node),
-                    optFailure, protectPasante: false))
+                    optFailure, late: false))
                 {
                     return optFailure;
                 }
@@ -708,7 +708,7 @@ namespace Pelrenia
             return atLeastOneFound;
         }
 
-        public double EvaluateNode(Node node, CarrierToCalcule carrierCalc, CarrierReflection carrierRef, CarrierAlias carrierAlias)
+        public double EvaluateNode(Node node, CarrierToCalcule carrierCalc = null, CarrierReflection carrierRef = null, CarrierAlias carrierAlias = null)
         {
             if (runContext.IsCancelAsync)
                 return double.NaN;
@@ -911,7 +911,7 @@ namespace Pelrenia
 
             if (IsOptimize && StageBarrier.CanDefer(runContext) &&
                 StageBarrier.TryDefer(runContext, () => CommitFunctionLimit(nodesProblem, variablesFitTemp, IsCulprit, message, action),
-                    optFailure: false, protectPasante: false))
+                    failsItem: false, late: false))
             {
                 return;
             }

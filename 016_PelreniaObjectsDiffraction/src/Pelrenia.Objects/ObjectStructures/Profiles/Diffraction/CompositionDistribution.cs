@@ -10,7 +10,7 @@ using Pelrenia.Math.Nodes;
 using Pelrenia.Objects;
 using Pelrenia.Objects.Atoms;
 using Pelrenia.Objects.Crystallography;
-using Pelrenia.ProcessCodeBasic.ProcessTextServices;
+using static Pelrenia.ProcessCodeBasic.ProcessTextServices;
 
 /// <summary>
 /// A composition distribution: spreads a phase over a grid of compositions x between xmin and xmax, weighting
@@ -101,12 +101,12 @@ public sealed class CompositionDistribution : ObjectBase
 
     protected override PropertyType[][] ParametersType => _parametersType;
     protected override string[][] ParametersIdentifier => _parameterIdentifier;
-    protected override (int index, object value)[][] ParameterDefault => _parameterDefault;
-    protected override (int index, object value, bool canExistingVariable)[][] ParameterMin => _parameterMin;
+    protected override (int, object)[][] ParameterDefault => _parameterDefault;
+    protected override (int, object, bool)[][] ParameterMin => _parameterMin;
     protected override PropertyType[] PropertiesType => _propertiesType;
     protected override string[] PropertyNames => _propertyNames;
-    protected override (int index, object value)[] PropertyDefault => _propertyDefault;
-    protected override (int index, object value)[] PropertyPossibilities => _propertyPossibilities;
+    protected override (int, object)[] PropertyDefault => _propertyDefault;
+    protected override (int, object)[] PropertyPossibilities => _propertyPossibilities;
 
     /// <summary>
     /// The limits of the composition grid, evaluated at verification; NaN until the verification succeeds.
@@ -138,7 +138,7 @@ public sealed class CompositionDistribution : ObjectBase
     /// The name of the phase's variable that depends on x, if it has a parameter at all.
     /// </summary>
     public string VariableName => this.ObjectFields.Parameters is List<(NodeType, string, int)> fields
-        && fields.Count > 0 && fields[0].Item1 == NodeType.Identifier ? fields[0].Item2 : null;
+        && fields.Count > 0 && fields[0].Item1 == NodeType.Variable ? fields[0].Item2 : null;
 
     /// <summary>
     /// Whether a parameter is the name of the phase's variable that depends on x: it's then a plain number that
@@ -238,7 +238,7 @@ public sealed class CompositionDistribution : ObjectBase
             string.Create(CultureInfo.InvariantCulture, $"CompositionDistribution weights can't be calculated: center {center:G6}, width {width:G6}, skew {skew:G6} (width must be more than zero)"), nodesFullProblems);
         if (nodesFullProblems.Count > 0)
             pools.ProcessNodeProblemsWhitoutVariables(nodesFullProblems,
-                degenerate ? "width" : "composition weights", ObjectClass, degenerate ? (byte)3 : (byte)2);
+                degenerate ? "width" : "composition weights", ObjectClass, degenerate ? (byte)3 : (byte)2, degenerate ? 0 : double.NaN);
         return false;
     }
 

@@ -1,7 +1,4 @@
 using System.Globalization;
-using Pelrenia.Objects.Atoms.Elements;
-using Pelrenia.Objects.Atoms.Studies;
-using ElementData = Pelrenia.Objects.Atoms.Studies.ElementData;
 
 namespace Pelrenia.Objects.Crystallography.Defects;
 
@@ -30,7 +27,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
             var displacement = edge
                 ? DefectFields.Edge(x, y, b, poisson, coreRadius)
                 : DefectFields.Screw(x, y, b);
-            var cls = Math.Sqrt(x * x + y * y) < 2 * b
+            var cls = System.Math.Sqrt(x * x + y * y) < 2 * b
                 ? DefectAtomClass.NearDislocation
                 : DefectAtomClass.Ordinary;
             atoms.Add(new DefectAtom(point.Element, p + displacement, p, cls)
@@ -194,10 +191,10 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
 
         var line = DislocationGeometry.TryCreate(lattice, edge: true, IsCubic);
         double materialA = request.MaterialLattice is > 0 ? request.MaterialLattice.Value : lattice.A;
-        double spacing = lattice.A / Math.Sqrt(6);
+        double spacing = lattice.A / System.Math.Sqrt(6);
         double size = line.BurgersLength;
         double width = StackingFaultMaterials.StackingFaultWidth(
-            request.ShearModulus, materialA / Math.Sqrt(6), block.Poisson, request.StackingFaultEnergy, Math.PI / 2);
+            request.ShearModulus, materialA / System.Math.Sqrt(6), block.Poisson, request.StackingFaultEnergy, System.Math.PI / 2);
         double drawnWidth = width * lattice.A / materialA;
         var originCart = lattice.ToCartesian(lattice.Sites[0].Positions[0].ToArray());
         var core = DefectLattice.FromFrame(line.Core, originCart, line.Frame);
@@ -217,7 +214,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
         }
 
         double h = domain?.Half.Y ?? block.BlockCells * lattice.A;
-        double halfWidth = domain?.Half.X ?? Math.Max(h, drawnWidth / 2 + 2 * lattice.A);
+        double halfWidth = domain?.Half.X ?? System.Math.Max(h, drawnWidth / 2 + 2 * lattice.A);
         if (domain == null && halfWidth > 30 * lattice.A)
         {
             animation.Diagnostics.Add(string.Format(
@@ -227,7 +224,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
                 width));
             return;
         }
-        double halfS = domain?.Half.Z ?? lattice.A * Math.Sqrt(6) / 4;
+        double halfS = domain?.Half.Z ?? lattice.A * System.Math.Sqrt(6) / 4;
         var template = new DefectBlock();
         if (!TryEnumerate(template, lattice, block, core, line.Frame, new DefectVector(halfWidth, h, halfS), out var points))
         {
@@ -243,7 +240,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
         }
 
         double cutoff = block.CoreRadius is > 0 ? block.CoreRadius.Value : size;
-        double apex = lattice.A / (2 * Math.Sqrt(6));
+        double apex = lattice.A / (2 * System.Math.Sqrt(6));
         var trailing = new DefectVector(size / 2, 0, -apex);
         var leading = new DefectVector(size / 2, 0, apex);
         var stacking = new CloseStacking(lattice.A);
@@ -358,8 +355,8 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
         foreach (var atom in atoms)
         {
             var r = atom.Reference;
-            if (Math.Abs(r.X - x) >= halfWidth) continue;
-            int index = (int)Math.Floor(r.Y / stacking.Spacing);
+            if (System.Math.Abs(r.X - x) >= halfWidth) continue;
+            int index = (int)System.Math.Floor(r.Y / stacking.Spacing);
             if (!layers.TryGetValue(index, out var held) || Closer(r, held.Reference, x))
                 layers[index] = atom;
         }
@@ -387,9 +384,9 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
     /// <summary>True when <paramref name="r"/> is closer to the line than <paramref name="held"/> is.</summary>
     private static bool Closer(DefectVector r, DefectVector held, double x)
     {
-        double dx = Math.Abs(r.X - x), hx = Math.Abs(held.X - x);
-        if (Math.Abs(dx - hx) > 1e-9) return dx < hx;
-        if (Math.Abs(Math.Abs(r.Z) - Math.Abs(held.Z)) > 1e-9) return Math.Abs(r.Z) < Math.Abs(held.Z);
+        double dx = System.Math.Abs(r.X - x), hx = System.Math.Abs(held.X - x);
+        if (System.Math.Abs(dx - hx) > 1e-9) return dx < hx;
+        if (System.Math.Abs(System.Math.Abs(r.Z) - System.Math.Abs(held.Z)) > 1e-9) return System.Math.Abs(r.Z) < System.Math.Abs(held.Z);
         return r.Z < held.Z;
     }
 
@@ -402,7 +399,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
 
         string ratios = string.Format(
             CultureInfo.InvariantCulture, "d = {0:0.0} Å = {1:0.0} |b| = {2:0.0} |b_p|",
-            width, width / (materialA / Math.Sqrt(2)), width / (materialA / Math.Sqrt(6)));
+            width, width / (materialA / System.Math.Sqrt(2)), width / (materialA / System.Math.Sqrt(6)));
 
         if (k == frames - 1) return
             "The partials stop where their repulsion balances the energy of the fault between them: " + ratios +
@@ -483,8 +480,8 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
                 corePath[k] = free ? -halfWidth + 2 * halfWidth * k / (frames - 1) : -2 * halfWidth + 4 * halfWidth * k / (frames - 1);
         }
 
-        double nearest = corePath.Min(Math.Abs);
-        int circuitFrame = Array.FindIndex(corePath, x => Math.Abs(x) <= nearest + 1e-9);
+        double nearest = corePath.Min(System.Math.Abs);
+        int circuitFrame = Array.FindIndex(corePath, x => System.Math.Abs(x) <= nearest + 1e-9);
         var frameList = new List<DefectBlock>(frames);
         var texts = new List<string>(frames);
         IReadOnlyList<(int A, int B)> referenceBonds = null;
@@ -509,7 +506,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
                 Bonds = Bonds(atoms, a),
                 ReferenceBonds = referenceBonds,
                 Annotations = GlideAnnotations(edge, burgers, burgersText, a, halfWidth, x,
-                    lastSpanVisible: k == frames - 1, residual, template.Domain),
+                    last: k == frames - 1, residual, template.Domain),
                 Illustrative = illustrative,
             };
             if (k == circuitFrame)

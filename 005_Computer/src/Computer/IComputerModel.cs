@@ -1,0 +1,7 @@
+namespace Pelrenia.Computer
+{
+    internal interface IComputerModel
+    {
+        void Process();
+    }
+}

@@ -1,0 +1,59 @@
+using Pelrenia;
+using Pelrenia.Enumerators;
+using Pelrenia.Math;
+using Pelrenia.Objects.AllCarriers;
+
+namespace Pelrenia.Objects.Diffraction;
+
+/// <summary>
+/// The absorption factor of a reflection at xPeak: flat specimen (incident angle α, μ·T) or capillary (Sabine, μR),
+/// times the empirical absorption function, the surface roughness and the spill-over corrections that are written.
+/// </summary>
+public static class AbsorptionCorrection
+{
+    public static double Calcule(CarrierExperimental carrierExp, CarrierReflection carrierRef, double xPeak)
+    {
+        IPools pools = carrierExp.pools;
+        CarrierToCalcule carrierCalc = carrierExp.carrierCalc;
+
+        double alpha = carrierExp.nAlpha is null ? double.NaN : pools.EvaluateNode(carrierExp.nAlpha, carrierCalc, carrierRef);
+        double muT = carrierExp.GetSpecimenMuT(carrierRef);
+        double aL = double.NaN, aB = double.NaN;
+        if (carrierExp.nMuR is not null && carrierExp.IsCapillaryIntensity)
+        {
+            double muR = carrierExp.GetCapillaryMuR(carrierRef);
+            aL = DiffractionMethods.SabineAL(muR);
+            aB = DiffractionMethods.SabineAB(muR);
+        }
+        double absorption = DiffractionMethods.Absorption(xPeak, alpha, muT, aL, aB, carrierExp.IsVDS);
+
+        if (carrierExp.nAbsFunction is not null)
+            absorption *= pools.EvaluateNode(carrierExp.nAbsFunction, carrierCalc, carrierRef);
+
+        if (carrierExp.nSurfaceRoughnessP is not null && carrierExp.nSurfaceRoughnessQ is not null)
+        {
+            double p = pools.EvaluateNode(carrierExp.nSurfaceRoughnessP, carrierCalc, carrierRef);
+            double q = pools.EvaluateNode(carrierExp.nSurfaceRoughnessQ, carrierCalc, carrierRef);
+            absorption *= carrierExp.SurfaceRoughnessModel == EnumeratorProperty.Pitschke
+                ? DiffractionMethods.SurfaceRoughnessPitschke(xPeak, p, q)
+                : DiffractionMethods.SurfaceRoughnessSuortti(xPeak, p, q);
+        }
+
+        if (carrierExp.nSpillOverLSample is not null && carrierExp.nSpillOverDivergence is not null)
+        {
+            double radius = carrierExp.DiffractometerRadius;
+            double length = pools.EvaluateNode(carrierExp.nSpillOverLSample, carrierCalc, carrierRef);
+            double divergence = pools.EvaluateNode(carrierExp.nSpillOverDivergence, carrierCalc, carrierRef);
+            absorption *= carrierExp.SpillOverModel switch
+            {
+                EnumeratorProperty.Linear => DiffractionMethods.SpillOverLinear(xPeak, radius, length, divergence),
+                EnumeratorProperty.Exact => DiffractionMethods.SpillOverExact(xPeak, radius, length, divergence),
+                EnumeratorProperty.Trapezoidal => DiffractionMethods.SpillOverTrapezoidal(xPeak, radius, length, divergence,
+                    carrierExp.nSpillOverEdge is null ? 0 : pools.EvaluateNode(carrierExp.nSpillOverEdge, carrierCalc, carrierRef)),
+                _ => DiffractionMethods.SpillOverGaussian(xPeak, radius, length, divergence),
+            };
+        }
+
+        return absorption;
+    }
+}
