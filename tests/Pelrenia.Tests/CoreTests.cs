@@ -54,7 +54,7 @@ public class CoreTests
     public void ErrorCatalogue_DescribesCodesAndMisplacedObjects()
     {
         Assert.Equal("Value is outside the allowed limits", ErrorMethods.GetErrorDescription((int)PelreniaErrorCode.E2220_ValueOutsideRange));
-        Assert.Equal("9999", ErrorMethods.GetErrorDescription(9999));
+        Assert.Equal("", ErrorMethods.GetErrorDescription(9999));
 
         var (unknown, _) = ErrorMethods.GetObjectsError("Foo");
         Assert.Equal((int)PelreniaErrorCode.FirstWordNotRecognized, unknown);

@@ -161,6 +161,22 @@ public class MathTests
         Assert.Equal(Complex.Zero, spectrum[3]);
     }
 
+    [Theory]
+    [InlineData(27.4, -1)]
+    [InlineData(140.0, 1)]
+    public void AxialShape_LeansToLowAnglesBelow90AndToHighAnglesAbove(double twoTheta, int side)
+    {
+        // Equal source, sample and slit lengths and no Soller slit: the shape of AxialDivergence lAxial.
+        double l = 0.03, thetaRad = twoTheta * System.Math.PI / 180;
+        var pc = AxialDivergenceFullMath.AxialPeakConstants.Create(thetaRad, 1.0, l, l, l);
+        double[] grid = Enumerable.Range(0, 2049).Select(i => -0.005 + i * 0.01 / 2048).ToArray();
+        var shape = new double[grid.Length];
+        AxialDivergenceFullMath.BuildAxialShape(pc, thetaRad, grid, 0, 0, 15, shape, new double[grid.Length], new double[grid.Length]);
+
+        Assert.Equal(side, System.Math.Sign(grid.Zip(shape, (x, y) => x * y).Sum()));
+        Assert.All(shape, y => Assert.True(y >= 0));
+    }
+
     [Fact]
     public void AxialDivergence_PullsALowAnglePeakToLowerAngles()
     {

@@ -133,7 +133,7 @@ public class ProgramTests
         var sin = CopyTestScript();
         File.WriteAllText(sin, File.ReadAllText(sin).Replace("\t", "    "));
         Run(sin, "-I", "-f");
-        Assert.Contains("\tZero", File.ReadAllText(sin));
+        Assert.Contains("\tChebyshev", File.ReadAllText(sin));
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text;
 using Pelrenia.Enumerators;
 
@@ -72,11 +71,11 @@ public static class ErrorMethods
     };
 
     /// <summary>
-    /// Description of an error code, or the code itself when the catalogue does not hold it.
+    /// Description of an error code; empty when the catalogue does not hold it.
     /// </summary>
     public static string GetErrorDescription(int code)
     {
-        return descriptions.TryGetValue(code, out string? description) ? description : code.ToString(CultureInfo.InvariantCulture);
+        return descriptions.TryGetValue(code, out string? description) ? description : string.Empty;
     }
 
     /// <summary>

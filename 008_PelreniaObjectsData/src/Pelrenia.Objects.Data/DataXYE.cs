@@ -701,7 +701,9 @@ namespace Pelrenia.Objects.Data {
                 E = new double[XYEFileInfo.Count][];
             }
             for(int i = 0; i < XYEFileInfo.Count; i++) {
-                PPT.ReadXYE(XYEFileInfo[i].XYEText, out X[i], out Y[i], out E[i], pools.ErrorsReadList());
+                var readErrors = new List<Error>();
+                PPT.ReadXYE(XYEFileInfo[i].XYEText, out X[i], out Y[i], out E[i], readErrors);
+                readErrors.ForEach(pools.ErrorsWrite);
             }
         }
 

@@ -617,7 +617,7 @@ namespace Pelrenia.Objects
                             , bool[] verifyDependence)
         {
             TerminalLevel = terminalLevel;
-            Dependences = verifyDependence;
+            Dependences = verifyDependence ?? DependencesDefault;
 
             if (!string.IsNullOrWhiteSpace(fields.ObjectClass))
                 Process(fields);

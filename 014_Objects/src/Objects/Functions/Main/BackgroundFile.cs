@@ -120,7 +120,9 @@ namespace Pelrenia.Objects.Functions
             //Procces X,Y values, fix and sort them
             for (int c = 0; c < XYEFileInfo.Count; c++)
             {
-                PPT.ReadXYE(XYEFileInfo[c].XYEText, out X[c], out Y[c], out _, pools.ErrorsReadList());
+                var readErrors = new List<Error>();
+                PPT.ReadXYE(XYEFileInfo[c].XYEText, out X[c], out Y[c], out _, readErrors);
+                readErrors.ForEach(pools.ErrorsWrite);
             }
         }
         /// <summary>

@@ -26,6 +26,14 @@ namespace Pelrenia.Objects.Crystallography
         private static (int, object)[] _propertyDefault;
         private static (int, object, bool)[] _propertyMin;
 
+        // "Cell" space group, then the 1 to 6 lattice parameters its crystal system needs; the property Z.
+        static Cell()
+        {
+            _parametersType = [.. Enumerable.Range(1, 6).Select(n => (PropertyType[])[PropertyType.String, .. Enumerable.Repeat(PropertyType.Decimal, n)])];
+            _propertiesType = [PropertyType.Integer];
+            _propertyNames = ["Z"];
+        }
+
         protected override int TerminalLevel => 4;
 
         protected override PropertyType[][] ParametersType => _parametersType;
