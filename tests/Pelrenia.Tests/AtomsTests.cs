@@ -72,4 +72,22 @@ public class AtomsTests
         Assert.Null(services.GetKEdge("Es"));
         Assert.Null("Xx".TryCorrectAtomName());
     }
+
+    // Atom lines inside a Cell as ClassList writes them: a labelled atom, a Site with its elements and a Uanis,
+    // an unlabelled atom; each lands on its Wyckoff position with the multiplicity of its orbit.
+    [Fact]
+    public void AtomsOfACell_BuildThroughTheInterpreterOnTheirWyckoffPositions()
+    {
+        string data = string.Join("\n", Enumerable.Range(0, 201).Select(i => FormattableString.Invariant($"{20 + i * 0.1} {10 + i % 7}")));
+        string sin = "Experimental \"NaCl\" \"nacl.xye\"\n\tRadiation 1.540598 1\n\tpsVoigt 0.1 0.5\n\tPhase \"NaCl\"\n\t\tScale 0.001\n" +
+            "\t\tCell \"F m -3 m\" 5.64\n\t\t\tNa \"Na1\" 0 0 0 1 0.012\n\t\t\tSite \"X1\" 0.5 0.5 0.5 1\n\t\t\t\tCl- 0.7\n" +
+            "\t\t\t\tBr- 0.3\n\t\t\t\tUanis 0.01 0.01 0.01 #0 #0 #0\n\t\t\tO 0.25 0.25 0.25 0.1 0.01\n\t\t\tO 0.1 0.1 0.1 0.1 0.01\n";
+        var (interpreter, _) = DataTests.Run(sin, 'I', ("nacl.xye", data));
+        Assert.Empty(interpreter.GetErrors());
+
+        interpreter.ExecuteTaskAsync('R', null).Wait();
+        var atoms = interpreter.GetResults().Experimentals[0].Phases[0].Cell.Atoms;
+        Assert.Equal([(4, 'a'), (4, 'b'), (4, 'b'), (8, 'c'), (32, 'f')], atoms.Select(a => (a.Multiplicity, a.Wyckoff)));
+        Assert.Equal(["NA", "CL1-", "BR1-", "O", "O"], atoms.Select(a => a.Type));
+    }
 }

@@ -14,7 +14,7 @@ public class PhaseTests
 
     private static string Simulation(string file, double a, double scale, double fwhm, string noise = "") => string.Format(CultureInfo.InvariantCulture,
         "Simulation\n\tInterval 20 60 0.01 \"{0}\" {5}\n\tRadiation {1} 1\n\tChebyshev 10\n\tpsVoigt {4} 0.5\n" +
-        "\tPhase \"NaCl\"\n\t\tScale {3}\n\t\tCell \"F m -3 m\" {2}\n\t\t\tNa \"Na1\" 0 0 0 1 0.012\n\t\t\tCl \"Cl1\" 0.5 0.5 0.5 1 0.010\n",
+        "\tPhase \"NaCl\"\n\t\tScale {3}\n\t\tCell \"F m -3 m\" {2}\n\t\t\tNa 0 0 0 1 0.012\n\t\t\tCl 0.5 0.5 0.5 1 0.010\n",
         file, Lambda, a, scale, fwhm, noise);
 
     private static double TwoTheta(double a, int h, int k, int l) =>
@@ -49,7 +49,7 @@ public class PhaseTests
         string sin = string.Format(CultureInfo.InvariantCulture,
             "Calculation\n\tCycles 20\n" +
             "Experimental \"NaCl\" \"nacl.xye\"\n\tRadiation {0} 1\n\tChebyshev 10\n\tpsVoigt @0.12 0.5\n" +
-            "\tPhase \"NaCl\"\n\t\tScale @0.0008\n\t\tCell \"F m -3 m\" @5.635\n\t\t\tNa \"Na1\" 0 0 0 1 0.012\n\t\t\tCl \"Cl1\" 0.5 0.5 0.5 1 0.010\n",
+            "\tPhase \"NaCl\"\n\t\tScale @0.0008\n\t\tCell \"F m -3 m\" @5.635\n\t\t\tNa 0 0 0 1 0.012\n\t\t\tCl 0.5 0.5 0.5 1 0.010\n",
             Lambda);
         var (interpreter, _) = DataTests.Run(sin, 'M', ("nacl.xye", data));
 

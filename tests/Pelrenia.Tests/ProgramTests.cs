@@ -62,12 +62,22 @@ public class ProgramTests
     [Fact]
     public void TestRunsTheBundledScriptWithResultsAndCharts()
     {
-        var output = Run("-t");
         var test = Path.Combine(AppContext.BaseDirectory, "Test");
-        Assert.Contains("MARATHON", output);
-        Assert.False(File.Exists(Path.Combine(test, "test - Errors.txt")), output);
-        Assert.True(File.Exists(Path.Combine(test, "test - Results.txt")), output);
-        Assert.True(File.Exists(Path.Combine(test, "test - Chart.txt")), output);
+        var script = File.ReadAllText(Path.Combine(test, "test.sin"));
+        try
+        {
+            var output = Run("-t");
+            Assert.Contains("MARATHON", output);
+            Assert.False(File.Exists(Path.Combine(test, "test - Errors.txt")), output);
+            Assert.True(File.Exists(Path.Combine(test, "test - Results.txt")), output);
+            Assert.True(File.Exists(Path.Combine(test, "test - Chart.txt")), output);
+            Assert.Contains("Cell \"F m -3 m\" @5.640", File.ReadAllText(Path.Combine(test, "test.sin")));
+        }
+        finally
+        {
+            // The other tests copy the bundled script as shipped.
+            File.WriteAllText(Path.Combine(test, "test.sin"), script);
+        }
     }
 
     [Theory]

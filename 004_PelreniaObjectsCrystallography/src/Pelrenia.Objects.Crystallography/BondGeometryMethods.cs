@@ -168,7 +168,7 @@ namespace Pelrenia.Objects.Crystallography
                                         LatticeShift = new[] { a, b, c },
                                     });
                                     connections.Add((new[] { center[0] + d[0], center[1] + d[1], center[2] + d[2] },
-                                        sites[ni].Label, operationCode, ni, p, new[] { a, b, c }));
+                                        sites[ni].Label, operationCode, p, ni, new[] { a, b, c }));
                                 }
                             }
                         }

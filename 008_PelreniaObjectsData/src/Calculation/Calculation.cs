@@ -57,7 +57,7 @@ namespace Pelrenia.Objects
             (0, 20),
             (1, true),
             (2, EnumeratorProperty.Marquardt),
-            (3, true),
+            (3, false),
             (4, true),
             (5, true),
             (6, true),
@@ -137,7 +137,7 @@ namespace Pelrenia.Objects
         private Matrix<double> AInv;
         private Matrix<double> AInvNor;
         private Matrix<double> b;
-        private bool isNormalizeA = false;
+        private bool isNormalizeA = true;
         private bool needRecalculeFully = false;
         private bool hasJChanged = false;
 
@@ -594,20 +594,7 @@ namespace Pelrenia.Objects
             else if (pools.IsCancel) { return (true, Contine); }
             #endregion
 
-            #region Calculates Yc in experimentals database
-            if (CalculateY(Experimentals, varFit, varToJump, isFullRecalcule) == false)
-            {
-                if (pools.IsCancelAsync) { return (true, Contine); }
-                else
-                {
-                    Chi2 = double.NaN;
-                    Rwp = double.NaN;
-                    ssr = double.NaN;
-                    return (true, Contine);
-                }
-            }
-            else if (pools.IsCancel) { return (true, Contine); }
-            #endregion
+            //Yc was calculated with the new variables in VerifyVariablesWithProblems
 
             #region shift, rDelta, rESD and bMax
             CalculeConvergencyFactors(varFit, varToJump);

@@ -860,7 +860,7 @@ namespace Pelrenia.Objects
                     return Enumerators.PropertyType.XML;
                 case ProcessTextServices.NodeType.Number:
                     if (value.Length > 0 && value[0] == '#')
-                        return Enumerators.PropertyType.XML;
+                        return Enumerators.PropertyType.Decimal;
                     if (int.TryParse(value, System.Globalization.NumberStyles.Integer, CultureInfo.InvariantCulture, out int v))
                         return Enumerators.PropertyType.Integer;
                     else if (double.TryParse(value, System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out double _))

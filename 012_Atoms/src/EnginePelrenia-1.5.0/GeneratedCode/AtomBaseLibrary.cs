@@ -27,7 +27,7 @@ namespace Pelrenia.Objects.Atoms
 		protected override int TerminalLevel => 6;
 		protected override Enumerators.PropertyType[][] ParametersType => _parametersType;
 		private static readonly Enumerators.PropertyType[][] _parametersType = [
-			[Enumerators.PropertyType.ByName | Enumerators.PropertyType.Number],
+			[Enumerators.PropertyType.Number],
 		];
 
 		protected override (int, object, bool)[][] ParameterMin => _parameterMin;
@@ -224,12 +224,12 @@ namespace Pelrenia.Objects.Atoms
     public class Uanis : ObjectBase
 	{
 		private static readonly Enumerators.PropertyType[][] _parametersType = [
-			[Enumerators.PropertyType.ByName | Enumerators.PropertyType.Number,
-			Enumerators.PropertyType.ByName | Enumerators.PropertyType.Number,
-			Enumerators.PropertyType.ByName | Enumerators.PropertyType.Number,
-			Enumerators.PropertyType.ByName | Enumerators.PropertyType.Number,
-			Enumerators.PropertyType.ByName | Enumerators.PropertyType.Number,
-			Enumerators.PropertyType.ByName | Enumerators.PropertyType.Number],
+			[Enumerators.PropertyType.Number,
+			Enumerators.PropertyType.Number,
+			Enumerators.PropertyType.Number,
+			Enumerators.PropertyType.Number,
+			Enumerators.PropertyType.Number,
+			Enumerators.PropertyType.Number],
 		];
 		private double[] dParameters;
 

@@ -15,9 +15,9 @@ namespace Pelrenia.Objects.Diffraction
     public class MarchDollase : PreferredOrientationBase, I3DImage
     {
         #region Variaveis
-        private static PropertyType[][] _parametersType;
-        private static string[][] _parameterIdentifier;
-        private static (int index, object value, bool min)[][] _parameterMin;
+        private static PropertyType[][] _parametersType = [[PropertyType.ArrayInteger, PropertyType.Decimal, PropertyType.Decimal]];
+        private static string[][] _parameterIdentifier = [["uvw", "tau", "k"]];
+        private static (int index, object value, bool min)[][] _parameterMin = [[(1, 0, false), (2, 0, true)]];
         private static int[] arrayLength;
         private static (int index, object value)[][] _parameterPossibilities;
         private static (int, bool[])[][] _parameterSpecificDependences;

@@ -29,38 +29,30 @@ namespace Pelrenia.Objects.Atoms
         // ─── Parameter type arrays ────────────────────────────────────────────
         static readonly PropertyType[][] _parametersType = new PropertyType[][]
         {
-            new PropertyType[] { PropertyType.Number,    PropertyType.Number },
-            new PropertyType[] { PropertyType.Number,    PropertyType.Number },
-            new PropertyType[] { PropertyType.Number,    PropertyType.Number },
-            new PropertyType[] { PropertyType.Number,    PropertyType.Number },
-            new PropertyType[] { PropertyType.Decimal },
-            new PropertyType[] { PropertyType.Number },
-            new PropertyType[] { PropertyType.String }  // Label – optional
+            // x y z Oc Uiso, with the label first when written; without Uiso when a Uanis follows
+            new PropertyType[] { PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal },
+            new PropertyType[] { PropertyType.String, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal },
+            new PropertyType[] { PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal },
+            new PropertyType[] { PropertyType.String, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal }
         };
 
         static (int, object, bool)[][] _parameterMin = new (int, object, bool)[][]
         {
-            new (int, object, bool)[] { (0, 0, true), (0, 1, true) },
-            new (int, object, bool)[] { (0, 0, true), (0, 1, true) },
-            new (int, object, bool)[] { (0, 0, true), (0, 1, true) },
-            new (int, object, bool)[] { (0, 0, true), (0, 1, true) },
-            new (int, object, bool)[] { (0, 0, true), (0, 1, true) },
-            new (int, object, bool)[] { (0, 0, true) },
-            new (int, object, bool)[] { (0, 0, true) }
+            new (int, object, bool)[] { (3, 0, true), (4, 0, true) },
+            new (int, object, bool)[] { (4, 0, true), (5, 0, true) },
+            new (int, object, bool)[] { (3, 0, true) },
+            new (int, object, bool)[] { (4, 0, true) }
         };
 
         static (int, object, bool)[][] _parameterMax = new (int, object, bool)[][]
         {
-            new (int, object, bool)[] { (4, new int(), true), (4, new int(), true) },
-            new (int, object, bool)[] { (4, new int() + 6, true), (4, new int(), true) },
-            new (int, object, bool)[] { (4, new int() + 11, true), (4, new int(), true) },
-            new (int, object, bool)[] { (4, new int() + 14, true), (4, new int(), true) },
-            new (int, object, bool)[] { (4, new int() + 16, true), (4, new int(), true) },
-            new (int, object, bool)[] { (4, new int() + 99, true) },
-            new (int, object, bool)[] { (0, 0, true) }   // Label
+            new (int, object, bool)[] { (3, 1, true) },
+            new (int, object, bool)[] { (4, 1, true) },
+            new (int, object, bool)[] { (3, 1, true) },
+            new (int, object, bool)[] { (4, 1, true) }
         };
 
-        static readonly PropertyType[] _propertiesType = new PropertyType[] { PropertyType.Decimal };
+        static readonly PropertyType[] _propertiesType = new PropertyType[] { PropertyType.Integer };
 
         static readonly string[] _propertyNames = { "Nox" };
 
@@ -198,12 +190,13 @@ namespace Pelrenia.Objects.Atoms
             return new double[] { pools.EvaluateNode(nX), pools.EvaluateNode(nY), pools.EvaluateNode(nZ) };
         }
 
-        // The x, y, z, occupation and Uiso nodes, in the order they are written.
-        public Node nX => Parameters[0].ValueDecimal;
-        public Node nY => Parameters[1].ValueDecimal;
-        public Node nZ => Parameters[2].ValueDecimal;
-        public Node nOccupation => Parameters[3].ValueDecimal;
-        public Node nUiso => HasUiso ? Parameters[4].ValueDecimal : null;
+        // The x, y, z, occupation and Uiso nodes, in the order they are written after the label.
+        private int P0 => Parameters[0] is PropertyString ? 1 : 0;
+        public Node nX => Parameters[P0].ValueDecimal;
+        public Node nY => Parameters[P0 + 1].ValueDecimal;
+        public Node nZ => Parameters[P0 + 2].ValueDecimal;
+        public Node nOccupation => Parameters[P0 + 3].ValueDecimal;
+        public Node nUiso => HasUiso ? Parameters[P0 + 4].ValueDecimal : null;
 
         public double U11 => Uanis?.U11 ?? double.NaN;
         public double U22 => Uanis?.U22 ?? double.NaN;

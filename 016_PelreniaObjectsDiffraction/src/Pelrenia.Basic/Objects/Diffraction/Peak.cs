@@ -204,18 +204,31 @@ namespace Pelrenia.Objects.Diffraction
             }
         }
         /// <summary>
-        /// Soma o perfil do peak (area I) em ys: o perfil resultado do peak, ou o da reflexao (carrierProf), e levado da
-        /// grade XNC para os pontos de cada segmento que contem xPeak.
+        /// Soma o perfil do peak (area I) em ys. Com um unico profile calculado no peak o perfil ja esta nos pontos do
+        /// segmento indexXYE (IndexXMin a IndexXMax); nos outros casos esta na grade XNC em torno de xPeak e e levado
+        /// para os pontos de cada segmento que contem xPeak.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveOptimization)]
         public void CalculeYc(double[][] ys, CarrierExperimental carrierExp, CarrierPhase? carrierPha, CarrierReflection? carrierRef,
             CarrierProfile? carrierProf)
         {
-            ProfileInfo? info = (carrierProfPeak ?? carrierProf)?.infoResult;
+            CarrierProfile? prof = carrierProfPeak ?? carrierProf;
+            ProfileInfo? info = prof?.infoResult;
             double[][] X = carrierExp.carrierCalc.X;
-            if (info?.Y == null || carrierExp.XNC == null || info.Y.Length != carrierExp.XNC.Length || info.Y.Length < 2 || double.IsNaN(I) || X == null)
+            if (info?.Y == null || double.IsNaN(I) || X == null)
                 return;
 
+            if (pools.IsCalculationProfileInPeak && prof!.ProfilesTotal == 1 && (prof.profilesFT == null || prof.profilesFT.Count == 0))
+            {
+                double mult = info.Area > 0 ? I / info.Area : I;
+                double[] y = ys[info.indexXYE];
+                for (int k = System.Math.Max(info.IndexXMin, 0); k <= info.IndexXMax && k < y.Length && k < info.Y.Length; k++)
+                    y[k] += mult * info.Y[k];
+                return;
+            }
+
+            if (carrierExp.XNC == null || info.Y.Length != carrierExp.XNC.Length || info.Y.Length < 2)
+                return;
             double area = ProfileMethods.CalculeNumericArea(info.Y, carrierExp.XNC, carrierExp.XNC[1] - carrierExp.XNC[0]);
             if (!(area > 0))
                 return;
