@@ -1,6 +1,7 @@
 using Pelrenia.Execution;
 using Pelrenia.Execution.Helpers;
 using Xunit;
+using static Pelrenia.Tests.ProgramRun;
 
 namespace Pelrenia.Tests;
 
@@ -10,37 +11,6 @@ namespace Pelrenia.Tests;
 /// </summary>
 public class ProgramTests
 {
-    private static string Run(params string[] args)
-    {
-        var output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(output);
-        try
-        {
-            Program.Main(args);
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-
-        return output.ToString();
-    }
-
-    // A temp folder with the bundled test script and its data; returns the script's path.
-    private static string CopyTestScript(string name = "nacl")
-    {
-        var folder = Directory.CreateTempSubdirectory("pelrenia").FullName;
-        var test = Path.Combine(AppContext.BaseDirectory, "Test");
-        File.Copy(Path.Combine(test, "test.xye"), Path.Combine(folder, "test.xye"));
-        var sin = Path.Combine(folder, name + ".sin");
-        File.Copy(Path.Combine(test, "test.sin"), sin);
-        return sin;
-    }
-
-    private static string Output(string sin, string suffix) =>
-        Path.Combine(Path.GetDirectoryName(sin)!, Path.GetFileNameWithoutExtension(sin) + suffix);
-
     [Theory]
     [InlineData]
     [InlineData("-h")]

@@ -3,6 +3,7 @@ using Pelrenia.Execution;
 using Pelrenia.Objects.Profiles;
 using Pelrenia.Results;
 using Xunit;
+using static Pelrenia.Tests.ProgramRun;
 using EnumeratorProperty = Pelrenia.Enumerators.EnumeratorProperty;
 
 namespace Pelrenia.Tests;
@@ -11,36 +12,9 @@ namespace Pelrenia.Tests;
 /// The results text of a refinement, through the program (interpreter → Report → Results.Text), and the
 /// rules of the results classes it rests on.
 /// </summary>
-[Collection("Console")]
 public class ResultsTests
 {
-    private static string Run(params string[] args)
-    {
-        var output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(output);
-        try
-        {
-            Program.Main(args);
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-
-        return output.ToString();
-    }
-
-    // The bundled NaCl script and pattern in a temp folder, the script changed by edit; returns its path.
-    private static string Script(Func<string, string> edit)
-    {
-        var folder = Directory.CreateTempSubdirectory("pelrenia").FullName;
-        var test = Path.Combine(AppContext.BaseDirectory, "Test");
-        File.Copy(Path.Combine(test, "test.xye"), Path.Combine(folder, "test.xye"));
-        var sin = Path.Combine(folder, "nacl.sin");
-        File.WriteAllText(sin, edit(File.ReadAllText(Path.Combine(test, "test.sin"))));
-        return sin;
-    }
+    private static string Script(Func<string, string> edit) => CopyTestScript("nacl", edit);
 
     private static string Results(string sin) =>
         File.ReadAllText(Path.Combine(Path.GetDirectoryName(sin)!, Path.GetFileNameWithoutExtension(sin) + " - Results.txt"));
