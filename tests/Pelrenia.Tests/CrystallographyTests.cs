@@ -129,4 +129,33 @@ public class CrystallographyTests
 
         Assert.Equal("6/mmm", PointGroupClassifier.Classify(rotations));
     }
+
+    [Theory]
+    [InlineData("P 63/m m c\" 3.2 5.2", "Mg 0.3333333 0.6666667 0.25 1 0.01", 5.2)]   // 00l: l odd absent
+    [InlineData("P 1 21/c 1\" 5 6 7 100", "Si 0.1 0.2 0.3 1 0.01", 6.0)]            // 0k0: k odd absent
+    public void CellLineOfTheScriptDropsTheAbsentReflections(string cell, string atom, double d)
+    {
+        string sin = "Simulation\n\tInterval 10 40 0.01 \"p.xye\"\n\tRadiation 1.540598 1\n\tChebyshev 1\n\tpsVoigt 0.05 0.5\n" +
+            "\tPhase \"X\"\n\t\tScale 0.001\n\t\tCell \"" + cell + "\n\t\t\t" + atom + "\n";
+        var (interpreter, folder) = DataTests.Run(sin, 'I');
+
+        Assert.Empty(interpreter.GetErrors());
+        double[][] rows = DataTests.ReadColumns(Path.Combine(folder, "p.xye"));
+        double Peak(double spacing)
+        {
+            double twoTheta = 2 * System.Math.Asin(1.540598 / (2 * spacing)) * 180 / System.Math.PI;
+            return rows.Where(r => System.Math.Abs(r[0] - twoTheta) < 0.1).Max(r => r[1]);
+        }
+        Assert.InRange(Peak(d), 0.9, 1.1);   // the background alone
+        Assert.True(Peak(d / 2) > 10);
+    }
+
+    [Fact]
+    public void UnknownSymbolOfACellLineGivesError2410()
+    {
+        var (interpreter, _) = DataTests.Run("Simulation\n\tInterval 10 40 0.01\n\tRadiation 1.540598 1\n\tpsVoigt 0.05 0.5\n" +
+            "\tPhase \"X\"\n\t\tScale 0.001\n\t\tCell \"F m -3 x\" 5\n\t\t\tSi 0.1 0.2 0.3 1 0.01\n", 'I');
+
+        Assert.Contains(interpreter.GetErrors(), e => e.Code == 2410 && e.Line == 7);
+    }
 }
