@@ -15,7 +15,6 @@ namespace Pelrenia.Tests;
 /// The matrix operations the refinement and the results rest on (inverse, symmetric eigen-decomposition,
 /// product), through the project's code that calls them, and rules of the profile code.
 /// </summary>
-[Collection("Program")]
 public class MathTests
 {
     private static MatrixArrays Upper(double[,] values) => new(values);
@@ -186,17 +185,11 @@ public class MathTests
         Assert.True(with < without - 1e-4, $"{with} !< {without}");
     }
 
-    // Centroid of yc - yb over the NaCl 111 peak (27.4°) after one calculation of the bundled script.
+    // Centroid of yc - yb over the NaCl 111 peak (27.4°) after one calculation of the bundled script (fixed values).
     private static double Centroid111(string profile)
     {
-        var folder = Directory.CreateTempSubdirectory("pelrenia").FullName;
-        var test = Path.Combine(AppContext.BaseDirectory, "Test");
-        File.Copy(Path.Combine(test, "test.xye"), Path.Combine(folder, "test.xye"));
-        string script = File.ReadAllText(Path.Combine(test, "test.sin")).Replace("\r\n", "\n");
-        if (profile != null)
-            script = script.Replace("\tpsVoigt", profile + "\tpsVoigt");
-        var sin = Path.Combine(folder, "axial.sin");
-        File.WriteAllText(sin, script);
+        var sin = ProgramRun.CopyTestScript("axial", s => profile == null ? s : s.Replace("\tpsVoigt", profile + "\tpsVoigt"));
+        var folder = Path.GetDirectoryName(sin)!;
 
         Pelrenia.Execution.Program.Main([sin, "-I", "-c"]);
 

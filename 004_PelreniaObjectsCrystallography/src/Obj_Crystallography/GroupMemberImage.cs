@@ -8,11 +8,13 @@ public sealed class GroupMemberImage : ObjectBase
 {
     private static readonly PropertyType[][] _parametersType =
     [
-        new[] { PropertyType.String }
+        new[] { PropertyType.String },
+        new[] { PropertyType.String, PropertyType.String }
     ];
     private static readonly string[][] _parameterIdentifier =
     [
-        new[] { nameof(Label) }
+        new[] { nameof(Label) },
+        new[] { nameof(Label), nameof(Symmetry) }
     ];
 
     protected override PropertyType[][] ParametersType => _parametersType;
@@ -30,7 +32,7 @@ public sealed class GroupMembers : ObjectBase
 {
     private static readonly PropertyType[][] _parametersType =
     [
-        new[] { PropertyType.String }
+        new[] { PropertyType.String, PropertyType.Infinity }
     ];
     private static readonly string[][] _parameterIdentifier =
     [

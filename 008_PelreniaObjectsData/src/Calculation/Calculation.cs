@@ -296,12 +296,12 @@ namespace Pelrenia.Objects
             
             pools.SetIsOptimize(true);
             if (pools.IsCancel || NumbersMethods.IsNaN(Chi2) || NumbersMethods.IsNaN(ssr)) { return false; }
-            //Save yc before optimization
-            for (int i = 0; i < Experimentals.Count; i++)
-                Experimentals[i].SaveYcBeforeOptimization();
             //Optimization routine
             for (; Cycle <= cyclesMode && IterationConttinue; Cycle++)
             {
+                //Save yc before the cycle: the base of the one side derivatives
+                for (int i = 0; i < Experimentals.Count; i++)
+                    Experimentals[i].SaveYcBeforeOptimization();
                 if (pools.IsCancel) {
                     if (pools.IsCancelAsync == false) { break; }
                     else { return false; }

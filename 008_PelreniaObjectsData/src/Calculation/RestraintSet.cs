@@ -69,7 +69,7 @@ namespace Pelrenia.Objects
         public void CalculateYc(bool isDerivate = false)
         {
             for (int i = 0; i < terms.Count; i++)
-                yc[0][i] = pools.EvaluateNode(terms[i].Expression);
+                yc[0][i] = Value(i);
         }
 
         /// <summary>
@@ -95,14 +95,14 @@ namespace Pelrenia.Objects
                 if (dependOf)
                     pools.CalculeAllVariablesThatDependOf(varToDeriv);
                 for (int i = 0; i < terms.Count; i++)
-                    plus[i] = pools.EvaluateNode(terms[i].Expression);
+                    plus[i] = Value(i);
                 variable.CalculeDeltaDerivative(true);
                 delta -= variable.DeltaDeriv;
                 if (dependOf)
                     pools.CalculeAllVariablesThatDependOf(varToDeriv);
                 for (int i = 0; i < terms.Count; i++)
                 {
-                    deriv[0][i] = (plus[i] - pools.EvaluateNode(terms[i].Expression)) / delta;
+                    deriv[0][i] = (plus[i] - Value(i)) / delta;
                     if (double.IsNaN(deriv[0][i]))
                     {
                         pools.TerminalWrite(terminalLevel + localTerminalLevel, $"The derivative of the restraint {terms[i].Label} (line {terms[i].Line}) by {variable.IdentifierToTerminal()} could not be calculated");
@@ -122,12 +122,21 @@ namespace Pelrenia.Objects
             return isGoof;
         }
 
+        /// <summary>
+        /// The value of a term's expression with the current variables (its nodes keep the last value until pre-calculated).
+        /// </summary>
+        private double Value(int i)
+        {
+            terms[i].Expression.PreCalculeNode();
+            return pools.EvaluateNode(terms[i].Expression);
+        }
+
         public IReadOnlyList<RestraintEvaluation> Evaluate()
         {
             var evaluations = new List<RestraintEvaluation>(terms.Count);
             for (int i = 0; i < terms.Count; i++)
             {
-                double value = pools.EvaluateNode(terms[i].Expression);
+                double value = Value(i);
                 double target = pools.EvaluateNode(terms[i].Target);
                 double sigma = pools.EvaluateNode(terms[i].Sigma);
                 double residual = (value - target) / sigma;

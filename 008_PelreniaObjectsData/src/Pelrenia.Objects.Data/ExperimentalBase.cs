@@ -27,9 +27,7 @@ namespace Pelrenia.Objects.Data
         #region Properties
         private static readonly bool[] _dependences = new bool[] 
         { 
-            false, false, false, false, false, false, false, false, false, false, 
-            false, false, false, false, false, false, true, false, false, false,
-            false
+            false, false, false, false, false, false, true, true, true
         };
 
         protected override bool[] Dependences => _dependences;
@@ -60,6 +58,10 @@ namespace Pelrenia.Objects.Data
         };
 
         protected override ValueTuple<int, object, bool>[] PropertyMin => _propertyMin;
+
+        private static ValueTuple<int, object, bool>[] _propertyMax = new ValueTuple<int, object, bool>[] { new(4, 1, true) };
+
+        protected override ValueTuple<int, object, bool>[] PropertyMax => _propertyMax;
 
         private static ValueTuple<int, object>[] _propertyPossibilities = new ValueTuple<int, object>[] 
         {

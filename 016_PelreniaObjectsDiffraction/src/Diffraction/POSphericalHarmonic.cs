@@ -45,10 +45,10 @@ public class POSphericalHarmonic : PreferredOrientationBase
     #region Define Parameters
 
     private static PropertyType[][] _parametersType = {
-        new PropertyType[] { },};
+        new PropertyType[] { PropertyType.Decimal, PropertyType.Infinity },};
 
     private static string[][] _parameterIdentifier = {
-        new string[] { },};
+        new string[] { "cs" },};
 
     #endregion Define Parameters
 
@@ -63,7 +63,7 @@ public class POSphericalHarmonic : PreferredOrientationBase
     private static string[] _propertyNames =
     [
         "k",
-        "alpha"
+        "SpecimenAngle"
     ];
 
 

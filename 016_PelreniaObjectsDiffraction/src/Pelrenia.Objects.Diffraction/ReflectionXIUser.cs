@@ -33,8 +33,8 @@ namespace Pelrenia.Objects.Diffraction
             true        // Multiplicity
         };
         #region Attributes
-        protected PropertyType[][] _parametersType;
-        protected PropertyType[] _propertiesType;
+        protected PropertyType[][] _parametersType = [[PropertyType.Decimal, PropertyType.Decimal]];
+        protected PropertyType[] _propertiesType = [PropertyType.Integer];
         private List<ProfileBase> _profiles;
         #endregion
         #region Parameters

@@ -1518,7 +1518,7 @@ namespace Pelrenia.Objects.Profiles
                     DebugAbsResultSpectrum(carrierProf.infoResult.YFT);
                     carrierProf.infoResult.Area = CalculeNumericArea(carrierProf.infoResult.YFT, carrierExp.SC) * 180 * carrierExp.carrierRad[carrierProf.IndexLambda].Radiation[0] / (System.Math.PI * System.Math.Cos(MathMethods.Radians(carrierProf.infoResult.xPeak / 2)));
 
-                    if (carrierProf.profiles?.Count > 0)
+                    if (carrierProf.profiles?.Count > 0 || !(carrierProf.infos?.Count > 0))
                     {
                         if (carrierProf.infoResult.Y == null || carrierProf.infoResult.Y.Length != carrierExp.XNC.Length)
                         {

@@ -6,7 +6,7 @@ namespace Pelrenia.Objects.Functions
     public class Polynomial : FunctionBase
     {
         private static readonly PropertyType[] propertiesTypes = { PropertyType.BOOLEAN };
-        private static readonly string[] propertiesNames = ["centered-middle"];
+        private static readonly string[] propertiesNames = ["CenteredInMiddle"];
         private static (int, object)[] _propertyDefault = [(0, false)];
 
         double xMin;

@@ -6,8 +6,8 @@ namespace Pelrenia.Objects.Crystallography
 {
     public class ReflectionHKLUser : ObjectBase
     {
-        protected PropertyType[][]? _parametersType;
-        protected PropertyType[]? _propertiesType;
+        protected PropertyType[][]? _parametersType = [[PropertyType.ArrayInteger, PropertyType.Decimal]];
+        protected PropertyType[]? _propertiesType = [PropertyType.Integer, PropertyType.Decimal];
         public int Index;
         private int[] _hkl;
 

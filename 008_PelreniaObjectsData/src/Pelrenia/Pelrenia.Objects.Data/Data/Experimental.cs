@@ -5,6 +5,7 @@ using System.Linq;
 using BaseLibrary.Numbers;
 using Pelrenia;
 using Pelrenia.Enumerators;
+using Pelrenia.Math;
 using Pelrenia.Math.Nodes;
 using Pelrenia.Objects.Atoms;
 using Pelrenia.Objects.Diffraction;
@@ -145,10 +146,25 @@ namespace Pelrenia.Objects.Data {
                 if(!double.IsNaN(amount[i]))
                     total += amount[i];
             }
+            // Com um padrão interno, as quantidades absolutas e o amorfo (PhaseAmountCalculator); senão, normalizadas a 100%.
+            int standard = phases?.FindIndex(p => p.InternalStandard != null) ?? -1;
+            Func<double[], double[]> normalized = a => a.Select(v => 100 * v / a.Where(w => !double.IsNaN(w)).Sum()).ToArray();
+            Func<double[], InternalStandardAmounts> absolute = a => new PhaseAmountCalculator().WithInternalStandard(a, new double[a.Length],
+                standard, phases[standard].InternalStandard.WeightPercent, phases[standard].InternalStandard.Crystallinity);
+            Func<double[], double[]> outputs = standard < 0 ? normalized : a => absolute(a) is { } r ? [.. r.Amount, r.NonCrystalline, .. normalized(a)] : null;
+            double[] values = total > 0 ? outputs(amount) : null;
+            double[] esds = values == null ? null : PhaseAmountEsdPropagation.Esd(pools, phases, amount, carrierExp.carrierCalc, (s, rho, v) => s * rho * v * v, outputs);
             for(int i = 0; i < amount.Length; i++) {
-                if(total > 0 && !double.IsNaN(amount[i]))
-                    results.Phases[i].Percentage = new NumberESD(100 * amount[i] / total, "F2");
+                if(values != null && !double.IsNaN(amount[i]) && i != standard)
+                    results.Phases[i].Percentage = new NumberESD(values[i], esds?[i] ?? double.NaN, "F2");
+                if(values != null && standard >= 0)
+                    results.Phases[i].RietveldRelativeAmount = new NumberESD(values[amount.Length + 1 + i], esds?[amount.Length + 1 + i] ?? double.NaN, "F2");
                 results.HasInternalStandard |= results.Phases[i].IsInternalStandard;
+            }
+            if(values != null && standard >= 0) {
+                results.NonCrystallineAmount = new NumberESD(values[amount.Length], esds?[amount.Length] ?? double.NaN, "F2");
+                if(values[amount.Length] < 0)
+                    results.InternalStandardNote = PhaseAmountCalculator.NegativeNonCrystallineNote;
             }
             if(TemperatureNode is Node temperature) {
                 results.MeasurementTemperatureK = pools.EvaluateNode(temperature);

@@ -45,7 +45,7 @@ namespace Pelrenia.Objects.Functions
         }
         protected override void VerifyBeforePreCalcule(CarrierToCalcule carrierCalc, CarrierReflection carrierRef, CarrierAlias carrierAlias)
         {
-            if (carrierCalc != null && carrierCalc.Lambda == 0 && dNodes.Length <= 2)
+            if (carrierCalc != null && carrierCalc.Lambda == 0 && Parameters.Count <= 2)
             {
                 pools.ErrorsWrite(Line, 4110, ObjectClass, "It is necessary a radiation to calcule this function");
             }

@@ -11,7 +11,7 @@ namespace Pelrenia.Objects.Functions
     {
         private static readonly PropertyType[][] _parametersType =
             [
-                [PropertyType.ArrayDecimal, PropertyType.String],
+                [PropertyType.ArrayDecimal, PropertyType.Infinity],
             ];
         protected override PropertyType[][] ParametersType => _parametersType;
 
@@ -20,7 +20,7 @@ namespace Pelrenia.Objects.Functions
 
         private static (int, object)[][] _parameterPossibilities =
             [
-                [(2 ,  new string[]{"points", "label"})],
+                [(0, new int[] { 1, 2 })],
             ];
         protected override (int, object)[][] ParameterPossibilities => _parameterPossibilities;
 

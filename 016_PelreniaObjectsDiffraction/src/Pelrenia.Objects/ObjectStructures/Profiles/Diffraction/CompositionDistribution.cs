@@ -32,27 +32,23 @@ public sealed class CompositionDistribution : ObjectBase
     /// </summary>
     private static readonly PropertyType[][] _parametersType = new PropertyType[][]
     {
-        new PropertyType[] { PropertyType.Identifier, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Enumerator, PropertyType.Integer, PropertyType.Decimal, PropertyType.Decimal },
-        new PropertyType[] { PropertyType.Identifier, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Enumerator, PropertyType.Integer, PropertyType.Decimal, PropertyType.Decimal },
+        null, [PropertyType.Decimal], [PropertyType.Decimal, PropertyType.Decimal], [PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal],
+        [PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal],
+        [PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Integer],
+        [PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Integer, PropertyType.Decimal],
+        new PropertyType[] { PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Integer, PropertyType.Decimal, PropertyType.Decimal },
     };
 
     private static readonly string[][] _parameterIdentifier = new string[][]
     {
-        new string[] { "CompositionDistribution", "compositiondistribution", "cd" },
-        new string[] { "x", "xmin", "xmax", "shape", "slices" },
+        null, ["variable"], ["variable", "center"], ["variable", "center", "width"], ["variable", "center", "width", "skew"],
+        ["variable", "center", "width", "skew", "slices"], ["variable", "center", "width", "skew", "slices", "xmin"],
+        new string[] { "variable", "center", "width", "skew", "slices", "xmin", "xmax" },
     };
 
-    private static readonly (int index, object value)[][] _parameterDefault = new (int, object)[][]
-    {
-        new (int, object)[] { (0, "") },
-        new (int, object)[] { (0, "x"), (1, 0.0), (2, 1.0), (3, EnumeratorProperty.GaussianDistribution), (4, 21) },
-    };
+    private static readonly (int index, object value)[][] _parameterDefault = new (int, object)[8][];
 
-    private static readonly (int index, object value, bool canExistingVariable)[][] _parameterMin = new (int, object, bool)[][]
-    {
-        new (int, object, bool)[] { (0, "", true) },
-        new (int, object, bool)[] { (0, "", true), (4, ((int)EnumeratorProperty.UniformDistribution).ToString(), false), (4, 2, false) },
-    };
+    private static readonly (int index, object value, bool canExistingVariable)[][] _parameterMin = new (int, object, bool)[8][];
 
     private static readonly PropertyType[] _propertiesType = new PropertyType[]
     {
@@ -61,7 +57,7 @@ public sealed class CompositionDistribution : ObjectBase
 
     private static readonly string[] _propertyNames = new string[]
     {
-        "DistributionShape",
+        "CompositionShape",
     };
 
     private static readonly (int index, object value)[] _propertyDefault = new (int, object)[]
