@@ -47,7 +47,7 @@ public class ResultsTests
         var text = Results(sin);
 
         Assert.Contains("Label Phase: KCl", text);
-        Assert.Equal(2, Regex.Matches(text, @"Amount: -?[\d.]+(\(\d+\))?%").Count);
+        Assert.Equal(2, Regex.Matches(text, @"Amount: -?[\d.]+(\(\d+\)(\[\d+\])?)?%").Count);
     }
 
     [Fact]

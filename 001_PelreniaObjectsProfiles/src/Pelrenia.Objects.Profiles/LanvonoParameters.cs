@@ -6,8 +6,8 @@ namespace Pelrenia.Objects.Profiles;
 public class LanvonoParameters : ObjectBase
 {
     private static readonly bool[] _dependences;
-    private static readonly PropertyType[][] _parametersType;
-    private static readonly string[][] _parameterIdentifier;
+    private static readonly PropertyType[][] _parametersType = [[PropertyType.Decimal, PropertyType.Decimal, PropertyType.Infinity]];
+    private static readonly string[][] _parameterIdentifier = [["es"]];
 
     protected override int TerminalLevel => 4;
     

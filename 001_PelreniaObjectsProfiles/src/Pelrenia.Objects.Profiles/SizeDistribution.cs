@@ -35,7 +35,7 @@ namespace Pelrenia.Objects.Profiles
 
         private static (int, object, bool)[][] _parameterMin =
         {
-            new (int, object, bool)[] { (2,1, false), (1,0.01, false) }, // Lognormal
+            new (int, object, bool)[] { (0,1, false), (1,0.01, false) }, // Lognormal
             new (int, object, bool)[] { (1,1, false), (1,0.01, false) },  // Gamma
             new (int, object, bool)[] { (1,1, false), (1,0.01, false) },  // Gamma
         };
@@ -48,7 +48,7 @@ namespace Pelrenia.Objects.Profiles
             PropertyType.Bool
         };
 
-        private static string[] _propertyNames = { "Shape", "Type", "IsMeanandStandardDeviation" };
+        private static string[] _propertyNames = { "Shape", "DistributionType", "MeanStandardDeviation" };
 
         private static (int, object)[] _propertyDefault =
         {
@@ -61,7 +61,7 @@ namespace Pelrenia.Objects.Profiles
         // Property 1:    0->LogNormal 1->Gamma
         private static EnumeratorProperty[] enumShape =
         {
-            EnumeratorProperty.LogNormal
+            EnumeratorProperty.LogNormal, EnumeratorProperty.Gamma
         };
 
         private static EnumeratorProperty[] enumType =

@@ -109,7 +109,7 @@ namespace Pelrenia.Computer
                             break;
                         }
                     }
-                    else if (regions[i][0] < x[i2][0] && regions[i][1] >= x[i2][0])
+                    else if (regions[i][0] <= x[i2][0] && regions[i][1] >= x[i2][0])
                     {
                         int indexSearching = NumericMethods.GetIndexX(x, regions[i][1], i2);
                         while (indexSearching < (x[i2].Length - 1) && x[i2][indexSearching] <= regions[i][1])

@@ -32,6 +32,8 @@ namespace Pelrenia.Objects
             PropertyType.Number,
             PropertyType.Number,
             PropertyType.Number,
+            PropertyType.Boolean,
+            PropertyType.Enumerator,
         ];
         protected override string[] PropertyNames
         {
@@ -48,6 +50,8 @@ namespace Pelrenia.Objects
             "HighCorrelationLimit",
             "StructureFactorThreshold",
             "RestraintWeight",
+            "FinalPolish",
+            "CollinearityAnalysis",
         ];
         protected override (int, object)[] PropertyDefault
         {
@@ -71,6 +75,7 @@ namespace Pelrenia.Objects
         }
         private static (int Position, object Value)[] _propertyPossibilities = [
             (2, enumStabList),
+            (11, new[] { EnumeratorProperty.Off, EnumeratorProperty.Reactive, EnumeratorProperty.Preventive }),
         ];
         protected override (int, object, bool)[] PropertyMin
         {

@@ -40,19 +40,7 @@ public static class AbsorptionCorrection
         }
 
         if (carrierExp.nSpillOverLSample is not null && carrierExp.nSpillOverDivergence is not null)
-        {
-            double radius = carrierExp.DiffractometerRadius;
-            double length = pools.EvaluateNode(carrierExp.nSpillOverLSample, carrierCalc, carrierRef);
-            double divergence = pools.EvaluateNode(carrierExp.nSpillOverDivergence, carrierCalc, carrierRef);
-            absorption *= carrierExp.SpillOverModel switch
-            {
-                EnumeratorProperty.Linear => DiffractionMethods.SpillOverLinear(xPeak, radius, length, divergence),
-                EnumeratorProperty.Exact => DiffractionMethods.SpillOverExact(xPeak, radius, length, divergence),
-                EnumeratorProperty.Trapezoidal => DiffractionMethods.SpillOverTrapezoidal(xPeak, radius, length, divergence,
-                    carrierExp.nSpillOverEdge is null ? 0 : pools.EvaluateNode(carrierExp.nSpillOverEdge, carrierCalc, carrierRef)),
-                _ => DiffractionMethods.SpillOverGaussian(xPeak, radius, length, divergence),
-            };
-        }
+            absorption *= SpillOverCorrection.Calcule(carrierExp, carrierRef, xPeak);
 
         return absorption;
     }

@@ -625,12 +625,53 @@ public class Phase : ObjectBase
             reflections[i].GetResults(in reflection, carrierExp, carrierPha, scale, scaleEsd);
             results.Reflections.Add(reflection);
         }
+        if (IsCompositionPhase)
+            results.CompositionDistribution = CompositionResults(carrierExp.carrierCalc);
         if (InternalStandard is { } standard)
         {
             results.IsInternalStandard = true;
             results.InternalStandardWeightPercent = standard.WeightPercent;
             results.InternalStandardCrystallinity = standard.Crystallinity;
         }
+    }
+
+    /// <summary>
+    /// The composition distribution: shape, center, width, skew, the grid and, for each slice, its composition, its
+    /// volume fraction (its weight in the profile), its mass fraction (weight · density) and its lattice.
+    /// </summary>
+    private ResultsCompositionDistribution CompositionResults(CarrierToCalcule carrierCalc)
+    {
+        CompositionDistribution distribution = CompositionDistribution;
+        var results = new ResultsCompositionDistribution
+        {
+            Variable = distribution.VariableName,
+            Shape = distribution.Shape switch { EnumeratorProperty.SkewGaussian => "SkewGaussian", EnumeratorProperty.Exponential => "Exponential", EnumeratorProperty.Box => "Box", EnumeratorProperty.Uniform => "Uniform", _ => "Gaussian" },
+            Center = GetterResultsObjectsMethods.GetNumberESD(distribution.CenterNode, "G6", carrierCalc),
+            Width = GetterResultsObjectsMethods.GetNumberESD(distribution.WidthNode, "G6", carrierCalc),
+            Skew = GetterResultsObjectsMethods.GetNumberESD(distribution.SkewNode, "G6", carrierCalc),
+            XMin = distribution.XMin,
+            XMax = distribution.XMax,
+        };
+        double mean = 0, massTotal = 0;
+        for (int k = 0; k < slices.Count; k++)
+        {
+            distribution.EnterSlice(k);
+            try
+            {
+                double density = slices[k].Cell?.CalculeDensity() ?? double.NaN;
+                results.Slices.Add(new ResultsCompositionSlice { X = distribution.GridValue(k), VolumeFraction = slices.Weights[k], MassFraction = slices.Weights[k] * density, Lattice = slices[k].Cell?.Lattice?.GetLatticeParameters() });
+            }
+            finally
+            {
+                distribution.ExitSlice();
+            }
+            mean += slices.Weights[k] * distribution.GridValue(k);
+            massTotal += results.Slices[k].MassFraction;
+        }
+        foreach (ResultsCompositionSlice slice in results.Slices)
+            slice.MassFraction /= massTotal;
+        results.MeanComposition = new NumberESD(mean, "G6");
+        return results;
     }
 
     #endregion Results

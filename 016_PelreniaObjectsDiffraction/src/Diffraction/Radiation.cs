@@ -60,13 +60,9 @@ public class Radiation : ObjectBase
     {
         switch (field.ObjectClass.ToUpperInvariant())
         {
-            case "PEARSONVII" or "PSEUDOVOIGT":
-
+            default:
                 if (ProcessProfileMethods.ProfileConstruct(field, ref _profiles, ref CountChildrenList[0], ProfileLevel.Radiation))
                     return true;
-                break;
-
-            default:
                 break;
         }
 

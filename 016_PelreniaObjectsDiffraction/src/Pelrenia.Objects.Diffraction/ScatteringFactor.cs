@@ -14,8 +14,8 @@ namespace Pelrenia.Objects.Diffraction
     public class ScatteringFactor : ObjectBase
     {
         #region Attributes
-        private readonly static PropertyType[][] _parametersType;
-        private static string[][] _parameterIdentifier;
+        private readonly static PropertyType[][] _parametersType = [[PropertyType.String, PropertyType.Decimal, PropertyType.Decimal]];
+        private static string[][] _parameterIdentifier = [["atom", "fn1", "fn2"]];
         private double _f1 = double.NaN;
         private double _f2 = double.NaN;
         private string _symbol;

@@ -10,8 +10,8 @@ namespace Pelrenia.Objects.Diffraction
     public class ShiftPolynomialTan : ObjectBase
     {
         #region Attributes
-        private static PropertyType[][] _paramtersType;
-        private static string[][] _parameterIdentifier;
+        private static PropertyType[][] _paramtersType = [[PropertyType.Decimal, PropertyType.Infinity]];
+        private static string[][] _parameterIdentifier = [["coefficient"]];
         protected double[] dNodes;
         #endregion
         #region Overrides

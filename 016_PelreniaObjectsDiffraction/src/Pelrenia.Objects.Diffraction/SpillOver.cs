@@ -14,15 +14,15 @@ namespace Pelrenia.Objects.Diffraction
     public class SpillOver : ObjectBase
     {
         #region Attributes
-        private readonly static PropertyType[][] _paramtersType;
-        private static string[][] _parameterIdentifier;
+        private readonly static PropertyType[][] _paramtersType = [new PropertyType[2], new PropertyType[3]];
+        private static string[][] _parameterIdentifier = [["alphadiv", "lsample"], ["alphadiv", "lsample", "edge"]];
         private readonly static (int Index, object Value, bool IsPercentage)[][] _parameterMin;
         private readonly static (int Index, object Value, bool IsPercentage)[][] _parameterMax;
-        private readonly static PropertyType[] _propertyTypes;
-        private static string[] _propertyNames;
+        private readonly static PropertyType[] _propertyTypes = [PropertyType.Enumerator];
+        private static string[] _propertyNames = ["SpillOverType"];
         private readonly static (int Index, object Value)[] _propertyDefault;
-        private static EnumeratorProperty[] enumSpillOverType;
-        private readonly static (int Index, object Value)[] _propertyPossibilities;
+        private static EnumeratorProperty[] enumSpillOverType = [EnumeratorProperty.Linear, EnumeratorProperty.Exact, EnumeratorProperty.Trapezoidal, EnumeratorProperty.Gaussian];
+        private readonly static (int Index, object Value)[] _propertyPossibilities = [(0, enumSpillOverType)];
         #endregion
         #region Overrides
         protected override PropertyType[][] ParametersType => _paramtersType;

@@ -10,17 +10,17 @@ namespace Pelrenia.Objects.Diffraction
     public class SurfaceRoughness : ObjectBase
     {
         #region Attributes
-        private readonly static PropertyType[][] _paramtersType;
-        private static string[][] _parameterIdentifier;
+        private readonly static PropertyType[][] _paramtersType = [[PropertyType.Decimal, PropertyType.Decimal]];
+        private static string[][] _parameterIdentifier = [["p", "q"]];
         private readonly static (int Index, object Value, bool IsPercentage)[][] _parameterMin;
         private readonly static (int Index, object Value, bool IsPercentage)[][] _parameterMax;
 
         // Model selector defaults to Suortti; Pitschke is the alternative.
-        private readonly static PropertyType[] _propertyTypes;
-        private static string[] _propertyNames;
+        private readonly static PropertyType[] _propertyTypes = [PropertyType.Enumerator];
+        private static string[] _propertyNames = ["CorrectionType"];
         private readonly static (int Index, object Value)[] _propertyDefault;
-        private static EnumeratorProperty[] enumCorrectionType;
-        private readonly static (int Index, object Value)[] _propertyPossibilities;
+        private static EnumeratorProperty[] enumCorrectionType = [EnumeratorProperty.Suortti, EnumeratorProperty.Pitschke];
+        private readonly static (int Index, object Value)[] _propertyPossibilities = [(0, enumCorrectionType)];
         #endregion
 
         #region Overrides

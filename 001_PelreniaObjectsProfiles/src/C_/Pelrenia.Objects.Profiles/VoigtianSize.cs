@@ -37,33 +37,33 @@ namespace Pelrenia.Objects.Profiles
         protected Node nKSphere => Properties[5].ValueDecimal;
 
         protected override PropertyType[][] ParametersType => _parametersType;
-        private static readonly PropertyType[][] _parametersType = new PropertyType[][] { new PropertyType[] { PropertyType.Decimal } };
+        private static readonly PropertyType[][] _parametersType = new PropertyType[][] { new PropertyType[] { PropertyType.Decimal, PropertyType.Decimal }, new PropertyType[] { PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal } };
 
         protected override (int, object, bool)[][] ParameterMin => _parameterMin;
-        private static (int Encode, object Value, bool Adimensional)[][] _parameterMin = new (int, object, bool)[][] { new (int, object, bool)[] { new (0, 0d, false) } };
+        private static (int Encode, object Value, bool Adimensional)[][] _parameterMin = new (int, object, bool)[][] { new (int, object, bool)[] { new (0, 0d, false) }, new (int, object, bool)[] { new (0, 0d, false) } };
 
         protected override (int, object, bool)[][] ParameterMax => _parameterMax;
         private static (int Encode, object Value, bool Adimensional)[][] _parameterMax = null;
 
         protected override string[][] ParametersIdentifier => _parameterIdentifier;
-        private static string[][] _parameterIdentifier = new string[][] { new string[] { "Size" } };
+        private static string[][] _parameterIdentifier = new string[][] { new string[] { "Size", "eta" }, new string[] { "Size", "eta", "k" } };
 
         protected override PropertyType[] PropertiesType => _propertiesType;
-        private static readonly PropertyType[] _propertiesType = new PropertyType[] { PropertyType.Radiation, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal };
+        private static readonly PropertyType[] _propertiesType = new PropertyType[] { PropertyType.String, PropertyType.Enumerator, PropertyType.ArrayInteger, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.ArrayInteger };
         protected override string[] PropertyNames => _propertyNames;
-        private static string[] _propertyNames = new string[] { "Radiation", "Tau", "Width", "Direction", "Width3", "KSphere" };
+        private static string[] _propertyNames = new string[] { "Radiation", "Shape", "Direction", "Width", "Tau", "KSphere", "SecondDirection" };
 
         protected override (int, object)[] PropertyDefault => _propertyDefault;
-        private static (int Encode, object Value)[] _propertyDefault = new (int, object)[] { (0, "Cu_Ka1_2"), (0, 1d), (0, 8d), (2, new int[] { 1, 0, 0 }), (0, null), (0, 1.0) };
+        private static (int Encode, object Value)[] _propertyDefault = new (int, object)[] { (5, 1.0) };
 
         protected override (int, object, bool)[] PropertyMin => _propertyMin;
-        private static (int Encode, object Value, bool Adimentional)[] _propertyMin = new (int, object, bool)[] { (0, double.MinValue, false), (0, 0.0, false), (0, 0.0, false), (0, null, false), (0, double.MinValue, false), (0, 1.0, false) };
+        private static (int Encode, object Value, bool Adimentional)[] _propertyMin = new (int, object, bool)[] { (3, 0.0, false), (4, 0.0, false), (5, 0.0, false) };
 
         private static EnumeratorProperty[] shapeEnum = new EnumeratorProperty[] { EnumeratorProperty.Sample, EnumeratorProperty.Sphere, EnumeratorProperty.Cylinder, EnumeratorProperty.CircularLozengeCrystal, EnumeratorProperty.LozengeCrystal, EnumeratorProperty.HexahedronCrystal, EnumeratorProperty.Cuboid, EnumeratorProperty.Ellipsoidal, EnumeratorProperty.MarchDollase, EnumeratorProperty.JarvinenSH, EnumeratorProperty.SandwichBox, EnumeratorProperty.SandwichCylinder };
         private static int[] directionLength = new int[] { 3 };
 
         protected override (int, object)[] PropertyPossibilities => _propertyPossibilities;
-        private static (int Encode, object Value)[] _propertyPossibilities = new (int, object)[] { (0, shapeEnum), (2, directionLength) };
+        private static (int Encode, object Value)[] _propertyPossibilities = new (int, object)[] { (1, shapeEnum), (2, directionLength), (6, directionLength) };
 
         public VoigtianSize(ObjectFields fields, ProfileLevel level) : base(fields, level)
         {

@@ -26,11 +26,11 @@ public class MicrostrainPAH : DislocationBase, IStrainProfile, I3DImage
     private static PropertyType[][] _parametersType =
     [
         [PropertyType.Decimal,
-            PropertyType.Decimal
+            PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Infinity
         ]
     ];
 
-    private static string[][] _parameterIdentifier = [["A", "B"]];
+    private static string[][] _parameterIdentifier = [["A", "B", "es"]];
 
     private static (int min, object value, bool include)[][] _parameterMin =
     [

@@ -19,19 +19,19 @@ namespace Pelrenia.Objects.Profiles;
 public class Circle : CircleBase
 {
     // What kind of parameters supports this object
-    private static PropertyType[][] _parametersType = { [PropertyType.DecimalOrNoneOrCloseParenthesis], [PropertyType.DecimalDecimalOrClosedParenthesis], [PropertyType.DecimalDecimalDecimalOrClosedParenthesis] };
+    private static PropertyType[][] _parametersType = { [PropertyType.Decimal], [PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal], [PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal] };
 
     // how to name such parameters
     private static string[][] _parameterIdentifier = { ["H"], ["B", "D", "E"], ["B", "D", "E", "XPABOUNDARY"] };
     private static double[] decimalDeny = { double.NaN, 0 };
     private static (int position, object deny)[][] _parameterDeny = { null, [(1, 0)], [(1, 0)] };
 
-    private static PropertyType[] _propertyTypes = [PropertyType.Integer];  // What kind of properties supports this object
-    private static string[] _propertyNames = ["ID"]; // how to name such properties
-    private static (int, object)[] _propertyDefault = [(0, EnumeratorProperty.EMPTY)];
+    private static PropertyType[] _propertyTypes = [PropertyType.Integer, PropertyType.Enumerator];  // What kind of properties supports this object
+    private static string[] _propertyNames = ["ID", "AngularDependency"]; // how to name such properties
+    private static (int, object)[] _propertyDefault = [(1, EnumeratorProperty.SINLIKE)];
     private static EnumeratorProperty[] enumAngularDep = { EnumeratorProperty.SINLIKE, EnumeratorProperty.QUADRATICLIKE, EnumeratorProperty.FPALIKE };
 
-    private static (int position, object value)[] _propertyPossibilities = [(0, enumAngularDep)];
+    private static (int position, object value)[] _propertyPossibilities = [(1, enumAngularDep)];
 
     // What kind to parameters supports this object
     protected override PropertyType[][] ParametersType => _parametersType;
@@ -78,12 +78,12 @@ public class Circle : CircleBase
                     switch (Properties[1].ValueEnumerator)
                     {
                         case EnumeratorProperty.SINLIKE:
-                            info.Split = (dParameters[0]) + (dParameters[1] / (System.Math.Sin(MathMethods.Radians(info.xPeak / 2)))) +
+                            info.H = (dParameters[0]) + (dParameters[1] / (System.Math.Sin(MathMethods.Radians(info.xPeak / 2)))) +
                                  (dParameters[2] / MathMethods.IntPow(System.Math.Sin(MathMethods.Radians(info.xPeak / 2)), 2)); break;
                         case EnumeratorProperty.QUADRATICLIKE:
-                            info.Split = (dParameters[0]) + ((dParameters[1] * MathMethods.IntPow(info.xPeak - (90 + dParameters[2]), 2))); break;
+                            info.H = (dParameters[0]) + ((dParameters[1] * MathMethods.IntPow(info.xPeak - (90 + dParameters[2]), 2))); break;
                         case EnumeratorProperty.FPALIKE:
-                            info.Split = (dParameters[0] / (System.Math.Sin(MathMethods.Radians(info.xPeak)))) + (dParameters[1] * System.Math.Sqrt(System.Math.Tan(MathMethods.Radians(info.xPeak / 2)))) +
+                            info.H = (dParameters[0] / (System.Math.Sin(MathMethods.Radians(info.xPeak)))) + (dParameters[1] * System.Math.Sqrt(System.Math.Tan(MathMethods.Radians(info.xPeak / 2)))) +
                                 (dParameters[2] * System.Math.Tan(MathMethods.Radians(info.xPeak))); break;
                         default: throw new ArgumentOutOfRangeException("AngularDependency must be SinLike, QuadraticLike or FPALike");
                     }

@@ -16,17 +16,17 @@ namespace Pelrenia.Objects.Profiles
 {
     public class VoigtianStrain : VoigtianMStructBase, IStrainProfile, I3DImage
     {
-        private static readonly PropertyType[][] _parametersType;
-        private static (int, object, bool)[][] _parameterMin;
+        private static readonly PropertyType[][] _parametersType = [[PropertyType.Decimal, PropertyType.Decimal], [PropertyType.Decimal, PropertyType.Decimal, PropertyType.Decimal]];
+        private static (int, object, bool)[][] _parameterMin = [[(0, 0d, false)], [(0, 0d, false)]];
         private static (int, object, bool)[][] _parameterMax;
-        private static string[][] _parameterIdentifier;
-        private static readonly PropertyType[] _propertiesType;
-        private static string[] _propertyNames;
+        private static string[][] _parameterIdentifier = [["Strain", "eta"], ["Strain", "eta", "k"]];
+        private static readonly PropertyType[] _propertiesType = [PropertyType.String, PropertyType.Enumerator, PropertyType.ArrayInteger, PropertyType.Decimal, PropertyType.Decimal];
+        private static string[] _propertyNames = ["Radiation", "Shape", "Direction", "Width", "Tau"];
         private static (int, object)[] _propertyDefault;
-        private static (int, object, bool)[] _propertyMin;
-        private static EnumeratorProperty[] shapeEnum;
-        private static int[] directionLength;
-        private static (int, object)[] _propertyPossibilities;
+        private static (int, object, bool)[] _propertyMin = [(3, 0.0, false), (4, 0.0, false)];
+        private static EnumeratorProperty[] shapeEnum = [EnumeratorProperty.StrainSphZ, EnumeratorProperty.StrainElZ, EnumeratorProperty.StrainLanvono];
+        private static int[] directionLength = [3];
+        private static (int, object)[] _propertyPossibilities = [(1, shapeEnum), (2, directionLength)];
 
         protected override PropertyType[][] ParametersType
         {
@@ -113,7 +113,7 @@ namespace Pelrenia.Objects.Profiles
             if (base.ProcessChildren(field)) { return true; }
 
             var upper = field.ObjectClass.ToUpperInvariant();
-            if (upper == "POPAPARAMETERS")
+            if (upper == "POPAPARAMETERS" || upper == "LANVONOPARAMETERS")
             {
                 CountChildren[1]++;
                 if (CountChildren[1] == 1)

@@ -36,6 +36,7 @@ namespace Pelrenia.Objects.Profiles
                 { "FAULT"                          , (typeof(Fault)                 , (b,l) => new Fault(b,l)) },
                 { "DISLOCATION"                    , (typeof(Dislocation)           , (b,l) => new Dislocation(b,l)) },
                 { "DISLOCATIONPOPA"                , (typeof(DislocationLanvono)       , (b,l) => new DislocationLanvono(b,l)) },
+                { "DISLOCATIONLANVONO"             , (typeof(DislocationLanvono)       , (b,l) => new DislocationLanvono(b,l)) },
                 { "MICROSTRAINPAH"                 , (typeof(MicrostrainPAH)        , (b,l) => new MicrostrainPAH(b,l)) },
                 { "MICROSTRAINWUAH"                , (typeof(MicrostrainWUAH)       , (b,l) => new MicrostrainWUAH(b,l)) },
                 { "BOX"                            , (typeof(Box)                   , (b,l) => new Box(b,l)) },

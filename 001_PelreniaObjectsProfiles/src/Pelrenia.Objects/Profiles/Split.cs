@@ -26,7 +26,7 @@ namespace Pelrenia.Objects.Profiles
         private static (int, object, bool)[][] _parameterMin;
         private static (int, object, bool)[][] _parameterMax;
         private static (int, bool[])[][] _parameterSpecificDependences;
-        private static PropertyType[] _propertyTypes;
+        private static PropertyType[] _propertyTypes = [PropertyType.Enumerator];
 
         protected override int TerminalLevel => 4;
         protected override bool[] Dependences { get => _dependences; }
@@ -41,25 +41,25 @@ namespace Pelrenia.Objects.Profiles
         /// <summary>
         /// Default PropertyNames
         /// </summary>
-        private static string[] _propertyNames;
+        private static string[] _propertyNames = ["AngularDependency"];
 
         /// <summary>
         /// Default values
         /// </summary>
         protected override (int, object)[] PropertyDefault { get => _propertyDefault; }
-        private static (int, object)[] _propertyDefault;
+        private static (int, object)[] _propertyDefault = [(0, EnumeratorProperty.SinLike)];
 
         /// <summary>
         /// Default value dependent of the Angle axis.
         /// </summary>
-        private static EnumeratorProperty[] enumAngularDep;
+        private static EnumeratorProperty[] enumAngularDep = [EnumeratorProperty.SinLike, EnumeratorProperty.QuadraticLike, EnumeratorProperty.FPALike];
 
         /// <summary>
         /// Default possibilities value. Default values are automatically
         /// possibilities values too
         /// </summary>
         protected override (int, object)[] PropertyPossibilities { get => _propertyPossibilities; }
-        private static (int, object)[] _propertyPossibilities;
+        private static (int, object)[] _propertyPossibilities = [(0, enumAngularDep)];
 
         /// <summary>
         /// True if 'split' is zero for all XPeak angles. Is usually set

@@ -17,43 +17,28 @@ namespace Pelrenia.Objects.Profiles;
 public class DislocationLanvono : DislocationBase, I3DImage
 {
     private static PropertyType[][] _parametersType =[
-        [PropertyType.Microstructure],
-        [PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure],
-        [PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure],
-        [PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure],
-        [PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure]
+        [PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Microstructure, PropertyType.Infinity]
     ];
 
     protected override PropertyType[][] ParametersType => _parametersType;
 
     private static string[][] _parameterIdentifier =
     [
-        ["q1", "q2", "q3"],
-        ["d1", "d2", "d3", "d4"],
-        ["h1", "h2", "h3", "h4", "h5", "h6"],
-        ["b1", "b2", "b3", "b4", "b5", "b6", "b7", "b8", "b9"]
+        ["rho", "re", "burgers", "es"]
     ];
 
     protected override string[][] ParametersIdentifier =>  _parameterIdentifier;
 
     private static (int, object, bool)[][] _parameterMin = new (int, object, bool)[][]
     {
-        [(0, 0, false)],
-        [(0, 0, false), (1, 0, false), (2, 0, false)],
-        [(0, 0, false), (1, 0, false), (2, 0, false), (3, 0, false)],
-        [(0, 0, false), (1, 0, false), (2, 0, false), (3, 0, false), (4, 0, false), (5, 0, false)],
-        [(0, 0, false), (1, 0, false), (2, 0, false), (3, 0, false), (4, 0, false), (5, 0, false), (6, 0, false), (7, 0, false), (8, 0, false)]
+        [(0, 0, false), (1, 0, false), (2, 0, false)]
     };
 
     protected override (int, object, bool)[][] ParameterMin => _parameterMin;
 
     private static (int, object, bool)[][] _parameterMax = new (int, object, bool)[][]
     {
-        [(0, 0, false)],
-        [(0, 0, false), (1, 0, false), (2, 0, false)],
-        [(0, 0, false), (1, 0, false), (2, 0, false), (3, 0, false)],
-        [(0, 0, false), (1, 0, false), (2, 0, false), (3, 0, false), (4, 0, false), (5, 0, false)],
-        [(0, 0, false), (1, 0, false), (2, 0, false), (3, 0, false), (4, 0, false), (5, 0, false), (6, 0, false), (7, 0, false), (8, 0, false)],
+        null
     };
 
     protected override (int, object, bool)[][] ParameterMax => _parameterMax;

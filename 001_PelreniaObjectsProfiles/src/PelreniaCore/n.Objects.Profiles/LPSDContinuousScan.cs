@@ -32,7 +32,7 @@ public class LPSDContinuousScan : AxShapeFPABase
     private static (int index, object value, bool strictMax)[][] _parameterMax =
     [
         [(0, DegreeExtension.DegreeMax, true), (1, DegreeExtension.STLMax, true)],
-        [(0, DegreeExtension.DegreeMax, false), (1, DegreeExtension.STLMax, true), (2, 1e-6, false)]
+        [(0, DegreeExtension.DegreeMax, false), (1, DegreeExtension.STLMax, true)]
     ];
 
     protected override PropertyType[][] ParametersType => _parametersType;
@@ -46,7 +46,7 @@ public class LPSDContinuousScan : AxShapeFPABase
     ];
 
     private static string[] _propertyNames = ["locate", "width", "linkpsi", "linkphi", "space"];
-    private static (int index, object value)[] _propertyDefault = [(3, false), (4, false), (6, true)];
+    private static (int index, object value)[] _propertyDefault = [(3, false), (4, false)];
 
     /// <summary>Fine LPSD grid size.</summary>
     private const int FineGridPoints = 2049;

@@ -6,14 +6,14 @@ namespace Pelrenia.Objects.Profiles;
 
 public class SHParameters : ObjectBase
 {
-    private static readonly bool[] _dependences = new bool[] { false, false };
-    private static PropertyType[][] _parametersType = new PropertyType[][] { };
+    private static readonly bool[] _dependences = new bool[] { false, false, false, false, false, false, true, true, true };
+    private static PropertyType[][] _parametersType = new PropertyType[][] { new PropertyType[] { PropertyType.Decimal, PropertyType.Infinity } };
 
-    private static string[][] _parameterIdentifier = new string[][] { };
+    private static string[][] _parameterIdentifier = new string[][] { new string[] { "SHPar" } };
 
-    private static readonly PropertyType[] _propertiesType = new PropertyType[] { };
+    private static readonly PropertyType[] _propertiesType = new PropertyType[] { PropertyType.Boolean };
 
-    private static string[] _propertyNames = new string[] { };
+    private static string[] _propertyNames = new string[] { "IsRelativeParameters" };
 
     private static (int, object)[] _propertyDefault = new (int, object)[]
     {

@@ -294,7 +294,7 @@ public static class DiffractionMethods
     /// </summary>
     public static double DisplacementCapillary(double xPeak, double dL, double dV)
     {
-        return System.Math.Asin(dL * System.Math.Sin(xPeak.Radians())) - System.Math.Asin(dV * System.Math.Cos(xPeak.Radians()));
+        return (System.Math.Asin(dL * System.Math.Sin(xPeak.Radians())) - System.Math.Asin(dV * System.Math.Cos(xPeak.Radians()))).Degrees();
     }
 
     /// <summary>

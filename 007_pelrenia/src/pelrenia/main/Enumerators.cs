@@ -44,7 +44,7 @@ public static class EnumeratorPropertyExtensions
         Ellipse, Lorentzian, Uniform, Default, Inaplicable, Real, Sample, Pearson, PseudoVoigt, GaussVoigt, SphericalHarmonics,
         Triaxial, Uniaxial, Fiber, Binary, Triple, Biplane, Combined, TriaxialEllipsoid, OblateEllipsoid, ProlateEllipsoid,
         YoungLamellae, CosBiAxialEllipsoid, CircularLozengeCrystal, LozengeCrystal, HexahedronCrystal, SandwichBox, SandwichCylinder,
-        Roaming, Blimp, Voigtian, StrainElZ, StrainSphZ, Sphene, Lefebvre, Suryanarayana1993, Soboiyko2023,
+        Roaming, Blimp, Voigtian, Sphene, Lefebvre, Suryanarayana1993, Soboiyko2023,
         SizeDistributionCurve2Parameter, SizeDistributionCurveBands,
         // Aliases: names used by the parts for the members above
         none = None, EMPTY = Null, NoValue = Null, LM = Marquardt, Fft = FFT, SPHERE = Sphere, sphere = Sphere, Spherical = Sphere,
@@ -54,7 +54,7 @@ public static class EnumeratorPropertyExtensions
         FPALIKE = FPALike, FPADependency2024 = FPALike, YSigma = InverseY, E_ErrorSigma = InverseE, StrainLanvono = Lanvono,
         Gauss = Gaussian, GaussianDistribution = Gaussian, SkewGaussianDistribution = SkewGaussian,
         ExponentialDistribution = Exponential, BoxDistribution = Box, UniformDistribution = Uniform, Lorentz = Lorentzian,
-        pseudoVoigt = PseudoVoigt, ROAMING = Roaming, BLIMP = Blimp, VOIGTIAN = Voigtian, sphene = Sphene
+        pseudoVoigt = PseudoVoigt, StrainSphZ = Sphere, StrainElZ = Ellipsoidal, ROAMING = Roaming, BLIMP = Blimp, VOIGTIAN = Voigtian, sphene = Sphene
     }
     /// <summary>Distinguishes parsed parameter value kinds.</summary>
     public enum ParameterType : byte
@@ -73,12 +73,12 @@ public static class EnumeratorPropertyExtensions
     public enum PropertyType : byte
     {
         Decimal, Integer, String, Boolean, ArrayDecimal, ArrayInteger, Enumerator, MoreOfLast,
-        Unknow, Private, Radiation, VerifyFunction, EnumeratorPropertiesTuple,
+        Unknow, Private, Radiation, EnumeratorPropertiesTuple,
         // Aliases: the value kinds under the names the parts use
         Float = Decimal, Double = Decimal, Real = Decimal, @decimal = Decimal, Num = Decimal, Number = Decimal, Value = Decimal,
         NUMBER_DOUBLE = Decimal, DecimalNode = Decimal, ScalarDecimalPositive = Decimal, realPositive = Decimal, realRCS = Decimal,
         angle = Decimal, Degrees = Decimal, Decimal_0_1 = Decimal, decimalOrNull = Decimal, Microstructure = Decimal,
-        DecimalOrNoneOrCloseParenthesis = Decimal, DecimalDecimalOrClosedParenthesis = Decimal, DecimalDecimalDecimalOrClosedParenthesis = Decimal,
+        DecimalOrNoneOrCloseParenthesis = Decimal, DecimalDecimalOrClosedParenthesis = Decimal, DecimalDecimalDecimalOrClosedParenthesis = Decimal, VerifyFunction = Decimal,
         Int = Integer, INTEGER = Integer, integer = Integer, UNSIGNED = Integer,
         Bool = Boolean, BOOLEAN = Boolean, boolean = Boolean,
         XML = String, Identifier = String, NodeIdentifier = String, ByName = String, file = String, NUMBER_DOUBLE_SL = String,

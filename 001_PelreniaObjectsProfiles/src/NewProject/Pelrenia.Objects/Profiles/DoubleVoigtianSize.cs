@@ -32,14 +32,14 @@ namespace Pelrenia.Objects.Profiles
         private static readonly (int Index, object MinimumValue, bool ExcludedValue)[][] _parameterMin =
             [[(0, 0d, false), (1, 0d, false)]];
 
-        private static readonly PropertyType[] _propertiesType = [PropertyType.EnumeratorPropertiesTuple, PropertyType.ArrayInteger, PropertyType.Decimal, PropertyType.Decimal, PropertyType.ArrayInteger];
+        private static readonly PropertyType[] _propertiesType = [PropertyType.Enumerator, PropertyType.ArrayInteger, PropertyType.Decimal, PropertyType.Decimal, PropertyType.ArrayInteger];
         private static readonly string[] _propertyNames = ["Shape", "Direction", "Width", "Tau", "SecondDirection"];
 
         private static readonly (int Index, object MinimumValue, bool ExcludedValue)[] _propertyMin =
-            [(0, 1, false), (0, 3, false), (0, 3, false), (0, 0, false), (0, 2, false)];
+            [(2, 0, false), (3, 0, false)];
 
         private static readonly (int Index, object MinimumValue)[] _propertyDefault =
-            [(0, (int)EnumeratorProperty.Sphere), (0, (0, 0, 1)), (0, (1, 0, 0)), (0, 3), (0, 2.5)];
+            [];
 
         private static readonly EnumeratorProperty[] shapeEnum = [EnumeratorProperty.Sphere, EnumeratorProperty.Ellipse, EnumeratorProperty.Cuboid];
 

@@ -30,8 +30,8 @@ namespace Pelrenia.Objects.Profiles
             new string[]{ "strAlias" }];
 
         private static (int, object, bool)[][] _parameterMin = [
-            new[]{ (256, (object)1e-12, false), (256, (object)0.0,  true), (256, (object)0.0,  true), (256, (object)0.0, true) },
-            new[]{ (256, (object)1e-12, true) }];
+            new[]{ (0, (object)1e-12, false), (1, (object)0.0,  true), (2, (object)0.0,  true), (3, (object)0.0, true) },
+            new[]{ (0, (object)1e-12, true) }];
 
         protected override PropertyType[][] ParametersType => _parametersType;
         protected override string[][] ParametersIdentifier => _parameterIdentifier;
@@ -47,7 +47,7 @@ namespace Pelrenia.Objects.Profiles
             "CanCalculateBefore",  "XTickType", "BeginX", "EndX" ];
 
         private static (int, object)[] _propertyDefault = [
-            (4096, true), (-1, BaseLibrary.Math.RangeType.INTERNAL), (-1, -10d), (-1, 10d)  ];
+            (0, true), (2, -10d), (3, 10d)  ];
 
         protected override PropertyType[] PropertiesType => _propertyTypes;
         protected override string[] PropertyNames => _propertyNames;

@@ -46,25 +46,23 @@ namespace Pelrenia.Objects.Profiles
         private static readonly PropertyType[] _propertiesType =
         {
             PropertyType.Enumerator,
-            PropertyType.Enumerator,
+            PropertyType.ArrayInteger,
             PropertyType.Decimal,
             PropertyType.Decimal
         };
 
         private static readonly string[] _propertyNames =
         {
-            "shape", "lanvono", "vecbase", "randomangle"
+            "Shape", "Direction", "Width", "Tau"
         };
 
         private static readonly (int, object, bool)[] _propertyMin =
         {
-            (0, 0, false), (0, 0, false), (0, 0, false), (0, 0, false)
+            (2, 0, false), (3, 0, false)
         };
 
         private static readonly (int, object)[] _propertyDefault =
         {
-            (0, (int)EnumeratorProperty.None), (0, (int)EnumeratorProperty.None),
-            (1, 0d), (1, 0d)
         };
 
         private static readonly EnumeratorProperty[] shapeEnum = new[] { EnumeratorProperty.None, EnumeratorProperty.Gaussian, EnumeratorProperty.Lorentzian, EnumeratorProperty.pseudoVoigt, EnumeratorProperty.Uniaxial, EnumeratorProperty.Triaxial };
@@ -82,12 +80,6 @@ namespace Pelrenia.Objects.Profiles
 
         private static readonly (int, object)[] _propertyPossibilities =
         {
-            (1, (new EnumeratorProperty[]
-            {
-                EnumeratorProperty.None, EnumeratorProperty.Fiber, EnumeratorProperty.Binary,
-                EnumeratorProperty.Triple, EnumeratorProperty.Lanvono, EnumeratorProperty.Biplane,
-                EnumeratorProperty.Combined
-            })),
             (0, new[]
             {
                 EnumeratorProperty.None, EnumeratorProperty.Gaussian, EnumeratorProperty.Lorentzian,

@@ -19,20 +19,20 @@ namespace Pelrenia.Objects.Profiles
     {
         static Pelrenia.Enumerators.PropertyType[][] _parametersType =
         [
-            [ PropertyType.DecimalNode ],
-            [ PropertyType.DecimalNode, PropertyType.DecimalNode ]
+            [ PropertyType.DecimalNode, PropertyType.DecimalNode, PropertyType.DecimalNode ],
+            [ PropertyType.DecimalNode, PropertyType.DecimalNode, PropertyType.DecimalNode, PropertyType.DecimalNode ]
         ];
 
         static string[][] _parameterIdentifier =
         [
-            [ "Alpha" ],
-            [ "Alpha", "ViewAngle" ],
+            [ "Alpha", "ViewAngle", "InnerAngle" ],
+            [ "Alpha", "ViewAngle", "InnerAngle", "IrradiationWidth" ],
 		];
 
         static (int, object, bool)[][] _parameterMin =
         [
             [ (0, 0, false) ],
-            [ (0, 0, false), (0, 0, false) ]
+            [ (0, 0, false) ]
         ];
 
         static (int, object, bool)[][] _parameterMax = null!;

@@ -94,6 +94,24 @@ namespace Pelrenia.Objects.Functions
             CorrectExperimentalData();
         }
         /// <summary>
+        /// Add the background of the files, linearly interpolated at each x (the end values outside their range).
+        /// </summary>
+        public override void CalculeYc(double[][] Yc, CarrierToCalcule carrierCalc, CarrierReflection carrierRef)
+        {
+            if (pools.IsCancel || X == null || X.Length == 0) return;
+            for (int i = 0; i < carrierCalc.X.Length; i++)
+            {
+                for (int j = 0; j < carrierCalc.X[i].Length; j++)
+                {
+                    double x = carrierCalc.X[i][j];
+                    int[] index = NumericMethods.GetIndexX(ref X, ref x, null);
+                    double[] xs = X[index[0]], ys = Y[index[0]];
+                    int k = index[1];
+                    Yc[i][j] += k >= xs.Length - 1 || x <= xs[0] ? ys[k] : NumericMethods.Interpolation(xs[k], ys[k], xs[k + 1], ys[k + 1], x);
+                }
+            }
+        }
+        /// <summary>
         /// Get experimental data from file.
         /// </summary>
         protected void GetExperimentalData()

@@ -281,7 +281,7 @@ public sealed class CompositionDistribution : ObjectBase
             if (Parameters[i] is PropertyDecimal property && property.Value is { IsFit: true })
             {
                 pools.ErrorsWrite(Line, 2250, ObjectClass,
-                    string.Create(CultureInfo.InvariantCulture, $"CompositionDistribution parameter \"{_parameterIdentifier[Parameters.Count - 1][i]}\" (line {Line}) can't be refinable: slices, xmin and xmax define the composition grid; remove @ or !"));
+                    string.Create(CultureInfo.InvariantCulture, $"CompositionDistribution parameter \"{_parameterIdentifier[^1][i]}\" (line {Line}) can't be refinable: slices, xmin and xmax define the composition grid; remove @ or !"));
                 problem = false;
             }
 

@@ -95,6 +95,7 @@ namespace Pelrenia.Objects.Profiles
                     else ((Math.Nodes.IErrorSink)pools).ErrorsWrite(field.Line, 1160, field.ObjectClass, "");
                     break;
                 case "POPAPARAMETERS":
+                case "LANVONOPARAMETERS":
                     CountChildren[1]++;
                     if (CountChildren[1] == 1) { if (lanvonoPar is null) lanvonoPar = new LanvonoParameters(field); else lanvonoPar.Update(field); }
                     else ((Math.Nodes.IErrorSink)pools).ErrorsWrite(field.Line, 1160, field.ObjectClass, "");

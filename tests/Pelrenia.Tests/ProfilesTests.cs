@@ -1,0 +1,41 @@
+using Xunit;
+
+namespace Pelrenia.Tests;
+
+/// <summary>
+/// Profile keywords through the Interpreter, written as ClassList writes them: each simulates the NaCl (2 0 0) peak and
+/// must run without errors and broaden or move it as its model says.
+/// </summary>
+public class ProfilesTests
+{
+    private static (double area, double fwhm, double centroid) Peak(string experimental, string phase)
+    {
+        string sin = "Simulation\n\tInterval 28 36 0.002 \"p.xye\"\n\tRadiation 1.540598 1\n\tGauss 0.05\n" + experimental +
+                     "\tPhase \"NaCl\"\n\t\tScale 0.001\n" + phase + "\t\tCell \"F m -3 m\" 5.641\n\t\t\tNa 0 0 0 1 0.015\n\t\t\tCl 0.5 0.5 0.5 1 0.015\n";
+        var (interpreter, folder) = DataTests.Run(sin, 'I');
+        Assert.Empty(interpreter.GetErrors());
+        double[][] rows = DataTests.ReadColumns(Path.Combine(folder, "p.xye"));
+        double step = rows[1][0] - rows[0][0], area = rows.Sum(r => r[1]) * step, max = rows.Max(r => r[1]);
+        return (area, rows.Count(r => r[1] > max / 2) * step, rows.Sum(r => r[0] * r[1]) * step / area);
+    }
+
+    [Theory]
+    [InlineData("\t\tSplit 0.3 0 0 80\n\t\t\tAngularDependency QuadraticLike\n", "")]
+    [InlineData("\tCircle -0.05 0 0\n\t\tAngularDependency SinLike\n", "")]
+    [InlineData("\tProfileFunction (E ^ (-2.77 * ((X - XPEAK) / FWHM) ^ 2)) 0.05\n", "")]
+    [InlineData("\tLPSDDefocusing 0.5 2 1 0.08\n", "")]
+    [InlineData("\tTubeTailsExp 0.04 0.1 0.1 0.001\n", "")]
+    [InlineData("", "\t\tVoigtianSize 2000 0.5 1\n\t\t\tShape Ellipsoidal\n\t\t\tDirection [0 0 1]\n\t\t\tWidth 1000\n")]
+    [InlineData("", "\t\tVoigtianStrain 0.001 0.5\n\t\t\tShape Lanvono\n\t\t\tLanvonoParameters 1 0.5\n")]
+    [InlineData("", "\t\tSizeDistribution 2000 500\n\t\t\tDistributionType Gamma\n\t\t\tMeanStandardDeviation true\n")]
+    [InlineData("", "\t\tMicrostrainPAH 1e-5 1e-7 1 1\n")]
+    [InlineData("", "\t\tDislocationLanvono 1e-3 100 2.8 0.3 1\n")]
+    public void ProfileKeywordsBroadenOrMoveThePeak(string experimental, string phase)
+    {
+        var plain = Peak("", "");
+        var (area, fwhm, centroid) = Peak(experimental, phase);
+
+        Assert.InRange(area, 0.8 * plain.area, 1.05 * plain.area);
+        Assert.True(fwhm > plain.fwhm + 0.005 || System.Math.Abs(centroid - plain.centroid) > 0.005, $"{fwhm} {centroid}");
+    }
+}
