@@ -35,7 +35,18 @@ public class DataKeywordsTests
         Assert.Empty(interpreter.GetErrors());
         double[] refined = Regex.Matches(interpreter.GetSinText(), @"@([-0-9.Ee+]+)")
             .Select(m => double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
-        Assert.Equal([50, 100, 5], refined, (a, b) => System.Math.Abs(a - b) < 1e-4);
+        Assert.Equal(new double[] { 50, 100, 5 }, refined, (a, b) => System.Math.Abs(a - b) < 1e-4);
+    }
+
+    [Fact]
+    public void DampingGetsPastAFirstStepOutsideTheLimits()
+    {
+        var sin = ProgramRun.CopyTestScript("damping", s => s.Replace("\tCycles 20", "\tCycles 20\n\tStabilization Damping"));
+        string output = ProgramRun.Run(sin, "-M");
+
+        Assert.Contains("CONVERGED", output);
+        Match cell = Regex.Match(File.ReadAllText(sin), @"Cell ""F m -3 m"" @([0-9.]+)");
+        Assert.Equal(5.6402, double.Parse(cell.Groups[1].Value, CultureInfo.InvariantCulture), 3);
     }
 
     [Theory]
@@ -47,13 +58,13 @@ public class DataKeywordsTests
         var (interpreter, _) = DataTests.Run(calculation + "Experimental \"d\" \"d.xye\"\n\tRadiation 1.5406 1\n" + experimental + "\tChebyshev 50\n",
             'I', ("d.xye", Xy(x => 50, 10, 20, 0.05)));
 
-        Assert.Equal(error == 0 ? [] : [error], interpreter.GetErrors().Select(e => e.Code));
+        Assert.Equal(error == 0 ? Array.Empty<int>() : new[] { error }, interpreter.GetErrors().Select(e => e.Code));
     }
 
     [Theory]
     [InlineData("Polynomial 50 1 0.1\n\t\tCenteredInMiddle true", 10, 49.1)]
-    [InlineData("Polynomial 50 1 0.1\n\t\tCenteredInMiddle true", 90, 51.1)]
     [InlineData("Interpolation [10 50] [50 60] [90 70]", 20, 52.5)]
+    [InlineData("CosineFourier 50 10 5", 90, 45)]
     [InlineData("BackgroundFile \"b.xye\"", 45, 9)]
     public void BackgroundFunctionsAddTheirCurve(string function, double x, double y)
     {

@@ -413,7 +413,7 @@ namespace Pelrenia.Objects.Profiles
                         double x = System.Math.Abs(System.Math.Cos(phi) * System.Math.Sin(theta));
                         double y = System.Math.Abs(System.Math.Sin(phi) * System.Math.Sin(theta));
                         double z = System.Math.Abs(System.Math.Cos(theta));
-                        return 1 / System.Math.Sqrt(MathMethods.IntPow(x, 2) + MathMethods.IntPow(y, 2) + MathMethods.IntPow(z, 2)) * SphereDiameter / 2;
+                        return 1 / System.Math.Max(x, System.Math.Max(y, z)) * dParameters[0] / 2;
                     };
                     break;
             }

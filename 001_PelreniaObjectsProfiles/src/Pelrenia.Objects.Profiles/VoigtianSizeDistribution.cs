@@ -26,37 +26,28 @@ namespace Pelrenia.Objects.Profiles
         #region private static parameters
         private static readonly PropertyType[][] _parametersType =
             GetParametersType(
-                new[] { PropertyType.EnumeratorValue, PropertyType.VectorInteger, PropertyType.VectorInteger, PropertyType.ScalarDecimalPositive },
-                new[] { PropertyType.EnumeratorValue, PropertyType.VectorInteger, PropertyType.ScalarDecimalPositive },
-                new[] { PropertyType.EnumeratorValue, PropertyType.ScalarDecimalPositive },
-                new[] { PropertyType.EnumeratorValue, PropertyType.VectorInteger, PropertyType.VectorInteger, PropertyType.ScalarDecimalPositive, PropertyType.ScalarDecimalPositive, PropertyType.ScalarDecimalPositive },
-                new[] { PropertyType.EnumeratorValue, PropertyType.VectorInteger, PropertyType.ScalarDecimalPositive, PropertyType.ScalarDecimalPositive },
-                new[] { PropertyType.EnumeratorValue, PropertyType.ScalarDecimalPositive, PropertyType.ScalarDecimalPositive });
+                new[] { PropertyType.VectorInteger, PropertyType.ScalarDecimalPositive, PropertyType.ScalarDecimalPositive, PropertyType.ScalarDecimalPositive },
+                new[] { PropertyType.VectorInteger, PropertyType.VectorInteger, PropertyType.ScalarDecimalPositive, PropertyType.ScalarDecimalPositive, PropertyType.ScalarDecimalPositive, PropertyType.ScalarDecimalPositive },
+                new[] { PropertyType.ScalarDecimalPositive, PropertyType.ScalarDecimalPositive });
         private static readonly string[][] _parameterIdentifier =
             GetParameterIdentifier(
-                new[] { "shape", "maindirection", "secondirection", "size" },
-                new[] { "shape", "direction", "size" },
-                new[] { "shape", "size" },
-                new[] { "shape", "maindirection", "secondirection", "size", "a9", "a10" },
-                new[] { "shape", "maindirection", "size", "sd" },
-                new[] { "shape", "sd", "a" });
+                new[] { "direction", "sizemain", "sizewidth", "sd" },
+                new[] { "maindirection", "secondirection", "sizex", "sizey", "sizez", "sd" },
+                new[] { "size", "sd" });
         private static readonly (int left, object min, bool minIncluded)[][] _parameterMin =
             GetParameterMin(
-                new[] { (0, default(object), false), (0, default(object), false), (0, default(object), false), (0, 0.0, true) },
-                new[] { (0, default(object), false), (0, default(object), false), (0, 0.0, true) },
-                new[] { (0, default(object), false), (0, 0.0, true) },
-                new[] { (0, default(object), false), (0, 0.0, true), (0, 0.0, true), (0, 0.0, true) },
-                new[] { (0, default(object), false), (0, default(object), false), (0, 0.0, true), (0, 0.0, true) },
-                new[] { (0, default(object), false), (0, 0.0, true), (0, 0.0, true) });
+                new[] { (1, (object)0.0, true), (2, 0.0, true), (3, 0.0, true) },
+                new[] { (2, (object)0.0, true), (3, 0.0, true), (4, 0.0, true), (5, 0.0, true) },
+                new[] { (0, (object)0.0, true), (1, 0.0, true) });
         private static readonly (int left, object oper)[][] _parameterPossibilities = new (int left, object oper)[6][];
 
         private static readonly int[] arrayLength = new[] { 3, 3, 0, 0, 0, 0 };
-        private static readonly PropertyType[] _propertiesType = new[] { PropertyType.Private };
-        private static readonly string[] _propertyNames = new[] { "_types" };
-        private static readonly (int left, object defaultValue)[] _propertyDefault = new[] { (left: 0, defaultValue: (object)EnumeratorProperty.Gaussian) };
+        private static readonly PropertyType[] _propertiesType = new[] { PropertyType.Enumerator, PropertyType.Enumerator };
+        private static readonly string[] _propertyNames = new[] { "Shape", "DistributionType" };
+        private static readonly (int left, object defaultValue)[] _propertyDefault = new (int left, object defaultValue)[0];
         private static readonly EnumeratorProperty[] shapeEnum = new[] { EnumeratorProperty.Inaplicable, EnumeratorProperty.Default, EnumeratorProperty.Sphere, EnumeratorProperty.Ellipsoidal, EnumeratorProperty.Ellipsoid, EnumeratorProperty.Cylinder, EnumeratorProperty.Cuboid };
-        private static readonly EnumeratorProperty[] distributionEnum = new[] { EnumeratorProperty.Inaplicable, EnumeratorProperty.Default, EnumeratorProperty.Gauss, EnumeratorProperty.Gaussian, EnumeratorProperty.Lorentz, EnumeratorProperty.Lorentzian, EnumeratorProperty.Pearson };
-        private static readonly (int left, object oper)[] _propertyPossibilities = new[] { (0, (object)shapeEnum), (0, (object)distributionEnum) };
+        private static readonly EnumeratorProperty[] distributionEnum = new[] { EnumeratorProperty.Lognormal, EnumeratorProperty.Gamma };
+        private static readonly (int left, object oper)[] _propertyPossibilities = new[] { (0, (object)shapeEnum), (1, (object)distributionEnum) };
         #endregion
 
         private static PropertyType[][] GetParametersType(params PropertyType[][] sets) => sets;

@@ -1293,7 +1293,7 @@ namespace Pelrenia.Objects
                         DeltaX = dP[i, 0] / (1 + Math.Pow(baseDamping, dump));
                         pools.VariablesReadNotThreadSafe(varFit[i]).UpdateDelta(DeltaX);
                     }
-                    CalculateY(Experimentals, varFit, [], isFullyRecalcule);
+                    VerifyVariablesWithProblems(Experimentals, varFit, [], isFullyRecalcule, 0);
                 }
 
                 pools.TerminalWrite(TerminalLevel + 1, $"{(isMarquardt ? "Marquardt " : (isDamping ? "Damping " : ""))}" + TextStatistics(PelreniaStatic.SW.Elapsed - t));

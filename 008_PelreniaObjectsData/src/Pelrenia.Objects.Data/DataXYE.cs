@@ -874,7 +874,7 @@ namespace Pelrenia.Objects.Data {
                 int numPoint = 0;
                 for(i = 0; i < posXiUPerX.Length; i++) {
                     if(posXiUPerX[i] > -1) {
-                        numPoint += X[i].Length - posXiUPerX[i] + 1;
+                        numPoint += X[i].Length - posXiUPerX[i] - 1;
                         if(posXiUPerX[i] > 0) {
                             double[] tempX = new double[posXiUPerX[i] + 1];
                             double[] tempY = new double[posXiUPerX[i] + 1];

@@ -618,6 +618,14 @@ public class Phase : ObjectBase
             GetterResultsObjectsMethods.GetResults(orientations[i], orientation, carrierExp.carrierCalc, carrierPha, null);
             results.POrientation.Add(orientation);
         }
+        List<int[]> hkls = reflections.Select(r => r.HKL).Where(h => h != null).ToList();
+        foreach (object item in (profiles ?? []).Cast<object>().Concat(orientations ?? []).Where(_ => carrierPha.G != null))
+        {
+            if (item is ObjectsBase.I3DImage image)
+                results.Data3D.AddRange(image.GetResults3DData(carrierExp.carrierCalc, carrierPha.G, carrierPha.GS, carrierPha.Lattice, carrierPha.AxisChoice, carrierPha.Laue) ?? []);
+            if (item is ObjectsBase.IChartResults chart)
+                results.DataChart.AddRange(chart.GetResultsChartData(carrierExp.carrierCalc, carrierPha.G, carrierPha.GS, carrierPha.Lattice, carrierPha.AxisChoice, carrierPha.Laue, hkls) ?? []);
+        }
         results.Reflections = new List<ResultsReflection>(reflections.Count);
         for (int i = 0; i < reflections.Count; i++)
         {

@@ -24,7 +24,7 @@ namespace Pelrenia.Objects.Profiles
         private static string[] _propertyNames = ["Radiation", "Shape", "Direction", "Width", "Tau"];
         private static (int, object)[] _propertyDefault;
         private static (int, object, bool)[] _propertyMin = [(3, 0.0, false), (4, 0.0, false)];
-        private static EnumeratorProperty[] shapeEnum = [EnumeratorProperty.StrainSphZ, EnumeratorProperty.StrainElZ, EnumeratorProperty.StrainLanvono];
+        private static EnumeratorProperty[] shapeEnum = [EnumeratorProperty.Sphere, EnumeratorProperty.Ellipsoidal, EnumeratorProperty.StrainLanvono];
         private static int[] directionLength = [3];
         private static (int, object)[] _propertyPossibilities = [(1, shapeEnum), (2, directionLength)];
 
@@ -149,7 +149,7 @@ namespace Pelrenia.Objects.Profiles
         {
             switch (Shape)
             {
-                case EnumeratorProperty.StrainSphZ:
+                case EnumeratorProperty.Sphere:
                     SphereDiameterOrStrain = dParameters![0];
                     break;
             }
@@ -161,11 +161,11 @@ namespace Pelrenia.Objects.Profiles
 
             switch(Shape)
             {
-                case EnumeratorProperty.StrainSphZ:
+                case EnumeratorProperty.Sphere:
                     info.C![0] = SphereDiameterOrStrain * 4.0;
                     info.C![2] = SphereDiameterOrStrain;
                     break;
-                case EnumeratorProperty.StrainElZ:
+                case EnumeratorProperty.Ellipsoidal:
                     info.C![2] = CalculeEllipsoidal(carrierPha, carrierRef);
                     info.C![0] = 4.0 * info.C![2];
                     break;
@@ -295,13 +295,14 @@ namespace Pelrenia.Objects.Profiles
 
             switch(Shape)
             {
-                case EnumeratorProperty.StrainElZ:
+                case EnumeratorProperty.Ellipsoidal:
+                    double[] axis = CrystallographyMethods.PointFromLatticeToCartesian(Direction!.ToDouble(), G, lattice);
                     fpx = (theta, phi) =>
                     {
-                        return SphereDiameterOrStrain;
+                        return DiffractionMethods.EllipsoidalEquation(MathMethods.CosPhi2Directions(MathMethods.XFromPointSpherical(1, theta, phi), MathMethods.YFromPointSpherical(1, theta, phi), MathMethods.ZFromPointSpherical(1, theta), axis[0], axis[1], axis[2]), dTau) * dWidth;
                     };
                     break;
-                case EnumeratorProperty.StrainSphZ:
+                case EnumeratorProperty.Sphere:
                     fpx = (theta, phi) =>
                     {
                         return SphereDiameterOrStrain;

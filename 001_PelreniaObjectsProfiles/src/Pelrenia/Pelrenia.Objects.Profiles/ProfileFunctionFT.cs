@@ -60,7 +60,7 @@ public class ProfileFunctionFT : ProfileBase
     protected override Complex CalculeProfileFT(CarrierExperimental carrierExp, CarrierPhase carrierPha,
         CarrierReflection carrierRef, ProfileInfo info, double xL)
     {
-        if (CanCalculateBefore)
+        if (CanCalculateBefore && !Parameters.Any(p => p.ValueDecimal.IsXDependent))
         {
             if (Parameters?.Count == 1)
                 return dParameters[0];

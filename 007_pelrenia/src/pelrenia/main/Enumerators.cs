@@ -44,7 +44,7 @@ public static class EnumeratorPropertyExtensions
         Ellipse, Lorentzian, Uniform, Default, Inaplicable, Real, Sample, Pearson, PseudoVoigt, GaussVoigt, SphericalHarmonics,
         Triaxial, Uniaxial, Fiber, Binary, Triple, Biplane, Combined, TriaxialEllipsoid, OblateEllipsoid, ProlateEllipsoid,
         YoungLamellae, CosBiAxialEllipsoid, CircularLozengeCrystal, LozengeCrystal, HexahedronCrystal, SandwichBox, SandwichCylinder,
-        Roaming, Blimp, Voigtian, Sphene, Lefebvre, Suryanarayana1993, Soboiyko2023,
+        Roaming, Blimp, Voigtian, StrainElZ, StrainSphZ, Sphene, Lefebvre, Suryanarayana1993, Soboiyko2023,
         SizeDistributionCurve2Parameter, SizeDistributionCurveBands,
         // Aliases: names used by the parts for the members above
         none = None, EMPTY = Null, NoValue = Null, LM = Marquardt, Fft = FFT, SPHERE = Sphere, sphere = Sphere, Spherical = Sphere,
@@ -54,7 +54,7 @@ public static class EnumeratorPropertyExtensions
         FPALIKE = FPALike, FPADependency2024 = FPALike, YSigma = InverseY, E_ErrorSigma = InverseE, StrainLanvono = Lanvono,
         Gauss = Gaussian, GaussianDistribution = Gaussian, SkewGaussianDistribution = SkewGaussian,
         ExponentialDistribution = Exponential, BoxDistribution = Box, UniformDistribution = Uniform, Lorentz = Lorentzian,
-        pseudoVoigt = PseudoVoigt, StrainSphZ = Sphere, StrainElZ = Ellipsoidal, ROAMING = Roaming, BLIMP = Blimp, VOIGTIAN = Voigtian, sphene = Sphene
+        pseudoVoigt = PseudoVoigt, ROAMING = Roaming, BLIMP = Blimp, VOIGTIAN = Voigtian, sphene = Sphene
     }
     /// <summary>Distinguishes parsed parameter value kinds.</summary>
     public enum ParameterType : byte

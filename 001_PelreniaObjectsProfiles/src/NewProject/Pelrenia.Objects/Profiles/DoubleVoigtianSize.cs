@@ -39,7 +39,7 @@ namespace Pelrenia.Objects.Profiles
             [(2, 0, false), (3, 0, false)];
 
         private static readonly (int Index, object MinimumValue)[] _propertyDefault =
-            [];
+            [(0, EnumeratorProperty.GaussVoigt)];
 
         private static readonly EnumeratorProperty[] shapeEnum = [EnumeratorProperty.Sphere, EnumeratorProperty.Ellipse, EnumeratorProperty.Cuboid];
 

@@ -86,7 +86,7 @@ namespace Pelrenia.Math.Nodes
                     var variableRef = ReadVariable();
                     return variableRef != null && variableRef.IsXDependent;
                 }
-                return AliasType == VarialbeAliasType.x;
+                return AliasType == VarialbeAliasType.x || AliasType == VarialbeAliasType.xl;
             }
         }
 

@@ -189,7 +189,7 @@ namespace Pelrenia.Objects.Functions
                 {
                     if (reduce[c] > -1)
                     {//Number of point removed is
-                        pointsRemoved = pointsRemoved + X[c].Length - reduce[c] + 1;
+                        pointsRemoved = pointsRemoved + X[c].Length - reduce[c] - 1;
                         //If there are some data left, else remove array
                         if (reduce[c] > 0)
                         {//Move arrays

@@ -24,7 +24,7 @@ namespace Pelrenia.Objects.Functions
                     for (int k = 0; k < dNodes.Length; k++)
                     {
                         if (!double.IsNaN(dNodes[k]))
-                            Yc[i][j] = Yc[i][j] + dNodes[k] * System.Math.Cos(k * carrierCalc.X[i][j]);
+                            Yc[i][j] = Yc[i][j] + dNodes[k] * System.Math.Cos(k * MathMethods.Radians(carrierCalc.X[i][j]));
                     }
                 }
             }
@@ -39,7 +39,7 @@ namespace Pelrenia.Objects.Functions
                 var outArr = outDeriv[i];
                 for (int j = 0; j < row.Length; j++)
                 {
-                    outArr[j] = System.Math.Cos(basisIndex * row[j]);
+                    outArr[j] = System.Math.Cos(basisIndex * MathMethods.Radians(row[j]));
                 }
             }
             return true;
