@@ -90,6 +90,7 @@ namespace Pelrenia.Objects
 
             var namePar = objbase.GetIdentifierParameters() ?? new string[parameters.Count];
             bool nameAsRepeat = objbase.IsLastIdentifierParametersRepeat();
+            string lastName = null;
            
             if (parameters?.Count > 0)
             {
@@ -113,7 +114,7 @@ namespace Pelrenia.Objects
                             throw new IndexOutOfRangeException("IdentifiersParm index out of range.");
                         }
 
-                        name = pelreniaTextServices.AddIndexToIdentifier(namePar[namePar.Length - 1]);
+                        name = lastName = pelreniaTextServices.AddIndexToIdentifier(lastName ?? namePar[namePar.Length - 1]);
                     }
 
                     if (parameters[i] is PropertyDecimal)

@@ -264,7 +264,7 @@ namespace Pelrenia.Objects.Profiles
         protected (double H, double D) CalculeCylinderSizes(CarrierPhase carrierPha, CarrierReflection carrierRef)
         {
             // Width is the face diameter; index 0 is the height.
-            if (double.IsNaN(dTau) || double.IsNaN(dWidth) || dWidth == 0
+            if (double.IsNaN(dWidth) || dWidth == 0
                 || carrierRef?.HKL == null || carrierPha?.G == null || carrierPha.GS == null
                 || Direction == null || Direction.Length != 3) { return (double.NaN, double.NaN); }
 
@@ -283,7 +283,7 @@ namespace Pelrenia.Objects.Profiles
         protected (double H, double D) CalculeRealShapeSizes(CarrierPhase carrierPha, CarrierReflection carrierRef)
         {
             // Direction is the height axis; SecondDirection orients the cuboid edges.
-            if (double.IsNaN(dTau) || double.IsNaN(dWidth) || dWidth == 0
+            if (double.IsNaN(dWidth) || dWidth == 0
                 || carrierRef?.HKL == null || carrierPha?.G == null || carrierPha.GS == null
                 || Direction == null || Direction.Length != 3)
                 return (double.NaN, double.NaN);
@@ -530,13 +530,8 @@ namespace Pelrenia.Objects.Profiles
                     break;
                 case EnumeratorProperty.Ellipsoidal:
                 case EnumeratorProperty.MarchDollase:
-                    var axis = sh.CalculeSphericalAngles(Direction, double.NaN, G, GS, lattice, axisChoice);
-                    double xh = axis.cosTheta, yh = axis.phi;
-                    double phiFam = System.Math.Round(System.Math.Acos(xh), 13);
-                    double xDir = BaseLibrary.Math.MathMethods.XFromPointSpherical(1, phiFam, yh);
-                    double yDir = BaseLibrary.Math.MathMethods.YFromPointSpherical(1, phiFam, yh);
-                    double zDir = BaseLibrary.Math.MathMethods.ZFromPointSpherical(1, phiFam);
-                    f = (double theta, double phi) => SphericalFunctionApparent(theta, phi, xDir, yDir, zDir, carrierCalc);
+                    double[] axis = CrystallographyMethods.PointFromLatticeToCartesian(Direction.ToDouble(), G, lattice);
+                    f = (double theta, double phi) => SphericalFunctionApparent(theta, phi, axis[0], axis[1], axis[2], carrierCalc);
                     break;
                 case EnumeratorProperty.JarvinenSH:
                     double[] pSH = shPar.GetdParameters(carrierCalc, null);

@@ -47,8 +47,8 @@ public static class EnumeratorPropertyExtensions
         Roaming, Blimp, Voigtian, StrainElZ, StrainSphZ, Sphene, Lefebvre, Suryanarayana1993, Soboiyko2023,
         SizeDistributionCurve2Parameter, SizeDistributionCurveBands,
         // Aliases: names used by the parts for the members above
-        none = None, EMPTY = Null, NoValue = Null, LM = Marquardt, Fft = FFT, SPHERE = Sphere, sphere = Sphere, Spherical = Sphere,
-        ELLIPSOIDAL = Ellipsoidal, ellips3d = Ellipsoid, ellips2d = Ellipse, MARCH_DOLLASE = MarchDollase, JarvinenSH = Jarvinen,
+        none = None, EMPTY = Null, NoValue = Null, LM = Marquardt, Fft = FFT, SPHERE = Sphere, sphere = Ellipsoid, Spherical = Sphere,
+        ELLIPSOIDAL = Ellipsoidal, ellips3d = Cylinder, ellips2d = Cuboid, MARCH_DOLLASE = MarchDollase, JarvinenSH = Jarvinen,
         LOG_NORMAL = Lognormal, LogNormal = Lognormal, DistributionLognormal = Lognormal, gamma = Gamma, DistributionGamma = Gamma,
         SINLIKE = SinLike, FPADependency2022 = SinLike, QUADRATICLIKE = QuadraticLike, AngularDependencyQuadratic = QuadraticLike,
         FPALIKE = FPALike, FPADependency2024 = FPALike, YSigma = InverseY, E_ErrorSigma = InverseE, StrainLanvono = Lanvono,

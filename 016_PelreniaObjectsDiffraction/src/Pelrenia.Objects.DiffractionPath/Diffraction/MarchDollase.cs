@@ -93,12 +93,8 @@ namespace Pelrenia.Objects.Diffraction
             }
 
             // Direção de referência no frame do cristal
-            (double cTheta, double cPhi) = sh.CalculeSphericalAngles(this.Direction, double.NaN, G, GS, lattice, axisChoice);
-            double cDTheta = System.Math.Round(System.Math.Acos(cTheta), 13);
-
-            double xDir = MathMethods.XFromPointSpherical(1, cDTheta, cPhi);
-            double yDir = MathMethods.YFromPointSpherical(1, cDTheta, cPhi);
-            double zDir = MathMethods.ZFromPointSpherical(1, cDTheta);
+            double[] axis = CrystallographyMethods.PointFromLatticeToCartesian(this.Direction.ToDouble(), G, lattice);
+            (double xDir, double yDir, double zDir) = (axis[0], axis[1], axis[2]);
 
             Results3DData data = new(
                 (theta, phi) => SphericalFunction(theta, phi, xDir, yDir, zDir, carrierCalc)

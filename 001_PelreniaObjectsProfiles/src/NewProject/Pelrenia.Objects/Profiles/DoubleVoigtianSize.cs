@@ -244,7 +244,7 @@ namespace Pelrenia.Objects.Profiles
         /// </summary>
         private (double SurfaceLength, double ScherrerLength) UnitScherrerFactors(CarrierToCalcule carrierCalc, CarrierPhase carrierPha, CarrierReflection? carrierRef)
         {
-            if (Shape == EnumeratorProperty.GaussVoigt)
+            if (Shape == EnumeratorProperty.GaussVoigt || Shape == EnumeratorProperty.Sphere)
                 return UnitScherrerFactors(0d, 1d, 1d, 0d);
 
             double cosPhi = CosPhiOf(carrierPha, carrierRef);
@@ -277,10 +277,10 @@ namespace Pelrenia.Objects.Profiles
         {
             double cx, cy, cz;
             EnumeratorProperty vsdShape;
-            if (shape == EnumeratorProperty.GaussVoigt)
+            if (shape == EnumeratorProperty.GaussVoigt || shape == EnumeratorProperty.Sphere)
             {
                 cx = cy = cz = 0.5d;
-                vsdShape = EnumeratorProperty.Sphere;
+                vsdShape = EnumeratorProperty.Ellipsoid;
             }
             else
             {
@@ -289,9 +289,9 @@ namespace Pelrenia.Objects.Profiles
                 cz = 0.5d;
                 vsdShape = shape switch
                 {
-                    EnumeratorProperty.Ellipse => EnumeratorProperty.Ellipse,
+                    EnumeratorProperty.Ellipse => EnumeratorProperty.Ellipsoid,
                     EnumeratorProperty.Cuboid => EnumeratorProperty.Cuboid,
-                    _ => EnumeratorProperty.Sphere,
+                    _ => EnumeratorProperty.Ellipsoid,
                 };
             }
             double volume = VoigtianSizeDistributionMath.Volume(vsdShape, cx, cy, cz);

@@ -82,8 +82,8 @@ namespace Pelrenia.Objects.Profiles
         {
             (0, new[]
             {
-                EnumeratorProperty.None, EnumeratorProperty.Gaussian, EnumeratorProperty.Lorentzian,
-                EnumeratorProperty.pseudoVoigt, EnumeratorProperty.Uniaxial, EnumeratorProperty.Triaxial
+                EnumeratorProperty.None, EnumeratorProperty.Sphere, EnumeratorProperty.Ellipsoidal,
+                EnumeratorProperty.Jarvinen, EnumeratorProperty.Lanvono, EnumeratorProperty.MarchDollase
             })
         };
 
@@ -170,18 +170,18 @@ namespace Pelrenia.Objects.Profiles
         {
             switch (Shape)
             {
-                case EnumeratorProperty.Gaussian:
+                case EnumeratorProperty.Sphere:
                     return maxStrain;
-                case EnumeratorProperty.pseudoVoigt:
+                case EnumeratorProperty.Jarvinen:
                     // Spherical-harmonics factor
                     double shValue = CalculeSHValue(carrierCalc, carrierPha, carrierRef, 1d);
                     if (!double.IsNaN(shValue))
                         return maxStrain * shValue;
                     return double.NaN;
-                case EnumeratorProperty.Uniaxial:
+                case EnumeratorProperty.Lanvono:
                     return CalculeLanvono(carrierCalc, carrierPha, carrierRef, maxStrain);
-                case EnumeratorProperty.Lorentzian:
-                case EnumeratorProperty.Triaxial:
+                case EnumeratorProperty.Ellipsoidal:
+                case EnumeratorProperty.MarchDollase:
                     // Ellipsoidal or March-Dollase law in tau at the reflection's cos(phi)
                     if (double.IsNaN(dTau) || dTau <= 0d)
                         return double.NaN;
@@ -189,7 +189,7 @@ namespace Pelrenia.Objects.Profiles
                     if (double.IsNaN(cosPhi))
                         return double.NaN;
                     double scaled = dTau * maxStrain;
-                    if (Shape != EnumeratorProperty.Triaxial)
+                    if (Shape != EnumeratorProperty.MarchDollase)
                         return DiffractionMethods.EllipsoidalEquation(cosPhi, dTau) * scaled;
                     return DiffractionMethods.MarchDollaseEquation(cosPhi, System.Math.Pow(dTau, 2d / 9d)) * scaled;
                 default:
