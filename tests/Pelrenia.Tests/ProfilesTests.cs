@@ -24,6 +24,7 @@ public class ProfilesTests
     [InlineData("\tCircle -0.05 0 0\n\t\tAngularDependency SinLike\n", "")]
     [InlineData("\tProfileFunction (E ^ (-2.77 * ((X - XPEAK) / FWHM) ^ 2)) 0.05\n", "")]
     [InlineData("\tProfileFunctionFT (E ^ (-0.01 * XL))\n", "")]
+    [InlineData("\tProfileFunctionFT (E ^ (-0.01 * ABS(XL)))\n", "")]
     [InlineData("\tLPSDDefocusing 0.5 2 1 0.08\n", "")]
     [InlineData("\tTubeTailsExp 0.04 0.1 0.1 0.001\n", "")]
     [InlineData("", "\t\tVoigtianSize 2000 0.5 1\n\t\t\tShape Ellipsoidal\n\t\t\tDirection [0 0 1]\n\t\t\tWidth 1000\n")]
@@ -31,9 +32,11 @@ public class ProfilesTests
     [InlineData("", "\t\tSizeDistribution 2000 500\n\t\t\tDistributionType Gamma\n\t\t\tMeanStandardDeviation true\n")]
     [InlineData("", "\t\tMicrostrainPAH 1e-5 1e-7 1 1\n")]
     [InlineData("", "\t\tDislocationLanvono 1e-3 100 2.8 0.3 1\n")]
-    [InlineData("", "\t\tDoubleVoigtianSize 2000 1500\n")]
+    [InlineData("", "\t\tDoubleVoigtianSize 2000 1500\n\t\t\tShape Sphere\n")]
     [InlineData("", "\t\tDoubleVoigtianStrain 0.001 0.0006\n\t\t\tShape Ellipsoidal\n\t\t\tDirection [0 0 1]\n\t\t\tTau 0.5\n")]
-    [InlineData("", "\t\tVoigtianSizeDistribution [0 0 1] 2000 1000 100\n\t\t\tDistributionType Gamma\n")]
+    [InlineData("", "\t\tVoigtianSizeDistribution [0 0 1] 2000 1000 100\n\t\t\tShape Cylinder\n\t\t\tDistributionType Gamma\n")]
+    [InlineData("", "\t\tVoigtianSize 2000 0.5\n\t\t\tShape Cylinder\n\t\t\tDirection [0 0 1]\n\t\t\tWidth 1000\n")]
+    [InlineData("", "\t\tVoigtianSize 1000 0.5\n\t\t\tShape Jarvinen\n\t\t\tSHParameters 0.1 0.2\n")]
     public void ProfileKeywordsBroadenOrMoveThePeak(string experimental, string phase)
     {
         var plain = Peak("", "");
@@ -54,5 +57,6 @@ public class ProfilesTests
         Assert.Matches(@"VoigtianSize Size [0-9.]+\([0-9]+\), eta 0.5", text);
         Assert.Contains("SizeDistribution dm 2000, ds 500", text);
         Assert.Contains("MicrostrainPAH A 1E-05, B 1E-07, es_0 1, es_1 1", text);
+        Assert.Contains("Shape: Ellipsoidal", text);
     }
 }

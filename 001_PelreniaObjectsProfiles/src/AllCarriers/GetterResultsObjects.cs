@@ -365,7 +365,7 @@ namespace Pelrenia.Objects
                         string valueString = string.Empty;
                         if (properties[i] is PropertyEnumerator)
                         {
-                            valueString = properties[i].ValueEnumerator.ToString();
+                            valueString = Enumerators.EnumeratorPropertyExtensions.Name(properties[i].ValueEnumerator);
                         }
                         else
                         {

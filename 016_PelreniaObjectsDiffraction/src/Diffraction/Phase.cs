@@ -194,7 +194,14 @@ public class Phase : ObjectBase
         FillCarrierPhase();
 
         for (int i = 0; i < profiles?.Count; i++)
+        {
+            if (profiles[i] is INeedCellInfoPreCalcule cellInfo)
+            {
+                cellInfo.SetLatticeAndLaue(carrierPha.Lattice, carrierPha.Laue, carrierPha.AxisChoice);
+                cellInfo.PreCalculeWithCellInfo(carrierExp.carrierCalc, null);
+            }
             profiles[i].PreCalcule(carrierExp.carrierCalc, null);
+        }
         for (int i = 0; i < orientations?.Count; i++)
         {
             if (orientations[i] is POSphericalHarmonic sh && Cell?.Laue is { } laue)

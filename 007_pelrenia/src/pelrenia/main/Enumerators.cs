@@ -31,6 +31,10 @@ public static class EnumeratorPropertyExtensions
         }
         return EnumeratorProperty.Null;
     }
+    /// <summary>Returns the first declared name of an enumerator value: the aliases below share the values, and Enum.GetName may give any of them.</summary>
+    /// <param name="value">Enumerator value to name.</param>
+    public static string Name(EnumeratorProperty value) =>
+        Array.Find(typeof(EnumeratorProperty).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static), f => value.Equals(f.GetValue(null)))!.Name;
 }
     /// <summary>Exposes the diffractometer geometry choices.</summary>
     public enum DiffractometerSymmetry : byte { Symmetric, Asymmetric }

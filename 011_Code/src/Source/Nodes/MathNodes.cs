@@ -14,10 +14,10 @@ public class Absolute(string parfunc , in int parLine , INodeRuntime pools) : No
          return Value;
       if (NodeUni == null)
          return double.NaN;
-      _value = System.Math.Abs(NodeUni.GetValue(null , carrierRef , carrierAlias));
-      if (!double.IsNaN(_value))
-         return _value;
-      if (!double.IsNaN(NodeUni.GetValue(null , carrierRef , carrierAlias)))
+      double result = System.Math.Abs(NodeUni.GetValue(carrierCalc , carrierRef , carrierAlias));
+      if (!double.IsNaN(result))
+         return result;
+      if (!double.IsNaN(NodeUni.GetValue(carrierCalc , carrierRef , carrierAlias)))
          RaiseNode(terminalLevel , Line , 2210 , GetType().Name ,
                    string.Format(CultureInfo.InvariantCulture , "The operation {0} returns NaN" ,
                                  GetType().Name));

@@ -168,7 +168,7 @@ namespace Pelrenia.Objects
                             sb += "or ";
                         }
                     }
-                    sb += Enum.GetName(e);
+                    sb += Enumerators.EnumeratorPropertyExtensions.Name(e);
                 }
                 pools.ErrorsWrite(Line, 2220, ObjectClass, string.Format(CultureInfo.InvariantCulture, "{0} must be a enumerator {1}: Current {2}",
                     (IndexParameter < 0 ? string.Format(CultureInfo.InvariantCulture, "Property {0}", ObjectClass) : string.Format(CultureInfo.InvariantCulture, "Parameter number {0}", IndexParameter)),
@@ -186,7 +186,7 @@ namespace Pelrenia.Objects
         }
         public override string ToString()
         {
-            return Value.ToString();
+            return Enumerators.EnumeratorPropertyExtensions.Name(Value);
         }
     }
 }
