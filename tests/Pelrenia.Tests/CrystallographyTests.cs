@@ -151,6 +151,24 @@ public class CrystallographyTests
     }
 
     [Fact]
+    public void UniqueAxisCSettingGivesTheUniqueAxisBPatternUnderSphericalHarmonicOrientation()
+    {
+        // P 1 21/c 1 (a b c beta) is P 1 1 21/a with a' = c, b' = a, c' = b, gamma' = beta: the same crystal
+        double[] Pattern(string cell, string atom)
+        {
+            var (interpreter, folder) = DataTests.Run("Simulation\n\tInterval 10 60 0.02 \"p.xye\"\n\tRadiation 1.540598 1\n" +
+                "\tpsVoigt 0.05 0.5\n\tPhase \"X\"\n\t\tScale 0.001\n\t\tPOSphericalHarmonic 0.3 0.2 -0.15\n\t\tCell \"" + cell +
+                " 104\n\t\t\tSi " + atom + " 1 0.01\n", 'I');
+            Assert.Empty(interpreter.GetErrors());
+            return DataTests.ReadColumns(Path.Combine(folder, "p.xye")).Select(r => r[1]).ToArray();
+        }
+        double[] b = Pattern("P 1 21/c 1\" 5.1 6.3 7.4", "0.1 0.2 0.3"), c = Pattern("P 1 1 21/a\" 7.4 5.1 6.3", "0.3 0.1 0.2");
+
+        Assert.Equal(b.Length, c.Length);
+        Assert.All(b.Zip(c), p => Assert.Equal(p.First, p.Second, 1e-6 * b.Max()));
+    }
+
+    [Fact]
     public void UnknownSymbolOfACellLineGivesError2410()
     {
         var (interpreter, _) = DataTests.Run("Simulation\n\tInterval 10 40 0.01\n\tRadiation 1.540598 1\n\tpsVoigt 0.05 0.5\n" +

@@ -47,6 +47,13 @@ public class ProfilesTests
     }
 
     [Fact]
+    public void SplitStaysAsymmetricWhenConvolved()
+    {
+        // With a second profile the split Gauss is folded from its centred shape: its wider left side must move the centroid.
+        Assert.True(Peak("\t\tSplit -0.3\n", "\t\tLorentz 0.02\n").centroid < Peak("", "\t\tLorentz 0.02\n").centroid - 0.005);
+    }
+
+    [Fact]
     public void RefinedMicrostructureProfilesAreListedInTheResults()
     {
         string sin = ProgramRun.CopyTestScript("ms", t => t.Replace("\t\tScale @0.002\n",

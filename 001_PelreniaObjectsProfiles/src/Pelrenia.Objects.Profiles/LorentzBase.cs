@@ -35,7 +35,7 @@ public class LorentzBase : BellBase
             val = x / info.H;
             return 0.6366197723675814 / info.H / (1 + 4 * val * val);
         }
-        if (x <= info.xPeak)
+        if (x <= 0)
         {
             val = x / (info.H * (1 - info.Split));
             return 0.6366197723675814 / (info.H * (1 - info.Split)) / (1 + 4 * val * val) * info.I0 / info.I0Left;

@@ -1960,7 +1960,8 @@ namespace Pelrenia.Objects
                             S[a, b] += lag == 0 ? g[t][a] * g[t][b] : kernel * (g[t][a] * g[t - lag][b] + g[t - lag][a] * g[t][b]);
                 }
             }
-            Matrix<double> covariance = AInv * S * AInv;
+            Matrix<double> AInvFull = (A.UpperTriangle() + A.StrictlyUpperTriangle().Transpose()).Inverse();
+            Matrix<double> covariance = AInvFull * S * AInvFull;
             var esd = new Dictionary<int, double>();
             double[][] matrix = new double[p][];
             for (int a = 0; a < p; a++)

@@ -293,7 +293,8 @@ public class Phase : ObjectBase
             AngleFromCosine(lattice.CosAlphaS), AngleFromCosine(lattice.CosBetaS), AngleFromCosine(lattice.CosGammaS)));
         if (Cell.Laue is { } laue)
             carrierPha.SetLaue(SGMethods.GetLaueIndex(laue));
-        carrierPha.SetLattice((byte)SGMethods.GetLatticeEnum(lattice));
+        // monoclinic by its unique axis, as the lattice-byte consumers read it: 10 b, 11 c, 12 a
+        carrierPha.SetLattice((byte)(lattice is Monoclinic ? 10 + lattice.AxisChoice : SGMethods.GetLatticeEnum(lattice)));
         carrierPha.SetAxisChoice((byte)lattice.AxisChoice);
         carrierPha.SetSpaceGroupNumber((byte)Cell.SpaceGroup.ITCNumber);
         carrierPha.SetAbsortionCoefficient(CalculeMuTeo());

@@ -32,7 +32,7 @@ namespace Pelrenia.Objects.Profiles
                 double value = x/info.H;
                 return 2*System.Math.Sqrt(System.Math.Log(2)/System.Math.PI)/info.H * System.Math.Exp(-4*System.Math.Log(2)* value*value);
             }
-            else if (x <= info.xPeak)
+            else if (x <= 0)
             {
                 double value = x/(info.H*(1 - info.Split));
                 return 2*System.Math.Sqrt(System.Math.Log(2)/System.Math.PI)/(info.H * (1 - info.Split)) * System.Math.Exp(-4 * System.Math.Log(2) * value * value) * info.I0 / info.I0Left;
