@@ -15,4 +15,15 @@ public class EsdTests
         Assert.DoesNotContain("Corrected esd not reported", text);
         Assert.Matches(@"Scale: [0-9.]+\([0-9]+\)\[[0-9]+\]", text);
     }
+
+    [Fact]
+    public void ScaleAndUisoCorrelationIsReported()
+    {
+        // The correlations come from the inverse of the whole normal matrix, not of its upper triangle.
+        string sin = ProgramRun.CopyTestScript("correlation", t => t.Replace("\tCycles 20\n", "\tCycles 20\n\tHighCorrelationLimit 0.5\n"));
+        ProgramRun.Run(sin, "-M", "-r");
+
+        string text = File.ReadAllText(ProgramRun.Output(sin, " - Results.txt"));
+        Assert.Matches(@"Scale parameter \[1st\] \(line \d+\) and Cl parameter \[6th\] \(line \d+\): 0\.[5-9]", text);
+    }
 }

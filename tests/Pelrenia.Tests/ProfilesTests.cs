@@ -61,7 +61,7 @@ public class ProfilesTests
         ProgramRun.Run(sin, "-M", "-r");
 
         string text = File.ReadAllText(ProgramRun.Output(sin, " - Results.txt"));
-        Assert.Matches(@"VoigtianSize Size [0-9.]+\([0-9]+\), eta 0.5", text);
+        Assert.Matches(@"VoigtianSize Size [0-9.]+\([0-9]+\)(\[[0-9]+\])?, eta 0.5", text);
         Assert.Contains("SizeDistribution dm 2000, ds 500", text);
         Assert.Contains("MicrostrainPAH A 1E-05, B 1E-07, es_0 1, es_1 1", text);
         Assert.Contains("Shape: Ellipsoidal", text);

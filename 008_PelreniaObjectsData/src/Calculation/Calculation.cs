@@ -1632,7 +1632,7 @@ namespace Pelrenia.Objects
             dP = null;
             if (!double.IsNaN(det) && det != 0)
             {
-                AInv = A.Inverse();
+                AInv = (A.UpperTriangle() + A.StrictlyUpperTriangle().Transpose()).Inverse();
 
                 if (isNormalizeA || isMarquardt)
                 {
@@ -1960,8 +1960,7 @@ namespace Pelrenia.Objects
                             S[a, b] += lag == 0 ? g[t][a] * g[t][b] : kernel * (g[t][a] * g[t - lag][b] + g[t - lag][a] * g[t][b]);
                 }
             }
-            Matrix<double> AInvFull = (A.UpperTriangle() + A.StrictlyUpperTriangle().Transpose()).Inverse();
-            Matrix<double> covariance = AInvFull * S * AInvFull;
+            Matrix<double> covariance = AInv * S * AInv;
             var esd = new Dictionary<int, double>();
             double[][] matrix = new double[p][];
             for (int a = 0; a < p; a++)
