@@ -1,5 +1,6 @@
 // Stand-in for the maker's BaseLibrary (not available from any registry): only the members the project calls.
 using System.Numerics;
+using MathNet.Numerics.IntegralTransforms;
 
 namespace BaseLibrary.Math;
 
@@ -69,39 +70,14 @@ public static class MathMethods
     }
 
     /// <summary>
-    /// In-place radix-2 fast Fourier transform (length a power of two). Forward: X[k] = sum x[n] e^(-2 pi i k n / N);
+    /// In-place fast Fourier transform (MathNet.Numerics). Forward: X[k] = sum x[n] e^(-2 pi i k n / N);
     /// inverse: x[n] = (1 / N) sum X[k] e^(2 pi i k n / N).
     /// </summary>
     public static void FFTCalcule(ref Complex[] data, bool inverse = false)
     {
-        int n = data.Length;
-        for (int i = 1, j = 0; i < n; i++)
-        {
-            int bit = n >> 1;
-            for (; (j & bit) != 0; bit >>= 1)
-                j ^= bit;
-            j |= bit;
-            if (i < j)
-                (data[i], data[j]) = (data[j], data[i]);
-        }
-        for (int length = 2; length <= n; length <<= 1)
-        {
-            double angle = (inverse ? 2 : -2) * System.Math.PI / length;
-            for (int k = 0; k < length / 2; k++)
-            {
-                var w = new Complex(System.Math.Cos(angle * k), System.Math.Sin(angle * k));
-                for (int start = k; start < n; start += length)
-                {
-                    Complex odd = data[start + length / 2] * w;
-                    data[start + length / 2] = data[start] - odd;
-                    data[start] += odd;
-                }
-            }
-        }
         if (inverse)
-        {
-            for (int i = 0; i < n; i++)
-                data[i] /= n;
-        }
+            Fourier.Inverse(data, FourierOptions.Matlab);
+        else
+            Fourier.Forward(data, FourierOptions.Matlab);
     }
 }

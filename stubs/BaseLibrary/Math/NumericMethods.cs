@@ -1,4 +1,6 @@
 // Stand-in for the maker's BaseLibrary (not available from any registry): only the members the project calls.
+using MathNet.Numerics.LinearAlgebra;
+
 namespace BaseLibrary.Math;
 
 /// <summary>Numeric utilities on arrays: index search, interpolation, grids, median, linear solve, smoothing.</summary>
@@ -59,7 +61,7 @@ public static class NumericMethods
     /// <summary>y at x on the line through (x1, y1) and (x2, y2).</summary>
     public static double Interpolation(double x1, double y1, double x2, double y2, double x) => y1 + (y2 - y1) * (x - x1) / (x2 - x1);
 
-    public static double Interpolation(ref double x1, ref double y1, ref double x2, ref double y2, ref double x) => y1 + (y2 - y1) * (x - x1) / (x2 - x1);
+    public static double Interpolation(ref double x1, ref double y1, ref double x2, ref double y2, ref double x) => Interpolation(x1, y1, x2, y2, x);
 
     /// <summary>y at x on the straight line through the two points in log-log scale (a power law).</summary>
     public static double InterpolationLogLog(double x1, double y1, double x2, double y2, double x) =>
@@ -96,43 +98,9 @@ public static class NumericMethods
         return values.Length % 2 == 1 ? values[mid] : (values[mid - 1] + values[mid]) / 2;
     }
 
-    /// <summary>Solution of a x = b by Gaussian elimination with partial pivoting (a and b are left unchanged).</summary>
-    public static double[] SolveDenseLinearSystem(double[,] a, double[] b)
-    {
-        int n = b.Length;
-        var m = (double[,])a.Clone();
-        var x = (double[])b.Clone();
-        for (int col = 0; col < n; col++)
-        {
-            int pivot = col;
-            for (int r = col + 1; r < n; r++)
-                if (System.Math.Abs(m[r, col]) > System.Math.Abs(m[pivot, col]))
-                    pivot = r;
-            if (pivot != col)
-            {
-                for (int c = 0; c < n; c++)
-                    (m[col, c], m[pivot, c]) = (m[pivot, c], m[col, c]);
-                (x[col], x[pivot]) = (x[pivot], x[col]);
-            }
-            for (int r = col + 1; r < n; r++)
-            {
-                double f = m[r, col] / m[col, col];
-                if (f == 0)
-                    continue;
-                for (int c = col; c < n; c++)
-                    m[r, c] -= f * m[col, c];
-                x[r] -= f * x[col];
-            }
-        }
-        for (int r = n - 1; r >= 0; r--)
-        {
-            double s = x[r];
-            for (int c = r + 1; c < n; c++)
-                s -= m[r, c] * x[c];
-            x[r] = s / m[r, r];
-        }
-        return x;
-    }
+    /// <summary>Solution of a x = b by LU decomposition with partial pivoting (MathNet.Numerics; a and b are left unchanged).</summary>
+    public static double[] SolveDenseLinearSystem(double[,] a, double[] b) =>
+        Matrix<double>.Build.DenseOfArray(a).Solve(Vector<double>.Build.DenseOfArray(b)).ToArray();
 
     /// <summary>
     /// Whittaker smoother: z minimising sum w (y - z)^2 + lambda sum (Delta^order z)^2, i.e. the solution of
