@@ -23,14 +23,15 @@ namespace Pelrenia.Objects.FPACarriers
             }
 
             int mid = (kernel.Length - 1) / 2;
+            // Only the support of the kernel that falls on y contributes.
+            int first = Array.FindIndex(kernel, k => k != 0), last = Array.FindLastIndex(kernel, k => k != 0);
             for (int i = 0; i < result.Length; i++)
             {
                 double acc = 0;
-                for (int t = 0; t < kernel.Length; t++)
+                for (int t = System.Math.Max(first, i + mid - y.Length + 1); t <= System.Math.Min(last, i + mid); t++)
                 {
-                    int j = i + mid - t;
-                    if (kernel[t] != 0 && j >= 0 && j < y.Length)
-                        acc += kernel[t] * y[j];
+                    if (kernel[t] != 0)
+                        acc += kernel[t] * y[i + mid - t];
                 }
                 result[i] = acc / sum;
             }

@@ -110,16 +110,7 @@ namespace Pelrenia.Objects.Profiles
         /// </summary>
         public void ConvolutionFFT(CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef, CarrierProfile carrierProf, Complex[] yft)
         {
-            for (int i = 0; i < carrierProf.infosFT.Count; i++)
-            {
-                var info = carrierProf.infosFT[i];
-                if (info.YFT == null)
-                {
-                    info.Profile.CalculeYFT(carrierExp, carrierPha, carrierRef, info);
-                    info.ProfileCalculated = true;
-                }
-            }
-
+            CalculeReleasedShapes(carrierExp, carrierPha, carrierRef, carrierProf);
             ProfileMethods.ConvolutionFFT(carrierProf.infosFT, yft);
         }
 
@@ -157,6 +148,12 @@ namespace Pelrenia.Objects.Profiles
             if (!this.Released)
                 return;
 
+            CalculeReleasedShapes(carrierExp, carrierPha, carrierRef, carrierProf);
+            this.Released = false;
+        }
+
+        private static void CalculeReleasedShapes(CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef, CarrierProfile carrierProf)
+        {
             for (int i = 0; i < carrierProf.infosFT?.Count; i++)
             {
                 var info = carrierProf.infosFT[i];
@@ -166,8 +163,6 @@ namespace Pelrenia.Objects.Profiles
                     info.ProfileCalculated = true;
                 }
             }
-
-            this.Released = false;
         }
 
         private void ReleaseSpectrum(ProfileInfo info, ProfileInfo result)

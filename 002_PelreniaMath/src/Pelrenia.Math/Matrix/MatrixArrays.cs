@@ -10,11 +10,7 @@ public class MatrixArrays : iMatrix
     /// <summary>A zero matrix of rows x cols.</summary>
     public MatrixArrays(int rows, int cols)
     {
-        this.data = new double[rows][];
-        for (int i = 0; i < rows; i++)
-        {
-            this.data[i] = new double[cols];
-        }
+        MatrixStatic.CreateMatrix(out this.data, rows, cols);
     }
 
     /// <summary>A copy of a rectangular array.</summary>
