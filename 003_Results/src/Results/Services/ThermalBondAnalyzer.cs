@@ -95,16 +95,17 @@ public sealed class ThermalBondAnalyzer : IThermalBondAnalyzer
 
         // A bond seen from the anion takes the model of the same bond seen from the cation.
         double[] vector = input.ToVector();
+        AdpFrame frame = AdpFrame.Create(input.Cell[0], input.Cell[1], input.Cell[2], input.Cell[3], input.Cell[4], input.Cell[5], input.LatticeCode ?? 0);
         foreach (KeyValuePair<(int Site, int Neighbor), ThermalModelChoices.BondChoice> bond in choices.Bonds.ToList())
         {
             (int s, int c) = bond.Key;
             ThermalContact contact = input.Sites[s].Shell[c];
-            if (input.Sites[s].Nox >= 0 || input.Sites[contact.NeighborSite].Nox <= 0)
+            if (frame == null || input.Sites[s].Nox >= 0 || input.Sites[contact.NeighborSite].Nox <= 0)
                 continue;
-            double d = Distance(input, vector, s, contact);
+            double d = Length(BondVector(frame, input, vector, s, contact));
             ThermalContact[] shell = input.Sites[contact.NeighborSite].Shell ?? [];
             int match = Array.FindIndex(shell, k => k.HasParameters && k.NeighborSite == s
-                && System.Math.Abs(Distance(input, vector, contact.NeighborSite, k) - d) < 1e-4);
+                && System.Math.Abs(Length(BondVector(frame, input, vector, contact.NeighborSite, k)) - d) < 1e-4);
             if (match >= 0 && choices.Bonds.TryGetValue((contact.NeighborSite, match), out ThermalModelChoices.BondChoice cation))
             {
                 choices.AnionSide[(s, c)] = (contact.NeighborSite, match);
@@ -186,14 +187,12 @@ public sealed class ThermalBondAnalyzer : IThermalBondAnalyzer
         {
             ThermalModelChoices.GroupChoice choice = choices.Groups[g];
             ThermalValenceSite site = input.Sites[choice.Site];
-            double[] centre = frame.ToCartesian(Position(input, vector, site.Atom, 0, 0, 0, 0));
             List<double[]> r = [new double[3]];
             List<(int Atom, int Position)> members = [(site.Atom, 0)];
             foreach (int c in choice.Members)
             {
                 ThermalContact contact = site.Shell[c];
-                double[] p = frame.ToCartesian(Position(input, vector, input.Sites[contact.NeighborSite].Atom, contact.PositionIndex, contact.A, contact.B, contact.C));
-                r.Add([p[0] - centre[0], p[1] - centre[1], p[2] - centre[2]]);
+                r.Add(BondVector(frame, input, vector, choice.Site, contact));
                 members.Add((input.Sites[contact.NeighborSite].Atom, contact.PositionIndex));
             }
 
@@ -234,10 +233,8 @@ public sealed class ThermalBondAnalyzer : IThermalBondAnalyzer
                     continue;
 
                 int neighborAtom = input.Sites[contact.NeighborSite].Atom;
-                double[] pa = frame.ToCartesian(Position(input, vector, site.Atom, 0, 0, 0, 0));
-                double[] pb = frame.ToCartesian(Position(input, vector, neighborAtom, contact.PositionIndex, contact.A, contact.B, contact.C));
-                double[] v = [pb[0] - pa[0], pb[1] - pa[1], pb[2] - pa[2]];
-                double d = System.Math.Sqrt(v[0] * v[0] + v[1] * v[1] + v[2] * v[2]);
+                double[] v = BondVector(frame, input, vector, s, contact);
+                double d = Length(v);
                 double[] n = [v[0] / d, v[1] / d, v[2] / d];
 
                 double Riding(ThermalCalculation calculation)
@@ -381,7 +378,7 @@ public sealed class ThermalBondAnalyzer : IThermalBondAnalyzer
             return corrected;
         }
 
-        List<double> distances = r.Select(v => System.Math.Sqrt(v[0] * v[0] + v[1] * v[1] + v[2] * v[2])).ToList();
+        List<double> distances = r.Select(Length).ToList();
         List<double> uIso = u.Select(t => (t[0, 0] + t[1, 1] + t[2, 2]) / 3).ToList();
         (double tIso, double lIso) = ThermalCorrections.IsotropicLibration(distances, uIso, choice.Weights, choice.ZeroLibration);
         if (lIso < 0)
@@ -428,16 +425,15 @@ public sealed class ThermalBondAnalyzer : IThermalBondAnalyzer
         return [x[0] + a, x[1] + b, x[2] + c];
     }
 
-    /// <summary>The length of a contact of a site, without correction.</summary>
-    private static double Distance(ResultsThermalInput input, double[] vector, int site, ThermalContact contact)
+    /// <summary>The Cartesian vector of a contact of a site, from the site to the neighbour, without correction.</summary>
+    private static double[] BondVector(AdpFrame frame, ResultsThermalInput input, double[] vector, int site, ThermalContact contact)
     {
-        AdpFrame frame = AdpFrame.Create(input.Cell[0], input.Cell[1], input.Cell[2], input.Cell[3], input.Cell[4], input.Cell[5], input.LatticeCode ?? 0);
-        if (frame == null)
-            return double.NaN;
         double[] a = frame.ToCartesian(Position(input, vector, input.Sites[site].Atom, 0, 0, 0, 0));
         double[] b = frame.ToCartesian(Position(input, vector, input.Sites[contact.NeighborSite].Atom, contact.PositionIndex, contact.A, contact.B, contact.C));
-        return System.Math.Sqrt(Enumerable.Range(0, 3).Sum(k => (b[k] - a[k]) * (b[k] - a[k])));
+        return [b[0] - a[0], b[1] - a[1], b[2] - a[2]];
     }
+
+    private static double Length(double[] v) => System.Math.Sqrt(v[0] * v[0] + v[1] * v[1] + v[2] * v[2]);
 
     private static ThermalAtom Atom(ResultsThermalInput input, int atom) => input.Atoms[atom];
 
