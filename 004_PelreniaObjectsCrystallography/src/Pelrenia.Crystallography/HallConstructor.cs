@@ -168,7 +168,7 @@ public static class HallConstructor
         all.AddRange(centering);
         var closing = new List<SymmetryOperation>(generators);
         foreach (var c in centering) closing.Add(new SymmetryOperation(Identity, c));
-        return new HallOperation(hall, generators, Close(closing), all);
+        return new HallOperation(hall, Close(closing), all);
     }
 
     /// <summary>Closes a set of operations into the group they generate, the identity first.</summary>

@@ -43,7 +43,8 @@ public static class SGMethods
                 <= 194 => hm.EndsWith(":R") ? "Rhombohedral" : "Hexagonal",
                 _ => "Cubic",
             };
-            bool centric = HallConstructor.Process(f[3]).Operations.Any(o => o.Determinant == -1 && o.Trace == -3 && o.HasZeroTranslation);
+            // an inversion at the origin: in this table exactly the Hall symbols that begin with '-' (no origin shift follows them)
+            bool centric = f[3].StartsWith('-');
             list.Add(new SpaceGroupInfo(list.Count, number, hm, f[2], f[3], lattice, centric, wyckoffs));
         }
         return list.ToArray();

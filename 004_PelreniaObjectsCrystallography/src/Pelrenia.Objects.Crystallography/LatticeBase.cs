@@ -91,12 +91,7 @@ namespace Pelrenia.Objects.Crystallography
             CosAlphaS = (cb * cg - ca) / (sb * sg);
             CosBetaS = (ca * cg - cb) / (sa * sg);
             CosGammaS = (ca * cb - cg) / (sa * sb);
-            var g = new MatrixArrays(3, 3);
-            g[0, 0] = A * A; g[1, 1] = B * B; g[2, 2] = C * C;
-            g[0, 1] = g[1, 0] = A * B * cg;
-            g[0, 2] = g[2, 0] = A * C * cb;
-            g[1, 2] = g[2, 1] = B * C * ca;
-            G = g;
+            G = Pelrenia.Math.CrystallographyMethods.Metric(A, B, C, Alpha, Beta, Gamma);
         }
 
         protected virtual void CalculeVolume()

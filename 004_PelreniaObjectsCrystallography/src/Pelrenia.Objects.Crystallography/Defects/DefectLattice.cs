@@ -475,12 +475,5 @@ internal sealed partial class DefectLattice
     }
 
     /// <summary>The element of an atom type: its leading letters, as Fe of Fe3+; empty when it has none.</summary>
-    public static string ElementOf(string? type)
-    {
-        string t = type?.Trim() ?? string.Empty;
-        int n = 0;
-        while (n < t.Length && char.IsLetter(t[n]))
-            n++;
-        return n == 0 ? string.Empty : char.ToUpperInvariant(t[0]) + t[1..n].ToLowerInvariant();
-    }
+    public static string ElementOf(string? type) => Pelrenia.Objects.Atoms.BondValenceParameters.Normalize(type ?? string.Empty);
 }
