@@ -1,5 +1,4 @@
 using Pelrenia;
-using Pelrenia.Enumerators;
 using Pelrenia.Math;
 using Pelrenia.Objects.AllCarriers;
 
@@ -31,13 +30,7 @@ public static class AbsorptionCorrection
             absorption *= pools.EvaluateNode(carrierExp.nAbsFunction, carrierCalc, carrierRef);
 
         if (carrierExp.nSurfaceRoughnessP is not null && carrierExp.nSurfaceRoughnessQ is not null)
-        {
-            double p = pools.EvaluateNode(carrierExp.nSurfaceRoughnessP, carrierCalc, carrierRef);
-            double q = pools.EvaluateNode(carrierExp.nSurfaceRoughnessQ, carrierCalc, carrierRef);
-            absorption *= carrierExp.SurfaceRoughnessModel == EnumeratorProperty.Pitschke
-                ? DiffractionMethods.SurfaceRoughnessPitschke(xPeak, p, q)
-                : DiffractionMethods.SurfaceRoughnessSuortti(xPeak, p, q);
-        }
+            absorption *= SurfaceRoughnessCorrection.Calcule(carrierExp, carrierRef, xPeak);
 
         if (carrierExp.nSpillOverLSample is not null && carrierExp.nSpillOverDivergence is not null)
             absorption *= SpillOverCorrection.Calcule(carrierExp, carrierRef, xPeak);

@@ -52,18 +52,7 @@ namespace Pelrenia.Objects.Data {
         /// <summary>
         /// O padrão calculado de cada fase (sem background) e os rótulos das fases.
         /// </summary>
-        public (double[][][], string[]) GetPhasesData() {
-            if(phases == null || phases.Count == 0 || X == null)
-                return (null, null);
-            var data = new double[phases.Count][][];
-            var labels = new string[phases.Count];
-            for(int i = 0; i < phases.Count; i++) {
-                data[i] = NewPattern();
-                phases[i].CalculeYc(data[i], carrierExp);
-                labels[i] = PhaseLabel(i);
-            }
-            return (data, labels);
-        }
+        public (double[][][], string[]) GetPhasesData() => PhasePatterns((phase, pattern) => phase.CalculeYc(pattern, carrierExp));
 
         /// <summary>
         /// As posições e intensidades ([x, I] por reflexão) e os índices hkl das reflexões de cada fase.
@@ -84,18 +73,8 @@ namespace Pelrenia.Objects.Data {
         /// <summary>
         /// O padrão da radiação branca (bandas e degrau do filtro) de cada fase; null sem radiação branca.
         /// </summary>
-        public (double[][][], string[]) GetWhiteData() {
-            if(whiteRadiations == null || whiteRadiations.Count == 0 || phases == null || phases.Count == 0 || X == null)
-                return (null, null);
-            var data = new double[phases.Count][][];
-            var labels = new string[phases.Count];
-            for(int i = 0; i < phases.Count; i++) {
-                data[i] = NewPattern();
-                phases[i].CalculeWhiteYc(data[i], carrierExp);
-                labels[i] = PhaseLabel(i);
-            }
-            return (data, labels);
-        }
+        public (double[][][], string[]) GetWhiteData() =>
+            whiteRadiations == null || whiteRadiations.Count == 0 ? (null, null) : PhasePatterns((phase, pattern) => phase.CalculeWhiteYc(pattern, carrierExp));
 
         /// <summary>
         /// O perfil de um pico: index = [experimental, fase, -, reflexão, pico].
@@ -178,11 +157,22 @@ namespace Pelrenia.Objects.Data {
 
         private string PhaseLabel(int i) => phases[i].Label ?? "Phase " + (i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
 
-        private double[][] NewPattern() {
-            var pattern = new double[X.Length][];
-            for(int j = 0; j < X.Length; j++)
-                pattern[j] = new double[X[j].Length];
-            return pattern;
+        /// <summary>
+        /// Um padrão por fase, nos pontos de X, somado por <paramref name="calculate"/>, e os rótulos das fases.
+        /// </summary>
+        private (double[][][], string[]) PhasePatterns(Action<Phase, double[][]> calculate) {
+            if(phases == null || phases.Count == 0 || X == null)
+                return (null, null);
+            var data = new double[phases.Count][][];
+            var labels = new string[phases.Count];
+            for(int i = 0; i < phases.Count; i++) {
+                data[i] = new double[X.Length][];
+                for(int j = 0; j < X.Length; j++)
+                    data[i][j] = new double[X[j].Length];
+                calculate(phases[i], data[i]);
+                labels[i] = PhaseLabel(i);
+            }
+            return (data, labels);
         }
     }
 }
