@@ -137,10 +137,7 @@ public class CrystallographyTests
     {
         string sin = "Simulation\n\tInterval 10 40 0.01 \"p.xye\"\n\tRadiation 1.540598 1\n\tChebyshev 1\n\tpsVoigt 0.05 0.5\n" +
             "\tPhase \"X\"\n\t\tScale 0.001\n\t\tCell \"" + cell + "\n\t\t\t" + atom + "\n";
-        var (interpreter, folder) = DataTests.Run(sin, 'I');
-
-        Assert.Empty(interpreter.GetErrors());
-        double[][] rows = DataTests.ReadColumns(Path.Combine(folder, "p.xye"));
+        double[][] rows = DataTests.Simulate(sin, "p.xye");
         double Peak(double spacing)
         {
             double twoTheta = 2 * System.Math.Asin(1.540598 / (2 * spacing)) * 180 / System.Math.PI;
@@ -156,11 +153,9 @@ public class CrystallographyTests
         // P 1 21/c 1 (a b c beta) is P 1 1 21/a with a' = c, b' = a, c' = b, gamma' = beta: the same crystal
         double[] Pattern(string cell, string atom)
         {
-            var (interpreter, folder) = DataTests.Run("Simulation\n\tInterval 10 60 0.02 \"p.xye\"\n\tRadiation 1.540598 1\n" +
+            return DataTests.Simulate("Simulation\n\tInterval 10 60 0.02 \"p.xye\"\n\tRadiation 1.540598 1\n" +
                 "\tpsVoigt 0.05 0.5\n\tPhase \"X\"\n\t\tScale 0.001\n\t\tPOSphericalHarmonic 0.3 0.2 -0.15\n\t\tCell \"" + cell +
-                " 104\n\t\t\tSi " + atom + " 1 0.01\n", 'I');
-            Assert.Empty(interpreter.GetErrors());
-            return DataTests.ReadColumns(Path.Combine(folder, "p.xye")).Select(r => r[1]).ToArray();
+                " 104\n\t\t\tSi " + atom + " 1 0.01\n", "p.xye").Select(r => r[1]).ToArray();
         }
         double[] b = Pattern("P 1 21/c 1\" 5.1 6.3 7.4", "0.1 0.2 0.3"), c = Pattern("P 1 1 21/a\" 7.4 5.1 6.3", "0.3 0.1 0.2");
 

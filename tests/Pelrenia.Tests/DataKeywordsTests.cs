@@ -18,12 +18,8 @@ public class DataKeywordsTests
         string.Concat(Enumerable.Range(0, (int)System.Math.Round((to - from) / step) + 1)
             .Select(i => FormattableString.Invariant($"{from + i * step} {y(from + i * step)}\n")));
 
-    private static double[][] Simulate(string lines)
-    {
-        var (interpreter, folder) = DataTests.Run("Simulation\n\tInterval 20 60 0.05 \"s.xye\"\n\tRadiation 1.540598 1\n" + lines + NaCl, 'I');
-        Assert.Empty(interpreter.GetErrors());
-        return DataTests.ReadColumns(Path.Combine(folder, "s.xye"));
-    }
+    private static double[][] Simulate(string lines) =>
+        DataTests.Simulate("Simulation\n\tInterval 20 60 0.05 \"s.xye\"\n\tRadiation 1.540598 1\n" + lines + NaCl, "s.xye");
 
     [Fact]
     public void OneSideDerivativesRefineFromThePatternOfTheCycle()

@@ -22,6 +22,14 @@ public class DataTests
         return (interpreter, folder);
     }
 
+    /// <summary>Interprets a simulation without errors and reads the pattern it wrote to file.</summary>
+    internal static double[][] Simulate(string sin, string file)
+    {
+        var (interpreter, folder) = Run(sin, 'I');
+        Assert.Empty(interpreter.GetErrors());
+        return ReadColumns(Path.Combine(folder, file));
+    }
+
     internal static double[][] ReadColumns(string path) =>
         File.ReadAllLines(path).Where(l => l.Trim().Length > 0)
             .Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray())
@@ -44,10 +52,7 @@ public class DataTests
     [Fact]
     public void SimulationIntervalWithFileNameWritesThePattern()
     {
-        var (interpreter, folder) = Run("Simulation\n\tInterval 10 30 0.02 \"sim.xye\"\n\tRadiation 1.5406 1\n\tChebyshev 100\n", 'I');
-
-        Assert.Empty(interpreter.GetErrors());
-        double[][] rows = ReadColumns(Path.Combine(folder, "sim.xye"));
+        double[][] rows = Simulate("Simulation\n\tInterval 10 30 0.02 \"sim.xye\"\n\tRadiation 1.5406 1\n\tChebyshev 100\n", "sim.xye");
         Assert.InRange(rows.Length, 1000, 1001);
         Assert.Equal(10, rows[0][0], 9);
         Assert.Equal(0.02, rows[1][0] - rows[0][0], 9);

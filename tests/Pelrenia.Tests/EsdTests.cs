@@ -11,7 +11,7 @@ public class EsdTests
         string sin = ProgramRun.CopyTestScript("robust", t => t.Replace("\t\tScale @0.002\n", "\t\tScale @0.002\n\t\tPOSphericalHarmonic @0 @0 @0\n"));
         ProgramRun.Run(sin, "-M", "-r");
 
-        string text = File.ReadAllText(ProgramRun.Output(sin, " - Results.txt"));
+        string text = ProgramRun.ResultsText(sin);
         Assert.DoesNotContain("Corrected esd not reported", text);
         Assert.Matches(@"Scale: [0-9.]+\([0-9]+\)\[[0-9]+\]", text);
     }
@@ -23,7 +23,7 @@ public class EsdTests
         string sin = ProgramRun.CopyTestScript("correlation", t => t.Replace("\tCycles 20\n", "\tCycles 20\n\tHighCorrelationLimit 0.5\n"));
         ProgramRun.Run(sin, "-M", "-r");
 
-        string text = File.ReadAllText(ProgramRun.Output(sin, " - Results.txt"));
+        string text = ProgramRun.ResultsText(sin);
         Assert.Matches(@"Scale parameter \[1st\] \(line \d+\) and Cl parameter \[6th\] \(line \d+\): 0\.[5-9]", text);
     }
 }

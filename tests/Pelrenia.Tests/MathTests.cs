@@ -189,13 +189,11 @@ public class MathTests
     private static double Centroid111(string profile)
     {
         var sin = ProgramRun.CopyTestScript("axial", s => profile == null ? s : s.Replace("\tpsVoigt", profile + "\tpsVoigt"));
-        var folder = Path.GetDirectoryName(sin)!;
+        ProgramRun.Run(sin, "-I", "-c");
 
-        Pelrenia.Execution.Program.Main([sin, "-I", "-c"]);
-
-        Assert.False(File.Exists(Path.Combine(folder, "axial - Errors.txt")));
+        Assert.False(File.Exists(ProgramRun.Output(sin, " - Errors.txt")));
         double sum = 0, moment = 0;
-        foreach (var line in File.ReadLines(Path.Combine(folder, "axial - Chart.txt")).Skip(1))
+        foreach (var line in File.ReadLines(ProgramRun.Output(sin, " - Chart.txt")).Skip(1))
         {
             var v = line.Split('\t').Select(t => double.Parse(t, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             if (v[0] > 26.5 && v[0] < 28.3)

@@ -15,12 +15,7 @@ public class PhaseKeywordsTests
 
     private static readonly string TestXye = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Test", "test.xye"));
 
-    private static double[][] Simulate(string phases, string variables = "")
-    {
-        var (interpreter, folder) = DataTests.Run(variables + Frame + phases, 'I');
-        Assert.Empty(interpreter.GetErrors());
-        return DataTests.ReadColumns(Path.Combine(folder, "s.xye"));
-    }
+    private static double[][] Simulate(string phases, string variables = "") => DataTests.Simulate(variables + Frame + phases, "s.xye");
 
     private static (double x, double y) Top(double[][] rows, double center) =>
         rows.Where(r => System.Math.Abs(r[0] - center) < 0.5).Select(r => (r[0], r[1])).MaxBy(r => r.Item2);
@@ -60,7 +55,7 @@ public class PhaseKeywordsTests
         File.WriteAllText(sin, "xC = 0.5\nExperimental \"cd\" \"s.xye\"\n\tRadiation 1.540598 1\n\tChebyshev 0\n\tpsVoigt 0.1 0.5\n" +
             "\tPhase \"SS\"\n\t\tScale 0.02\n\t\tCompositionDistribution xC @0.45 0.1\n" + cell);
         ProgramRun.Run(sin, "-M", "-r");
-        string text = File.ReadAllText(ProgramRun.Output(sin, " - Results.txt"));
+        string text = ProgramRun.ResultsText(sin);
         Assert.Contains("Composition distribution: Gaussian in \"xC\", from 0 to 1, 21 slices", text);
         Assert.Equal(0.5, Refined(text, "Center:"), 3);
     }
@@ -102,7 +97,7 @@ public class PhaseKeywordsTests
         var sin = Path.Combine(folder, "is.sin");
         File.WriteAllText(sin, "Experimental \"two\" \"s.xye\"\n\tRadiation 1.540598 1\n\tChebyshev @1\n\tpsVoigt 0.1 0.5\n" + phases);
         ProgramRun.Run(sin, "-M", "-r");
-        string text = File.ReadAllText(ProgramRun.Output(sin, " - Results.txt"));
+        string text = ProgramRun.ResultsText(sin);
 
         double Percent(string label) => double.Parse(Regex.Match(text, label + @": (-?[\d.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
         var relative = Regex.Matches(text, @"normalized to 100%\): ([\d.]+)").Select(m => double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();

@@ -23,10 +23,7 @@ public class PhaseTests
     [Fact]
     public void SimulationOfNaClPutsTheReflectionsAtTheirBraggAngles()
     {
-        var (interpreter, folder) = DataTests.Run(Simulation("nacl.xye", 5.64, 0.001, 0.1), 'I');
-
-        Assert.Empty(interpreter.GetErrors());
-        double[][] rows = DataTests.ReadColumns(Path.Combine(folder, "nacl.xye"));
+        double[][] rows = DataTests.Simulate(Simulation("nacl.xye", 5.64, 0.001, 0.1), "nacl.xye");
         (double x, double y) Top(double center) => rows.Where(r => System.Math.Abs(r[0] - center) < 0.3)
             .Select(r => (r[0], r[1])).MaxBy(r => r.Item2);
 

@@ -12,9 +12,7 @@ public class ProfilesTests
     {
         string sin = "Simulation\n\tInterval 28 36 0.002 \"p.xye\"\n\tRadiation 1.540598 1\n\tGauss 0.05\n" + experimental +
                      "\tPhase \"NaCl\"\n\t\tScale 0.001\n" + phase + "\t\tCell \"F m -3 m\" 5.641\n\t\t\tNa 0 0 0 1 0.015\n\t\t\tCl 0.5 0.5 0.5 1 0.015\n";
-        var (interpreter, folder) = DataTests.Run(sin, 'I');
-        Assert.Empty(interpreter.GetErrors());
-        double[][] rows = DataTests.ReadColumns(Path.Combine(folder, "p.xye"));
+        double[][] rows = DataTests.Simulate(sin, "p.xye");
         double step = rows[1][0] - rows[0][0], area = rows.Sum(r => r[1]) * step, max = rows.Max(r => r[1]);
         return (area, rows.Count(r => r[1] > max / 2) * step, rows.Sum(r => r[0] * r[1]) * step / area);
     }
@@ -60,7 +58,7 @@ public class ProfilesTests
             "\t\tScale @0.002\n\t\tVoigtianSize @2000 0.5\n\t\t\tShape Ellipsoidal\n\t\t\tDirection [0 0 1]\n\t\t\tWidth 1000\n\t\tSizeDistribution 2000 500\n\t\tMicrostrainPAH 1e-5 1e-7 1 1\n"));
         ProgramRun.Run(sin, "-M", "-r");
 
-        string text = File.ReadAllText(ProgramRun.Output(sin, " - Results.txt"));
+        string text = ProgramRun.ResultsText(sin);
         Assert.Matches(@"VoigtianSize Size [0-9.]+\([0-9]+\)(\[[0-9]+\])?, eta 0.5", text);
         Assert.Contains("SizeDistribution dm 2000, ds 500", text);
         Assert.Contains("MicrostrainPAH A 1E-05, B 1E-07, es_0 1, es_1 1", text);

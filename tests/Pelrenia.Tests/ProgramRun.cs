@@ -42,4 +42,7 @@ internal static class ProgramRun
     /// <summary>The path of an output the program writes beside the script.</summary>
     public static string Output(string sin, string suffix) =>
         Path.Combine(Path.GetDirectoryName(sin)!, Path.GetFileNameWithoutExtension(sin) + suffix);
+
+    /// <summary>The results text the program wrote for the script (-r).</summary>
+    public static string ResultsText(string sin) => File.ReadAllText(Output(sin, " - Results.txt"));
 }

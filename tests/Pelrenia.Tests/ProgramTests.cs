@@ -85,7 +85,7 @@ public class ProgramTests
     {
         var sin = CopyTestScript();
         Run(sin, "-S", "-r");
-        Assert.Contains("Chi", File.ReadAllText(Output(sin, " - Results.txt")));
+        Assert.Contains("Chi", ResultsText(sin));
     }
 
     [Fact]

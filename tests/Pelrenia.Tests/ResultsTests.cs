@@ -16,15 +16,12 @@ public class ResultsTests
 {
     private static string Script(Func<string, string> edit) => CopyTestScript("nacl", edit);
 
-    private static string Results(string sin) =>
-        File.ReadAllText(Path.Combine(Path.GetDirectoryName(sin)!, Path.GetFileNameWithoutExtension(sin) + " - Results.txt"));
-
     [Fact]
     public void RefinementResultsListTheFitVariablesExperimentalPhaseCellAndAtoms()
     {
         var sin = Script(s => "a_NaCl = @5.641\n" + s.Replace("Cell \"F m -3 m\" @5.641", "Cell \"F m -3 m\" a_NaCl"));
         Run(sin, "-M", "-r");
-        var text = Results(sin);
+        var text = ResultsText(sin);
 
         Assert.Matches(@"Chi²: \d", text);
         Assert.Matches(@"Rwp: \d", text);
@@ -44,7 +41,7 @@ public class ResultsTests
     {
         var sin = Script(s => s + "\n\tPhase \"KCl\"\n\t\tScale 0.0002\n\t\tCell \"F m -3 m\" 6.29\n\t\t\tK \"K1\" 0 0 0 1 0.02\n\t\t\tCl \"Cl2\" 0.5 0.5 0.5 1 0.02\n");
         Run(sin, "-M", "-r");
-        var text = Results(sin);
+        var text = ResultsText(sin);
 
         Assert.Contains("Label Phase: KCl", text);
         Assert.Equal(2, Regex.Matches(text, @"Amount: -?[\d.]+(\(\d+\)(\[\d+\])?)?%").Count);
