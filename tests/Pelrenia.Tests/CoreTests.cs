@@ -45,7 +45,7 @@ public class CoreTests
     public void EnumeratorNames_AcceptEveryWrittenForm()
     {
         Assert.Equal(EnumeratorProperty.Marquardt, EnumeratorPropertyExtensions.GetEnumeratorProperty("lm"));
-        Assert.Equal(EnumeratorProperty.Lognormal, EnumeratorPropertyExtensions.GetEnumeratorProperty("LOG_NORMAL"));
+        Assert.Equal(EnumeratorProperty.Lognormal, EnumeratorPropertyExtensions.GetEnumeratorProperty("DistributionLognormal"));
         Assert.Equal(EnumeratorProperty.Null, EnumeratorPropertyExtensions.GetEnumeratorProperty("NoSuchShape"));
         Assert.True(EnumeratorPropertyExtensions.IsEnumeratorProperty("spherical"));
     }

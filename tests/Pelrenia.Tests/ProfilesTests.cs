@@ -8,11 +8,14 @@ namespace Pelrenia.Tests;
 /// </summary>
 public class ProfilesTests
 {
-    private static (double area, double fwhm, double centroid) Peak(string experimental, string phase)
+    private static double[][] Pattern(string experimental, string phase, string interval = "28 36 0.002", string instrument = "\tGauss 0.05\n") =>
+        DataTests.Simulate("Simulation\n\tInterval " + interval + " \"p.xye\"\n\tRadiation 1.540598 1\n" + instrument + experimental +
+                           "\tPhase \"NaCl\"\n\t\tScale 0.001\n" + phase + "\t\tCell \"F m -3 m\" 5.641\n\t\t\tNa 0 0 0 1 0.015\n\t\t\tCl 0.5 0.5 0.5 1 0.015\n", "p.xye");
+
+    private static (double area, double fwhm, double centroid) Peak(string experimental, string phase, string interval = "28 36 0.002",
+        string instrument = "\tGauss 0.05\n")
     {
-        string sin = "Simulation\n\tInterval 28 36 0.002 \"p.xye\"\n\tRadiation 1.540598 1\n\tGauss 0.05\n" + experimental +
-                     "\tPhase \"NaCl\"\n\t\tScale 0.001\n" + phase + "\t\tCell \"F m -3 m\" 5.641\n\t\t\tNa 0 0 0 1 0.015\n\t\t\tCl 0.5 0.5 0.5 1 0.015\n";
-        double[][] rows = DataTests.Simulate(sin, "p.xye");
+        double[][] rows = Pattern(experimental, phase, interval, instrument);
         double step = rows[1][0] - rows[0][0], area = rows.Sum(r => r[1]) * step, max = rows.Max(r => r[1]);
         return (area, rows.Count(r => r[1] > max / 2) * step, rows.Sum(r => r[0] * r[1]) * step / area);
     }
@@ -35,6 +38,7 @@ public class ProfilesTests
     [InlineData("", "\t\tVoigtianSizeDistribution [0 0 1] 2000 1000 100\n\t\t\tShape Cylinder\n\t\t\tDistributionType Gamma\n")]
     [InlineData("", "\t\tVoigtianSize 2000 0.5\n\t\t\tShape Cylinder\n\t\t\tDirection [0 0 1]\n\t\t\tWidth 1000\n")]
     [InlineData("", "\t\tVoigtianSize 1000 0.5\n\t\t\tShape Jarvinen\n\t\t\tSHParameters 0.1 0.2\n")]
+    [InlineData("", "\t\tDoubleVoigtianSize 2000 1500\n\t\t\tShape Jarvinen\n\t\t\tSHParameters 0.1 0.2\n")]
     public void ProfileKeywordsBroadenOrMoveThePeak(string experimental, string phase)
     {
         var plain = Peak("", "");
@@ -63,5 +67,50 @@ public class ProfilesTests
         Assert.Contains("SizeDistribution dm 2000, ds 500", text);
         Assert.Contains("MicrostrainPAH A 1E-05, B 1E-07, es_0 1, es_1 1", text);
         Assert.Contains("Shape: Ellipsoidal", text);
+    }
+
+    [Theory]
+    [InlineData("\t\tVoigtianSize 2000 0.5\n\t\t\tShape Ellipsoidal\n\t\t\tDirection {0}\n\t\t\tWidth 200\n")]
+    [InlineData("\t\tVoigtianSize 2000 0.5\n\t\t\tShape Cylinder\n\t\t\tDirection {0}\n\t\t\tWidth 200\n")]
+    [InlineData("\t\tVoigtianSize 2000 0.5\n\t\t\tShape Cuboid\n\t\t\tDirection {0}\n\t\t\tSecondDirection {1}\n\t\t\tWidth 200\n")]
+    [InlineData("\t\tDoubleVoigtianStrain 0.003 0.002\n\t\t\tShape Ellipsoidal\n\t\t\tDirection {0}\n\t\t\tTau 0.2\n")]
+    public void AnisotropicShapesAlongEquivalentDirectionsGiveOnePattern(string profile)
+    {
+        // Each reflection of the (2 0 0) family is computed with its own hkl, so [0 0 1] and [1 0 0] are the same in m-3m.
+        var c = Pattern("", string.Format(profile, "[0 0 1]", "[1 0 0]"));
+        var a = Pattern("", string.Format(profile, "[1 0 0]", "[0 1 0]"));
+
+        Assert.All(c.Zip(a), p => Assert.Equal(p.First[1], p.Second[1], 1e-6 * c.Max(r => r[1])));
+    }
+
+    [Fact]
+    public void FaultBroadensThe111Peak()
+    {
+        Assert.True(Peak("", "\t\tFault 0.02 0.01\n", "26 29 0.002").fwhm > Peak("", "", "26 29 0.002").fwhm + 0.01);
+    }
+
+    [Fact]
+    public void ProfileFunctionAloneNormalisesEveryPeakAndExponentialShiftsByItsWidth()
+    {
+        const string gauss = "\tProfileFunction (E ^ (-2.77 * ((X - XPEAK) / FWHM) ^ 2)) 0.05\n";
+        double area = Peak("", "", "74 77 0.01").area;
+        Assert.Equal(area, Peak("", "", "74 77 0.01", gauss).area, 0.01 * area);
+
+        // The exponential tail of width w moves the centroid by -w whatever the step.
+        Assert.Equal(-0.05, Peak("\tExponential 0.05\n", "", "28 36 0.02").centroid - Peak("", "", "28 36 0.02").centroid, 0.002);
+    }
+
+    [Theory]
+    [InlineData("\tVoigt @0.06 @0.06\n", "Voigt fwhmG")]
+    [InlineData("\tpsVoigt @0.12 @0.4\n\tLPSDContinuousScan 0.5 2\n", "LPSDContinuousScan phi 0.5, depth 2")]
+    public void ResultsListTheProfileAndEveryReflection(string profiles, string listed)
+    {
+        string sin = ProgramRun.CopyTestScript("r", t => t.Replace("\tpsVoigt @0.12 @0.4\n", profiles));
+        ProgramRun.Run(sin, "-M", "-r");
+
+        Assert.False(File.Exists(ProgramRun.Output(sin, " - Errors.txt")));
+        string text = ProgramRun.ResultsText(sin);
+        Assert.Contains(listed, text);
+        Assert.Contains("Total reflections: 9", text);
     }
 }

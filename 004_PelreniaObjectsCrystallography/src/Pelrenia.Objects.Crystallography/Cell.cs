@@ -286,6 +286,7 @@ namespace Pelrenia.Objects.Crystallography
             resultsCell.SGHall = SpaceGroup.Hall;
             resultsCell.SGNum = SpaceGroup.ITCNumber;
          }
+         FillSymmetryOperations(resultsCell);
          if (Laue != null)
             resultsCell.Laue = Laue.Value.GetLaueString();
 

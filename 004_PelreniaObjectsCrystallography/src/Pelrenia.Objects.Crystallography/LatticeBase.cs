@@ -168,7 +168,7 @@ namespace Pelrenia.Objects.Crystallography
             this.laue = laue;
             var eq = LaueMultiplicity(laue, reflection.HKL[0], reflection.HKL[1], reflection.HKL[2]);
             reflection.EquivalentRelfections = eq;
-            reflection.Multiplicity = 2 * eq.Count;
+            if (!(reflection.GetReflectionUser()?.Multiplicity > 0)) reflection.Multiplicity = 2 * eq.Count; // the user's Multiplicity stands
         }
 
         /// <summary>
@@ -185,7 +185,7 @@ namespace Pelrenia.Objects.Crystallography
                 if (r == null || r.IsToRemove) continue;
                 var eq = LaueMultiplicity(laue, r.HKL[0], r.HKL[1], r.HKL[2]);
                 r.EquivalentRelfections = eq;
-                r.Multiplicity = 2 * eq.Count;
+                if (!(r.GetReflectionUser()?.Multiplicity > 0)) r.Multiplicity = 2 * eq.Count;
                 var key = FamilyKey(eq);
                 if (!families.TryGetValue(key, out var members)) families[key] = members = new List<ReflectionHKL>();
                 members.Add(r);

@@ -64,9 +64,7 @@ namespace Pelrenia.Objects.Crystallography
 
         public void PreCalcule(CarrierExperimental carrierExp, CarrierReflection carrierRef)
         {
-            carrierRef.HKL = HKL;
             carrierRef.d = D;
-            carrierRef.AllHKL = EquivalentRelfections?.ToArray() ?? [HKL];
         }
     }
 }

@@ -188,7 +188,11 @@ namespace Pelrenia.Objects
         [Obsolete("Reason", true)]
         [EditorBrowsable(EditorBrowsableState.Never)]
         public override void CalculeYc(double[][] Yc, CarrierToCalcule carrierCalc, CarrierReflection carrierRef) { throw new NotSupportedException(); }
-        public void PreCalcule() { base.PreCalcule(null, null); }
+        public void PreCalcule()
+        {
+            base.PreCalcule(null, null);
+            foreach (var restraint in declaredRestraints) { restraint.PreCalcule(null, null); }
+        }
         
         public bool Calcule(List<ICalculeYc> Experimentals, char mode)
         {

@@ -819,6 +819,8 @@ namespace Pelrenia.Objects.Data
                     return;
             }
 
+            capillary?.PreCalcule(carrierExp.carrierCalc, null);
+
             if (spillOver != null)
             {
                 spillOver.PreCalcule(carrierExp.carrierCalc, null);
@@ -902,7 +904,7 @@ namespace Pelrenia.Objects.Data
                     RaiseTransparencyMuTeoUnavailableErrors();
 
                 // The phases were calculated without a sample μ·Teo: recalculate them with it.
-                if (needSampleMuTeoTransparency && muTeoSample > 0.0 && muTeoSampleLast <= 0.0)
+                if (muTeoSample > 0.0 && muTeoSampleLast <= 0.0)
                     PreCalculePhases();
             }
         }

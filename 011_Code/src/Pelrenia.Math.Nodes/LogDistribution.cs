@@ -27,7 +27,7 @@ namespace Pelrenia.Math.Nodes
                     RaiseGlobal(Line, 2220, GetType().Name, "The 2 first parameters of logdist function must be positive");
                 }
                 verifyCondictions();
-                double value1 = Functions.LogDistribution(x, miu, sigma);
+                double value1 = Functions.LogDistribution(miu, sigma, x);
                 if (!HasErrorTree)
                     return value1;
             }

@@ -202,6 +202,7 @@ public class Phase : ObjectBase
             }
             profiles[i].PreCalcule(carrierExp.carrierCalc, null);
         }
+        InternalStandard?.PreCalcule(carrierExp.carrierCalc, null);
         for (int i = 0; i < orientations?.Count; i++)
         {
             if (orientations[i] is POSphericalHarmonic sh && Cell?.Laue is { } laue)

@@ -49,12 +49,12 @@ public static class PseudoVoigtMethods
 
     /// <summary>
     /// Integral breadth (area / height) of the pseudo-Voigt with Lorentzian area fraction eta and FWHM:
-    /// beta = fwhm (eta pi / 2 + (1 - eta) sqrt(pi / ln 2) / 2).
+    /// beta = pi fwhm / (2 eta + 2 (1 - eta) sqrt(pi ln 2)).
     /// </summary>
     public static double psVoigtBeta(double eta, double fwhm) => fwhm * BreadthPerFwhm(eta);
 
     /// <summary>FWHM of the pseudo-Voigt with integral breadth beta and eta (inverse of <see cref="psVoigtBeta"/>).</summary>
     public static double psVoigtHBeta(double beta, double eta) => beta / BreadthPerFwhm(eta);
 
-    private static double BreadthPerFwhm(double eta) => eta * System.Math.PI / 2 + (1 - eta) * System.Math.Sqrt(System.Math.PI / System.Math.Log(2)) / 2;
+    private static double BreadthPerFwhm(double eta) => System.Math.PI / (2 * eta + 2 * (1 - eta) * System.Math.Sqrt(System.Math.PI * System.Math.Log(2)));
 }

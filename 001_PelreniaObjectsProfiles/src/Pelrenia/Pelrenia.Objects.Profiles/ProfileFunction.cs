@@ -176,7 +176,9 @@ public class ProfileFunction : ProfileBase
     internal override void CalculeArea(CarrierExperimental carrierExp, CarrierPhase carrierPha,
         CarrierReflection carrierRef, ProfileInfo info)
     {
-        info.Area = ProfileMethods.CalculeNumericArea(info.Y, carrierExp.XNC, info.Step);
+        // info.Y is on the convolution grid XNC in CalculeYNC, else on the data grid.
+        info.Area = carrierRef.isCalculeNC ? ProfileMethods.CalculeNumericArea(info.Y, carrierExp.XNC, info.Step)
+            : ProfileMethods.CalculeNumericArea(carrierExp, info);
     }
 
     protected override void CalculeBeta(CarrierExperimental carrierExp, CarrierPhase carrierPha,

@@ -82,7 +82,7 @@ public class ExponentialBase : FPABase
 
         var absHPart = System.Math.Abs(info.HPartial[0]);
         var factorN0 = absHPart*(1-absHPart/step +absHPart/step*System.Math.Exp(-step/ absHPart));
-        var factorN1 = absHPart*((absHPart/step) +(1+absHPart/step)*System.Math.Exp(-step/absHPart));
+        var factorN1 = absHPart*((absHPart/step) -(1+absHPart/step)*System.Math.Exp(-step/absHPart));
 
         var tmpResult = new double[2];
         

@@ -19,8 +19,8 @@ public class LPSDContinuousScan : AxShapeFPABase
 
     private static string[][] _parameterIdentifier =
     [
-        ["phi"],
-        ["phi", "depth"]
+        ["phi", "depth"],
+        ["phi", "depth", "lsample"]
     ];
 
     private static (int index, object value, bool strictMin)[][] _parameterMin =

@@ -45,20 +45,21 @@ public static class EnumeratorPropertyExtensions
         Octahedron, Jarvinen, Lognormal, Gamma, York, Unit, InverseY, InverseE, Weight, SinLike, QuadraticLike, FPALike,
         BFGS, Cuboid, Lanvono, Off, Reactive, Preventive, Ellipsoid, Suortti, Pitschke, Linear, Exact, Trapezoidal, Gaussian,
         SkewGaussian, Exponential, Box,
-        Ellipse, Lorentzian, Uniform, Default, Inaplicable, Real, Sample, Pearson, PseudoVoigt, GaussVoigt, SphericalHarmonics,
-        Triaxial, Uniaxial, Fiber, Binary, Triple, Biplane, Combined, TriaxialEllipsoid, OblateEllipsoid, ProlateEllipsoid,
-        YoungLamellae, CosBiAxialEllipsoid, CircularLozengeCrystal, LozengeCrystal, HexahedronCrystal, SandwichBox, SandwichCylinder,
-        Roaming, Blimp, Voigtian, StrainElZ, StrainSphZ, Sphene, Lefebvre, Suryanarayana1993, Soboiyko2023,
+        Ellipse, Lorentzian, Uniform, Default, Inaplicable, Real, Sample, Pearson, PseudoVoigt, GaussVoigt,
+        Triaxial, Uniaxial, Fiber, Binary, Triple, Biplane, Combined, CircularLozengeCrystal, LozengeCrystal, HexahedronCrystal,
+        SandwichBox, SandwichCylinder, Voigtian, StrainElZ, StrainSphZ, Sphene, Lefebvre, Suryanarayana1993, Soboiyko2023,
         SizeDistributionCurve2Parameter, SizeDistributionCurveBands,
         // Aliases: names used by the parts for the members above
         none = None, EMPTY = Null, NoValue = Null, LM = Marquardt, Fft = FFT, SPHERE = Sphere, sphere = Ellipsoid, Spherical = Sphere,
-        ELLIPSOIDAL = Ellipsoidal, ellips3d = Cylinder, ellips2d = Cuboid, MARCH_DOLLASE = MarchDollase, JarvinenSH = Jarvinen,
-        LOG_NORMAL = Lognormal, LogNormal = Lognormal, DistributionLognormal = Lognormal, gamma = Gamma, DistributionGamma = Gamma,
+        ELLIPSOIDAL = Ellipsoidal, ellips3d = Cylinder, ellips2d = Cuboid, MARCH_DOLLASE = MarchDollase, JarvinenSH = Jarvinen, SphericalHarmonics = Jarvinen,
+        LOG_NORMAL = Cylinder, ROAMING = Cuboid, BLIMP = SandwichBox, TriaxialEllipsoid = Ellipsoidal, OblateEllipsoid = Ellipse,
+        ProlateEllipsoid = Ellipse, YoungLamellae = Cuboid, CosBiAxialEllipsoid = MarchDollase, LogNormal = Lognormal,
+        DistributionLognormal = Lognormal, gamma = Gamma, DistributionGamma = Gamma,
         SINLIKE = SinLike, FPADependency2022 = SinLike, QUADRATICLIKE = QuadraticLike, AngularDependencyQuadratic = QuadraticLike,
         FPALIKE = FPALike, FPADependency2024 = FPALike, YSigma = InverseY, E_ErrorSigma = InverseE, StrainLanvono = Lanvono,
         Gauss = Gaussian, GaussianDistribution = Gaussian, SkewGaussianDistribution = SkewGaussian,
         ExponentialDistribution = Exponential, BoxDistribution = Box, UniformDistribution = Uniform, Lorentz = Lorentzian,
-        pseudoVoigt = PseudoVoigt, ROAMING = Roaming, BLIMP = Blimp, VOIGTIAN = Voigtian, sphene = Sphene
+        pseudoVoigt = PseudoVoigt, VOIGTIAN = Voigtian, sphene = Sphene
     }
     /// <summary>Distinguishes parsed parameter value kinds.</summary>
     public enum ParameterType : byte

@@ -2795,7 +2795,7 @@ namespace Pelrenia.Objects.Diffraction
             {
                 if (YC != null && YC.Length != 0)
                 {
-                    if (carrierProf.ProfilesTotal != 1)
+                    if (carrierProf.ProfilesTotal != 1 || carrierProf.profilesFT?.Count > 0) // a lone Fourier-space profile is on XNC
                     {
                         info.Fwhm = ProfileMethods.CalculeNumericFwhm(ref YC, ref carrierExp.XNC, info.I0);
                     }

@@ -18,8 +18,8 @@ namespace Pelrenia.Objects.Diffraction
         private static PropertyType[][] _parametersType = [[PropertyType.ArrayInteger, PropertyType.Decimal, PropertyType.Decimal]];
         private static string[][] _parameterIdentifier = [["uvw", "tau", "k"]];
         private static (int index, object value, bool min)[][] _parameterMin = [[(1, 0, false), (2, 0, true)]];
-        private static int[] arrayLength;
-        private static (int index, object value)[][] _parameterPossibilities;
+        private static int[] arrayLength = [3];
+        private static (int index, object value)[][] _parameterPossibilities = [[(0, arrayLength)]];
         private static (int, bool[])[][] _parameterSpecificDependences;
         protected double dTau;
         #endregion

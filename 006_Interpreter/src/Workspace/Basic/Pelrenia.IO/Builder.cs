@@ -60,7 +60,7 @@ internal class Builder
                     countDetail++;
                     if (countDetail == 1)
                     {
-                        pools.SetIsReader(true);
+                        pools.SetTerminalDetail(true);
                         isTerminalDetail = true;
                     }
                     else

@@ -147,6 +147,7 @@ namespace Pelrenia.Objects.Data {
             }
             if(TemperatureNode is Node temperature) {
                 results.MeasurementTemperatureK = pools.EvaluateNode(temperature);
+                results.MeasurementTemperatureSource = MeasurementTemperatureSource.Inscription;
                 results.MeasurementTemperatureEsd = temperature.ESD;
             }
             if(USystematicNode is Node uSystematic) {

@@ -247,7 +247,7 @@ namespace Pelrenia.Objects.Functions
             dataFileName = 0;
             for (int c = 0; c < Parameters?.Count; c++)
             {
-                if (!string.IsNullOrWhiteSpace(Path.GetExtension(Parameters[c].ValueString)))
+                if (Parameters[c] is PropertyString && !string.IsNullOrWhiteSpace(Path.GetExtension(Parameters[c].ValueString)))
                 {//Has extension
                     dataFileName++;
                     try

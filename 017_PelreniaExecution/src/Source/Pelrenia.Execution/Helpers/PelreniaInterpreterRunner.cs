@@ -27,7 +27,14 @@ namespace Pelrenia.Execution.Helpers
         {
             interpreter.SetWorkFolder(context.FolderPath, context.FileName);
             interpreter.ExecuteTaskAsync(context.Mode, context.SinText).Wait();
+            return this.WriteErrors(context, interpreter);
+        }
 
+        /// <summary>
+        /// Writes the errors of the interpreter's last task to "{FileName} - Errors.txt"; fails on an error or exception.
+        /// </summary>
+        public GOSResult WriteErrors(PelreniaExecutionContext context, IInterpreter interpreter)
+        {
             var errors = interpreter.GetErrors();
             if (errors.Count > 0)
             {

@@ -6,7 +6,7 @@ namespace Pelrenia.Execution.Helpers
 
     /// <summary>
     /// After a run without errors: writes the rewritten script back to the
-    /// .sin file (unless -n), the results text (-r) and the charts (-c, --code).
+    /// .sin file (unless -n), the results text (-r) with the errors of the results stage, and the charts (-c, --code).
     /// </summary>
     public class PelreniaPostInterpretProcessor
     {
@@ -57,18 +57,19 @@ namespace Pelrenia.Execution.Helpers
         private GOSResult WriteResults(PelreniaExecutionContext context, IInterpreter interpreter)
         {
             interpreter.ExecuteTaskAsync(ResultsMode, context.SinText).Wait();
+            var errorsResult = new PelreniaInterpreterRunner(this.writer).WriteErrors(context, interpreter);
             var results = interpreter.GetResults();
             if (results == null)
             {
                 this.writer.WriteLine("No results (nothing was refined against observed data)");
-                return new GOSResult(true);
+                return errorsResult;
             }
 
             var resultsPath = context.ResolveOutputPath(" - Results.txt");
             var text = new Scribe().GetResultText(results);
             FileMethods.WriteTXT(resultsPath, ref text);
             this.writer.WriteLine("Results written in \"" + resultsPath + "\"");
-            return new GOSResult(true);
+            return errorsResult;
         }
     }
 }
