@@ -105,11 +105,40 @@ public class DataKeywordsTests
     [InlineData("\tSpillOver 0.5 0.02\n\t\tSpillOverType Linear\n")]
     [InlineData("\tUseAnomalousScattering true\n\tScatteringFactor \"Na\" 3 2\n")]
     [InlineData("\tCapillary 1 0.001 0\n")]
+    [InlineData("\tCapillary 1 0.01 0 0\n")]
+    [InlineData("\tSpecimenThickness 0.001\n")]
     public void InstrumentCorrectionsChangeThePattern(string lines)
     {
         double[][] plain = Simulate(lines.Contains("UseAnomalous") ? "\tpsVoigt 0.1 0.5\n\tUseAnomalousScattering true\n" : "\tpsVoigt 0.1 0.5\n");
         double[][] corrected = Simulate("\tpsVoigt 0.1 0.5\n" + lines);
 
         Assert.NotEqual(plain.Select(r => r[1]), corrected.Select(r => r[1]));
+    }
+
+    [Theory]
+    [InlineData("Calculation\n\tRestraint (1) 2.05 0\n", "", "", 2220)]
+    [InlineData("", "\tCapillary -1\n", "", 2220)]
+    [InlineData("", "", "\t\tInternalStandard 150\n", 2220)]
+    [InlineData("", "", "\t\tMarchDollase [0 0] 0.8 1\n", 2310)]
+    [InlineData("", "\tBackgroundFile \"b.xye\" 2\n", "", 2410)]
+    public void ValuesOutsideTheirLimitsGiveTheirError(string calculation, string experimental, string phase, int error)
+    {
+        var (interpreter, _) = DataTests.Run(calculation + "Simulation\n\tInterval 20 60 0.05 \"s.xye\"\n\tRadiation 1.540598 1\n\tpsVoigt 0.1 0.5\n" +
+            experimental + NaCl.Replace("\t\tScale 0.001\n", "\t\tScale 0.001\n" + phase), 'I', ("b.xye", Xy(x => 5, 10, 90, 10)));
+
+        Assert.Equal(new[] { error }, interpreter.GetErrors().Select(e => e.Code));
+    }
+
+    [Fact]
+    public void ScriptFunctionsGiveTheLogNormalDensityAndThePseudoVoigtBreadth()
+    {
+        var (interpreter, folder) = DataTests.Run("a = PSVOIGTBETA(0.5 0.1)\nb = PSVOIGTHBETA(0.12690 0.5)\n" +
+            "DataSimulation\n\tInterval 10 30 1 \"s.xye\"\n\tFunction (LOGDIST(x 3 0.2))\n", 'I');
+
+        Assert.Empty(interpreter.GetErrors());
+        Assert.Equal(0.0997129, DataTests.ReadColumns(Path.Combine(folder, "s.xye")).Single(r => r[0] == 20)[1], 6);
+        double Value(string name) => double.Parse(Regex.Match(interpreter.GetSinText(), name + @"\{([0-9.]+)\}").Groups[1].Value, CultureInfo.InvariantCulture);
+        Assert.Equal(0.12690, Value("a"), 5);
+        Assert.Equal(0.1, Value("b"), 5);
     }
 }

@@ -105,4 +105,13 @@ public class PhaseKeywordsTests
         Assert.Equal(100 * 40 * 0.9 / 60 * relative[0] / relative[1], Percent("Amount"), 1);
         Assert.Equal(100 - Percent("Amount"), Percent("Non crystalline amount"), 1);
     }
+
+    [Fact]
+    public void MultiplicityOfAUserReflectionScalesItsPeak()
+    {
+        double Area(int multiplicity) => Simulate("\tPhase \"hkl\"\n\t\tScale 1\n\t\tCell \"F m -3 m\" 5.64\n\t\t\tReflectionHKL [2 0 0] 1000\n" +
+            $"\t\t\t\tMultiplicity {multiplicity}\n").Sum(r => r[1]);
+
+        Assert.Equal(2, Area(12) / Area(6), 6);
+    }
 }

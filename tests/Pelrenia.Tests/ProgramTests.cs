@@ -179,4 +179,11 @@ public class ProgramTests
         Assert.Contains("Invalid argument: -Q", wrong);
         Assert.Contains("Usage:", wrong);
     }
+
+    [Fact]
+    public void TerminalDetailPrintsTheStagesOfTheRun()
+    {
+        var sin = CopyTestScript("detail", s => "TerminalDetail\n" + s);
+        Assert.Contains("Cell: ", Run(sin, "-I"));
+    }
 }

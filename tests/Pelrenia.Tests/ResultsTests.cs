@@ -34,6 +34,7 @@ public class ResultsTests
         Assert.Matches(@"Parameters / Å and °: 5\.6\d*\(\d+\)", text);
         Assert.Matches(@"\tNa1\t\d+\t", text);
         Assert.Matches(@"\tCl1\t\d+\t", text);
+        Assert.Contains("Symmetry operations (International Tables order; n of the n_pqr codes): 192", text);
     }
 
     [Fact]
@@ -100,5 +101,39 @@ public class ResultsTests
         Assert.Equal(1.6, bond.CorrectedDifferential.Value, 9);
         Assert.Equal(0, deltas.Delta[0][0], 9);
         Assert.Equal(0, deltas.Delta[1][0], 9);
+    }
+
+    [Fact]
+    public void ErrorsLeftAtTheResultsStageAreWritten()
+    {
+        var (interpreter, folder) = DataTests.Run("Experimental \"d\" \"none.xye\"\n\tRadiation 1.5406 1\n\tChebyshev 50\n", 'I');
+        var context = new Pelrenia.Execution.Helpers.PelreniaExecutionContext { FolderPath = folder, FileName = "e", IsWriteResult = true, IsNoRewritePelrenia = true };
+
+        Assert.False(new Pelrenia.Execution.Helpers.PelreniaPostInterpretProcessor(new(), TextWriter.Null).Process(context, interpreter).Success);
+        Assert.Contains("Code 110", File.ReadAllText(Path.Combine(folder, "e - Errors.txt")));
+    }
+
+    [Fact]
+    public void MeasurementTemperaturesOfTwoExperimentalsGiveTheDebyeTemperature()
+    {
+        // Uiso of the Debye model with theta_D 296 K at 100 K and 300 K.
+        var folder = Directory.CreateTempSubdirectory("pelrenia").FullName;
+        string Phase(string na, string cl) => "\tPhase \"NaCl\"\n\t\tScale 0.001\n\t\tCell \"F m -3 m\" 5.6402\n" +
+            $"\t\t\tNa \"Na1\" 0 0 0 1 {na}\n\t\t\t\tNox 1\n\t\t\tCl \"Cl1\" 0.5 0.5 0.5 1 {cl}\n\t\t\t\tNox -1\n";
+        const string frame = "\tRadiation 1.540598 1\n\tChebyshev 10\n\tpsVoigt 0.08 0.5\n";
+        foreach (var (t, na, cl) in new[] { (100, "0.008849", "0.005738"), (300, "0.022255", "0.014432") })
+        {
+            var (simulation, simulated) = DataTests.Run($"Simulation\n\tInterval 20 120 0.02 \"t.xye\"\n" + frame + Phase(na, cl), 'I');
+            Assert.Empty(simulation.GetErrors());
+            File.Copy(Path.Combine(simulated, "t.xye"), Path.Combine(folder, $"t{t}.xye"));
+        }
+        var sin = Path.Combine(folder, "mt.sin");
+        File.WriteAllText(sin, "Calculation\n\tCycles 20\n" + string.Concat(new[] { 100, 300 }.Select(t =>
+            $"Experimental \"T{t}\" \"t{t}.xye\"\n\tTemperature {t}\n" + frame + Phase("@0.01", "@0.01"))));
+        Run(sin, "-M", "-r");
+
+        var theta = Regex.Matches(ResultsText(sin), @"\t(Na1|Cl1)\t[\d.]+\t2\t([\d.]+)\(");
+        Assert.Equal(2, theta.Count);
+        Assert.All(theta, m => Assert.Equal(296, double.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), 0));
     }
 }
