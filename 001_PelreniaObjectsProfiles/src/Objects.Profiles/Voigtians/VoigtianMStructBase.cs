@@ -90,7 +90,7 @@ namespace Pelrenia.Objects.Profiles
                 pools.ErrorsWrite(Line, 1142, ObjectClass, $"Width and Direction properties can't be assigned for sphere shape");
 
             if (Properties[3].IsNull && Properties[4].IsNull && NeedsAspect)
-                pools.ErrorsWrite(Line, 1143, ObjectClass, $"Width or Tau property must be assigned for {Shape} shape");
+                pools.ErrorsWrite(Line, 1143, ObjectClass, $"Width or Tau property must be assigned for {EnumeratorPropertyExtensions.Name(Shape)} shape");
 
             if (!Properties[3].IsNull && !Properties[4].IsNull && NeedsAspect)
                 pools.ErrorsWrite(Line, 1142, ObjectClass, $"Width and Tau properties can not be assigned simuntaneously");

@@ -170,7 +170,7 @@ namespace Pelrenia.Objects.Profiles
                 if (Shape == Enumerators.EnumeratorProperty.TriaxialEllipsoid || Shape == Enumerators.EnumeratorProperty.OblateEllipsoid || Shape == Enumerators.EnumeratorProperty.ProlateEllipsoid || Shape == Enumerators.EnumeratorProperty.YoungLamellae || Shape == Enumerators.EnumeratorProperty.CosBiAxialEllipsoid)
                 {
                     if (nTau is null)
-                        ((Math.Nodes.IErrorSink)pools).ErrorsWrite(Line, 1143, ObjectClass, $"Tau must be assigned for the {Shape} shape");
+                        ((Math.Nodes.IErrorSink)pools).ErrorsWrite(Line, 1143, ObjectClass, $"Tau must be assigned for the {Enumerators.EnumeratorPropertyExtensions.Name(Shape)} shape");
                 }
             }
         }
