@@ -151,7 +151,7 @@ namespace Pelrenia.Objects.Crystallography
         }
 
         // the family key: the largest index triplet among the equivalents and their Friedel mates
-        private static (int, int, int) FamilyKey(List<int[]> equivalents)
+        private static (int, int, int) FamilyKey(IList<int[]> equivalents)
         {
             var best = (int.MinValue, int.MinValue, int.MinValue);
             foreach (var e in equivalents)
@@ -183,10 +183,8 @@ namespace Pelrenia.Objects.Crystallography
             {
                 var r = pair.Value;
                 if (r == null || r.IsToRemove) continue;
-                var eq = LaueMultiplicity(laue, r.HKL[0], r.HKL[1], r.HKL[2]);
-                r.EquivalentRelfections = eq;
-                if (!(r.GetReflectionUser()?.Multiplicity > 0)) r.Multiplicity = 2 * eq.Count;
-                var key = FamilyKey(eq);
+                CalculeReflectionMultiplicity(r, laue);
+                var key = FamilyKey(r.EquivalentRelfections);
                 if (!families.TryGetValue(key, out var members)) families[key] = members = new List<ReflectionHKL>();
                 members.Add(r);
             }
