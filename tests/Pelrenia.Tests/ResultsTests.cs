@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using Pelrenia.Execution;
 using Pelrenia.Objects.Profiles;
@@ -46,6 +47,30 @@ public class ResultsTests
 
         Assert.Contains("Label Phase: KCl", text);
         Assert.Equal(2, Regex.Matches(text, @"Amount: -?[\d.]+(\(\d+\)(\[\d+\])?)?%").Count);
+    }
+
+    [Theory]
+    [InlineData("\tVoigt 0.05 0.02\n", "")]
+    [InlineData("\tpsVoigt 0.05 0.5\n", "\t\tFault 0.02 0.0001\n")]
+    public void ReflectionHeightsAreThoseOfTheChart(string profiles, string phase)
+    {
+        // Fourier-space profiles and the shifted, split peaks of Fault: Y is the height the chart draws above the background.
+        const string frame = "\tRadiation 1.540598 1\n\tChebyshev 50\n";
+        const string nacl = "\tPhase \"NaCl\"\n\t\tScale 0.001\n{0}\t\tCell \"F m -3 m\" 5.6402\n\t\t\tNa \"Na1\" 0 0 0 1 0.012\n\t\t\tCl \"Cl1\" 0.5 0.5 0.5 1 0.010\n";
+        var (_, folder) = DataTests.Run("Simulation\n\tInterval 25 60 0.005 \"n.xye\"\n" + frame + "\tpsVoigt 0.05 0.5\n" + string.Format(nacl, ""), 'I');
+        var sin = Path.Combine(folder, "f.sin");
+        File.WriteAllText(sin, "Experimental \"NaCl\" \"n.xye\"\n" + frame + profiles + string.Format(nacl, phase));
+        Run(sin, "-I", "-r", "-c");
+
+        var chart = File.ReadAllLines(Output(sin, " - Chart.txt")).Skip(1).Select(l => l.Split('\t').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray()).ToArray();
+        var rows = Regex.Matches(ResultsText(sin), @"^\t0\t \t(\d)\t(\d)\t(\d)\t(?:[^\t]*\t){5}([\d.]+)\t(?:[^\t]*\t){5}([\d.E+]+)\t", RegexOptions.Multiline);
+        Assert.Equal(5, rows.Count);
+        foreach (Match row in rows)
+        {
+            double twoTheta = double.Parse(row.Groups[4].Value, CultureInfo.InvariantCulture), y = double.Parse(row.Groups[5].Value, CultureInfo.InvariantCulture);
+            double height = chart.Where(p => System.Math.Abs(p[0] - twoTheta) < 0.5).Max(p => p[2] - p[3]);
+            Assert.True(System.Math.Abs(y / height - 1) < 0.02, $"{row.Groups[1]}{row.Groups[2]}{row.Groups[3]}: Y {y}, chart {height}");
+        }
     }
 
     [Fact]

@@ -1531,6 +1531,7 @@ namespace Pelrenia.Objects.Profiles
                         }
 
                         TransposeFT2XCN(carrierProf.infoResult.Y, carrierExp.XNC, carrierExp.SC, carrierProf.infoResult, (1 / carrierProf.infoResult.Area), carrierExp, pools);
+                        carrierProf.infoResult.Area = CalculeNumericArea(carrierProf.infoResult.Y, carrierExp.XNC, carrierProf.infoResult.Step);
                     }
                 }
 

@@ -1259,6 +1259,7 @@ namespace Pelrenia.Objects.Diffraction
                 resultsRef.ProfileTotal.Area = new NumberESD(area, "F4");
                 resultsRef.ProfileTotal.Beta = new NumberESD(beta, "F4");
                 resultsRef.ProfileTotal.IsCutoff = false;
+                totalY = resultsRef.SubReflections.Sum(s => s.I.Value) / beta; // the sub-peaks are shifted: their heights do not add, Y = I / beta
             }
             else if (resultsRef.SubReflections.Count > 0)
             {
@@ -2739,12 +2740,12 @@ namespace Pelrenia.Objects.Diffraction
                 {
                     int i0 = (YC.Length - 1) / 2;
                     info.I0 = YC[i0];
-                    for (i0++; info.I0 < YC[i0] && i0 < YC.Length / 2; i0++)
+                    for (i0++; info.I0 < YC[i0] && i0 < YC.Length - 1; i0++)
                     {
                         info.I0 = YC[i0];
                     }
                     i0 = (YC.Length - 1) / 2 - 1;
-                    for (; info.I0 < YC[i0] && i0 > YC.Length / 2; i0--)
+                    for (; info.I0 < YC[i0] && i0 > 0; i0--)
                     {
                         info.I0 = YC[i0];
                     }
