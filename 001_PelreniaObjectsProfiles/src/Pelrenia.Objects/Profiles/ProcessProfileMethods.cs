@@ -1531,7 +1531,6 @@ namespace Pelrenia.Objects.Profiles
                         }
 
                         TransposeFT2XCN(carrierProf.infoResult.Y, carrierExp.XNC, carrierExp.SC, carrierProf.infoResult, (1 / carrierProf.infoResult.Area), carrierExp, pools);
-                        carrierProf.infoResult.Area = CalculeNumericArea(carrierProf.infoResult.Y, carrierExp.XNC, carrierProf.infoResult.Step);
                     }
                 }
 
@@ -1631,9 +1630,10 @@ namespace Pelrenia.Objects.Profiles
                 {
                     carrierProf.infos[j].Profile.NumericalConvolution(carrierExp, carrierProf.infos[j], carrierProf.infoResult, false);
                 }
-
-                carrierProf.infoResult.Area = CalculeNumericArea(carrierProf.infoResult.Y, carrierExp.XNC, carrierProf.infoResult.Step);
             }
+
+            // The result on XNC, convolved or transposed from the spectrum, is the one whose area the results read.
+            carrierProf.infoResult.Area = CalculeNumericArea(carrierProf.infoResult.Y, carrierExp.XNC, carrierProf.infoResult.Step);
         }
 
         public static void ArryZeroOutLimit(double[] y, int i, bool isToRigth, int iEnd = -1)
