@@ -54,6 +54,10 @@ namespace Pelrenia.Objects.Atoms
             AtomicNumber = index;
             Symbol = symbol;
             Weight = weight;
+            Fns = new PointNode();
+            FnsOld = new Point();
+            ASFExpData = new List<ASFExpInfo>();
+            AbsExpInfos = new List<AbsExpInfo>();
         }
 
 
