@@ -26,9 +26,9 @@ namespace Pelrenia.Objects.Profiles
         internal override bool IsSymmetric => true;
         public override bool AnalytConvVoigt => true;
         public override bool CanCalculateBefore => (this.Parameters is not null && 
-            !this.Parameters.Any(c => c.ValueDecimal is not null && c.ValueDecimal.IsPeakDependent)) ||
-            (this.nWidth is not null && !this.nWidth.IsPeakDependent) ||
-            (this.nTau is not null && !this.nTau.IsPeakDependent);
+            !this.Parameters.Any(c => c.ValueDecimal is not null && c.ValueDecimal.IsPeakDependent)) &&
+            (this.nWidth is null || !this.nWidth.IsPeakDependent) &&
+            (this.nTau is null || !this.nTau.IsPeakDependent);
         public bool IsAnis => (Shape is EnumeratorProperty.ELLIPSOIDAL) ||
            (Shape is EnumeratorProperty.MARCH_DOLLASE) ||
            (Shape is EnumeratorProperty.LOG_NORMAL) ||
