@@ -136,7 +136,7 @@ namespace Pelrenia.Objects.Atoms
 				if (i < 1) i = 1;
 				for (var k = 0; k < 4; k++)
 				{
-					if (i + k >= linhas.Count - 1) break;
+					if (i + k >= linhas.Count) break;
 					{
 						var strings = linhas[i + k].Split(separador, StringSplitOptions.RemoveEmptyEntries);
 						j = double.Parse(strings[0], CultureInfo.InvariantCulture);
@@ -297,7 +297,7 @@ namespace Pelrenia.Objects.Atoms
 				if (i < 1) i = 1;
 				for (var k = 0; k < 4; k++)
 				{
-					if (i + k >= linhas.Count - 1) break;
+					if (i + k >= linhas.Count) break;
 					{
 						var strings = linhas[i + k].Split(separador, StringSplitOptions.RemoveEmptyEntries);
 
