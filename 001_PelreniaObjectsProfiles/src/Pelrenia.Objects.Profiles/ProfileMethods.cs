@@ -142,7 +142,7 @@ namespace Pelrenia.Objects.Profiles
 
             } while (j - i > 2);
 
-            if (Y[center] > I0 / 2)
+            if (Y[center] < I0 / 2)
                 center--;
 
             return NumericMethods.Interpolation(Y[center], X[center], Y[center + 1], X[center + 1], I0 / 2) - xMin;
@@ -207,6 +207,8 @@ namespace Pelrenia.Objects.Profiles
 
                 } while (j - i > 2);
 
+                if (Y[center].Real < I0 / 2)
+                    center = i;
                 xMax = NumericMethods.Interpolation(Y[center].Real, X[center], Y[center + 1].Real, X[center + 1],
                     I0 / 2);
             }
@@ -247,7 +249,7 @@ namespace Pelrenia.Objects.Profiles
                 {
                 }
 
-                if (Y[j].Real < I0 / 2)
+                if (Y[j].Real > I0 / 2)
                     j--;
                 xMax = NumericMethods.Interpolation(Y[j].Real, X[j], Y[j - 1].Real, X[j - 1], I0 / 2);
             }
