@@ -266,7 +266,7 @@ namespace Pelrenia.Objects.Profiles
                 else
                     a4 = 0;
 
-                Acum1 = 0.5 * (-(1 - 2 * frac + MathMethods.IntPow(frac, 2)) * (a1 + a2) + 0.5 * MathMethods.IntPow(frac, 2) * (a3 + a4));
+                Acum1 = 0.5 * (-(1 - 2 * frac + MathMethods.IntPow(frac, 2)) * (a1 + a2) + MathMethods.IntPow(frac, 2) * (a3 + a4));
 
                 Sum = 0;
                 for (int j = -segHalf; j <= segHalf; j++)
@@ -315,7 +315,7 @@ namespace Pelrenia.Objects.Profiles
                 else
                     a4 = 0;
 
-                Acum1 = 0.5 * (-(1 - 2 * frac + MathMethods.IntPow(frac, 2)) * (a1 + a2) + 0.5 * MathMethods.IntPow(frac, 2) * (a3 + a4));
+                Acum1 = 0.5 * (-(1 - 2 * frac + MathMethods.IntPow(frac, 2)) * (a1 + a2) + MathMethods.IntPow(frac, 2) * (a3 + a4));
 
                 Sum = 0;
                 for (int j = -segHalf; j <= segHalf; j++)
