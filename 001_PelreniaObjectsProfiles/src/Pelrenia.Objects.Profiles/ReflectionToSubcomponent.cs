@@ -26,6 +26,9 @@ namespace Pelrenia.Objects.Profiles
             L0 = l0;
             Sigma0 = sigma0;
             Profile = profileBase;
+            if (EquivalentReflections != null)
+                foreach (var reflection in EquivalentReflections)
+                    this.EquivalentReflections.Add(reflection);
         }
 
         public ReflectionToSubcomponent(int[] hkl, int l0, int sigma0)
