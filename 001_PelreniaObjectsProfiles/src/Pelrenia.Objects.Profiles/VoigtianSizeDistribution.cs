@@ -100,7 +100,7 @@ namespace Pelrenia.Objects.Profiles
 
         private EnumeratorProperty DistributionType =>
             Properties == null || Properties.Length < 2 || Properties[1].IsNull || Properties[1].ValueEnumerator == EnumeratorProperty.Default
-                ? EnumeratorProperty.Gaussian
+                ? EnumeratorProperty.Lognormal
                 : Properties[1].ValueEnumerator;
         #endregion
 
