@@ -256,7 +256,7 @@ namespace Pelrenia.Objects.Profiles
         public (double, double) GetStrainRMS(ProfileInfo? info, CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef)
         {
             //Verify peak shape
-            if (info == null || (1.0 - info.eta) >= 1.0e-06)
+            if (info == null || info.eta >= 1.0e-06)
             {
                 return (double.NaN, double.NaN);
             }
