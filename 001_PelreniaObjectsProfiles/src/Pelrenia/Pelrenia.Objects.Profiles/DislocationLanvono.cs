@@ -130,7 +130,7 @@ public class DislocationLanvono : DislocationBase, I3DImage
         { 
             info.HSPartial[0] = this.pools.EvaluateNode(this.Parameters![0].ValueDecimal, carrierExp.carrierCalc, carrierRef);
             info.HSPartial[1] = this.pools.EvaluateNode(this.Parameters![1].ValueDecimal, carrierExp.carrierCalc, carrierRef);
-            info.HSPartial[2] = this.pools.EvaluateNode(this.Parameters![2].ValueDecimal, carrierExp.carrierCalc, carrierRef);
+            info.HSPartial[2] = MathMethods.IntPow(this.pools.EvaluateNode(this.Parameters![2].ValueDecimal, carrierExp.carrierCalc, carrierRef), 2);
             for (int i = 3; i < this.Parameters.Count; i++)
                 Q[i - 3] = this.pools.EvaluateNode(this.Parameters![i].ValueDecimal, carrierExp.carrierCalc, carrierRef);
         }
