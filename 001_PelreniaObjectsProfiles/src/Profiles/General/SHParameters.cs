@@ -103,8 +103,8 @@ public class SHParameters : ObjectBase
             if (countParametersPrev != -1)
             {
                 ChangedAmountParameters = (Parameters?.Count ?? -1) != countParametersPrev;
-                countParametersPrev = Parameters?.Count ?? -1;
             }
+            countParametersPrev = Parameters?.Count ?? -1;
             return;
         }
 
