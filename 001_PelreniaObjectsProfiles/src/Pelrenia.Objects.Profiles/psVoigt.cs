@@ -75,7 +75,7 @@ public class psVoigt : psVoigtBase
                 info.eta = eta;
                 VoigtianMethods.CalculePsVoigtInfo(info);
             }
-            else  if (dParameters.Length == 6)
+            else  if (Parameters.Count == 6)
             {
                 var gU = pools.EvaluateNode(Parameters[0].ValueDecimal, carrierExp.carrierCalc, carrierRef, null);
                 var gV = pools.EvaluateNode(Parameters[1].ValueDecimal, carrierExp.carrierCalc, carrierRef, null);
@@ -85,7 +85,7 @@ public class psVoigt : psVoigtBase
                 var lY = pools.EvaluateNode(Parameters[5].ValueDecimal, carrierExp.carrierCalc, carrierRef, null);
                 VoigtianMethods.CalculeInfoCaglioti(info, [gU, gV, gW, gP, lX, lY]);
             }
-            else if (dParameters.Length == 7)
+            else if (Parameters.Count == 7)
             {
                 var psU = pools.EvaluateNode(Parameters[0].ValueDecimal, carrierExp.carrierCalc, carrierRef, null);
                 var psV = pools.EvaluateNode(Parameters[1].ValueDecimal, carrierExp.carrierCalc, carrierRef, null);

@@ -47,14 +47,14 @@ public class Voigt : VoigtBase
         }
         else
         {
-            if (dParameters.Length == 2)
+            if (Parameters.Count == 2)
             {
                 double gparam = pools.EvaluateNode(Parameters[0].ValueDecimal, carrierExp.carrierCalc, carrierRef);
                 double lparam = pools.EvaluateNode(Parameters[1].ValueDecimal, carrierExp.carrierCalc, carrierRef);
                 info.HPartial[0] = gparam;
                 info.HPartial[1] = lparam;
             }
-            else if (dParameters.Length == 6)
+            else if (Parameters.Count == 6)
             {
                 double u = pools.EvaluateNode(Parameters[0].ValueDecimal, carrierExp.carrierCalc, carrierRef);
                 double v = pools.EvaluateNode(Parameters[1].ValueDecimal, carrierExp.carrierCalc, carrierRef);
@@ -66,7 +66,7 @@ public class Voigt : VoigtBase
                 VoigtianMethods.CalculeInfoCaglioti(info, new double[] { u, v, w, p, x, y });
             }
             // Pseudo-Voigt: Gaussian parameters → H (Caglioti), Lorentzian parameters → η (quadratic).
-            else if (dParameters.Length == 7)
+            else if (Parameters.Count == 7)
             {
                 double g0 = pools.EvaluateNode(Parameters[0].ValueDecimal, carrierExp.carrierCalc, carrierRef);
                 double g1 = pools.EvaluateNode(Parameters[1].ValueDecimal, carrierExp.carrierCalc, carrierRef);
@@ -79,8 +79,9 @@ public class Voigt : VoigtBase
                 double tanT = System.Math.Tan(BaseLibrary.Math.MathMethods.Radians(info.xPeak / 2));
                 double cosT = System.Math.Cos(BaseLibrary.Math.MathMethods.Radians(info.xPeak / 2));
                 info.H = System.Math.Sqrt(g0 * tanT * tanT + g1 * tanT + g2 + g3 / (cosT * cosT));
-                info.eta = l0 + l1 * info.xPeak + l2 * info.xPeak * info.xPeak;
-                VoigtianMethods.CalculePsVoigtInfo(info);
+                double theta = info.xPeak / 2;
+                info.eta = l0 + l1 * theta + l2 * theta * theta;
+                VoigtianMethods.CalculeVoigtInfo(info);
             }
             else
                 info.H = double.NaN;
