@@ -177,9 +177,9 @@ public static class CrystallographicMethds
 
                 return
                 [
-                    hkl[0] * a,
-                    hkl[1] * a ,
-                    hkl[2] * a
+                    hkl[0] * a + hkl[1] * GS[0, 1] + hkl[2] * GS[0, 2],
+                    hkl[0] * GS[1, 0] + hkl[1] * GS[1, 1] + hkl[2] * GS[1, 2],
+                    hkl[0] * GS[2, 0] + hkl[1] * GS[2, 1] + hkl[2] * GS[2, 2]
                 ];
 
             case BaseLibrary.Numbers.CrystalBits.Monoc:
