@@ -72,7 +72,7 @@ public static class DiffractionMethods
     /// </summary>
     public static double GetEquivalentXRadiationLine(double x, double lambdaRef, double lambda)
     {
-        return 2 * System.Math.Asin(System.Math.Sin(x / 2) * lambdaRef / lambda);
+        return (2 * System.Math.Asin(System.Math.Sin((x / 2).Radians()) * lambdaRef / lambda)).Degrees();
     }
 
     /// <summary>
