@@ -348,10 +348,11 @@ namespace Pelrenia.Math
 		/// <returns>The calculated value.</returns>
 		public static double CalculeESD(Func<double, double> func, double value, double esdValue, double esdGlobal)
 		{
-			double b = func(value * 1.0001);
-			double a = func(value * 0.9999);
+			double h = value != 0 ? value * 0.0001 : 0.0001;
+			double b = func(value + h);
+			double a = func(value - h);
 			return System.Math.Sqrt(
-				System.Math.Pow((b - a) / (2.0 * value * 0.0001) * esdValue, 2) +
+				System.Math.Pow((b - a) / (2.0 * h) * esdValue, 2) +
 				System.Math.Pow(esdGlobal, 2)
 				);
 		}
