@@ -20,7 +20,7 @@ public sealed class MicrostructurePlotRenderer : IMicrostructurePlotRenderer
         {
             var all = new List<MicrostructureCurve>();
             foreach (var points in data.Surface) all.Add(Project(points));
-            var n = data.Surface.Max(r => r.Length);
+            var n = data.Surface.Select(r => r.Length).DefaultIfEmpty(0).Max();
             for (var j = 0; j < n; j++) all.Add(Project(data.Surface.Where(r => r.Length > j).Select(r => r[j])));
             BoxPanel(c, new(90, 140, 345, 190), all.ToArray(), data);
             var areas = new[] { new PixelRect(565, 140, 345, 190), new PixelRect(90, 430, 345, 190), new PixelRect(565, 430, 345, 190) };
