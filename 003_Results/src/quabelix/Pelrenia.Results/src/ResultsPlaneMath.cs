@@ -125,8 +125,8 @@ public sealed class ResultsPlaneProjector : IResultsPlaneProjector
             var point=data[i][j];
             double z=GeometryMethods.Dot(point, e3), x=GeometryMethods.Dot(e1, point), y=GeometryMethods.Dot(e2, point);
             rd[i][j]=new Point3D(x,y,z);
-            if(z>maxHeight) maxHeight=z;
-            if(z<minHeight) minHeight=z;
+            if(Finite(rd[i][j]) && z>maxHeight) maxHeight=z;
+            if(Finite(rd[i][j]) && z<minHeight) minHeight=z;
         }}
         if(positiveSide == true) minHeight=NumbersMethods.Bigger(0.0,minHeight); else if(positiveSide == false) maxHeight=NumbersMethods.Smaller(0.0,maxHeight);
         if(positiveSide != false) maxHeight-=(maxHeight-minHeight)/resolutionLevel;
