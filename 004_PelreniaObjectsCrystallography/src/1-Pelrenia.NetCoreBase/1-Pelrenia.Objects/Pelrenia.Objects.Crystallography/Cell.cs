@@ -165,7 +165,8 @@ namespace Pelrenia.Objects.Crystallography
           if (!maxOrdemChanged && global::System.Math.Abs(lastLatticePar[i] - pools.EvaluateNode(Lattice.Parameters[i], carrierExp.carrierCalc)) > 0.01)
             maxOrdemChanged = true;
 
-          lastLatticePar[i] = pools.EvaluateNode(Lattice.Parameters[i], carrierExp.carrierCalc);
+          if (maxOrdemChanged)
+            lastLatticePar[i] = pools.EvaluateNode(Lattice.Parameters[i], carrierExp.carrierCalc);
 
         }
       }
