@@ -15,6 +15,7 @@ public static class HermannMauguinParser
         public HermannMauguinParser.System CrystalSystem;
         public bool HasInversion;
         public List<DirectionElement> Elements = new();
+        public bool RhombohedralAxes;
     }
 
     private enum System { Triclinic, Monoclinic, Orthorhombic, Tetragonal, Trigonal, Hexagonal, Cubic }
@@ -69,7 +70,7 @@ public static class HermannMauguinParser
     }
 
     private static ParsedSymbol BuildFromTokens(char lattice, List<string> tokens, string suffix) {
-        var p = new ParsedSymbol { Lattice = lattice };
+        var p = new ParsedSymbol { Lattice = lattice, RhombohedralAxes = lattice == 'R' && suffix.ToUpperInvariant() == "R" };
         if (tokens.Count == 1 && tokens[0] == "-1") { p.CrystalSystem = System.Triclinic; p.HasInversion = true; return p; }
         if (tokens.Count == 1 && tokens[0] == "1") { p.CrystalSystem = System.Triclinic; return p; }
         p.CrystalSystem = DetectSystem(tokens, suffix);
@@ -297,13 +298,32 @@ public static class HermannMauguinParser
         var rescued = CocycleSolver.Solve(generators, pg);
         if (rescued != null) {
             var group0 = GenerateGroup(rescued, centering, expected);
-            if (group0 != null) return group0;
+            if (group0 != null) return p.RhombohedralAxes ? ToRhombohedralAxes(group0) : group0;
         }
         if (!allowSearch) throw new FormatException("Cociclo não fechou o grupo (busca desabilitada).");
 
         var ops = SearchLocations(generators, centering, expected, hex, pg);
         if (ops == null) throw new FormatException("Não foi possível fechar o grupo a partir do símbolo HM (localizações).");
-        return ops;
+        return p.RhombohedralAxes ? ToRhombohedralAxes(ops) : ops;
+    }
+
+    // Re-expresses hexagonal-axes (obverse) operations on rhombohedral axes, merging those equal modulo the lattice.
+    private static SymmetryOperation[] ToRhombohedralAxes(SymmetryOperation[] ops) {
+        int[,] pInv = { { 1, 0, 1 }, { -1, 1, 1 }, { 0, -1, 1 } };
+        int[,] p3 = { { 2, -1, -1 }, { 1, 1, -2 }, { 1, 1, 1 } };
+        var result = new List<SymmetryOperation>();
+        var seen = new List<(string, double[])>();
+        foreach (var op in ops) {
+            var w = MatMul(MatMul(pInv, op.GetRotation()), p3);
+            for (int i = 0; i < 3; i++) for (int j = 0; j < 3; j++) w[i, j] /= 3;
+            var t = ApplyToVec(pInv, op.GetTranslation());
+            t = new[] { Frac(t[0]), Frac(t[1]), Frac(t[2]) };
+            var key = RotKey(w);
+            if (seen.Any(s => s.Item1 == key && FracEqual(s.Item2, t))) continue;
+            seen.Add((key, t));
+            result.Add(new SymmetryOperation(w, t));
+        }
+        return result.ToArray();
     }
 
     // Fallback search over origin shifts of the generators on successively finer grids.
