@@ -219,7 +219,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
         if (corner == null || other == null)
             return null;
         double[] c = corner.Positions[0];
-        if (other.Positions.Count == 1 && DefectLattice.SameModuloLattice(other.Positions[0], new[] { 0.5d, 0.5d, 0.5d }, 0.0001))
+        if (other.Positions.Count == 1 && DefectLattice.SameModuloLattice([other.Positions[0][0] - c[0], other.Positions[0][1] - c[1], other.Positions[0][2] - c[2]], new[] { 0.5d, 0.5d, 0.5d }, 0.0001))
             return "B2";
         double[][] faces = [new[] { 0.0, 0.5, 0.5 }, new[] { 0.5, 0.0, 0.5 }, new[] { 0.5, 0.5, 0.0 }];
         if (other.Positions.Count == 3 && faces.All(f => other.Positions.Any(q => DefectLattice.SameModuloLattice([q[0] - c[0], q[1] - c[1], q[2] - c[2]], f, 0.0001))))
