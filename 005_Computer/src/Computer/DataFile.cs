@@ -121,16 +121,7 @@ namespace Pelrenia.Computer
                 return;
             }
 
-            for (int i = 0; i < dataFileInfo.Count; i++)
-            {
-                var errors = dataFileInfo[i].Process();
-                if (TextExtensions.IsNotNullOrWhiteSpace(errors))
-                {
-                    pools.ErrorsWrite(0, 110, "", errors);
-                }
-            }
-
-            if (X != null && Y != null && E != null && !DataFileChanged)
+            if (X != null && Y != null && E != null && !DataFileChanged && !dataFileInfo.Any(d => d.XYEChanged))
             {
                 return;
             }
@@ -153,7 +144,7 @@ namespace Pelrenia.Computer
 
         protected void CorrectExperimentalData()
         {
-            if (pools.IsCancel || !DataFileChanged)
+            if (pools.IsCancel || X == null || !DataFileChanged && !dataFileInfo.Any(d => d.XYEChanged))
             {
                 return;
             }
@@ -249,7 +240,7 @@ namespace Pelrenia.Computer
             if (secondChange)
             {
                 int indexRemovedTotal = 0;
-                for (i = 0; i < indexMax.Length; i++)
+                for (i = indexMax.Length - 1; i >= 0; i--)
                 {
                     if (indexMax[i] > -1)
                     {
