@@ -103,6 +103,7 @@ namespace Pelrenia
                 if (pools.ErrorsCount() != 0)
                 {
                     pools.TerminalWrite(terminalLevel, $"There is(are) {pools.ErrorsCount()} error(s). Impossible to get results");
+                    IsRunning = false;
                     return;
                 }
                 ExecuteTask = Task.Run(() => calculeResults());
@@ -112,6 +113,7 @@ namespace Pelrenia
                 if (pools.ErrorsCount() != 0)
                 {
                     pools.TerminalWrite(terminalLevel, $"There is(are) {pools.ErrorsCount()} error(s). Impossible to process phases profile data");
+                    IsRunning = false;
                     return;
                 }
                 ExecuteTask = Task.Run(() => ProcessPhasesData());
@@ -121,6 +123,7 @@ namespace Pelrenia
                 if (pools.ErrorsCount() != 0)
                 {
                     pools.TerminalWrite(terminalLevel, $"There is(are) {pools.ErrorsCount()} error(s). Impossible to process background data");
+                    IsRunning = false;
                     return;
                 }
                 ExecuteTask = Task.Run(() => ProcessBackgroundsData());
@@ -130,6 +133,7 @@ namespace Pelrenia
                 if (pools.ErrorsCount() != 0)
                 {
                     pools.TerminalWrite(terminalLevel, $"There is(are) {pools.ErrorsCount()} error(s). Impossible to process reflections data");
+                    IsRunning = false;
                     return;
                 }
                 ExecuteTask = Task.Run(() => ProcessReflectionsData());
@@ -139,6 +143,7 @@ namespace Pelrenia
                 if (pools.ErrorsCount() != 0)
                 {
                     pools.TerminalWrite(terminalLevel, $"There is(are) {pools.ErrorsCount()} error(s). Impossible to process white radiation data");
+                    IsRunning = false;
                     return;
                 }
                 ExecuteTask = Task.Run(() => ProcessWhiteData());
