@@ -20,7 +20,7 @@ public static class RegExBase
     /// <summary>Finds identifiers not preceded by a letter or quote, and quoted strings.</summary>
     public static readonly Regex VariableUse = new Regex("((?<=[^A-Za-z\"])(?<Identifier>([A-Za-z_][A-Za-z_0-9]*(?=[^A-Za-z_0-9])))|(((?<Open>\")[^\"]*)+((?<Quotes-Open>\"))+)+?(?(Open)(?!)))", RegexOptions.Multiline | RegexOptions.ExplicitCapture);
     /// <summary>Finds xMin, xMax, yMin and yMax identifiers with an optional X or Y suffix.</summary>
-    public static readonly Regex ExpDependent = new Regex("[^A-z](?<Identifier>(x|y)(Min|Max)(X|Y)?)[^A-z0-9_]", RegexOptions.Multiline | RegexOptions.ExplicitCapture);
+    public static readonly Regex ExpDependent = new Regex("[^A-Za-z_](?<Identifier>(x|y)(Min|Max)(X|Y)?)[^A-Za-z0-9_]", RegexOptions.Multiline | RegexOptions.ExplicitCapture);
     /// <summary>Matches hidden values written with a leading @.</summary>
     public static readonly Regex HiddenConv = new Regex("(?<!\\/\\/[^\\r\\n]*)(((?<!= *)\\@(?<HiddenVar>(?>(?<Value>(\\-|\\+)?\\d+(\\.\\d+)?((E|e)(\\-|\\+)?\\d+)?(\\{(?<IsESD>±)?(?<ESD>[^\\{\\}]*?)\\})?))))|((?<== *)\\@(?<HiddenVar>(?>(?<Value>(\\-|\\+)?\\d+(\\.\\d+)?((E|e)(\\-|\\+)?\\d+)?(\\{(?<IsESD>±)?(?<ESD>[^\\{\\}]*?)\\})?))) *(?!(min|max|\\/\\/))(?=[^\\f\\n\\r\\t\\v\\x85\\p{Z}\\).Ee](?#.Ee é para não pegar atribuições de )[^\\n\\r]*(?>\\r\\n|\\r|\\n|\\z)|(\\/\\/[^\\r\\n]*(?>\\r\\n|\\r|\\n|\\z)))))", RegexOptions.ExplicitCapture);
     /// <summary>Matches hidden constants introduced by $1{...} syntax.</summary>
