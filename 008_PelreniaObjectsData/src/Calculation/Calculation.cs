@@ -1393,6 +1393,11 @@ namespace Pelrenia.Objects
                         varGoofKey?.Enqueue(varFit[i]);
                         varFit.RemoveAt(i);
                         i--;
+                        hasGoofVariable = false;
+                        if (pools.ErrorsCount() > 0)
+                            pools.ErrorsClear();
+                        if (pools.isCancelOptimiation)
+                            pools.CancelOptimizationWrite();
                     }
                     else if (status && isFirstCycle)
                     {
@@ -1551,8 +1556,9 @@ namespace Pelrenia.Objects
             if (pools.IsCancel) { return; }
 
             Matrix<double> LocalA;
+            bool isABuilt = A == null || hasJChanged;
 
-            if (A == null || hasJChanged)
+            if (isABuilt)
             {
                 A = Matrix<double>.Build.Dense(J.Length, J.Length);
                 b = Matrix<double>.Build.Dense(J.Length, 1);
@@ -1583,7 +1589,7 @@ namespace Pelrenia.Objects
             {
                 for (int i = 0; i < A.RowCount; i++)
                 {
-                    b[i, 0] = b[i, 0] / Math.Sqrt(A[i, i]);
+                    if (isABuilt) { b[i, 0] = b[i, 0] / Math.Sqrt(A[i, i]); }
                     for (int j = i; j < A.ColumnCount; j++)
                     {
                         LocalA[i, j] = A[i, j] / (Math.Sqrt(A[i, i]) * Math.Sqrt(A[j, j]));
