@@ -872,16 +872,16 @@ namespace Pelrenia.Objects.Data {
             }
             if(posX) {
                 int numPoint = 0;
-                for(i = 0; i < posXiUPerX.Length; i++) {
+                for(i = posXiUPerX.Length - 1; i >= 0; i--) {
                     if(posXiUPerX[i] > -1) {
                         numPoint += X[i].Length - posXiUPerX[i] - 1;
                         if(posXiUPerX[i] > 0) {
                             double[] tempX = new double[posXiUPerX[i] + 1];
                             double[] tempY = new double[posXiUPerX[i] + 1];
-                            double[] tempE = new double[posXiUPerX[i] + 1];
+                            double[] tempE = E[i] == null ? null : new double[posXiUPerX[i] + 1];
                             NumericMethods.CopyArray(X[i], tempX, 0, tempX.Length);
                             NumericMethods.CopyArray(Y[i], tempY, 0, tempY.Length);
-                            NumericMethods.CopyArray(E[i], tempE, 0, tempE.Length);
+                            if(tempE != null) NumericMethods.CopyArray(E[i], tempE, 0, tempE.Length);
                             X[i] = tempX;
                             Y[i] = tempY;
                             E[i] = tempE;
