@@ -51,11 +51,14 @@ namespace Pelrenia.Objects.Data {
             bool hasE = false;
             for(int i = 0; i < e.Length; i++) {
                 hasE |= carrierCalc.E?[i] != null;
-                e[i] = carrierCalc.E?[i] ?? new double[carrierCalc.X[i].Length];
+                e[i] = carrierCalc.E?[i] ?? Enumerable.Repeat(double.NaN, carrierCalc.X[i].Length).ToArray();
             }
             var processed = new ExcludeRegionBusiness().Process(regions, carrierCalc.X, carrierCalc.Y, e);
             carrierCalc.X = processed.x;
             carrierCalc.Y = processed.y;
+            for(int i = 0; i < processed.e.Length; i++)
+                if(processed.e[i]?.Length > 0 && double.IsNaN(processed.e[i][0]))
+                    processed.e[i] = null;
             carrierCalc.E = hasE ? processed.e : new double[processed.x.Length][];
         }
     }
