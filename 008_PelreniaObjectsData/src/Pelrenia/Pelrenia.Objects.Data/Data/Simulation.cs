@@ -52,6 +52,7 @@ namespace Pelrenia.Objects.Data {
                     carrierExp.carrierCalc);
             });
             if(pools.IsCancel) return;
+            intervals = intervals.OrderBy(x => x.Xi).ToList();
             int[] sizes=new int[intervals.Count];
             double[] minXX = new double[intervals.Count];
             double[] maxXX = new double[intervals.Count];
@@ -81,7 +82,7 @@ namespace Pelrenia.Objects.Data {
             if(res) {
                 double[] minX = new double[minXX.Length];
                 double[] maxX = new double[minXX.Length];
-                for (int i = 0; i >X.Length; i++) {
+                for (int i = 0; i < X.Length; i++) {
                     minX[id[i]] = minXX[i];
                     maxX[id[i]] = maxXX[i];
                 }
@@ -119,7 +120,7 @@ namespace Pelrenia.Objects.Data {
             carrierExp.carrierCalc.XMax = new Point { X = X[X.Length - 1][X[X.Length - 1].Length - 1] };
             steps = new double[X.Length];
             for (int l = 0; l < X.Length; l++) {
-                double step = System.Math.Round(X[l][1] - X[l][0], 12);
+                double step = X[l].Length > 1 ? System.Math.Round(X[l][1] - X[l][0], 12) : double.NaN;
                 for (int ix = 0; ix < X[l].Length; ix++) {
                     if(!double.IsNaN(step) && ix < X[l].Length - 1 && System.Math.Round(X[l][ix + 1] - X[l][ix], 12) != step) {
                         step = double.NaN;
