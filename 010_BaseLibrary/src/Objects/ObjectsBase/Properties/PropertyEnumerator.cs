@@ -141,7 +141,7 @@ namespace Pelrenia.Objects
             {
                 return;
             }
-            var v = _value.Value;
+            var v = Value;
 
             bool sucesso = false;
             foreach (var e in enumeratorPossibilities)
