@@ -45,7 +45,7 @@ namespace Pelrenia.Objects
             var indexStr = s.IndexOf("\\\"");
             if (indexStr >= 0)
             {
-                s = s.Remove(indexStr, 2).Insert(indexStr, "\"");
+                s = s.Replace("\\\"", "\"");
             }
             if (s.Length > 0 && s[0] == '\"')
                 s = s.Remove(0, 1);
