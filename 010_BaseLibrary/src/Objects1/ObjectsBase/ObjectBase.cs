@@ -1172,7 +1172,7 @@ public class ObjectBase
                             }
                             else if (current == Enumerators.PropertyType.ArrayInt && (this.countPar < property.Length &&
                                 property[this.countPar - 1] == Enumerators.PropertyType.ArrayFloat ||
-                                property.Last() != Enumerators.PropertyType.Infinity && this.countPar < property.Length &&
+                                property.Last() != Enumerators.PropertyType.Infinity && this.countPar == property.Length &&
                                 property[this.countPar - 1] == Enumerators.PropertyType.ArrayFloat ||
                                 property.Last() == Enumerators.PropertyType.Infinity && property.Length > 1 && property[property.Length - 2] == Enumerators.PropertyType.ArrayFloat))
                             {
@@ -1316,6 +1316,14 @@ public class ObjectBase
                     {
                         if (propertiesType.Length > 1 && propertiesType.Last() == Enumerators.PropertyType.Infinity &&
                       propertiesType[propertiesType.Length - 2] == Enumerators.PropertyType.ArrayFloat && this.countAFloatPar > countArrayF)
+                        { }
+                        else
+                            wrongParam = true;
+                    }
+                    if (!wrongParam && this.countAIntPar != countArrayI)
+                    {
+                        if (propertiesType.Length > 1 && propertiesType.Last() == Enumerators.PropertyType.Infinity &&
+                      propertiesType[propertiesType.Length - 2] == Enumerators.PropertyType.ArrayInt && this.countAIntPar > countArrayI)
                         { }
                         else
                             wrongParam = true;
