@@ -98,7 +98,7 @@ namespace Pelrenia.Objects
 
             if (ObjectFields.Parameters[0].Item1 == ProcessTextServices.NodeType.OpenCurvesBraket)
             {// variable dependent
-                if (_value == null)
+                if (_value == null || _value == _valueDefault)
                     _value = new ArrayInteger(ObjectFields.Parameters[0].Item2, Line, pools);
                 else // if xml reload the value is not null
                     _value.Update(ObjectFields.Parameters[0].Item2, Line);
@@ -106,7 +106,7 @@ namespace Pelrenia.Objects
             else if (ObjectFields.Parameters[0].Item1 == ProcessTextServices.NodeType.Const
                     && ObjectFields.Parameters[0].Item2 == "hkl")
             {// hkl not dependent
-                if (_value == null)
+                if (_value == null || _value == _valueDefault)
                     _value = new ArrayInteger(ObjectFields.Parameters[0].Item2, Line, pools);
                 else // if xml reload the value is not null
                     _value.Update(ObjectFields.Parameters[0].Item2, Line);
@@ -786,7 +786,7 @@ namespace Pelrenia.Objects
         /// </summary>
         public virtual void Clear()
         {
-            ObjectFields = default;
+            _objectFields = default;
         }
 
         /// <inheritdoc cref="IPropertyImplement.PreCalcule"/>
