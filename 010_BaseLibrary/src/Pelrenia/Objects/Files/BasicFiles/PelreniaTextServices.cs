@@ -572,12 +572,12 @@ public partial class PelreniaTextServices : IPelreniaTextServices
                 startOffSet = initOffSet;
                 offSet = initOffSet + 1;
 
-                if (!char.IsDigit(sin[offSet]))
+                if (offSet >= sin.Length || !char.IsDigit(sin[offSet]))
                 {
                     break;
                 }
 
-                for (; char.IsDigit(sin[offSet]); offSet++){}
+                for (; offSet < sin.Length && char.IsDigit(sin[offSet]); offSet++){}
 
                 offSet--;
 
@@ -1183,6 +1183,7 @@ public partial class PelreniaTextServices : IPelreniaTextServices
 
     private void AdjustLineFormatting(ref string sin, ref int offSet, bool isOnlyIndetantion, List<int> indentation)
     {
+    nextLine:
         if (offSet < 0 || offSet >= sin.Length)
         {
             return;
@@ -1426,7 +1427,7 @@ public partial class PelreniaTextServices : IPelreniaTextServices
 
         processTextServices.GoStartLine(ref sin, ref offSet);
 
-        AdjustLineFormatting(ref sin, ref offSet, isOnlyIndetantion, indentation);
+        goto nextLine;
     }
 
     private void AdjustIndentationLine(ref string sin, ref int offSet, List<int> indentation)
@@ -1782,7 +1783,7 @@ public partial class PelreniaTextServices : IPelreniaTextServices
         {
             if (minIndent < (level * (isTab.GetValueOrDefault() ? 4 : 1)))
             {
-                level = minIndent;
+                level = minIndent / (isTab.GetValueOrDefault() ? 4 : 1);
             }
         }
 
