@@ -80,7 +80,7 @@ namespace Pelrenia.Objects
 
         public readonly bool ContainIdentifier(string[] check)
         {
-            for (int i = 0; i < Parameters.Count; i++)
+            for (int i = 0; i < Parameters?.Count; i++)
             {
                 for (int j = 0; j < check.Length; j++)
                 {
@@ -89,7 +89,7 @@ namespace Pelrenia.Objects
                 }
             }
 
-            for (int i = 0; i < Children.Count; i++)
+            for (int i = 0; i < Children?.Count; i++)
             {
                 if (Children[i].ContainIdentifier(check))
                     return true;
@@ -301,7 +301,7 @@ namespace Pelrenia.Objects
 
             if (this.ObjectFields.Parameters[0].Type == NodeType.VECTOR_NATURAL)
             {
-                if (_value == null)
+                if (_value == null || ReferenceEquals(_value, _valueDefault))
                     _value = new Pelrenia.Math.ArrayDecimal(this.ObjectFields.Parameters[0].Text, Line, pools);
                 else _value.Update(this.ObjectFields.Parameters[0].Text, Line);
             }
@@ -310,7 +310,7 @@ namespace Pelrenia.Objects
                 string idLower = this.ObjectFields.Parameters[0].Text;
                 if (idLower == "xmin" || idLower == "xmax" || idLower == "ymin" || idLower == "ymax")
                 {
-                    if (_value == null)
+                    if (_value == null || ReferenceEquals(_value, _valueDefault))
                         _value = new Pelrenia.Math.ArrayDecimal(this.ObjectFields.Parameters[0].Text, Line, pools);
                     else _value.Update(this.ObjectFields.Parameters[0].Text, Line);
                 }
@@ -419,6 +419,8 @@ namespace Pelrenia.Objects
         }
         private void VerifyArrayLength()
         {
+            if (arrayLength == null || _value == null)
+                return;
             bool ok = false;
             for (int i = 0; i < arrayLength?.Length; i++)
             {
