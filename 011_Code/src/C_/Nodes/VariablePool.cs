@@ -138,8 +138,8 @@ namespace Pelrenia.Math.Nodes
             variablesLock.EnterReadLock();
             try
             {
-                for (int i = 0; i < Variables.Count; i++)
-                    if (Variables[i] == value) return i;
+                foreach (var pair in Variables)
+                    if (pair.Value == value) return pair.Key;
                 throw new System.Exception();
             }
             finally
@@ -379,9 +379,9 @@ namespace Pelrenia.Math.Nodes
         public bool VariablesProblemAdd(int indexPool)
         {
             variablesProblemLock.EnterWriteLock();
-            Variable variable = VariablesRead(indexPool);
             try
             {
+                Variable variable = VariablesRead(indexPool);
                 if (variable.IsFit)
                 {
                     if (!VariablesProblem.Contains(variable))
