@@ -126,6 +126,8 @@ namespace Pelrenia.Math.Nodes
 			if (Left != null)
 			{
 				Left.ProcessDependence();
+				if (pools.IsCancel)
+					return;
 				VariablesDependent.AddRange(Left.VariablesDependent);
 			}
 
@@ -135,6 +137,8 @@ namespace Pelrenia.Math.Nodes
             if (Right != null)
 			{
 				Right.ProcessDependence();
+				if (pools.IsCancel)
+					return;
 				VariablesDependent.AddRange(Right.VariablesDependent);
 			}
 		}

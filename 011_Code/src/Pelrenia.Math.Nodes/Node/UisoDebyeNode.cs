@@ -108,7 +108,7 @@ namespace Pelrenia.Math.Nodes
         {
             base.ProcessDependence();
 
-            if (Atom == null) return;
+            if (Atom == null || pools.IsCancel) return;
 
             foreach (Node massRootNode in Atom.MassRootNodes())
             {

@@ -487,7 +487,7 @@ namespace Pelrenia.Math.Nodes
             if (Min != null)
             {
                 Min.ProcessDependence();
-                if (Min.VariablesDependent.Count > 0)
+                if (Min.VariablesDependent?.Count > 0)
                 {
                     for (int i = 0; i < Min.VariablesDependent.Count; i++)
                     {
@@ -523,7 +523,7 @@ namespace Pelrenia.Math.Nodes
             if (Max != null)
             {
                 Max.ProcessDependence();
-                if (Max.VariablesDependent.Count > 0)
+                if (Max.VariablesDependent?.Count > 0)
                 {
                     for (int i = 0; i < Max.VariablesDependent.Count; i++)
                     {
