@@ -317,7 +317,7 @@ namespace Pelrenia.Math
         public double[] GetValue(CarrierToCalcule carrierCalc, CarrierReflection carrierRef, CarrierAlias carrierAlias = null)
         {
             if (Nodes == null && this.ArrayInternal == null) return null;
-            if (_array != null) return _array;
+            if (_array != null && !IsInternalDependent && !IsDReflectionDependent && !IsIPeakDependent) return _array;
             else if (Nodes != null && Nodes.Count > 0)
             {
                 _array = new double[Nodes.Count];
@@ -333,8 +333,8 @@ namespace Pelrenia.Math
 					{
 						VarialbeAliasType.xMin => [carrierCalc.XMin.X, carrierCalc.XMin.Y],
 						VarialbeAliasType.xMax => [carrierCalc.XMax.X, carrierCalc.XMax.Y],
-						VarialbeAliasType.yMin => [carrierCalc.XMin.X, carrierCalc.YMin.Y],
-						VarialbeAliasType.yMax => [carrierCalc.XMax.X, carrierCalc.YMax.Y],
+						VarialbeAliasType.yMin => [carrierCalc.YMin.X, carrierCalc.YMin.Y],
+						VarialbeAliasType.yMax => [carrierCalc.YMax.X, carrierCalc.YMax.Y],
 						_ => null,
 					};
 				else
