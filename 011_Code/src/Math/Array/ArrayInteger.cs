@@ -152,7 +152,10 @@ namespace Pelrenia.Math
         public void PreCalculeNode()
         {
             if (Integers == null || Integers.Count == 0)
+            {
+                _value = [];
                 return;
+            }
             if (_value == null || _value.Length != Integers.Count)
 				_value = new int[Integers.Count];
 			for (int i = 0; i < Integers.Count; i++)
