@@ -16,7 +16,7 @@ namespace Pelrenia.Math
             {
                 if (parArrayB != null)
                 {
-                    if (parArrayA.Length == parArrayB.Length && parArrayA == parArrayR)
+                    if (parArrayA.Length == parArrayB.Length && parArrayA.Length == parArrayR.Length)
                         for (int i = 0; i < parArrayA.Length; i++)
                             parArrayR[i] = parArrayA[i] + parArrayB[i];
                     else
@@ -67,7 +67,7 @@ namespace Pelrenia.Math
             {
                 if (parArrayB != null)
                 {
-                    if (parArrayA.Length == parArrayB.Length && parArrayA == parArrayR)
+                    if (parArrayA.Length == parArrayB.Length && parArrayA.Length == parArrayR.Length)
                     {
                         for (int i = 0; i < parArrayA.Length; i++)
                             parArrayR[i] = parArrayA[i] - parArrayB[i];
