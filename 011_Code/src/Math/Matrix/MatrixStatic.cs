@@ -31,22 +31,26 @@ namespace Pelrenia.Math
         public static void AddLine(ref double[][] matrix, in int line = -1, in double[]? vetor = null)
         {
             double[][] matrixR = new double[matrix.Length + 1][];
-            if (line != 1)
+            if (line != -1)
             {
                 for (int i = 0; i < matrix.Length; i++)
                 {
                     if (i < line)
                         matrixR[i] = matrix[i];
                     else if (i == line)
+                    {
                         matrixR[i] = vetor;
+                        matrixR[i + 1] = matrix[i];
+                    }
                     else
                         matrixR[i + 1] = matrix[i];
                 }
             }
-            else if (vetor == null)
+            else
             {
                 for (int i = 0; i < matrix.Length; i++)
                     matrixR[i] = matrix[i];
+                matrixR[matrix.Length] = vetor;
             }
             matrix = matrixR;
         }
