@@ -51,16 +51,14 @@ namespace Pelrenia
         /// </summary>
         public void SetFwhm(double value)
         {
-            _profile = new CarrierAliasProfile();
-            _profile.SetFwhm(value);
+            _profile = new CarrierAliasProfile(value, _profile != null ? _profile.I0 : 0);
         }
         /// <summary>
         /// Peak height (I0)
         /// </summary>
         public void SetI0(double value)
         {
-            _profile = new CarrierAliasProfile();
-            _profile.SetI0(value);
+            _profile = new CarrierAliasProfile(_profile != null ? _profile.Fwhm : 0, value);
         }
 
         public void SetCarrierAliasProfile(CarrierAliasProfile value)
