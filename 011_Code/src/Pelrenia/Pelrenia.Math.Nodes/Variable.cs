@@ -811,9 +811,9 @@ namespace Pelrenia.Math.Nodes
 
                 if (value + DeltaDeriv < min)
                 {
-                    if (value != min && value * (1 + DeltaDeriv) - min > 1e-12)
+                    if (value != min && value - min > 1e-12)
                     {
-                        DeltaDeriv = (value * (1 + DeltaDeriv) - min) * 0.999;
+                        DeltaDeriv = (min - value) * 0.999;
                         hasChanged = true;
                     }
                 }
@@ -847,9 +847,9 @@ namespace Pelrenia.Math.Nodes
                     }
                     if (value + DeltaDeriv > max)
                     {
-                        if (value != max && value * (1 + DeltaDeriv) - max > 1e-12)
+                        if (value != max && max - value > 1e-12)
                         {
-                            DeltaDeriv = (value * (1 + DeltaDeriv) - max) * 0.999;
+                            DeltaDeriv = (max - value) * 0.999;
                             hasChanged = true;
                         }
                     }
