@@ -85,12 +85,22 @@ public class Node: IComparable, IVariableDependent, INodeDecimal, INode
             }
             nd.Left = nd1;
             nd.Right = ProcessBin2(str, ref ind); textServices.SkipWhiteSpace(ref str, ref ind);
-            if (nd.Right == null) return null;
+            if (nd.Right == null) return MissingOperand(str);
             nodeType = textServices.GetBin1(ref str, ref ind); textServices.SkipWhiteSpace(ref str, ref ind);
             nd1 = nd;
         } while (nodeType != Pelrenia.ProcessCodeBasic.ProcessTextServices.NodeType.EMPTY && nodeType != Pelrenia.ProcessCodeBasic.ProcessTextServices.NodeType.CLOSEPARENTHESESNODE);
         
         return nd;
+    }
+    private Node MissingOperand(string str) // operator with nothing after it: "1 +", "2 *", "3 ^"
+    {
+        if (!hasErrorProcessingNode && !pools.IsCancel)
+        {
+            hasErrorProcessingNode = true;
+            RaiseGlobal(Line, 1210, this.GetType().Name, string.Format(CultureInfo.InvariantCulture,
+                "Expression formatting error ({0})", str));
+        }
+        return null;
     }
     private Node ProcessBin2(string str, ref int ind) //*, multiplication operator and divison operator has have left and right nodes
     {
@@ -119,7 +129,7 @@ public class Node: IComparable, IVariableDependent, INodeDecimal, INode
             }
             nd.Left = nd1;
             nd.Right = ProcessBin3(str, ref ind); textServices.SkipWhiteSpace(ref str, ref ind);
-            if (nd.Right == null) return null;
+            if (nd.Right == null) return MissingOperand(str);
             nodeType = textServices.GetBin2(str, ref ind); textServices.SkipWhiteSpace(ref str, ref ind);
             nd1 = nd;
         } while (nodeType != Pelrenia.ProcessCodeBasic.ProcessTextServices.NodeType.EMPTY && nodeType != Pelrenia.ProcessCodeBasic.ProcessTextServices.NodeType.CLOSEPARENTHESESNODE);
@@ -147,7 +157,7 @@ public class Node: IComparable, IVariableDependent, INodeDecimal, INode
             }
             nd.Left = nd1;
             nd.Right = ProcessUni(str, ref ind); textServices.SkipWhiteSpace(ref str, ref ind);
-            if (nd.Right == null) return null;
+            if (nd.Right == null) return MissingOperand(str);
             nodeType = textServices.GetBin3(ref str, ref ind); textServices.SkipWhiteSpace(ref str, ref ind);
             nd1 = nd;
         } while (nodeType != Pelrenia.ProcessCodeBasic.ProcessTextServices.NodeType.EMPTY && nodeType != Pelrenia.ProcessCodeBasic.ProcessTextServices.NodeType.CLOSEPARENTHESESNODE);
