@@ -55,8 +55,7 @@ namespace Pelrenia.ProcessCodeBasic
 		}
 		public void SetCancelTextOperation ( CancelTextOperation cancel )
 		{
-			if ( cancelTextOperation != null )
-				cancelTextOperation = cancel;
+			cancelTextOperation = cancel;
 		}
 		public void SkipWhiteSpace(in string sin, ref int offSet, bool isFarward)
         {
@@ -531,7 +530,7 @@ namespace Pelrenia.ProcessCodeBasic
 			if (isFarward)
 			{
 				offSet++;
-				for (; !IsEndLine(in sin, offSet, true); offSet++)
+				for (; offSet < sin.Length && !IsEndLineChar(sin[offSet]); offSet++)
 				{
 					if (sin[offSet] == '"' && ( offSet == 0 || sin[offSet - 1] != '\\'))
 					{
@@ -877,7 +876,12 @@ namespace Pelrenia.ProcessCodeBasic
 				if (offSet > sin.Length - 3)
 					return -1;
 				var word = sin.Substring(offSet, 3);
-				if (word.ToUpperInvariant() == "MIN" || word.ToUpperInvariant() == "MAX")
+				int start = offSet;
+				while (start > 0 && IsIdentifierChar(sin[start - 1]))
+					start--;
+				if ((word.ToUpperInvariant() == "MIN" || word.ToUpperInvariant() == "MAX")
+					&& (start == offSet || Char.IsDigit(sin[start]))
+					&& (offSet + 3 >= sin.Length || !(Char.IsLetter(sin[offSet + 3]) || sin[offSet + 3] == '_')))
 					return offSet + 2;
 			}
 			else
@@ -980,6 +984,8 @@ namespace Pelrenia.ProcessCodeBasic
 			NodeType ret = NodeType.None;
 
 			SkipWhiteSpace(in sin, ref offSet, true);
+			if (offSet >= sin.Length)
+				return NodeType.None;
 
 			if (sin[offSet] == '+')
 				ret = NodeType.Sum;
@@ -997,6 +1003,8 @@ namespace Pelrenia.ProcessCodeBasic
 			NodeType ret = NodeType.None;
 
 			SkipWhiteSpace(in sin, ref offSet, true);
+			if (offSet >= sin.Length)
+				return NodeType.None;
 
 			if (sin[offSet] == '*')
 				ret = NodeType.Multiplication;
@@ -1014,6 +1022,8 @@ namespace Pelrenia.ProcessCodeBasic
 			NodeType ret = NodeType.None;
 
 			SkipWhiteSpace(in sin, ref offSet, true);
+			if (offSet >= sin.Length)
+				return NodeType.None;
 
 			if (sin[offSet] == '^')
 				ret = NodeType.Power;
@@ -1072,7 +1082,7 @@ namespace Pelrenia.ProcessCodeBasic
 				{
 					last++;
 					SkipWhiteSpace(in sin, ref last, isFarward: true);
-					if (sin[last] == '=')
+					if (last < sin.Length && sin[last] == '=')
 					{
 						offSet = last + 1;
 						last = IndexAttribution(in sin, ref offSet, isFarward: true, '\0');
