@@ -185,7 +185,7 @@ namespace Pelrenia.Objects.Functions
             if (foundReduce)
             {//Remove points from last file and first of next one
                 int pointsRemoved = 0;
-                for (int c = 0; c < reduce.Length; c++)
+                for (int c = reduce.Length - 1; c >= 0; c--)
                 {
                     if (reduce[c] > -1)
                     {//Number of point removed is
