@@ -33,10 +33,11 @@ namespace Pelrenia.Objects.Functions
 
             if (dNodes == null || dNodes.Length != count) dNodes = new double[count];
 
+            int k = 0;
             for (int i = 0; i < Parameters.Count; i++)
             {
                 if (Parameters[i] is PropertyDecimal)
-                    dNodes[i] = pools.EvaluateNode(Parameters[i].ValueDecimal, carrierCalc);
+                    dNodes[k++] = pools.EvaluateNode(Parameters[i].ValueDecimal, carrierCalc);
             }
 
             VerifyPreCalcule(carrierCalc);
