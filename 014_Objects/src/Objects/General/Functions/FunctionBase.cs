@@ -25,6 +25,7 @@ namespace Pelrenia.Objects.Functions
         public override void PreCalcule(CarrierToCalcule carrierCalc, CarrierReflection carrierRef)
         {
             VerifyBeforePreCalcule(carrierCalc, carrierRef, null);
+            base.PreCalcule(carrierCalc, carrierRef);
 
             if (Parameters == null || Parameters.Count == 0) return;
 

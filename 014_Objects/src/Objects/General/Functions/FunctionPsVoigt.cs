@@ -26,7 +26,7 @@ namespace Pelrenia.Objects.Functions
         private static (int, object, bool)[][] _parameterMax =
             [
                 [(3, 1, true)],
-                [(4, 1, false)]
+                [(3, 1, true), (4, 1, false)]
             ];
         protected override (int, object, bool)[][] ParameterMax => _parameterMax;
 
