@@ -48,12 +48,12 @@ namespace Pelrenia.Objects.Functions
             double[] XY1 = new double[2];
             double[] XY2 = new double[2];
 
-            GetXY(points[0], XY1, carrierCalc);
-            GetXY(points[1], XY2, carrierCalc);
-            int j = 1;
-
             for (int i = 0; i < carrierCalc.X.Length; i++)
             {
+                GetXY(points[0], XY1, carrierCalc);
+                GetXY(points[1], XY2, carrierCalc);
+                int j = 1;
+
                 for (int w = 0; w < carrierCalc.X[i].Length; w++)
                 {
                     if (carrierCalc.X[i][w] <= XY2[0])
@@ -63,10 +63,13 @@ namespace Pelrenia.Objects.Functions
                     }
                     else if (points.Length > j + 1)
                     {
-                        j++;
-                        XY1[0] = XY2[0];
-                        XY1[1] = XY2[1];
-                        GetXY(points[j], XY2, carrierCalc);
+                        while (points.Length > j + 1 && carrierCalc.X[i][w] > XY2[0])
+                        {
+                            j++;
+                            XY1[0] = XY2[0];
+                            XY1[1] = XY2[1];
+                            GetXY(points[j], XY2, carrierCalc);
+                        }
                         Yc[i][w] += BaseLibrary.Math.NumericMethods.Interpolation(ref XY1[0], ref XY1[1], ref XY2[0], ref XY2[1], ref carrierCalc.X[i][w]);
                     }
                 }
