@@ -23,6 +23,7 @@ public class POSphericalHarmonic : PreferredOrientationBase
 
     private Laue laue;
     private byte axisChoice; //0 = Axis K normal to the reflection surface. 1 = Axis K parallel to the Z axis.
+    private byte lattice;
     private const double PreferredOrientationFloor = 0.0001;
 
     #endregion Class variables
@@ -106,10 +107,11 @@ public class POSphericalHarmonic : PreferredOrientationBase
 
         bool isDifferent = laue != lauePar;
         // Early exit if already managing the same Laue
-        if (!isDifferent && sh.IndicesCount == Parameters.Count - 1 + 1)
+        if (!isDifferent && !isFirstTime && this.axisChoice == axisChoice && this.lattice == lattice && sh.IndicesCount == Parameters.Count - 1 + 1)
             return;
 
         laue = lauePar.Value;
+        this.lattice = lattice;
 
         // Manages Laue
         sh.SetSymmetry(SGMethods.GetLaueIndex(laue), lattice, axisChoice);
