@@ -247,6 +247,30 @@ public class Phase : ObjectBase
     /// </summary>
     public void CalculeWhiteYc(double[][] ys, CarrierExperimental carrierExp)
     {
+        if (IsCompositionPhase)
+        {
+            ReadOnlySpan<double> fractions = slices.Fractions;
+            for (int k = 0; k < slices.Count; k++)
+            {
+                double fraction = fractions[k];
+                if (fraction == 0 || double.IsNaN(fraction))
+                    continue;
+                double[][] buffer = slices.ClearedBuffer(k, ys);
+                CompositionDistribution.EnterSlice(k);
+                try
+                {
+                    slices[k].CalculeWhiteYc(buffer, carrierExp);
+                }
+                finally
+                {
+                    CompositionDistribution.ExitSlice();
+                }
+                for (int i = 0; i < ys.Length; i++)
+                    for (int j = 0; j < ys[i].Length; j++)
+                        ys[i][j] += fraction * buffer[i][j];
+            }
+            return;
+        }
         for (int i = 0; i < reflections.Count; i++)
             reflections[i].CalculeWhiteYc(in ys, carrierExp, carrierPha);
     }
