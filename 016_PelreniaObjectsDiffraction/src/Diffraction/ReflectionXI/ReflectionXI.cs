@@ -2437,7 +2437,7 @@ namespace Pelrenia.Objects.Diffraction
                     var newResultProfile = new ResultsProfile();
                     var aux = new ProfileInfo(null);
                     BaseLibrary.ObjectProcess.CopyTo(carrierProf.infosVoigtSize[i], ref aux);
-                    CalculeProfileResults(carrierExp, carrierPha, carrierProf.infosVoigtSize[i], newResultProfile);
+                    CalculeProfileResults(carrierExp, carrierPha, aux, newResultProfile);
                     listResults.Add(newResultProfile);
                 }
             }
@@ -2449,7 +2449,7 @@ namespace Pelrenia.Objects.Diffraction
                     var newResultProfile = new ResultsProfile();
                     var aux = new ProfileInfo(null);
                     BaseLibrary.ObjectProcess.CopyTo(carrierProf.infosVoigtStrain[i], ref aux);
-                    CalculeProfileResults(carrierExp, carrierPha, carrierProf.infosVoigtStrain[i], newResultProfile);
+                    CalculeProfileResults(carrierExp, carrierPha, aux, newResultProfile);
                     listResults.Add(newResultProfile);
                 }
             }
@@ -2463,7 +2463,7 @@ namespace Pelrenia.Objects.Diffraction
                     var newResultProfile = new ResultsProfile();
                     var aux = new ProfileInfo(null);
                     BaseLibrary.ObjectProcess.CopyTo(carrierProf.infosVoigt[i], ref aux);
-                    CalculeProfileResults(carrierExp, carrierPha, carrierProf.infosVoigt[i], newResultProfile);
+                    CalculeProfileResults(carrierExp, carrierPha, aux, newResultProfile);
                     listResults.Add(newResultProfile);
                 }
             }
