@@ -295,6 +295,8 @@ namespace Pelrenia.Objects.Diffraction
                 carrierPeak.xPeak = this.xPeak;
             }
 
+            if (carrierRef == null) return;
+
             if (carrierPeak.d != carrierRef.d)
             {
                 carrierPeak.d = carrierRef.d;
