@@ -71,7 +71,7 @@ namespace Pelrenia.Objects.Diffraction
         protected override int TerminalLevel => 4;
         protected override bool[] Dependences => _dependences;
         protected override PropertyType[][] ParametersType => _parametersType;
-        protected virtual string[][] ParametersIdentifier => _parameterIdentifier;
+        protected override string[][] ParametersIdentifier => _parameterIdentifier;
         protected override (int, object, bool)[][] ParameterMin => _parameterMin;
         protected override (int, object, bool)[][] ParameterMax => _parameterMax;
         protected override (int, bool[])[][] ParameterDependences => _parameterSpecificDependences;

@@ -15,7 +15,7 @@ namespace Pelrenia.Objects.Crystallography
         protected override bool[] Dependences => _dependences;
 
         protected override PropertyType[][] ParametersType => _parametersType!;
-        protected virtual string[][] ParametersIdentifier => _parameterIdentifier;
+        protected override string[][] ParametersIdentifier => _parameterIdentifier;
         protected override (int, object, bool)[][] ParameterMin => _parameterMin;
         protected override (int, object)[][] ParameterPossibilities => _parameterPossibilities;
 
