@@ -164,13 +164,13 @@ public static class SubfamilyConsolidation
         {
             double w = double.IsNaN(s.I.Value) ? 0d : s.I.Value;
             if (w <= 0d) continue;
-            total += w;
 
             double? v = valueSelector(s);
             if (v is null) continue;
             double vv = v.Value;
             if (double.IsNaN(vv)) continue;
 
+            total    += w;
             totalW   += w * vv;
             hasValue  = true;
         }
