@@ -27,7 +27,7 @@ namespace Pelrenia.Execution.Helpers
 
         public virtual bool IsUpdating(PelreniaExecutionContext context)
         {
-            return File.Exists(Path.Combine(context.PelreniaFolder, UpdatingFlagName));
+            return File.Exists(Path.Combine(context.PelreniaFolder ?? AppContext.BaseDirectory, UpdatingFlagName));
         }
 
         public virtual void Delete(PelreniaExecutionContext context)
