@@ -63,6 +63,18 @@ public class AtomsTests
     }
 
     [Fact]
+    public void IronBetweenTheLastTwoRowsOfTheTables_IsInterpolated()
+    {
+        // fe.nff ends 29522.5 26.205 0.3134 / 30000 26.2 0.3038; Abs/fe.txt ends 147910.8 0.19989 / 151356.1 0.19429.
+        var services = Services();
+        var fe = new AtomInfo(26, "Fe");
+        Assert.True(services.SetAtomScattering(fe, 29800).Success);
+        Assert.InRange(fe.Fns.xy.X, 0.2, 0.205);
+        Assert.True(services.SetAbsorption(fe, 150000).Success);
+        Assert.InRange(fe.Abs, 0.19429, 0.19989);
+    }
+
+    [Fact]
     public void MissingElement_GivesTheMessagesTheCodeWrites()
     {
         var services = Services();

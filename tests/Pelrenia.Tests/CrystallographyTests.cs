@@ -89,6 +89,8 @@ public class CrystallographyTests
     [InlineData("F m -3 m")]
     [InlineData("P 63/m m c")]
     [InlineData("P 1 21/c 1")]
+    [InlineData("R -3 m :R")]
+    [InlineData("R 3 c :R")]
     public void HermannMauguinAndHallSymbolsGiveTheSameOperations(string symbol)
     {
         SpaceGroupInfo sg = SGMethods.GetSpaceGroup(symbol);

@@ -1,3 +1,5 @@
+using System.Numerics;
+using Pelrenia.Objects.Profiles;
 using Xunit;
 
 namespace Pelrenia.Tests;
@@ -83,6 +85,19 @@ public class ProfilesTests
         Assert.All(c.Zip(a), p => Assert.Equal(p.First[1], p.Second[1], 1e-6 * c.Max(r => r[1])));
     }
 
+    [Theory]
+    [InlineData("", "\t\tDislocationLanvono 1e-3 100 {0} 0.3 1\n", "2.8")]
+    [InlineData("\tVoigt 0.001 -0.001 0.003 0 {0} 0.001 0\n", "", "0.3")]
+    [InlineData("\tpsVoigt 0.001 -0.001 0.003 0 {0} 0.001 0\n", "", "0.3")]
+    public void ParameterThatDependsOnHklGivesThePatternOfTheConstant(string experimental, string phase, string value)
+    {
+        // A parameter written with HKL is evaluated for each reflection, off the path computed once for all of them.
+        var constant = Pattern(string.Format(experimental, value), string.Format(phase, value));
+        var perReflection = Pattern(string.Format(experimental, "(" + value + " + 0 * HKL[0])"), string.Format(phase, "(" + value + " + 0 * HKL[0])"));
+
+        Assert.All(constant.Zip(perReflection), p => Assert.Equal(p.First[1], p.Second[1], 1e-6 * constant.Max(r => r[1])));
+    }
+
     [Fact]
     public void FaultBroadensThe111Peak()
     {
@@ -98,6 +113,33 @@ public class ProfilesTests
 
         // The exponential tail of width w moves the centroid by -w whatever the step.
         Assert.Equal(-0.05, Peak("\tExponential 0.05\n", "", "28 36 0.02").centroid - Peak("", "", "28 36 0.02").centroid, 0.002);
+    }
+
+    [Theory]
+    [InlineData("0", true)]
+    [InlineData("1", false)]
+    public void VoigtianStrainRmsIsListedForGaussianStrainOnly(string eta, bool listed)
+    {
+        // eta 0 is the Gaussian strain distribution, whose RMS strain is sqrt(2/pi) times the apparent strain; eta 1 the Lorentzian, which has none.
+        string sin = ProgramRun.CopyTestScript("vs", t => t.Replace("\t\tScale @0.002\n", "\t\tScale @0.002\n\t\tVoigtianStrain 0.001 " + eta + "\n\t\t\tShape Sphere\n"));
+        ProgramRun.Run(sin, "-I", "-r");
+
+        string text = ProgramRun.ResultsText(sin);
+        Assert.Equal(listed, text.Contains("\tStrainRMS"));
+        if (listed)
+            Assert.Contains("\t0.0007979", text);
+    }
+
+    [Fact]
+    public void NumericFwhmOfASampledTriangleIsItsWidth()
+    {
+        // The triangle 1 - |x - c| / w has FWHM w; sampled at whole x, once off centre and once wrapped as a Fourier-space profile.
+        double[] x = Enumerable.Range(0, 21).Select(i => (double)i).ToArray();
+        Assert.Equal(3.3, ProfileMethods.CalculeNumericFwhm(x.Select(v => System.Math.Max(0, 1 - System.Math.Abs(v - 10.05) / 3.3)).ToArray(), x, 1.0), 1e-9);
+
+        double[] wrapped = Enumerable.Range(0, 16).Select(i => (double)(i < 8 ? i : i - 16)).ToArray();
+        var y = wrapped.Select(v => new Complex(System.Math.Max(0, 1 - System.Math.Abs(v) / 2.3), 0)).ToArray();
+        Assert.Equal(2.3, ProfileMethods.CalculeNumericFwhm(y, wrapped, 1.0, false), 1e-9);
     }
 
     [Theory]

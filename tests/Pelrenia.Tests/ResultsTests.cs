@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Pelrenia.Execution;
+using Pelrenia.Objects.Diffraction;
 using Pelrenia.Objects.Profiles;
 using Pelrenia.Results;
 using Xunit;
@@ -96,6 +97,16 @@ public class ResultsTests
         var gamma = SizeDistributionDensity.FromMeanSd(EnumeratorProperty.Gamma, 100, 50);
         Assert.Equal(1, gamma.Reweighted(SizeWeighting.Volume, SizeWeighting.Number).A, 9);
         Assert.Null(SizeDistributionDensity.FromMeanSd(EnumeratorProperty.Gamma, 100, 100).Reweighted(SizeWeighting.Volume, SizeWeighting.Number));
+    }
+
+    [Fact]
+    public void SubfamilyAverageSkipsAnEntryWithoutTheMetric()
+    {
+        // Two sub-reflections of equal intensity, one without a size: the mean is the other's 10, not 5.
+        var subs = new List<ResultsReflection> { new() { I = new(1, double.NaN, "G4"), Size = new(10, double.NaN, "G4") },
+                                                  new() { I = new(1, double.NaN, "G4"), Size = new(double.NaN, double.NaN, "G4") } };
+
+        Assert.Equal(10, SubfamilyConsolidation.IntensityWeightedAverage(subs, s => s.Size.Value));
     }
 
     [Fact]
