@@ -42,6 +42,30 @@ public class CoreTests
     }
 
     [Fact]
+    public void StringWithTwoSlashes_KeepsItsLabel()
+    {
+        var sin = ProgramRun.CopyTestScript("slashes", s => s.Replace("Phase \"NaCl\"", "Phase \"Na//Cl\""));
+        ProgramRun.Run(sin, "-I", "-r", "-n");
+        Assert.Contains("Label Phase: Na//Cl", ProgramRun.ResultsText(sin));
+    }
+
+    [Theory]
+    [InlineData("smax = 0.002\nsc = (smax * 1)\n", "(sc)")]
+    [InlineData("a = @0.002min 0.001 max0.01\n", "(a)")]
+    public void LimitKeywords_AreWholeWords(string variables, string scale)
+    {
+        var sin = ProgramRun.CopyTestScript("limits", s => s.Replace("Calculation\n", variables + "Calculation\n").Replace("Scale @0.002", "Scale " + scale));
+        Assert.DoesNotContain("ERRORS found", ProgramRun.Run(sin, "-I", "-n"));
+    }
+
+    [Fact]
+    public void ImplicitVariableAtTheEndOfTheScript_GivesTheParameterError()
+    {
+        var (interpreter, _) = DataTests.Run("DataSimulation\n\tInterval 10 90 1\n\tChebyshev $12", 'I');
+        Assert.Equal(new[] { 1132 }, interpreter.GetErrors().Select(e => e.Code));
+    }
+
+    [Fact]
     public void EnumeratorNames_AcceptEveryWrittenForm()
     {
         Assert.Equal(EnumeratorProperty.Marquardt, EnumeratorPropertyExtensions.GetEnumeratorProperty("lm"));

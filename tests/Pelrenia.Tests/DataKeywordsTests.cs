@@ -35,6 +35,24 @@ public class DataKeywordsTests
     }
 
     [Fact]
+    public void OnlyTheVariableWhoseDerivativeFailsLeavesTheOptimization()
+    {
+        var sin = ProgramRun.CopyTestScript("goof", s => s.Replace("Experimental", "p = @1\nExperimental")
+            .Replace("psVoigt @0.12 @0.4", "psVoigt @0.12 (1 + 100*(p-1)*(p-1))"));
+
+        Assert.Single(Regex.Matches(ProgramRun.Run(sin, "-M", "-n"), "removed from the optimization routine"));
+    }
+
+    [Fact]
+    public void DerivativeStepStaysBelowTheMaximum()
+    {
+        var sin = ProgramRun.CopyTestScript("limit", s => s.Replace("Calculation\n", "eta = @0.99999 max 1\nCalculation\n")
+            .Replace("psVoigt @0.12 @0.4", "psVoigt @0.12 (eta)").Replace("Cycles 20", "Cycles 1"));
+
+        Assert.DoesNotContain("positive side of derivative", ProgramRun.Run(sin, "-S", "-n"));
+    }
+
+    [Fact]
     public void DampingGetsPastAFirstStepOutsideTheLimits()
     {
         var sin = ProgramRun.CopyTestScript("damping", s => s.Replace("\tCycles 20", "\tCycles 20\n\tStabilization Damping"));
@@ -60,6 +78,7 @@ public class DataKeywordsTests
     [Theory]
     [InlineData("Polynomial 50 1 0.1\n\t\tCenteredInMiddle true", 10, 49.1)]
     [InlineData("Interpolation [10 50] [50 60] [90 70]", 20, 52.5)]
+    [InlineData("Interpolation [10 50] [10.2 150] [10.4 50] [90 50]", 11, 50)]
     [InlineData("CosineFourier 50 10 5", 90, 45)]
     [InlineData("BackgroundFile \"b.xye\"", 45, 9)]
     public void BackgroundFunctionsAddTheirCurve(string function, double x, double y)
@@ -70,6 +89,16 @@ public class DataKeywordsTests
         Assert.Empty(interpreter.GetErrors());
         double[][] rows = DataTests.ReadColumns(Path.Combine(folder, "s.xye"));
         Assert.Equal(y, rows.Single(r => r[0] == x)[1], 9);
+    }
+
+    [Fact]
+    public void InterpolationStartsAgainOnEachInterval()
+    {
+        var (interpreter, folder) = DataTests.Run("DataSimulation\n\tInterval 50 90 1 \"a.xye\"\n\tInterval 10 40 1 \"b.xye\"\n" +
+            "\tInterpolation [10 50] [50 60] [90 50]\n", 'I');
+
+        Assert.Empty(interpreter.GetErrors());
+        Assert.Equal(52.5, DataTests.ReadColumns(Path.Combine(folder, "b.xye")).Single(r => r[0] == 20)[1], 9);
     }
 
     [Fact]
@@ -121,6 +150,7 @@ public class DataKeywordsTests
     [InlineData("", "", "\t\tInternalStandard 150\n", 2220)]
     [InlineData("", "", "\t\tMarchDollase [0 0] 0.8 1\n", 2310)]
     [InlineData("", "\tBackgroundFile \"b.xye\" 2\n", "", 2410)]
+    [InlineData("", "\tFunctionPsVoigt 50 100 2 1.5 0.2\n", "", 2220)]
     public void ValuesOutsideTheirLimitsGiveTheirError(string calculation, string experimental, string phase, int error)
     {
         var (interpreter, _) = DataTests.Run(calculation + "Simulation\n\tInterval 20 60 0.05 \"s.xye\"\n\tRadiation 1.540598 1\n\tpsVoigt 0.1 0.5\n" +

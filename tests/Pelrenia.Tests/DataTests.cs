@@ -94,6 +94,54 @@ public class DataTests
     }
 
     [Fact]
+    public void SimulationIntervalsOutOfOrderWriteEachFileWithItsRangeAndStep()
+    {
+        var (interpreter, folder) = Run("Simulation\n\tInterval 20 30 0.05 \"hi.xye\"\n\tInterval 10 15 0.02 \"lo.xye\"\n" +
+            "\tRadiation 1.5406 1\n\tChebyshev 100\n", 'I');
+
+        Assert.Empty(interpreter.GetErrors());
+        double[][] hi = ReadColumns(Path.Combine(folder, "hi.xye")), lo = ReadColumns(Path.Combine(folder, "lo.xye"));
+        Assert.Equal(20, hi[0][0], 9);
+        Assert.Equal(0.05, hi[1][0] - hi[0][0], 9);
+        Assert.Equal(10, lo[0][0], 9);
+        Assert.Equal(0.02, lo[1][0] - lo[0][0], 9);
+        Assert.InRange(lo[^1][0], 14.97, 15);
+    }
+
+    [Fact]
+    public void SimulationIntervalOfOnePointGivesTheLimitError()
+    {
+        var (interpreter, _) = Run("Simulation\n\tInterval 10 10.5 0.5 \"one.xye\"\n\tRadiation 1.5406 1\n\tChebyshev 100\n", 'I');
+
+        Assert.Equal(new[] { 2220 }, interpreter.GetErrors().Select(e => e.Code));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void OverlappingFilesAreCutToOneRisingPattern(bool esd)
+    {
+        var (interpreter, _) = Run("Experimental \"d\" \"a.xye\" \"b.xye\" \"c.xye\"\n\tRadiation 1.5406 1\n\tChebyshev 50\n", 'I',
+            ("a.xye", Xye(esd, x => 100, 10, 20)), ("b.xye", Xye(esd, x => 100, 10, 30)), ("c.xye", Xye(esd, x => 100, 25, 40)));
+
+        Assert.Empty(interpreter.GetErrors());
+        double[] x = interpreter.GetChartData().X[0].SelectMany(s => s).ToArray();
+        Assert.True(x.Zip(x.Skip(1)).All(p => p.First < p.Second));
+        Assert.Equal(10, x[0], 9);
+        Assert.Equal(40, x[^1], 9);
+    }
+
+    [Fact]
+    public void ExcludeRegionOverAWholeEsdFileLeavesTheNextFileWithoutEsd()
+    {
+        var (interpreter, _) = Run("Experimental \"d\" \"ea.xye\" \"nb.xye\"\n\tExcludeRegion [9 20.02]\n\tRadiation 1.5406 1\n\tChebyshev 50\n", 'I',
+            ("ea.xye", Xye(true, x => 100, 10, 20)), ("nb.xye", Xye(false, x => 100, 20.05, 30)));
+
+        Assert.Empty(interpreter.GetErrors());
+        Assert.Null(interpreter.GetExperimentalErrors()[0][0]);
+    }
+
+    [Fact]
     public void BadDataRowGivesTheDataFileError()
     {
         string data = "10 100\n10.05 abc\n10.1 100\n";
