@@ -3,7 +3,6 @@ using Pelrenia.Math;
 using Pelrenia.Math.Matrix;
 using Pelrenia.Math.Polyhedra;
 using Pelrenia.Objects.AllCarriers;
-using Pelrenia.Objects.AllCarrierss;
 using Pelrenia.Objects.FPACarriers;
 using Pelrenia.Objects.Profiles;
 using Pelrenia.Results;

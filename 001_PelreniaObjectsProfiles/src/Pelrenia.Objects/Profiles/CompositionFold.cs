@@ -1,6 +1,5 @@
 using System.Numerics;
 using Pelrenia.Objects.AllCarriers;
-using Pelrenia.Objects.AllCarrierss;
 
 namespace Pelrenia.Objects.Profiles
 {

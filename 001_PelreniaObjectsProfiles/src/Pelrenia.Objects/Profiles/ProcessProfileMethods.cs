@@ -4,7 +4,6 @@ using Pelrenia.Enumerators;
 using Pelrenia.Math.Nodes;
 using Pelrenia.Objects;
 using Pelrenia.Objects.AllCarriers;
-using Pelrenia.Objects.AllCarrierss;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,7 +6,6 @@ using Pelrenia.Math;
 using Pelrenia.Math.Nodes;
 using Pelrenia.Results;
 using Pelrenia.Objects.AllCarriers;
-using Pelrenia.Objects.AllCarrierss;
 using Pelrenia.Objects.Crystallography;
 using Pelrenia.Objects.Profiles;
 using Pelrenia.Objects.Atoms;

@@ -5,7 +5,6 @@ using Pelrenia.Math;
 using Pelrenia.Math.Matrix;
 using Pelrenia.Math.Nodes;
 using Pelrenia.Objects.AllCarriers;
-using Pelrenia.Objects.AllCarrierss;
 using Pelrenia.Objects.ObjectsBase;
 using Pelrenia.Objects.Profiles;
 using Pelrenia.Results;

@@ -9,7 +9,7 @@ using System.Runtime.CompilerServices;
 using Pelrenia.Objects.ObjectsBase;
 using Pelrenia.Objects.Profiles;
 
-namespace Pelrenia.Objects.AllCarrierss;
+namespace Pelrenia.Objects.AllCarriers;
 #pragma warning disable CA1416
 
 public class CarrierProfile
