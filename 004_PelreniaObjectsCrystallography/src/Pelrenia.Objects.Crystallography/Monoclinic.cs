@@ -165,7 +165,6 @@ public class Monoclinic : LatticeBase
         }
 
         VerifyAfterLaueMultiplicity(list);
-        var ret = list.OrderByDescending(x => x[0]).ThenByDescending(x => x[1]).ThenByDescending(x => x[2]).ToList();
-        return ret;
+        return list.OrderByDescending(x => x[0]).ThenByDescending(x => x[1]).ThenByDescending(x => x[2]).ToList();
     }
 }

@@ -141,7 +141,6 @@ public class Orthorhombic : LatticeBase
         list.Add(new[] { -h, k, -l });
         list.Add(new[] { -h, -k, l });
         VerifyAfterLaueMultiplicity(list);
-        var ret = list.OrderByDescending(x => x[0]).ThenByDescending(x => x[1]).ThenByDescending(x => x[2]).ToList();
-        return ret;
+        return list.OrderByDescending(x => x[0]).ThenByDescending(x => x[1]).ThenByDescending(x => x[2]).ToList();
     }
 }

@@ -133,7 +133,6 @@ public class Rhombohedral : LatticeBase
             list.Add(new[] { l, k, h });
         }
         VerifyAfterLaueMultiplicity(list);
-        var ret = list.OrderByDescending(x => x[0]).ThenByDescending(x => x[1]).ThenByDescending(x => x[2]).ToList();
-        return ret;
+        return list.OrderByDescending(x => x[0]).ThenByDescending(x => x[1]).ThenByDescending(x => x[2]).ToList();
     }
 }

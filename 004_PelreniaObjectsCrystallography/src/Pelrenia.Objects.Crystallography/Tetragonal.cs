@@ -139,7 +139,6 @@ public class Tetragonal : LatticeBase
             list.Add(new[] { -k, -h, -l });
         }
         VerifyAfterLaueMultiplicity(list);
-        var ret = list.OrderByDescending(x => x[0]).ThenByDescending(x => x[1]).ThenByDescending(x => x[2]).ToList();
-        return ret;
+        return list.OrderByDescending(x => x[0]).ThenByDescending(x => x[1]).ThenByDescending(x => x[2]).ToList();
     }
 }

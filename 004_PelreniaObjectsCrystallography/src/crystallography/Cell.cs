@@ -409,7 +409,7 @@ namespace Pelrenia.Objects.Crystallography
             {
                 Density += _atoms[i].TotalWeigth(); 
             }
-            Density *= 10 / (6.02214076 * Volume);
+            Density *= 10 / (Pelrenia.Math.Constants.NAvog23 * Volume);
 
             return Density;
         }
@@ -437,7 +437,7 @@ namespace Pelrenia.Objects.Crystallography
             }
             result += MathMethods.IntPow(VolumeEsd * sumAtomicWeight / MathMethods.IntPow(Volume, 2), 2);
             result = double.Sqrt(result);
-            result *= 10 / 6.02214076;
+            result *= 10 / Pelrenia.Math.Constants.NAvog23;
 
             return result;
         }

@@ -1600,7 +1600,7 @@ namespace Pelrenia.Objects.Data
                 auxXs += X[i].Last() - X[i][0];
                 totalXS += ProfileMethods.ConvertDeltaX2XS(X[i].Last() - X[i][0], ref StartAngleMax);
             }
-            double dMedStep = (double)auxTotal / auxXs;
+            double dMedStep = auxTotal / auxXs;
             double dMedSstep = auxTotal / totalXS;
 
             double dConvolutionXMax = double.NaN;

@@ -164,7 +164,7 @@ public sealed partial class CrystalDefectGenerator : IDefectAnimationGenerator, 
 		}
 
 		double h = a;
-		double half = block.Cells is { } cells ? cells.A * a / 2d : block.BlockCells * (double)a;
+		double half = block.Cells is { } cells ? cells.A * a / 2d : block.BlockCells * a;
 		double m = block.CoreRadius is > 0 ? block.CoreRadius.Value : h;
 		var burgers = edge ? new DefectVector(h, 0d, 0d) : new DefectVector(0d, 0d, h);
 		string burgersText = edge ? "a[100]" : "a[001]";

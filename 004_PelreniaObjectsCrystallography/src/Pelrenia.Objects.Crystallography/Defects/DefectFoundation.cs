@@ -35,10 +35,10 @@ public sealed record DefectAnimationRequest(DefectAnimationKind Model, DefectReq
     public bool FreeSurfaces { get; init; }
     public bool PeierlsValleys { get; init; }
     // --- Frank boundary ---
-    public double BoundaryAngleDegrees { get; init; } = 10.0;
+    public double BoundaryAngleDegrees { get; init; } = DefaultBoundaryAngle;
     public const double MinBoundaryAngle = 6.0; public const double MaxBoundaryAngle = 20.0;
     public const double DefaultBoundaryAngle = 10.0;
-    public int Dislocations { get; init; } = 5;
+    public int Dislocations { get; init; } = DefaultDislocations;
     public const int MinDislocations = 2; public const int MaxDislocations = 9;
     public const int DefaultDislocations = 5;
     // --- Dissociation ---

@@ -124,7 +124,7 @@ using Pelrenia.Results;
                 }
 
             // g/cm3 from u and A3.
-            return z * 10d / (6.02214076d * Volume(parameters));
+            return z * 10d / (Pelrenia.Math.Constants.NAvog23 * Volume(parameters));
             }
 
         /// <summary>The fractional coordinates of every atom of the Cell at the refined values.</summary>

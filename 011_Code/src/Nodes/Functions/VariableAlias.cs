@@ -242,8 +242,7 @@ namespace Pelrenia.Math.Nodes
         {
             if (AliasType != VarialbeAliasType.Variable)
                 return null;
-            var variableRef = ReadVariable();
-            return variableRef;
+            return ReadVariable();
         }
 
         private Variable ReadVariable()

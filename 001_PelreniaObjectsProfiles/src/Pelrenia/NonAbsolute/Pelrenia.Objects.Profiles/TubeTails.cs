@@ -128,7 +128,7 @@ namespace Pelrenia.Objects.Profiles
                 return;
             }
 
-            if (!shapeChanged && info.HasAxShape(2049))
+            if (!shapeChanged && info.HasAxShape(FineGridPoints))
                 return;
 
             var (kL, kR) = TubeTailsExpMath.Support(wmDeg, tauLDeg, tauRDeg);

@@ -101,7 +101,7 @@ namespace Pelrenia.Objects.Profiles
 
             double rmsCap = DoubleVoigtMath.SqrtTwoOverPi * maxStrain;
 
-            if (maxStrain > 0d && !double.IsNaN(rmsStrain) && rmsStrain > rmsCap * (1d + 1e-9))
+            if (maxStrain > 0d && !double.IsNaN(rmsStrain) && rmsStrain > rmsCap * (1d + StrainDomainTolerance))
                 pools.AddErrorNode(TerminalLevel, Line, 2220, ObjectClass,
                     string.Create(System.Globalization.CultureInfo.InvariantCulture,
                         $"rmsstrain is too large for the double-Voigt strain method: it must not exceed " +

@@ -165,23 +165,23 @@ namespace Pelrenia.Objects.Profiles
 			}
 			else
 			{
-				info.HSPartial[0] = (double)pools.EvaluateNode(Parameters[0].ValueDecimal,
+				info.HSPartial[0] = pools.EvaluateNode(Parameters[0].ValueDecimal,
 					carrierExp.carrierCalc, carrierRef);
-				info.HSPartial[1] = (double)pools.EvaluateNode(Parameters[1].ValueDecimal,
+				info.HSPartial[1] = pools.EvaluateNode(Parameters[1].ValueDecimal,
 					carrierExp.carrierCalc, carrierRef);
-				info.HSPartial[2] = MathMethods.IntPow((double)pools.EvaluateNode(Parameters[2].ValueDecimal,
+				info.HSPartial[2] = MathMethods.IntPow(pools.EvaluateNode(Parameters[2].ValueDecimal,
 					carrierExp.carrierCalc, carrierRef), 2);
-				aEdge = (double)pools.EvaluateNode(Parameters[3].ValueDecimal,
+				aEdge = pools.EvaluateNode(Parameters[3].ValueDecimal,
 					carrierExp.carrierCalc, carrierRef);
-				bEdge = (double)pools.EvaluateNode(Parameters[4].ValueDecimal,
+				bEdge = pools.EvaluateNode(Parameters[4].ValueDecimal,
 					carrierExp.carrierCalc, carrierRef);
 				if (Parameters.Count == 8)
 				{
-					aScrew = (double)pools.EvaluateNode(Parameters[5].ValueDecimal,
+					aScrew = pools.EvaluateNode(Parameters[5].ValueDecimal,
 						carrierExp.carrierCalc, carrierRef);
-					bScrew = (double)pools.EvaluateNode(Parameters[6].ValueDecimal,
+					bScrew = pools.EvaluateNode(Parameters[6].ValueDecimal,
 						carrierExp.carrierCalc, carrierRef);
-					fracEdge = (double)pools.EvaluateNode(Parameters[7].ValueDecimal,
+					fracEdge = pools.EvaluateNode(Parameters[7].ValueDecimal,
 						carrierExp.carrierCalc, carrierRef);
 				}
 			}

@@ -138,7 +138,7 @@ public static class VoigtianMethods
         {
             double eta = info.eta;
             double bV = 1 / eta - 1;
-            info.HPartial[1] = info.H / (0.5346 + System.Math.Sqrt(0.2165975 + bV * bV));
+            info.HPartial[1] = info.H / (Constants.vC1 + System.Math.Sqrt(Constants.vC2 + bV * bV));
             info.HPartial[0] = bV * info.HPartial[1];
         }
     }
