@@ -141,7 +141,7 @@ namespace Pelrenia.Objects.Crystallography
       private void calculeFToResults(bool isASF)
       {
          if (_reflections == null) return;
-         // Bug #736 F2=1.0 alors que FTot=0 : _atoms peut être vide juste après Init()
+         // F2=1.0 alors que FTot=0 : _atoms peut être vide juste après Init()
          // (OLEX2 silencieux, ou TargetAtomName sans résolution). Avant, reflection.F2 était
          // initialisé à 1.0 en défaut et jamais touché si FStruct() ne partait pas.
          // Conséquence : Sigma[k]=0 et (Yobs-Ycalc)²/Sigma[k]=∞ → Y/Chi2 émis pourri.
@@ -159,8 +159,8 @@ namespace Pelrenia.Objects.Crystallography
             reflectHKL.FStruct = isASF ?
                                   System.Math.Sqrt(CellMethods.CalculeStructureFactorASF(reflectHKL.HKL, reflectHKL.D, Atoms, Lattice.AS, Lattice.BS, Lattice.CS, SpaceGroup.isCentroSymmetric)) :
                                   System.Math.Sqrt(CellMethods.CalculeStructureFactor(reflectHKL.HKL, reflectHKL.D, Atoms, Lattice.AS, Lattice.BS, Lattice.CS));
-            // Bug #923 : apply USystematic to mirror FFoCompute (b_structure_factor.h:419-421).
-            // F_adjusted = F × sqrt(exp(-8π²·U_sys·s²)) — same formula FFCalculeYChi2 uses.
+            // Apply USystematic to F.
+            // F_adjusted = F × sqrt(exp(-8π²·U_sys·s²)).
             if (uSystematic != 0.0)
                 reflectHKL.FStruct *= System.Math.Sqrt(CellMethods.USystematicF2Factor(reflectHKL.D, uSystematic));
          }
@@ -396,7 +396,7 @@ namespace Pelrenia.Objects.Crystallography
 
          // write results atom
          int countLines = 0;
-         // POST-Bug #1682 : l'itérateur ResultLines() est la source unique de vérité
+         // L'itérateur ResultLines() est la source unique de vérité
          // partagée avec CountResultLines. Garantit l'ordre émis == ordre attendu.
          foreach (var (am, scatterIdx, elemIdxInAtom) in ResultLines())
          {
@@ -638,7 +638,7 @@ namespace Pelrenia.Objects.Crystallography
       //   - elemIdxInAtom == -1 : ligne unique pour l'atome
       //   - elemIdxInAtom >= 0  : restriction à un élément [0..Elements.Count-1]
       // SOURCE UNIQUE de vérité partagée avec GetResults :
-      // garantit l'ordre émis == ordre attendu côté parser. Cf POST-Bug #1682.
+      // garantit l'ordre émis == ordre attendu côté parser.
       public System.Collections.Generic.IEnumerable<(AtomBase atom, int scatterIndex, int elemIndex)> ResultLines()
       {
          for (int i = 0; i < _atoms?.Count; i++)

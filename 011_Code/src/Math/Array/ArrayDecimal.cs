@@ -13,17 +13,17 @@ namespace Pelrenia.Math
         protected List<Node>? Nodes; // Nodes[0] = first element of array, Nodes[1] = second element of array, and so on.
         protected INodeRuntime? pools { get; private set; }
 
-        // Local parse diagnostics — see Node.cs for the design rationale.
+        // Local parse diagnostics, as in Node.
         private List<NodeError>? _errors;
 
         private double[]? _array;
 
         /// <summary>
-        /// Stage 7: raises a Global error onto this ArrayDecimal.
+        /// Raises a Global error onto this ArrayDecimal.
         /// </summary>
         private void RaiseGlobal(int line, int code, string type, string message)
         {
-            if (NodeMethods.InEsdProbe) return; // esd-expression-error-attribution.md S6.3: probe — discard, don't log.
+            if (NodeMethods.InEsdProbe) return; // esd probe: discard, don't log.
             (_errors ??= new List<NodeError>()).Add(
                 new NodeError(NodeErrorChannel.Global, 0, line, code, type, message));
         }

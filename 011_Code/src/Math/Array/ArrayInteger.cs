@@ -13,15 +13,15 @@ namespace Pelrenia.Math
         protected List<int> Integers;
         protected INodeRuntime? pools { get; private set; }
 
-        // Local parse diagnostics — see Node.cs for the design rationale.
+        // Local parse diagnostics, as in Node.
         private List<NodeError>? _errors;
 
         /// <summary>
-        /// Stage 7: raises a Global error onto this ArrayInteger.
+        /// Raises a Global error onto this ArrayInteger.
         /// </summary>
         private void RaiseGlobal(int line, int code, string type, string message)
         {
-            if (NodeMethods.InEsdProbe) return; // esd-expression-error-attribution.md S6.3: probe — discard, don't log.
+            if (NodeMethods.InEsdProbe) return; // esd probe: discard, don't log.
             (_errors ??= new List<NodeError>()).Add(
                 new NodeError(NodeErrorChannel.Global, 0, line, code, type, message));
         }
