@@ -541,8 +541,8 @@ namespace Pelrenia.Objects.Profiles
             {
                 return Array.Empty<Results3DData>();
             }
-            double volop = VoigtianSizeDistributionMath.Volume(shape, axLocal, bxLocal, czLocal);
-            if (double.IsNaN(volop) || volop <= 0.0)
+            double volume = VoigtianSizeDistributionMath.Volume(shape, axLocal, bxLocal, czLocal);
+            if (double.IsNaN(volume) || volume <= 0.0)
             {
                 return Array.Empty<Results3DData>();
             }
@@ -571,7 +571,7 @@ namespace Pelrenia.Objects.Profiles
             var apparentCrystallite3DData = new Results3DData((theta, phi) =>
             {
                 var orientation = frame.OrientationAngles(theta, phi);
-                double surface = VoigtianSizeDistributionMath.SurfaceLength(shape, axLocal, bxLocal, czLocal, volop, orientation.cosTheta, orientation.sinTheta, orientation.cosPhi, orientation.sinPhi);
+                double surface = VoigtianSizeDistributionMath.SurfaceLength(shape, axLocal, bxLocal, czLocal, volume, orientation.cosTheta, orientation.sinTheta, orientation.cosPhi, orientation.sinPhi);
                 return VoigtianSizeDistributionMath.VolumeWeightedLength(shape, axLocal, bxLocal, czLocal, orientation.cosTheta, orientation.sinTheta, orientation.cosPhi, orientation.sinPhi, 1d, surface);
             })
             {

@@ -362,16 +362,16 @@ public static class RigidBodyMath
         {
             var unit = new double[6];
             unit[j] = 1;
-            var echo = Distortion(unit);
+            var strainMode = Distortion(unit);
             for (int i = 0; i < 3; i++)
             {
-                echo[i, i] -= 1;
+                strainMode[i, i] -= 1;
             }
 
             var norms = new double[3, 3];
             foreach (var rc in cartesianOperations)
             {
-                var image = Mul(Mul(rc, echo), Transpose(rc));
+                var image = Mul(Mul(rc, strainMode), Transpose(rc));
                 for (int a = 0; a < 3; a++)
                 {
                     for (int b = 0; b < 3; b++)

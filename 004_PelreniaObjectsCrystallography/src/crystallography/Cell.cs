@@ -97,19 +97,19 @@ namespace Pelrenia.Objects.Crystallography
                     leaf.BeforeCalculeDerivative(carrierCalc, null, null, false);
                     double plus = leaf.DeltaDeriv;
                     PreCalculeRoots(params_);
-                    double[] Wagi = EvaluateBondGeometry(distances, angles, siteAtoms, ops, offsets, carrierCalc);
+                    double[] wPlus = EvaluateBondGeometry(distances, angles, siteAtoms, ops, offsets, carrierCalc);
 
                     leaf.BeforeCalculeDerivative(carrierCalc, null, null, true);
                     double minus = leaf.DeltaDeriv;
                     PreCalculeRoots(params_);
-                    double[] Wmins = EvaluateBondGeometry(distances, angles, siteAtoms, ops, offsets, carrierCalc);
+                    double[] wMinus = EvaluateBondGeometry(distances, angles, siteAtoms, ops, offsets, carrierCalc);
 
                     leaf.AfterCalculeDerivative(carrierCalc, null, null);
                     PreCalculeRoots(params_);
 
                     double hDelta = plus - minus;
                     for (int t = 0; t < total; t++)
-                        derivs[t][l] = hDelta != 0 ? (Wagi[t] - Wmins[t]) / hDelta : double.NaN;
+                        derivs[t][l] = hDelta != 0 ? (wPlus[t] - wMinus[t]) / hDelta : double.NaN;
                 }
             }
             finally

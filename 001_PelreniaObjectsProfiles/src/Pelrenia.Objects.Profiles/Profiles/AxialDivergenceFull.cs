@@ -134,37 +134,37 @@ namespace Pelrenia.Objects.Profiles
             double xa = eInnerRad;
             double beta2 = xa > 0 ? Math.Min(pc.Beta2, xa / 2) : pc.Beta2;
 
-            double spopolamento = 0, spall = 0;
+            double zMin = 0, zMax = 0;
             bool first = true;
 
             Span<double> betas = stackalloc double[] { 0, beta2 / 2, beta2 };
             foreach (double beta in betas)
             {
                 var bd = AxialDivergenceFullMath.ComputeBoundary(pc, beta);
-                Span<double> zoncut = stackalloc double[] { bd.A, bd.B, bd.C, bd.D, bd.Eps0 };
-                foreach (double z in zoncut)
+                Span<double> boundaries = stackalloc double[] { bd.A, bd.B, bd.C, bd.D, bd.Eps0 };
+                foreach (double z in boundaries)
                 {
                     if (double.IsNaN(z)) continue;
-                    if (first) { spopolamento = spall = z; first = false; }
+                    if (first) { zMin = zMax = z; first = false; }
                     else
                     {
-                        if (z < spopolamento) spopolamento = z;
-                        if (z > spall) spall = z;
+                        if (z < zMin) zMin = z;
+                        if (z > zMax) zMax = z;
                     }
                 }
             }
 
-            if (first || spall <= spopolamento) { info.AxShape = null; return; }
+            if (first || zMax <= zMin) { info.AxShape = null; return; }
 
-            double span = spall - spopolamento;
-            spopolamento = spopolamento - span * 0.08;
-            spall = spall + span * 0.08;
+            double span = zMax - zMin;
+            zMin = zMin - span * 0.08;
+            zMax = zMax + span * 0.08;
 
             int nPoints = FineGridPoints;
-            double step = (spall - spopolamento) / (nPoints - 1);
+            double step = (zMax - zMin) / (nPoints - 1);
             var xg = new double[nPoints];
             for (int i = 0; i < nPoints; i++)
-                xg[i] = spopolamento + i * step;
+                xg[i] = zMin + i * step;
 
             double[] i3 = info.AxShapeBuffer(nPoints);
             var i2p = new double[nPoints];
@@ -173,7 +173,7 @@ namespace Pelrenia.Objects.Profiles
                 IntegrationSteps, i3, i2p, i2m);
 
             info.AxShape = i3;
-            info.AxGrid0 = spopolamento;
+            info.AxGrid0 = zMin;
             info.AxStep = step;
         }
 
@@ -236,19 +236,19 @@ namespace Pelrenia.Objects.Profiles
                 double hi = Math.Min(x1, hi0);
                 if (hi <= lo) continue;
 
-                double aree = PrimitiveArea(hi, eps0, k, y0) - PrimitiveArea(lo, eps0, k, y0);
-                if (aree == 0)
+                double area = PrimitiveArea(hi, eps0, k, y0) - PrimitiveArea(lo, eps0, k, y0);
+                if (area == 0)
                     continue;
 
                 double moment = PrimitiveMoment(hi, eps0, k, y0) - PrimitiveMoment(lo, eps0, k, y0);
-                double cen = eps0 + moment / aree;
+                double cen = eps0 + moment / area;
                 if (double.IsNaN(cen))
                     continue;
                 if (cen < x0) cen = x0;
                 else if (cen > x1) cen = x1;
 
                 double frac = (cen - x0) / step;
-                double density = aree / step;
+                double density = area / step;
                 accum[i] += density * (1 - frac);
                 accum[i + 1] += density * frac;
 

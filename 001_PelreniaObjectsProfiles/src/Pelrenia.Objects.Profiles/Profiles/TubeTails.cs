@@ -92,7 +92,7 @@ namespace Pelrenia.Objects.Profiles
         ///   Kl = -(4/λ) cos(θ0 - Tl/4) sin(Tl/4)
         /// returned as <c>(Ks, Kr - Kl, (Kl + Kr)/2)</c>, with the widths converted to radians.
         /// </summary>
-        public static (double Ks, double Kl , double Kr) SDomainParameters(double sourceWidthDeg, double leftTailDeg, double rightTailDeg, double theta0Rad, double lambda)
+        public static (double Ks, double C1, double C2) SDomainParameters(double sourceWidthDeg, double leftTailDeg, double rightTailDeg, double theta0Rad, double lambda)
         {
             if (lambda <= 0.0 || double.IsNaN(lambda))
                 return (double.NaN, double.NaN, double.NaN);
@@ -102,11 +102,11 @@ namespace Pelrenia.Objects.Profiles
             double tLeft = leftTailDeg * (System.Math.PI / 180.0);
             double tRight = rightTailDeg * (System.Math.PI / 180.0);
 
-            double bane = (4.0) / lambda;
+            double fourOverLambda = 4.0 / lambda;
             
-            double Ksource = bane * System.Math.Cos(theta0Rad) * System.Math.Sin(wm / 4);
-            double Kright = bane * System.Math.Cos(theta0Rad + tRight/4) * System.Math.Sin(tRight / 4);
-            double Kleft = -bane * System.Math.Cos(theta0Rad - tLeft/4) * System.Math.Sin(tLeft / 4);
+            double Ksource = fourOverLambda * System.Math.Cos(theta0Rad) * System.Math.Sin(wm / 4);
+            double Kright = fourOverLambda * System.Math.Cos(theta0Rad + tRight/4) * System.Math.Sin(tRight / 4);
+            double Kleft = -fourOverLambda * System.Math.Cos(theta0Rad - tLeft/4) * System.Math.Sin(tLeft / 4);
             double C1 = Kright-Kleft;
             double C2 = 0.5*(Kleft + Kright);
 

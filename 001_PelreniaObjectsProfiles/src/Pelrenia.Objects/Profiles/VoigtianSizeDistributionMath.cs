@@ -111,11 +111,11 @@ namespace Pelrenia.Objects.Profiles
             }
         }
 
-        /// <summary> Ratio of the volume volop to the projected area of the body along the
+        /// <summary> Ratio of the volume to the projected area of the body along the
         ///           direction (θ, φ); NaN when the shape has no model or the area is not
         ///           positive. </summary>
         public static double SurfaceLength(
-            EnumeratorProperty shape, double ax, double bx, double cz, double volop,
+            EnumeratorProperty shape, double ax, double bx, double cz, double volume,
             double cosPhi, double sinPhi, double cosTheta, double sinTheta)
         {
             double raw;
@@ -134,7 +134,7 @@ namespace Pelrenia.Objects.Profiles
                     return double.NaN;
             }
             if (double.IsNaN(raw) || raw <= 0.0) { return double.NaN; }
-            return volop / raw;
+            return volume / raw;
         }
 
         /// <summary>
@@ -201,8 +201,8 @@ namespace Pelrenia.Objects.Profiles
             double a = width / 2.0;
             double halfLength = length / 2.0;
             double sinPhi = System.Math.Sqrt(System.Math.Max(0.0, 1.0 - cosPhi * cosPhi));
-            double volop = Volume(shape, a, a, halfLength);
-            double lambdaSurface = SurfaceLength(shape, a, a, halfLength, volop, cosPhi, sinPhi, 1.0, 0.0);
+            double volume = Volume(shape, a, a, halfLength);
+            double lambdaSurface = SurfaceLength(shape, a, a, halfLength, volume, cosPhi, sinPhi, 1.0, 0.0);
             return VolumeWeightedLength(shape, a, a, halfLength, cosPhi, sinPhi, 1.0, 0.0, 1.0, lambdaSurface);
         }
 
@@ -264,8 +264,8 @@ namespace Pelrenia.Objects.Profiles
                                     double cosPhi, double sinPhi, double cosTheta, double sinTheta,
                                     double tau, double lambda, double cosThetaBragg)
         {
-            double volop = Volume(shape, ax, bx, cz);
-            double lambdaSurface = SurfaceLength(shape, ax, bx, cz, volop, cosPhi, sinPhi, cosTheta, sinTheta);
+            double volume = Volume(shape, ax, bx, cz);
+            double lambdaSurface = SurfaceLength(shape, ax, bx, cz, volume, cosPhi, sinPhi, cosTheta, sinTheta);
             if (double.IsNaN(lambdaSurface) || lambdaSurface <= 0.0 || cosThetaBragg <= 0.0 || tau <= 0.0 || double.IsNaN(tau))
             {
                 return (double.NaN, double.NaN, double.NaN, double.NaN);
@@ -318,13 +318,13 @@ namespace Pelrenia.Objects.Profiles
         }
 
         /// <summary>
-        /// Edge of the cube with volume volop; NaN when volop is not positive.
+        /// Edge of the cube of that volume; NaN when volume is not positive.
         /// </summary>
-        public static double TrueSizeFromVolume(double volop)
+        public static double TrueSizeFromVolume(double volume)
         {
-            if (volop > 0.0)
+            if (volume > 0.0)
             {
-                return System.Math.Pow(volop, 1.0 / 3.0);
+                return System.Math.Pow(volume, 1.0 / 3.0);
             }
             return double.NaN;
         }

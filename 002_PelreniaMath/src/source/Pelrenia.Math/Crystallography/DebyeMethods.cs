@@ -60,9 +60,9 @@ public static class DebyeMethods
         }
 
         double x = debyeTemperature / temperature;
-        double dffract = DebyeFunction(x);
+        double debyeFunction = DebyeFunction(x);
         double thermalPart = PrefactorA2K * temperature / (mass * debyeTemperature * debyeTemperature)
-                             * (dffract + x / 4d);
+                             * (debyeFunction + x / 4d);
 
         return thermalPart;
     }

@@ -195,8 +195,8 @@ internal class Builder
         foreach ((ExperimentalBase experimental, Cell cell) in phases)
         {
             cell.Geometry.Reset();
-            if (experimental is Experimental smart)
-                cell.Geometry.SetExperimental(smart.TemperatureNode, smart.USystematicNode);
+            if (experimental is Experimental measured)
+                cell.Geometry.SetExperimental(measured.TemperatureNode, measured.USystematicNode);
         }
 
         // Cell functions achadas no VariablePool, com a variável dona

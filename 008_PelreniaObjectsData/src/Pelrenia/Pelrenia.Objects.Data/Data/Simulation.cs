@@ -94,18 +94,18 @@ namespace Pelrenia.Objects.Data {
                     pools.ErrorsWrite(intervals[i].Line, 2500, ObjectClass, $"The Intervals of Simulation can't be overlapping");
             }
             if(pools.IsCancel) return;
-            var erg = new List<double>[intervals.Count];
-            for (int i = 0; i < erg.Length; i++) {
-                erg[i] = new List<double>();
-                erg[i].Add(minXX[i]);
+            var xGrid = new List<double>[intervals.Count];
+            for (int i = 0; i < xGrid.Length; i++) {
+                xGrid[i] = new List<double>();
+                xGrid[i].Add(minXX[i]);
             }
-            for (int i = 0; i < erg.Length; i++) {
-                while (erg[i].Last() < maxXX[i]) {
+            for (int i = 0; i < xGrid.Length; i++) {
+                while (xGrid[i].Last() < maxXX[i]) {
                     var xf = intervals[i].GetStep();
-                    erg[i].Add(erg[i].Last() + xf);
+                    xGrid[i].Add(xGrid[i].Last() + xf);
                 }
-                erg[i].RemoveAt(erg[i].Count - 1);
-                sizes[i] = erg[i].Count;
+                xGrid[i].RemoveAt(xGrid[i].Count - 1);
+                sizes[i] = xGrid[i].Count;
             }
             for (int i = 0; i < sizes.Length; i++) {
                 countDecimal = NumbersMethods.CountDecimal(stepNoRound[i]);
@@ -113,7 +113,7 @@ namespace Pelrenia.Objects.Data {
                 yc[i] = new double[sizes[i]];
                 E[i] = new double[sizes[i]];
                 yb[i] = new double[sizes[i]];
-                X[i] = erg[i].ToArray();
+                X[i] = xGrid[i].ToArray();
             }
             if(pools.IsCancel) return;
             carrierExp.carrierCalc.XMin = new Point { X = X[0][0] };
