@@ -33,15 +33,15 @@ public class LorentzBase : BellBase
         if (info.Split == 0)
         {
             val = x / info.H;
-            return 0.6366197723675814 / info.H / (1 + 4 * val * val);
+            return Pelrenia.Math.Constants.aL / info.H / (1 + 4 * val * val);
         }
         if (x <= 0)
         {
             val = x / (info.H * (1 - info.Split));
-            return 0.6366197723675814 / (info.H * (1 - info.Split)) / (1 + 4 * val * val) * info.I0 / info.I0Left;
+            return Pelrenia.Math.Constants.aL / (info.H * (1 - info.Split)) / (1 + 4 * val * val) * info.I0 / info.I0Left;
         }
         val = x / (info.H * (1 + info.Split));
-        return 0.6366197723675814 / (info.H * (1 + info.Split)) / (1 + 4 * val * val) * info.I0 / info.I0Rigth;
+        return Pelrenia.Math.Constants.aL / (info.H * (1 + info.Split)) / (1 + 4 * val * val) * info.I0 / info.I0Rigth;
     }    
     
     protected sealed override double CalculeProfile(CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef, ProfileInfo info, double x)
@@ -50,15 +50,15 @@ public class LorentzBase : BellBase
         if (info.Split == 0)
         {
             val = (x - info.xPeak) / info.H;
-            return 0.6366197723675814 / info.H / (1 + 4 * val * val);
+            return Pelrenia.Math.Constants.aL / info.H / (1 + 4 * val * val);
         }
         if (x <= info.xPeak)
         {
             val = (x - info.xPeak) / (info.H * (1 - info.Split));
-            return 0.6366197723675814 / (info.H * (1 - info.Split)) / (1 + 4 * val * val) * info.I0 / info.I0Left;
+            return Pelrenia.Math.Constants.aL / (info.H * (1 - info.Split)) / (1 + 4 * val * val) * info.I0 / info.I0Left;
         }
         val = (x - info.xPeak) / (info.H * (1 + info.Split));
-        return 0.6366197723675814 / (info.H * (1 + info.Split)) / (1 + 4 * val * val) * info.I0 / info.I0Rigth;
+        return Pelrenia.Math.Constants.aL / (info.H * (1 + info.Split)) / (1 + 4 * val * val) * info.I0 / info.I0Rigth;
     }
 
     protected sealed override Complex CalculeProfileFT(CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef, ProfileInfo info, double xL)
@@ -72,16 +72,16 @@ public class LorentzBase : BellBase
     [MethodImpl(MethodImplOptions.AggressiveOptimization)]
     protected sealed override void CalculeIntensity(CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef, ProfileInfo info)
     {
-        info.I0 = 0.6366197723675814 / info.H;
+        info.I0 = Pelrenia.Math.Constants.aL / info.H;
         if (info.Split != 0)
         {
-            info.I0Left = 0.6366197723675814 / (info.H * (1 - info.Split));
-            info.I0Rigth = 0.6366197723675814 / (info.H * (1 + info.Split));
+            info.I0Left = Pelrenia.Math.Constants.aL / (info.H * (1 - info.Split));
+            info.I0Rigth = Pelrenia.Math.Constants.aL / (info.H * (1 + info.Split));
         }
     }
     
     protected sealed override void CalculeBeta(CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef, ProfileInfo info)
     {
-        info.Beta = info.H / 0.6366197723675814;
+        info.Beta = info.H / Pelrenia.Math.Constants.aL;
     }
 }

@@ -26,16 +26,16 @@ public class psVoigtBase : BellBase
         if (info.Split == 0 || x == 0)
         {
             val = x / info.H;
-            return info.eta * (0.6366197723675814 / info.H) / (1 + 4 * val * val) + (1 - info.eta) * (0.9394372786996513 / info.H * Math.Exp(-2.772588722239781 * val * val));
+            return info.eta * (Pelrenia.Math.Constants.aL / info.H) / (1 + 4 * val * val) + (1 - info.eta) * (Pelrenia.Math.Constants.aG / info.H * Math.Exp(-Pelrenia.Math.Constants.bG * val * val));
         }
         else if (x <= 0)
         {
             val = x / (info.H * (1 - info.Split));
-            return (info.eta * (0.6366197723675814 / (info.H * (1 - info.Split))) / (1 + 4 * val * val) + (1 - info.eta) * (0.9394372786996513 / (info.H * (1 - info.Split)) * Math.Exp(-2.772588722239781 * val * val))) * info.C[0];
+            return (info.eta * (Pelrenia.Math.Constants.aL / (info.H * (1 - info.Split))) / (1 + 4 * val * val) + (1 - info.eta) * (Pelrenia.Math.Constants.aG / (info.H * (1 - info.Split)) * Math.Exp(-Pelrenia.Math.Constants.bG * val * val))) * info.C[0];
         }
         
         val = x / (info.H * (1 + info.Split));
-        return  (info.eta * (0.6366197723675814 / (info.H * (1 + info.Split))) / (1 + 4 * val * val) + (1 - info.eta) * (0.9394372786996513 / (info.H * (1 + info.Split)) * Math.Exp(-2.772588722239781 * val * val))) * info.C[1];        
+        return  (info.eta * (Pelrenia.Math.Constants.aL / (info.H * (1 + info.Split))) / (1 + 4 * val * val) + (1 - info.eta) * (Pelrenia.Math.Constants.aG / (info.H * (1 + info.Split)) * Math.Exp(-Pelrenia.Math.Constants.bG * val * val))) * info.C[1];        
     }
 
     protected sealed override double CalculeProfile(CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef, ProfileInfo info, double x)
@@ -44,23 +44,23 @@ public class psVoigtBase : BellBase
         if (info.Split == 0 || x == info.xPeak)
         {
             val = (x - info.xPeak) / info.H;
-            return info.eta * (0.6366197723675814 / info.H) / (1 + 4 * val * val) + (1 - info.eta) * (0.9394372786996513 / info.H * Math.Exp(-2.772588722239781 * val * val));
+            return info.eta * (Pelrenia.Math.Constants.aL / info.H) / (1 + 4 * val * val) + (1 - info.eta) * (Pelrenia.Math.Constants.aG / info.H * Math.Exp(-Pelrenia.Math.Constants.bG * val * val));
         }
 
         if (x <= info.xPeak)
         {
             val = (x-info.xPeak) / (info.H * (1 - info.Split));
-            return (info.eta * (0.6366197723675814 / (info.H * (1 - info.Split))) / (1 + 4 * val * val) + (1 - info.eta) * (0.9394372786996513 / (info.H * (1 - info.Split)) * Math.Exp(-2.772588722239781 * val * val))) * info.C[0];
+            return (info.eta * (Pelrenia.Math.Constants.aL / (info.H * (1 - info.Split))) / (1 + 4 * val * val) + (1 - info.eta) * (Pelrenia.Math.Constants.aG / (info.H * (1 - info.Split)) * Math.Exp(-Pelrenia.Math.Constants.bG * val * val))) * info.C[0];
         }
 
         val = (x-info.xPeak) / (info.H * (1 + info.Split));
-        return (info.eta * (0.6366197723675814 / (info.H * (1 + info.Split))) / (1 + 4 * val * val) + (1 - info.eta) * (0.9394372786996513 / (info.H * (1 + info.Split)) * Math.Exp(-2.772588722239781 * val * val))) * info.C[1];
+        return (info.eta * (Pelrenia.Math.Constants.aL / (info.H * (1 + info.Split))) / (1 + 4 * val * val) + (1 - info.eta) * (Pelrenia.Math.Constants.aG / (info.H * (1 + info.Split)) * Math.Exp(-Pelrenia.Math.Constants.bG * val * val))) * info.C[1];
     }
 
     protected sealed override Complex CalculeProfileFT(CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef, ProfileInfo info, double xL)
     {
         double xHBeta = info.HS * xL;
-        return (Complex)((1 - info.k) * Math.Exp(-3.559707331246876 * xHBeta * xHBeta) + info.k * Math.Exp(-Math.PI * Math.Abs(xHBeta)));
+        return (Complex)((1 - info.k) * Math.Exp(-Pelrenia.Math.Constants.bGFT * xHBeta * xHBeta) + info.k * Math.Exp(-Math.PI * Math.Abs(xHBeta)));
     }
 
     protected sealed override void CalculeHS(CarrierExperimental carrierExp, CarrierPhase carrierPha, CarrierReflection carrierRef, ProfileInfo info)
@@ -80,13 +80,13 @@ public class psVoigtBase : BellBase
     {
         if (info.Split == 0)
         {
-            info.I0 = info.eta * 0.6366197723675814 / info.H + (1 - info.eta) * 0.9394372786996513 / info.H;
+            info.I0 = info.eta * Pelrenia.Math.Constants.aL / info.H + (1 - info.eta) * Pelrenia.Math.Constants.aG / info.H;
             return;
         }
         var h1 = info.H * (1 - info.Split);
         var h2 = info.H * (1 + info.Split);
-        info.I0Left = info.eta * 0.6366197723675814 / h1 + (1 - info.eta) * 0.9394372786996513 / h1;
-        info.I0Rigth = info.eta * 0.6366197723675814 / h2 + (1 - info.eta) * 0.9394372786996513 / h2;
+        info.I0Left = info.eta * Pelrenia.Math.Constants.aL / h1 + (1 - info.eta) * Pelrenia.Math.Constants.aG / h1;
+        info.I0Rigth = info.eta * Pelrenia.Math.Constants.aL / h2 + (1 - info.eta) * Pelrenia.Math.Constants.aG / h2;
         info.C = [2 / (1 + info.I0Left / info.I0Rigth), 2 / (1 + info.I0Rigth / info.I0Left), 0];
         info.I0 = info.I0Left * info.C[0];
         var intPseudo = (h2 * info.C[1] - h1 * info.C[0]) / (4 * Math.Sqrt(Math.PI * Math.Log(2)));

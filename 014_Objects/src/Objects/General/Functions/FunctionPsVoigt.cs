@@ -50,8 +50,8 @@ namespace Pelrenia.Objects.Functions
                 double gammaL = dNodes[2] * (1.0 - dNodes[4]);
                 double gammaR = dNodes[2] * (1.0 + dNodes[4]);
 
-                double integralG = dNodes[3] * 0.6366197723675814 / gammaL + (1 - dNodes[3]) * 0.9394372786996513 / gammaL;
-                double integralD = dNodes[3] * 0.6366197723675814 / gammaR + (1 - dNodes[3]) * 0.9394372786996513 / gammaR;
+                double integralG = dNodes[3] * Constants.aL / gammaL + (1 - dNodes[3]) * Constants.aG / gammaL;
+                double integralD = dNodes[3] * Constants.aL / gammaR + (1 - dNodes[3]) * Constants.aG / gammaR;
 
                 c0 = 2.0 / (1 + integralG / integralD);
                 c1 = 2.0 / (1 + integralD / integralG);
@@ -70,12 +70,12 @@ namespace Pelrenia.Objects.Functions
             {
                 if (parX <= dNodes[0])
                     parY += dNodes[1] * c0 *
-                        (dNodes[3] * (0.6366197723675814 / (dNodes[2] * (1 - dNodes[4]))) / (1 + 4 * System.Math.Pow((parX - dNodes[0]) / (dNodes[2] * (1 - dNodes[4])), 2)) +
-                        (1 - dNodes[3]) * (0.9394372786996513 / (dNodes[2] * (1 - dNodes[4])) * System.Math.Exp(-2.772588722239781 * System.Math.Pow((parX - dNodes[0]) / (dNodes[2] * (1 - dNodes[4])), 2))));
+                        (dNodes[3] * (Constants.aL / (dNodes[2] * (1 - dNodes[4]))) / (1 + 4 * System.Math.Pow((parX - dNodes[0]) / (dNodes[2] * (1 - dNodes[4])), 2)) +
+                        (1 - dNodes[3]) * (Constants.aG / (dNodes[2] * (1 - dNodes[4])) * System.Math.Exp(-Constants.bG * System.Math.Pow((parX - dNodes[0]) / (dNodes[2] * (1 - dNodes[4])), 2))));
                 else
                     parY += dNodes[1] * c1 *
-                        (dNodes[3] * (0.6366197723675814 / (dNodes[2] * (1 + dNodes[4]))) / (1 + 4 * System.Math.Pow((parX - dNodes[0]) / (dNodes[2] * (1 + dNodes[4])), 2)) +
-                        (1 - dNodes[3]) * (0.9394372786996513 / (dNodes[2] * (1 + dNodes[4])) * System.Math.Exp(-2.772588722239781 * System.Math.Pow((parX - dNodes[0]) / (dNodes[2] * (1 + dNodes[4])), 2))));
+                        (dNodes[3] * (Constants.aL / (dNodes[2] * (1 + dNodes[4]))) / (1 + 4 * System.Math.Pow((parX - dNodes[0]) / (dNodes[2] * (1 + dNodes[4])), 2)) +
+                        (1 - dNodes[3]) * (Constants.aG / (dNodes[2] * (1 + dNodes[4])) * System.Math.Exp(-Constants.bG * System.Math.Pow((parX - dNodes[0]) / (dNodes[2] * (1 + dNodes[4])), 2))));
             }
         }
 
@@ -102,12 +102,12 @@ namespace Pelrenia.Objects.Functions
                     {
                         if (X[i][j] <= dNodes[0])
                             Yc[i][j] += dNodes[1] * c0 *
-                                (dNodes[3] * (0.6366197723675814 / (dNodes[2] * (1 - dNodes[4]))) / (1 + 4 * System.Math.Pow((X[i][j] - dNodes[0]) / (dNodes[2] * (1 - dNodes[4])), 2)) +
-                                (1 - dNodes[3]) * (0.9394372786996513 / (dNodes[2] * (1 - dNodes[4])) * System.Math.Exp(-2.772588722239781 * System.Math.Pow((X[i][j] - dNodes[0]) / (dNodes[2] * (1 - dNodes[4])), 2))));
+                                (dNodes[3] * (Constants.aL / (dNodes[2] * (1 - dNodes[4]))) / (1 + 4 * System.Math.Pow((X[i][j] - dNodes[0]) / (dNodes[2] * (1 - dNodes[4])), 2)) +
+                                (1 - dNodes[3]) * (Constants.aG / (dNodes[2] * (1 - dNodes[4])) * System.Math.Exp(-Constants.bG * System.Math.Pow((X[i][j] - dNodes[0]) / (dNodes[2] * (1 - dNodes[4])), 2))));
                         else
                             Yc[i][j] += dNodes[1] * c1 *
-                                (dNodes[3] * (0.6366197723675814 / (dNodes[2] * (1 + dNodes[4]))) / (1 + 4 * System.Math.Pow((X[i][j] - dNodes[0]) / (dNodes[2] * (1 + dNodes[4])), 2)) +
-                                (1 - dNodes[3]) * (0.9394372786996513 / (dNodes[2] * (1 + dNodes[4])) * System.Math.Exp(-2.772588722239781 * System.Math.Pow((X[i][j] - dNodes[0]) / (dNodes[2] * (1 + dNodes[4])), 2))));
+                                (dNodes[3] * (Constants.aL / (dNodes[2] * (1 + dNodes[4]))) / (1 + 4 * System.Math.Pow((X[i][j] - dNodes[0]) / (dNodes[2] * (1 + dNodes[4])), 2)) +
+                                (1 - dNodes[3]) * (Constants.aG / (dNodes[2] * (1 + dNodes[4])) * System.Math.Exp(-Constants.bG * System.Math.Pow((X[i][j] - dNodes[0]) / (dNodes[2] * (1 + dNodes[4])), 2))));
                     }
                 }
             }
