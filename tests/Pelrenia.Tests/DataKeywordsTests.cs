@@ -81,6 +81,7 @@ public class DataKeywordsTests
     [InlineData("Interpolation [10 50] [10.2 150] [10.4 50] [90 50]", 11, 50)]
     [InlineData("CosineFourier 50 10 5", 90, 45)]
     [InlineData("BackgroundFile \"b.xye\"", 45, 9)]
+    [InlineData("BackgroundFile \"b.xye\" 2", 45, 11)]
     public void BackgroundFunctionsAddTheirCurve(string function, double x, double y)
     {
         var (interpreter, folder) = DataTests.Run($"DataSimulation\n\tInterval 10 90 1 \"s.xye\"\n\t{function}\n", 'I',
@@ -149,7 +150,6 @@ public class DataKeywordsTests
     [InlineData("", "\tCapillary -1\n", "", 2220)]
     [InlineData("", "", "\t\tInternalStandard 150\n", 2220)]
     [InlineData("", "", "\t\tMarchDollase [0 0] 0.8 1\n", 2310)]
-    [InlineData("", "\tBackgroundFile \"b.xye\" 2\n", "", 2410)]
     [InlineData("", "\tFunctionPsVoigt 50 100 2 1.5 0.2\n", "", 2220)]
     public void ValuesOutsideTheirLimitsGiveTheirError(string calculation, string experimental, string phase, int error)
     {

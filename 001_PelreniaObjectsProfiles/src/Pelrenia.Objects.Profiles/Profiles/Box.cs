@@ -168,8 +168,7 @@ namespace Pelrenia.Objects.Profiles
                 return Math.Sin(Math.PI * xL * info.HS) / (Math.PI * xL * info.HS);
             else
             {
-                return new System.Numerics.Complex(Math.Cos((1 + info.Split) * info.H) * Math.Sin(Math.PI * xL * info.HS) / (Math.PI * xL * info.HS),
-                    Math.Sin((1 + info.Split) * info.H) * Math.Sin(Math.PI * xL * info.HS) / (Math.PI * xL * info.HS));
+                return Math.Sin(Math.PI * xL * info.HS * (1 + info.Split)) / (Math.PI * xL * info.HS);
             }
         }
 

@@ -63,7 +63,7 @@ namespace Pelrenia.Objects.Profiles
             }
         }
         protected virtual bool? SpaceDefault => throw new NotImplementedException();
-        protected bool? _spaceToCalcule => Properties?.Length > 0 && Properties[0] is PropertyEnumerator && !Properties[0].IsNull ? (Properties[0].ValueEnumerator == EnumeratorProperty.Real ? true : (Properties[0].ValueEnumerator == EnumeratorProperty.Fft ? false : null)) : null;
+        protected bool? _spaceToCalcule => Properties?.Length > 0 && Properties[0] is PropertyEnumerator && !Properties[0].IsNull ? (Properties[0].ValueEnumerator == EnumeratorProperty.Real ? false : (Properties[0].ValueEnumerator == EnumeratorProperty.Fft ? true : null)) : null;
         public bool IsXPeakDependent { get; protected set; }
         public virtual bool NeedSubFamilyReflection => false;
         public virtual bool NeedLatticeAndLaue { get => false; protected set { } }

@@ -681,12 +681,11 @@ namespace Pelrenia.Objects.Atoms
             if (AtomInfo == null || !ReferenceEquals(AtomInfo, atomInfo))
             {
                 // Cached AtomInfo objects are shared by their element symbol. A later
-                // atom request may therefore return a clean cached instance while the
-                // atom still owns the wiped calculation record from this cycle.
+                // atom request may therefore return a clean cached instance: the record
+                // the atom held is wiped and the clean instance is kept.
                 if (atomInfo.IsClean && AtomInfo != null && !AtomInfo.IsClean)
                     AtomInfo.ClearAllData();
-                else
-                    AtomInfo = atomInfo;
+                AtomInfo = atomInfo;
             }
 
             if (!isASF || AtomInfo.Fns == null || AtomInfo.Fns.xy == null)

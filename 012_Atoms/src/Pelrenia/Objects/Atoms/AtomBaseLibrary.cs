@@ -170,10 +170,7 @@ namespace Pelrenia.Objects.Atoms
 				{
 					_atomInfo.ClearAllData();
 				}
-				else
-				{
-					_atomInfo = atomInfo;
-				}
+				_atomInfo = atomInfo;
 			}
 			if (!isASF || _atomInfo.Fns is null || _atomInfo.Fns.xy is null)
 			{

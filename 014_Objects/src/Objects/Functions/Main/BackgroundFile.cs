@@ -94,11 +94,14 @@ namespace Pelrenia.Objects.Functions
             CorrectExperimentalData();
         }
         /// <summary>
-        /// Add the background of the files, linearly interpolated at each x (the end values outside their range).
+        /// Add the background of the files, linearly interpolated at each x (the end values outside their range), and the constant values.
         /// </summary>
         public override void CalculeYc(double[][] Yc, CarrierToCalcule carrierCalc, CarrierReflection carrierRef)
         {
             if (pools.IsCancel || X == null || X.Length == 0) return;
+            double constant = 0;
+            for (int c = 0; c < Parameters.Count; c++)
+                if (Parameters[c] is PropertyDecimal) constant += pools.EvaluateNode(Parameters[c].ValueDecimal, carrierCalc);
             for (int i = 0; i < carrierCalc.X.Length; i++)
             {
                 for (int j = 0; j < carrierCalc.X[i].Length; j++)
@@ -107,7 +110,7 @@ namespace Pelrenia.Objects.Functions
                     int[] index = NumericMethods.GetIndexX(ref X, ref x, null);
                     double[] xs = X[index[0]], ys = Y[index[0]];
                     int k = index[1];
-                    Yc[i][j] += k >= xs.Length - 1 || x <= xs[0] ? ys[k] : NumericMethods.Interpolation(xs[k], ys[k], xs[k + 1], ys[k + 1], x);
+                    Yc[i][j] += constant + (k >= xs.Length - 1 || x <= xs[0] ? ys[k] : NumericMethods.Interpolation(xs[k], ys[k], xs[k + 1], ys[k + 1], x));
                 }
             }
         }
@@ -279,7 +282,7 @@ namespace Pelrenia.Objects.Functions
                         return;
                     }
                 }
-                else
+                else if (Parameters[c] is not PropertyDecimal)
                 {
                     pools.ErrorsWrite(Line, 2410, ObjectClass, $"Parameter (index {c}) don't have file name format, must have a extension (exemple \".xye\")");
                 }
