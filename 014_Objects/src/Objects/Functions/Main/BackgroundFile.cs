@@ -78,6 +78,7 @@ namespace Pelrenia.Objects.Functions
 
         public override void PreCalcule(CarrierToCalcule carrierCalc, CarrierReflection carrierReflec)
         {
+            base.PreCalcule(carrierCalc, carrierReflec);
             ProcessDataFilesBeforeCalcule();
         }
         /// <summary>
@@ -99,9 +100,7 @@ namespace Pelrenia.Objects.Functions
         public override void CalculeYc(double[][] Yc, CarrierToCalcule carrierCalc, CarrierReflection carrierRef)
         {
             if (pools.IsCancel || X == null || X.Length == 0) return;
-            double constant = 0;
-            for (int c = 0; c < Parameters.Count; c++)
-                if (Parameters[c] is PropertyDecimal) constant += pools.EvaluateNode(Parameters[c].ValueDecimal, carrierCalc);
+            double constant = dNodes?.Sum() ?? 0;
             for (int i = 0; i < carrierCalc.X.Length; i++)
             {
                 for (int j = 0; j < carrierCalc.X[i].Length; j++)
